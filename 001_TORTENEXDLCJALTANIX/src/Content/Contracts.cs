@@ -1,0 +1,7 @@
+namespace TORTENEX.DLC.JALTANIX.Content;
+
+public enum ContentKind { Island, Fish, Item, Weapon, Boss, Quest }
+/// <summary>
+/// Id and Kind together name one piece of content.
+/// </summary>
+public interface IContentDefinition { string Id { get; } ContentKind Kind { get; } }

@@ -1,0 +1,2 @@
+using UnityEngine;
+namespace TORTENEX.DLC.JALTANIX.Content.Island9 { internal sealed class TempestCorpse:MonoBehaviour{Creature creature;private void Start(){creature=GetComponent<Creature>();}private void FixedUpdate(){if(!creature||creature.ID==TempestDefinitions.Dragon||!creature.IsServerInitialized||creature._hp.Value>0||creature.IsDestroying||creature.SyncedHolder||creature.IsInInventory)return;creature.Rig.useGravity=true;}} }
