@@ -43,7 +43,7 @@ public static class FrostboundDisplayGeometry {
  /// The longest axis is turned to lie along x. If the result is deeper than it is tall, it is
  /// pitched upright, and alongWall then adds a 90 degree yaw.
  /// </summary>
- public static void Fit(Transform model, Mesh mesh, float width, bool alongWall){Vector3 sz=mesh.bounds.size;Quaternion q=Quaternion.identity;if(sz.z>sz.x&&sz.z>sz.y)q=Quaternion.Euler(0,90,0);else if(sz.y>sz.x&&sz.y>sz.z)q=Quaternion.Euler(0,0,90);Vector3 upright=RotatedSize(q,sz);if(upright.y<upright.z)q=Quaternion.Euler(-90,0,0)*q;if(alongWall)q=Quaternion.Euler(0,90,0)*q;float scale=width/Mathf.Max(.01f,Mathf.Max(sz.x,Mathf.Max(sz.y,sz.z)));model.localRotation=q;model.localScale=Vector3.one*scale;model.localPosition=-(q*mesh.bounds.center)*scale+Vector3.up*(RotatedSize(q,sz).y*scale*.5f-.3f);}
+ public static void Fit(Transform model, Mesh mesh, float width, bool alongWall=false){Vector3 sz=mesh.bounds.size;Quaternion q=Quaternion.identity;if(sz.z>sz.x&&sz.z>sz.y)q=Quaternion.Euler(0,90,0);else if(sz.y>sz.x&&sz.y>sz.z)q=Quaternion.Euler(0,0,90);Vector3 upright=RotatedSize(q,sz);if(upright.y<upright.z)q=Quaternion.Euler(-90,0,0)*q;if(alongWall)q=Quaternion.Euler(0,90,0)*q;float scale=width/Mathf.Max(.01f,Mathf.Max(sz.x,Mathf.Max(sz.y,sz.z)));model.localRotation=q;model.localScale=Vector3.one*scale;model.localPosition=-(q*mesh.bounds.center)*scale+Vector3.up*(RotatedSize(q,sz).y*scale*.5f-.3f);}
  /// <summary>
  /// This is the axis-aligned extent of a box after rotation. Example: size (1,2,3) rolled 90
  /// degrees about z gives (2,1,3).

@@ -34,7 +34,7 @@ public static class JaltanixPirateApi
         var scene = TORTENEX.DLC.JALTANIX.Content.Island7.JaltanixSavedSpawn.SceneForIndex((byte)JaltanixCourseRules.Destination(position.x, position.z, velocity.x, velocity.z, OnlineIslandManager.CurIsland, xs, zs));
         // Reads the number after "JALTANIX_Island_", so "JALTANIX_Island_07" gives 7; any other scene name
         // gives 0.
-        return scene != null && scene.StartsWith("JALTANIX_Island_", System.StringComparison.Ordinal) && int.TryParse(scene.Substring(11), out int tier) ? tier : 0;
+        return scene != null && scene.StartsWith("JALTANIX_Island_", System.StringComparison.Ordinal) && int.TryParse(scene.Substring(16), out int tier) ? tier : 0;
     }
     public static int DestinationBaseWorth(int tier)
     {

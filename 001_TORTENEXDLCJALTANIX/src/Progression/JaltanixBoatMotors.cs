@@ -9,6 +9,7 @@ using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using TORTENEX.DLC.JALTANIX.Content.Weapons;
 
 namespace TORTENEX.DLC.JALTANIX.Progression
 {
@@ -167,9 +168,9 @@ namespace TORTENEX.DLC.JALTANIX.Progression
         private static void Loaded(Scene scene, LoadSceneMode mode)
         {
             // Only the scenes JALTANIX_Island_6 through JALTANIX_Island_9 get a station, and each gets one
-            // at most once. Substring(11) skips the "JALTANIX_Island_" prefix.
+            // at most once. Substring(16) skips the "JALTANIX_Island_" prefix.
             if (!scene.name.StartsWith("JALTANIX_Island_", StringComparison.Ordinal) ||
-                !int.TryParse(scene.name.Substring(11), out var level) || level < 6 || level > 9 ||
+                !int.TryParse(scene.name.Substring(16), out var level) || level < 6 || level > 9 ||
                 stationScenes.Contains(scene.name)) return;
             var holder = scene.GetRootGameObjects().FirstOrDefault(g => g.name == "IslandHolder"); if (!holder) return;
             var spawn = holder.transform.Find("SpawnManager/PlayerSpawnPoint"); if (!spawn) return;

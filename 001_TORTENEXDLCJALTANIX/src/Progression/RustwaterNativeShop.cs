@@ -128,7 +128,7 @@ internal static class RustwaterNativeShop
 		RustwaterFurniture.Rack(rodRack, rods.Length, true, RustwaterHubAssets.Wood, RustwaterHubAssets.Steel, RustwaterHubAssets.Plank);
 		for (int index = 0; index < items.Length; index++)
 		{
-			Vector3 position = RustwaterFurniture.RackItem(items.Length, index);
+			Vector3 position = RustwaterFurniture.RackItem(items.Length, index, false);
 			if (pairedSidearms && items[index].ID == 66)
 			{
 				position = new Vector3(-0.27f, 1.27f, 0.07f);

@@ -6,7 +6,6 @@ using System.Reflection;
 using FishNet.Connection;
 using FishNet.Object.Synchronizing;
 using HarmonyLib;
-using TORTENEX.DLC.JALTANIX.Content.Facilities;
 using TORTENEX.DLC.JALTANIX.Content.Fauna;
 using TORTENEX.DLC.JALTANIX.Content.Island7;
 using TORTENEX.DLC.JALTANIX.Content.Weapons;

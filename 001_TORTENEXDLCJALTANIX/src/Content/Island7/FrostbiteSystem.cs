@@ -35,7 +35,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7
 		/// Clamps untrusted wire values: stacks never exceed 3 and the local timer never runs more
 		/// than 8 seconds, so a negative remaining time yields no effect.
 		/// </summary>
-		static void Receive(FrostbiteState p,Channel channel){localStacks=Math.Min(3,p.Stacks);localUntil=Time.time+Mathf.Clamp(p.Remaining,0,8);}
+		static void Receive(FrostbiteState p,Channel channel){localStacks=Math.Min(3,(int)p.Stacks);localUntil=Time.time+Mathf.Clamp(p.Remaining,0,8);}
 		internal static void Apply(Player player)
 		{
 			FrostboundPack pack=FrostboundPack.Instance;

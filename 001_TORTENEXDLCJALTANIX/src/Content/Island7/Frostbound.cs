@@ -1,6 +1,5 @@
 namespace TORTENEX.DLC.JALTANIX.Content.Island7;
-using System;using System.Collections.Generic;using System.Linq;using System.Reflection;using FishNet.Connection;using FishNet.Serializing;using FishNet.Transporting;using FishNet.Managing;using FishNet.Object.Synchronizing;using HarmonyLib;using TORTENEX.DLC.JALTANIX.Content.Fauna;using TORTENEX.DLC.JALTANIX.Content.Island3;using TORTENEX.DLC.JALTANIX.Pipeline;using TORTENEX.DLC.JALTANIX.Progression;using UnityEngine;using UnityEngine.InputSystem;
-struct FrostboundRitualRequest{public byte Point;public uint Sequence;}
+using System;using System.Collections.Generic;using System.Linq;using System.Reflection;using FishNet.Connection;using FishNet.Serializing;using FishNet.Transporting;using FishNet.Managing;using FishNet.Object.Synchronizing;using HarmonyLib;using TORTENEX.DLC.JALTANIX.Content.Fauna;using TORTENEX.DLC.JALTANIX.Progression;using UnityEngine;using UnityEngine.InputSystem;
 /// <summary>
 /// The cooldown is 600 s, which is 6,000,000,000 ticks. The addition is checked, so a deadline past
 /// long.MaxValue throws instead of wrapping.

@@ -25,19 +25,19 @@ static class FrostboundDialogue
       // after that flag.
       if((flags&0x80)!=0 && state!=FrostboundLine.Complete && quest!=FrostboundQuest.Recovery) return Name(npc,ru)+": "+(npc==204?Lines[3][6]:npc==203?P("Рыба стала спокойнее. Только анчоус всё ещё считает себя грозой моря.","The fish are calmer now. The anchovy still thinks it rules the sea."):Lines[5][6]).Get(ru);
       // quest and state index straight into Lines, so their enum values must stay within the 7
-      // quests and 9 lines per quest. Ready also appends the Offer line, so the player hears the
+      // quests and 9 lines per quest. Greeting also appends the Offer line, so the player hears the
       // request along with the greeting.
-      var pair=Lines[(int)quest]; string text=pair[(int)state].Get(ru); if(state==FrostboundLine.Ready)text+="\n"+pair[(int)FrostboundLine.Offer].Get(ru);
-      if(state==FrostboundLine.Ready||state==FrostboundLine.Offer)text+="\n"+(ru?"Принять — поговорить ещё раз. Отказаться — отойти.":"Accept: speak again. Decline: step away.");
+      var pair=Lines[(int)quest]; string text=pair[(int)state].Get(ru); if(state==FrostboundLine.Greeting)text+="\n"+pair[(int)FrostboundLine.Offer].Get(ru);
+      if(state==FrostboundLine.Greeting||state==FrostboundLine.Offer)text+="\n"+(ru?"Принять — поговорить ещё раз. Отказаться — отойти.":"Accept: speak again. Decline: step away.");
       // The reward is shown while offering and again on completion, but not during progress, where
       // the checklist takes its place.
-      if(state==FrostboundLine.Ready||state==FrostboundLine.Offer||state==FrostboundLine.Complete)
+      if(state==FrostboundLine.Greeting||state==FrostboundLine.Offer||state==FrostboundLine.Complete)
       {
         // Indexed by quest, in the same order as Titles and Lines. A quest added to the enum needs
         // an entry here, or the lookup runs past the end of the array.
         Pair[] rewards={P("125 000 и 3 морозные личинки","125,000 and 3 Frost Larvae"),P("625 000 и 4 морозные личинки","625,000 and 4 Frost Larvae"),P("250 000 и 2 морозные личинки","250,000 and 2 Frost Larvae"),P("Замёрзшее ядро и исследование Линн","Frozen Core and Lynn's research"),P("1 ритуальный сосуд крови ледника","1 ritual vessel of Glacier Blood"),P("2 500 000 и навигационная карта","2,500,000 and a navigation chart"),P("1 ритуальный сосуд крови ледника за угря","1 ritual vessel of Glacier Blood for the eel")};text+="\n"+(ru?"Награда: ":"Reward: ")+rewards[(int)quest].Get(ru);
       }
-      // Only in-progress states get a checklist. Ready, Offer and Complete already show the reward
+      // Only in-progress states get a checklist. Greeting, Offer and Complete already show the reward
       // instead.
       if(state==FrostboundLine.Progress||state==FrostboundLine.Missing||state==FrostboundLine.Accepted)text+="\n"+Objectives(quest,fish,hunts,flags,ru,stages);
       return Name(npc,ru)+" — "+Titles[(int)quest].Get(ru)+"\n"+text;

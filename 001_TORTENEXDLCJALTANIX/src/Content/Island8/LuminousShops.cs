@@ -12,8 +12,8 @@ using FishNet.Serializing;
 using FishNet.Connection;
 using TORTENEX.DLC.JALTANIX.Core;
 using TORTENEX.DLC.JALTANIX.Content.Weapons; using TORTENEX.DLC.JALTANIX.Content.Fauna;
-using TORTENEX.DLC.JALTANIX.Content.Island9; using TORTENEX.DLC.JALTANIX.Content.Island7; using TORTENEX.DLC.JALTANIX.Content.Tools;
-using TORTENEX.DLC.JALTANIX.Progression; using TORTENEX.DLC.JALTANIX.Content.Vehicles;
+using TORTENEX.DLC.JALTANIX.Content.Island9; using TORTENEX.DLC.JALTANIX.Content.Island7;
+using TORTENEX.DLC.JALTANIX.Progression;
 
 namespace TORTENEX.DLC.JALTANIX.Content.Island8;
 

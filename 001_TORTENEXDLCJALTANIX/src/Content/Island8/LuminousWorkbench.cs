@@ -246,7 +246,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
             // The private interaction fields are written directly. Outlines are empty except for
             // the lantern clue meshes.
             FaunaPack.Write(p, "_interactCol", c); FaunaPack.Write(p, "_textTarget", o.transform); FaunaPack.Write(p, "_modelsToOutline", models); FaunaPack.Write(p, "_isFree", true);
-            JaltanixQuestPointCue.Bind(p, marker, label);
+            JaltanixQuestPointCue.Bind(p, marker, label, false);
             o.SetActive(true); return p;
         }
         /// <summary>

@@ -1031,7 +1031,7 @@ internal sealed class TempestActor : MonoBehaviour
             reposition = WaterPoint(lastWater + Quaternion.Euler(0, cycle * 65, 0) * Vector3.forward * 8); Enter(TempestBrain.ReturnWater, 3);
         }
     }
-    internal void DamageFish(int part, int damage, int pulse)
+    internal void DamageFish(int part, int damage, int pulse = 0)
     {
         // The pose is applied and synced before contact so the hit hulls match this tick.
         Animate(true, Fraction, false, true, false); Physics.SyncTransforms();

@@ -41,7 +41,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             {
                 if (TempestDefinitions.All[index].Zone == zone) weights[index] *= 4;
                 if (rareBait && index >= 5) weights[index] *= 3;
-                if (zone == TempestZone.Buoys && index >= 2) weights[index] = 0;
+                if (zone == TempestZone.Wreckshore && index >= 2) weights[index] = 0;
                 if (zone != TempestZone.Deep && zone != TempestZone.Keep && (index == 6 || index == 8 || index == 9)) weights[index] = 0;
             }
             // fishRoll is read on a 0..999999 scale; the long product avoids overflow before

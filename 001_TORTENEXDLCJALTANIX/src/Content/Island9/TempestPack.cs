@@ -321,8 +321,8 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
                 if (!pack.Net.IsServerStarted) return false;
                 bool tempest = pack.OnIsland(position); LuminousFishingZone glyphZone = LuminousFishingZone.Coast;
                 // Island9 zones are mapped onto Island8 zone names: Deep becomes Abyss, Keep
-                // becomes Deep, and every other zone becomes Coast.
-                if (tempest) { var magnetPoint = pack.Island.InverseTransformPoint(position); var magnetZone = TempestFishingRules.Zone(magnetPoint.x, magnetPoint.z); glyphZone = magnetZone == TempestZone.Deep ? LuminousFishingZone.Abyss : magnetZone == TempestZone.Keep ? LuminousFishingZone.Deep : LuminousFishingZone.Coast; }
+                // becomes Research, and every other zone becomes Coast.
+                if (tempest) { var magnetPoint = pack.Island.InverseTransformPoint(position); var magnetZone = TempestFishingRules.Zone(magnetPoint.x, magnetPoint.z); glyphZone = magnetZone == TempestZone.Deep ? LuminousFishingZone.Abyss : magnetZone == TempestZone.Keep ? LuminousFishingZone.Research : LuminousFishingZone.Coast; }
                 else if (LuminousPack.Instance.OnIsland(position)) { var glyphLocal=LuminousPack.Instance.Island.InverseTransformPoint(position); glyphZone=LuminousSalvageRules.Zone(glyphLocal.x,glyphLocal.z); }
                 __result = pack.fishables[TempestFishingRules.MagnetCatch(tempest, glyphZone, UnityEngine.Random.Range(0, 100))];
                 return false;

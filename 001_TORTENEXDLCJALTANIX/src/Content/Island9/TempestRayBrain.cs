@@ -26,7 +26,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
                 // The strike deals no damage until AdvanceBreach reports progress. Attack 2 leaves
                 // a trail that lasts 1.8 s.
                 if(!Actor.AdvanceBreach())return; Actor.DamageFish(Actor.Attack==1?1:0,Actor.d.Heavy,0); if(Actor.Attack==2){Actor.trailEnd=Actor.Mouth;Actor.trailUntil=Time.time+1.8f;}
-                if(Actor.Elapsed>=Actor.duration){Actor.nextAttack=Time.time+.3f;Actor.Enter(TempestBrain.Recover,Actor.Attack==1?1.15f:.4f);}return;
+                if(Actor.Elapsed>=Actor.duration){Actor.nextAttack=Time.time+.3f;Actor.Enter(TempestBrain.Recovery,Actor.Attack==1?1.15f:.4f);}return;
             }
             // The flank side flips with each attack sequence, so consecutive approaches come in
             // from opposite sides.

@@ -37,7 +37,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
                     // forced sweep.
                     sawCharges++;
                     Actor.nextAttack = Time.time + 0.15f;
-                    Actor.Enter(TempestBrain.Vulnerable, Actor.Attack == 1 ? 0.85f : 0.38f);
+                    Actor.Enter(TempestBrain.Recovery, Actor.Attack == 1 ? 0.85f : 0.38f);
                 }
                 return;
             }

@@ -187,7 +187,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             TempestPack p = TempestPack.Instance; GameObject parent = new GameObject("Tempest paid damage upgrade"); parent.SetActive(false); parent.transform.SetParent(p.Island, false); parent.transform.position = p.Position("UpgradeShop"); parent.layer = 21; parent.tag = "Interactable";
             BoxCollider col = parent.AddComponent<BoxCollider>(); col.isTrigger = true; col.size = new Vector3(1.4f, 1.6f, 1.2f);
             BulletPurchasable up = parent.AddComponent<BulletPurchasable>(); Configure(up, col); Content.Fauna.FaunaPack.Write(up, "_isFree", false); Content.Fauna.FaunaPack.Write(up, "_maxBulletUpgrade", (byte)255);
-            FrostboundDisplayGeometry.CopyVisual(Island7.FrostboundPack.Instance.EquipmentPrefab("NativeUpgrade_Bullets").transform, up.transform, .6f); parent.SetActive(true);
+            FrostboundDisplayGeometry.CopyVisual(Island7.FrostboundPack.Instance.EquipmentPrefab("NativeUpgrade_Bullets").transform, up.transform, .6f, false); parent.SetActive(true);
         }
         static void BindBait()
         {

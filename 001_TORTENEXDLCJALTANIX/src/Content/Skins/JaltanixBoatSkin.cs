@@ -2,6 +2,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Skins;
 
 using System.IO;
 using UnityEngine;
+using TORTENEX.DLC.JALTANIX.Content.Weapons;
 
 // A hull-only live skin for the native boat.
 // Non-JALTANIX indexes restore the native appearance.

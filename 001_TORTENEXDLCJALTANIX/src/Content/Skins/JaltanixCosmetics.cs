@@ -2,6 +2,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Skins;
 using System;
 using HarmonyLib;
 using UnityEngine;
+using TORTENEX.DLC.JALTANIX.Content.Weapons;
 
 internal static class JaltanixCosmetics
 {

@@ -22,10 +22,10 @@ internal static class JaltanixAttachmentVisuals
             foreach (var renderer in attachment.GetComponentsInChildren<MeshRenderer>(true)) renderer.enabled = false;
             var exit = socket;
             var native = weapon.ID == AssaultRifle;
-            var selected = native ? JaltanixAKAttachments.Kind(attachment) : AKMuzzle.None;
+            var selected = native ? JaltanixAKAttachments.Kind(attachment) : AKMuzzle.Stock;
             // The native rifle picks a prefab from the attachment's kind; other weapons use slot
             // index, where slot 0 is bare, slot 1 is the compensator and slot 2 is the suppressor.
-            if (native ? selected != AKMuzzle.None : i > 0)
+            if (native ? selected != AKMuzzle.Stock : i > 0)
             {
                 var prefabName = model + (native
                     ? selected == AKMuzzle.Compensator ? "Compensator" : "Suppressor"

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using UnityEngine;
+using TORTENEX.DLC.JALTANIX.Content.Skins;
 
 namespace TORTENEX.DLC.JALTANIX.Content.Weapons
 {

@@ -8,6 +8,7 @@ using FishNet.Serializing;
 using FishNet.Transporting;
 using HarmonyLib;
 using UnityEngine;
+using TORTENEX.DLC.JALTANIX.Content.Skins;
 
 namespace TORTENEX.DLC.JALTANIX.Content.Weapons
 {

@@ -315,8 +315,8 @@ public sealed class NewJaltanixWeaponPresentation : MonoBehaviour
 
     private Vector3 Contact(NewJaltanixMotion.HandKey key, bool right)
     {
-        // A Weapon contact returns the rest pose directly, ignoring the key's offset and turn.
-        if (key.At == NewJaltanixMotion.Contact.Weapon) return right ? RightRest : LeftRest;
+        // A Hold contact returns the rest pose directly, ignoring the key's offset and turn.
+        if (key.At == NewJaltanixMotion.Contact.Hold) return right ? RightRest : LeftRest;
         Vector3 anchor = key.At switch
         {
             NewJaltanixMotion.Contact.Magazine => Visual.InverseTransformPoint(magazine.TransformPoint(magazineCentre + Vector3.right * magazineSize.x * (right ? 1 : -1))),

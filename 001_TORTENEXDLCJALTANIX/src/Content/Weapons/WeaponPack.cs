@@ -4,6 +4,7 @@ using FishNet.Managing.Object;
 using FishNet.Object;
 using HarmonyLib;
 using TORTENEX.DLC.JALTANIX.Core;
+using TORTENEX.DLC.JALTANIX.Content.Skins;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,5 +1,0 @@
-// Stand-in for Unity's Localization package (UnityEngine.Localization): a reference to a table entry.
-namespace UnityEngine.Localization
-{
-    public class LocalizedString { }
-}

@@ -1,0 +1,51 @@
+using HarmonyLib;
+using TMPro;
+using TORTENEX.DLC.JALTANIX.Content.Fauna;
+using TORTENEX.DLC.JALTANIX.Content.Island8;
+using UnityEngine;
+using Xunit;
+
+public class LuminousPresentationTests
+{
+    [Fact]
+    public void ALiveLateFishBeatsItsTailAndADeadOneRests()
+    {
+        var fish = new GameObject("moon_triggerfish").AddComponent<AttackingFish>();
+        fish.SetID(LuminousDefinitions.MoonTrigger);
+        fish._hp.Value = 100;
+        var visual = new GameObject("LuminousVisual").transform;
+        visual.SetParent(fish.transform, false);
+        var tail = new GameObject("Tail").transform;
+        tail.SetParent(visual, false);
+        fish.gameObject.AddComponent<LuminousFishAnimation>();
+        HostLoop.Frame(.1f);
+        var first = tail.localRotation;
+        HostLoop.Frame(.1f);
+        Assert.True(Quaternion.Angle(first, tail.localRotation) > .5f);
+        fish._hp.Value = 0;
+        HostLoop.Frame(.1f);
+        Assert.True(Quaternion.Angle(Quaternion.identity, tail.localRotation) < .01f);
+    }
+
+    [Fact]
+    public void InspectingAKrakenFragmentShowsItsHintOnce()
+    {
+        var patch = new Harmony("tests.luminous.journal");
+        LuminousJournal.Install(patch);
+        try
+        {
+            var item = new GameObject("kraken_mantle").AddComponent<Item>();
+            item.SetID(LuminousDefinitions.KrakenMantle);
+            var ui = new GameObject("weapon ui").AddComponent<WeaponUI>();
+            var text = new GameObject("description").AddComponent<TextMeshProUGUI>();
+            FaunaPack.Write(ui, "_inspectedItem", item);
+            FaunaPack.Write(ui, "_descriptionText", text);
+            ui.UpdateInspectedItemText();
+            ui.UpdateInspectedItemText();
+            string hint = LuminousDefinitions.Get(LuminousDefinitions.KrakenMantle).Hint;
+            Assert.StartsWith(hint, text.text);
+            Assert.Equal(text.text.IndexOf(hint), text.text.LastIndexOf(hint));
+        }
+        finally { patch.UnpatchAll(patch.Id); }
+    }
+}
