@@ -82,13 +82,12 @@ public class SlotMachineManager : NetworkBehaviour
             var item = items[Random.Range(0, items.Count)];
             float roll = Random.value;
             targets[i] = item.ID;
-            indices[i] = RandomSkin(item.SkinPreset, roll < 0.05f ? Rarity.Legendary : roll < 0.3f ? Rarity.Rare : Rarity.Uncommon);
+            indices[i] = item.SkinPreset.GetRandomSkinIndex(roll < 0.05f ? Rarity.Legendary : roll < 0.3f ? Rarity.Rare : Rarity.Uncommon);
         }
         byte wanted = (byte)Random.Range(0, 10);
         _instance.SendRoll(roller, targets, indices, wanted);
         SlotMachine.Roll(roller, targets, indices, wanted);
     }
-    private static byte RandomSkin(SkinPreset preset, Rarity rarity) { var matches = Enumerable.Range(0, preset.Skins.Count).Where(i => preset.Skins[i] != null && preset.Skins[i].Rarity == rarity).ToList(); return (byte)(matches.Count > 0 ? matches[Random.Range(0, matches.Count)] : 0); }
     private void SendRoll(Player roller, byte[] itemIndices, byte[] skinIndices, byte wanted) { if (!IsServerInitialized) SlotMachine.Roll(roller, itemIndices, skinIndices, wanted); }
 }
 

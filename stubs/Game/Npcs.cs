@@ -25,7 +25,13 @@ public class Interactable : MonoBehaviour
     public bool IsHovered { get; private set; }
     public Transform TextTarget => _textTarget ? _textTarget : transform;
     public virtual bool InteractableWhenHoldingItem => false;
-    public static Interactable Get(Collider col) => col != null && _byCollider.TryGetValue(col, out var i) && i ? i : null;
+    public static Interactable Get(Collider col)
+    {
+        if (!col) return null;
+        if (_byCollider.TryGetValue(col, out var i) && i) return i;
+        i = col.GetComponentInParent<Interactable>();
+        return i && i._interactCol == col ? i : null;
+    }
     protected virtual void OnEnable() { if (_interactCol) _byCollider[_interactCol] = this; }
     protected virtual void OnDisable() { if (_interactCol && Get(_interactCol) == this) _byCollider.Remove(_interactCol); }
     public virtual void Hover() => IsHovered = true;

@@ -21,20 +21,90 @@ public class Server : NetworkBehaviour
         reader(new PooledReader(w.GetArraySegment(), NetworkManager), Channel.Reliable, LocalConnection);
     }
 
-    public void BuyItem(byte itemId, Player player, Item heldItem, Vector3 position, Quaternion rotation, bool free) { var w = new PooledWriter(); w.WriteUInt8Unpacked(itemId); Ref(w, player); Ref(w, heldItem); w.WriteVector3(position); w.WriteQuaternion(rotation); w.WriteBoolean(free); Send(w, RpcReader___BuyItem___4197152275); }
-    public void BuyBait(Player player, byte baitIndex, int cost) { var w = new PooledWriter(); Ref(w, player); w.WriteUInt8Unpacked(baitIndex); w.WriteInt32(cost); Send(w, RpcReader___BuyBait___4169050770); }
-    public void BuyBoatMotor(Player player, byte motorIndex, int cost) { var w = new PooledWriter(); Ref(w, player); w.WriteUInt8Unpacked(motorIndex); w.WriteInt32(cost); Send(w, RpcReader___BuyBoatMotor___3519421733); }
-    public void BuyBulletUpgrade(Weapon weapon) { var w = new PooledWriter(); Ref(w, weapon); Send(w, RpcReader___BuyBulletUpgrade___1996094309); }
-    public void ReloadWeapon(Weapon weapon) { var w = new PooledWriter(); Ref(w, weapon); Send(w, RpcReader___ReloadWeapon___1996094309); }
-    public void BuyAttachment(Weapon weapon, byte attachmentIndex) { var w = new PooledWriter(); Ref(w, weapon); w.WriteUInt8Unpacked(attachmentIndex); Send(w, RpcReader___BuyAttachment___2937188526); }
-    public void FinishEatingCreature(Creature creature, Player player) { var w = new PooledWriter(); Ref(w, creature); Ref(w, player); Send(w, RpcReader___FinishEatingCreature___1039939981); }
-    public void HitCreature(Creature creature, Player player, int damage, Vector3 point, Vector3 direction) { var w = new PooledWriter(); Ref(w, creature); Ref(w, player); w.WriteInt32(damage); w.WriteVector3(point); w.WriteVector3(direction); Send(w, RpcReader___HitCreature___215526726); }
-    public void HitPlayer(Player player, int damage, Vector3 force, Vector3 point, byte hitType, Player attacker = null) { var w = new PooledWriter(); Ref(w, player); w.WriteInt32(damage); w.WriteVector3(force); w.WriteVector3(point); w.WriteUInt8Unpacked(hitType); Ref(w, attacker); Send(w, RpcReader___HitPlayer___2449261505); }
-    public void PutItemInInventory(Player player, Item item, byte slot) { var w = new PooledWriter(); Ref(w, player); Ref(w, item); w.WriteUInt8Unpacked(slot); Send(w, RpcReader___PutItemInInventory___3873472972); }
-    public void RemoveItemFromInventory(Player player, Item item) { var w = new PooledWriter(); Ref(w, player); Ref(w, item); Send(w, RpcReader___RemoveItemFromInventory___241039439); }
-    public void SelectInvSlot(Player player, int slot) { var w = new PooledWriter(); Ref(w, player); w.WriteInt32(slot); Send(w, RpcReader___SelectInvSlot___3709775007); }
-    public void SetItemHolder(Item item, Player player, Item heldItem) { var w = new PooledWriter(); Ref(w, item); Ref(w, player); Ref(w, heldItem); Send(w, RpcReader___SetItemHolder___3876263354); }
-    public void TakeItemFromNpc(Player player, byte npcId) { var w = new PooledWriter(); Ref(w, player); w.WriteUInt8Unpacked(npcId); Send(w, RpcReader___TakeItemFromNpc___1382779195); }
+    public void BuyItem(byte itemId, Player player, Item heldItem, Vector3 position, Quaternion rotation, bool free)
+    {
+        var w = new PooledWriter();
+        w.WriteUInt8Unpacked(itemId); Ref(w, player); Ref(w, heldItem); w.WriteVector3(position); w.WriteQuaternion(rotation); w.WriteBoolean(free);
+        Send(w, RpcReader___BuyItem___4197152275);
+    }
+    public void BuyBait(Player player, byte baitIndex, int cost)
+    {
+        var w = new PooledWriter();
+        Ref(w, player); w.WriteUInt8Unpacked(baitIndex); w.WriteInt32(cost);
+        Send(w, RpcReader___BuyBait___4169050770);
+    }
+    public void BuyBoatMotor(Player player, byte motorIndex, int cost)
+    {
+        var w = new PooledWriter();
+        Ref(w, player); w.WriteUInt8Unpacked(motorIndex); w.WriteInt32(cost);
+        Send(w, RpcReader___BuyBoatMotor___3519421733);
+    }
+    public void BuyBulletUpgrade(Weapon weapon)
+    {
+        var w = new PooledWriter();
+        Ref(w, weapon);
+        Send(w, RpcReader___BuyBulletUpgrade___1996094309);
+    }
+    public void ReloadWeapon(Weapon weapon)
+    {
+        var w = new PooledWriter();
+        Ref(w, weapon);
+        Send(w, RpcReader___ReloadWeapon___1996094309);
+    }
+    public void BuyAttachment(Weapon weapon, byte attachmentIndex)
+    {
+        var w = new PooledWriter();
+        Ref(w, weapon); w.WriteUInt8Unpacked(attachmentIndex);
+        Send(w, RpcReader___BuyAttachment___2937188526);
+    }
+    public void FinishEatingCreature(Creature creature, Player player)
+    {
+        var w = new PooledWriter();
+        Ref(w, creature); Ref(w, player);
+        Send(w, RpcReader___FinishEatingCreature___1039939981);
+    }
+    public void HitCreature(Creature creature, Player player, int damage, Vector3 point, Vector3 direction)
+    {
+        var w = new PooledWriter();
+        Ref(w, creature); Ref(w, player); w.WriteInt32(damage); w.WriteVector3(point); w.WriteVector3(direction);
+        Send(w, RpcReader___HitCreature___215526726);
+    }
+    public void HitPlayer(Player player, int damage, Vector3 force, Vector3 point, byte hitType, Player attacker = null)
+    {
+        var w = new PooledWriter();
+        Ref(w, player); w.WriteInt32(damage); w.WriteVector3(force); w.WriteVector3(point); w.WriteUInt8Unpacked(hitType); Ref(w, attacker);
+        Send(w, RpcReader___HitPlayer___2449261505);
+    }
+    public void PutItemInInventory(Player player, Item item, byte slot)
+    {
+        var w = new PooledWriter();
+        Ref(w, player); Ref(w, item); w.WriteUInt8Unpacked(slot);
+        Send(w, RpcReader___PutItemInInventory___3873472972);
+    }
+    public void RemoveItemFromInventory(Player player, Item item)
+    {
+        var w = new PooledWriter();
+        Ref(w, player); Ref(w, item);
+        Send(w, RpcReader___RemoveItemFromInventory___241039439);
+    }
+    public void SelectInvSlot(Player player, int slot)
+    {
+        var w = new PooledWriter();
+        Ref(w, player); w.WriteInt32(slot);
+        Send(w, RpcReader___SelectInvSlot___3709775007);
+    }
+    public void SetItemHolder(Item item, Player player, Item heldItem)
+    {
+        var w = new PooledWriter();
+        Ref(w, item); Ref(w, player); Ref(w, heldItem);
+        Send(w, RpcReader___SetItemHolder___3876263354);
+    }
+    public void TakeItemFromNpc(Player player, byte npcId)
+    {
+        var w = new PooledWriter();
+        Ref(w, player); w.WriteUInt8Unpacked(npcId);
+        Send(w, RpcReader___TakeItemFromNpc___1382779195);
+    }
 
     public void RpcLogic___BuyItem___4197152275(byte itemId, Player player, Item heldItem, Vector3 position, Quaternion rotation, bool free)
     {
@@ -136,20 +206,76 @@ public class Server : NetworkBehaviour
         if (player && npc && NPCManager.Instance) npc.ServerTakeItem(player);
     }
 
-    private void RpcReader___BuyItem___4197152275(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var itemId = PooledReader0.ReadUInt8Unpacked(); var player = Ref<Player>(PooledReader0); var heldItem = Ref<Item>(PooledReader0); var position = PooledReader0.ReadVector3(); var rotation = PooledReader0.ReadQuaternion(); var free = PooledReader0.ReadBoolean(); if (IsServerInitialized) RpcLogic___BuyItem___4197152275(itemId, player, heldItem, position, rotation, free); }
-    private void RpcReader___BuyBait___4169050770(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var player = Ref<Player>(PooledReader0); var baitIndex = PooledReader0.ReadUInt8Unpacked(); var cost = PooledReader0.ReadInt32(); if (IsServerInitialized) RpcLogic___BuyBait___4169050770(player, baitIndex, cost); }
-    private void RpcReader___BuyBoatMotor___3519421733(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var player = Ref<Player>(PooledReader0); var motorIndex = PooledReader0.ReadUInt8Unpacked(); var cost = PooledReader0.ReadInt32(); if (IsServerInitialized) RpcLogic___BuyBoatMotor___3519421733(player, motorIndex, cost); }
-    private void RpcReader___BuyBulletUpgrade___1996094309(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var weapon = Ref<Weapon>(PooledReader0); if (IsServerInitialized) RpcLogic___BuyBulletUpgrade___1996094309(weapon); }
-    private void RpcReader___ReloadWeapon___1996094309(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var weapon = Ref<Weapon>(PooledReader0); if (IsServerInitialized) RpcLogic___ReloadWeapon___1996094309(weapon); }
-    private void RpcReader___BuyAttachment___2937188526(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var weapon = Ref<Weapon>(PooledReader0); var attachmentIndex = PooledReader0.ReadUInt8Unpacked(); if (IsServerInitialized) RpcLogic___BuyAttachment___2937188526(weapon, attachmentIndex); }
-    private void RpcReader___FinishEatingCreature___1039939981(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var creature = Ref<Creature>(PooledReader0); var player = Ref<Player>(PooledReader0); if (IsServerInitialized) RpcLogic___FinishEatingCreature___1039939981(creature, player); }
-    private void RpcReader___HitCreature___215526726(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var creature = Ref<Creature>(PooledReader0); var player = Ref<Player>(PooledReader0); var damage = PooledReader0.ReadInt32(); var point = PooledReader0.ReadVector3(); var direction = PooledReader0.ReadVector3(); if (IsServerInitialized) RpcLogic___HitCreature___215526726(creature, player, damage, point, direction); }
-    private void RpcReader___HitPlayer___2449261505(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var player = Ref<Player>(PooledReader0); var damage = PooledReader0.ReadInt32(); var force = PooledReader0.ReadVector3(); var point = PooledReader0.ReadVector3(); var hitType = PooledReader0.ReadUInt8Unpacked(); var attacker = Ref<Player>(PooledReader0); if (IsServerInitialized) RpcLogic___HitPlayer___2449261505(player, damage, force, point, hitType, attacker); }
-    private void RpcReader___PutItemInInventory___3873472972(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var player = Ref<Player>(PooledReader0); var item = Ref<Item>(PooledReader0); var slot = PooledReader0.ReadUInt8Unpacked(); if (IsServerInitialized) RpcLogic___PutItemInInventory___3873472972(player, item, slot); }
-    private void RpcReader___RemoveItemFromInventory___241039439(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var player = Ref<Player>(PooledReader0); var item = Ref<Item>(PooledReader0); if (IsServerInitialized) RpcLogic___RemoveItemFromInventory___241039439(player, item); }
-    private void RpcReader___SelectInvSlot___3709775007(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var player = Ref<Player>(PooledReader0); var slot = PooledReader0.ReadInt32(); if (IsServerInitialized) RpcLogic___SelectInvSlot___3709775007(player, slot); }
-    private void RpcReader___SetItemHolder___3876263354(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var item = Ref<Item>(PooledReader0); var player = Ref<Player>(PooledReader0); var heldItem = Ref<Item>(PooledReader0); if (IsServerInitialized) RpcLogic___SetItemHolder___3876263354(item, player, heldItem); }
-    private void RpcReader___TakeItemFromNpc___1382779195(PooledReader PooledReader0, Channel channel, NetworkConnection conn) { var player = Ref<Player>(PooledReader0); var npcId = PooledReader0.ReadUInt8Unpacked(); if (IsServerInitialized) RpcLogic___TakeItemFromNpc___1382779195(player, npcId); }
+    private void RpcReader___BuyItem___4197152275(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var itemId = PooledReader0.ReadUInt8Unpacked(); var player = Ref<Player>(PooledReader0); var heldItem = Ref<Item>(PooledReader0); var position = PooledReader0.ReadVector3(); var rotation = PooledReader0.ReadQuaternion(); var free = PooledReader0.ReadBoolean();
+        if (IsServerInitialized) RpcLogic___BuyItem___4197152275(itemId, player, heldItem, position, rotation, free);
+    }
+    private void RpcReader___BuyBait___4169050770(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var player = Ref<Player>(PooledReader0); var baitIndex = PooledReader0.ReadUInt8Unpacked(); var cost = PooledReader0.ReadInt32();
+        if (IsServerInitialized) RpcLogic___BuyBait___4169050770(player, baitIndex, cost);
+    }
+    private void RpcReader___BuyBoatMotor___3519421733(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var player = Ref<Player>(PooledReader0); var motorIndex = PooledReader0.ReadUInt8Unpacked(); var cost = PooledReader0.ReadInt32();
+        if (IsServerInitialized) RpcLogic___BuyBoatMotor___3519421733(player, motorIndex, cost);
+    }
+    private void RpcReader___BuyBulletUpgrade___1996094309(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var weapon = Ref<Weapon>(PooledReader0);
+        if (IsServerInitialized) RpcLogic___BuyBulletUpgrade___1996094309(weapon);
+    }
+    private void RpcReader___ReloadWeapon___1996094309(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var weapon = Ref<Weapon>(PooledReader0);
+        if (IsServerInitialized) RpcLogic___ReloadWeapon___1996094309(weapon);
+    }
+    private void RpcReader___BuyAttachment___2937188526(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var weapon = Ref<Weapon>(PooledReader0); var attachmentIndex = PooledReader0.ReadUInt8Unpacked();
+        if (IsServerInitialized) RpcLogic___BuyAttachment___2937188526(weapon, attachmentIndex);
+    }
+    private void RpcReader___FinishEatingCreature___1039939981(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var creature = Ref<Creature>(PooledReader0); var player = Ref<Player>(PooledReader0);
+        if (IsServerInitialized) RpcLogic___FinishEatingCreature___1039939981(creature, player);
+    }
+    private void RpcReader___HitCreature___215526726(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var creature = Ref<Creature>(PooledReader0); var player = Ref<Player>(PooledReader0); var damage = PooledReader0.ReadInt32(); var point = PooledReader0.ReadVector3(); var direction = PooledReader0.ReadVector3();
+        if (IsServerInitialized) RpcLogic___HitCreature___215526726(creature, player, damage, point, direction);
+    }
+    private void RpcReader___HitPlayer___2449261505(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var player = Ref<Player>(PooledReader0); var damage = PooledReader0.ReadInt32(); var force = PooledReader0.ReadVector3(); var point = PooledReader0.ReadVector3(); var hitType = PooledReader0.ReadUInt8Unpacked(); var attacker = Ref<Player>(PooledReader0);
+        if (IsServerInitialized) RpcLogic___HitPlayer___2449261505(player, damage, force, point, hitType, attacker);
+    }
+    private void RpcReader___PutItemInInventory___3873472972(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var player = Ref<Player>(PooledReader0); var item = Ref<Item>(PooledReader0); var slot = PooledReader0.ReadUInt8Unpacked();
+        if (IsServerInitialized) RpcLogic___PutItemInInventory___3873472972(player, item, slot);
+    }
+    private void RpcReader___RemoveItemFromInventory___241039439(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var player = Ref<Player>(PooledReader0); var item = Ref<Item>(PooledReader0);
+        if (IsServerInitialized) RpcLogic___RemoveItemFromInventory___241039439(player, item);
+    }
+    private void RpcReader___SelectInvSlot___3709775007(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var player = Ref<Player>(PooledReader0); var slot = PooledReader0.ReadInt32();
+        if (IsServerInitialized) RpcLogic___SelectInvSlot___3709775007(player, slot);
+    }
+    private void RpcReader___SetItemHolder___3876263354(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var item = Ref<Item>(PooledReader0); var player = Ref<Player>(PooledReader0); var heldItem = Ref<Item>(PooledReader0);
+        if (IsServerInitialized) RpcLogic___SetItemHolder___3876263354(item, player, heldItem);
+    }
+    private void RpcReader___TakeItemFromNpc___1382779195(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
+    {
+        var player = Ref<Player>(PooledReader0); var npcId = PooledReader0.ReadUInt8Unpacked();
+        if (IsServerInitialized) RpcLogic___TakeItemFromNpc___1382779195(player, npcId);
+    }
 
     private void TargetReconcileRejectedItemPickup(NetworkConnection conn, Item item, Item restored)
     {

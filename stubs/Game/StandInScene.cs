@@ -57,7 +57,6 @@ public static partial class StandInScene
         ui.AddComponent<CanvasGroup>();
         var playerUI = ui.AddComponent<PlayerUI>();
         playerUI._mainCanvas = ui.GetComponent<CanvasGroup>();
-        playerUI._vitalsUI = Node(ui.transform, "Vitals", typeof(VitalsUI)).GetComponent<VitalsUI>();
         BuildBoat();
         LoadServices();
     }
@@ -97,11 +96,13 @@ public static partial class StandInScene
         return t.gameObject;
     }
 
-    private static Renderer Model(Transform parent, string path, bool skinned = false)
+    private static Renderer Model(Transform parent, string path, bool skinned = false, string mesh = null)
     {
         var go = Node(parent, path);
-        if (skinned) { var s = go.AddComponent<SkinnedMeshRenderer>(); s.sharedMesh = _cube; s.sharedMaterial = _material; return s; }
-        go.AddComponent<MeshFilter>().sharedMesh = _cube;
+        var shape = _cube;
+        if (mesh != null) { shape = UnityEngine.Object.Instantiate(_cube); shape.name = mesh; }
+        if (skinned) { var s = go.AddComponent<SkinnedMeshRenderer>(); s.sharedMesh = shape; s.sharedMaterial = _material; return s; }
+        go.AddComponent<MeshFilter>().sharedMesh = shape;
         var r = go.AddComponent<MeshRenderer>(); r.sharedMaterial = _material;
         return r;
     }
@@ -231,7 +232,7 @@ public static partial class StandInScene
             sight._sniperUiPos = Node(sight.transform, "SniperUiPos").transform;
             sight._redDotCanvas = Node(sight.transform, "Canvas/RedDot", typeof(RectTransform)).GetComponent<RectTransform>();
             sight._redDot = sight._redDotCanvas.gameObject.AddComponent<UnityEngine.UI.Image>();
-            Model(sight.transform, "Model");
+            Model(sight.transform, "Model", false, "AssaultRifleRedRot");
             sight.gameObject.SetActive(false);
             a._sights.Add(sight);
             a._laserSight = Node(a.transform, "LaserSight").AddComponent<LaserSight>();

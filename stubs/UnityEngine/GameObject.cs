@@ -144,13 +144,13 @@ namespace UnityEngine
 
         IEnumerable<GameObject> Tree(bool includeInactive)
         {
-            if (!includeInactive && !activeInHierarchy) yield break;
+            if (!includeInactive && !activeFlag) yield break;
             yield return this;
             foreach (var child in tr.children.ToArray()) foreach (var g in child.go.Tree(includeInactive)) yield return g;
         }
         IEnumerable<GameObject> Parents(bool includeInactive)
         {
-            for (var t = tr; t != null; t = t._parent) if (includeInactive || t.go.activeInHierarchy) yield return t.go;
+            for (var t = tr; t != null; t = t._parent) if (includeInactive || t.go.activeFlag) yield return t.go;
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { foreach (var g in Tree(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
