@@ -10,10 +10,9 @@ public class AudioManager : MonoBehaviour
 {
     private static AudioManager _instance;
     private static readonly Dictionary<string, AudioClip> _realClips = new Dictionary<string, AudioClip>();
-    public AudioClip[] _clips = new AudioClip[0];
+    private AudioClip[] _clips = new AudioClip[0];
     private float _volume = 0.5f;
     private AudioMixerGroup _fxGroup;
-    public static string LastClip { get; private set; }
 
     private void Awake() => _instance = this;
     public void Start() { foreach (var clip in _clips) if (clip) _realClips[clip.name] = clip; }
@@ -32,7 +31,6 @@ public class AudioManager : MonoBehaviour
         source.spatialBlend = local ? 0f : 1f;
         source.maxDistance = 10f * (1 + (int)distance) * (1 + (int)distance);
         source.Play();
-        LastClip = clip;
         Destroy(go, audio.length + 0.1f);
         return source;
     }
@@ -51,14 +49,11 @@ public class MusicManager : MonoBehaviour
     private static float _fadeTime = 1f;
     private AudioSource _musicSourceLooping;
     private AudioSource _musicSourceOneShot;
-    public AudioClip[] _songs = new AudioClip[0];
+    private AudioClip[] _songs = new AudioClip[0];
     private float _musicVolume = 0.5f;
     private float _loopingVolume;
     private float _fadeTarget;
 
-    public static bool IsPlaying => _isPlaying;
-    public static AudioClip CurrentClip => _targetMusicClip;
-    public float LoopingVolume => _loopingVolume;
     private void Awake()
     {
         _instance = this;
@@ -127,7 +122,6 @@ public class Radio : Item
     private AudioSource _noiseSource;
     private float _radioVol = 0.5f;
     public float Frequency => Holder && Holder.IsOwner ? _localFrequency : _frequency.Value;
-    public void SetLocalFrequency(float frequency) { _localFrequency = frequency; ApplyVolume(); }
     public override void OnStartClient() { base.OnStartClient(); ApplyVolume(); }
     public void ApplyVolume()
     {

@@ -14,9 +14,7 @@ public class SlotMachine : MonoBehaviour
     public static Item[] AvailableItems { get; private set; }
     public static bool IsRolling { get; private set; }
     public static Transform SlotDestroyTarget { get; private set; }
-    public static Player Roller { get; private set; }
-    public static byte WonItem => _itemIndex;
-    public static byte WonSkin => _skinIndex;
+    private static Player _roller;
     private Item[] _availableItems = new Item[0];
     private bool _excludeBoat;
     private Transform _slotDestroyTarget;
@@ -24,7 +22,6 @@ public class SlotMachine : MonoBehaviour
     private TextMeshProUGUI _prizesText;
     private MachineSlot[] _slots = new MachineSlot[0];
     private float _rollDuration = 3f;
-    public bool ExcludeBoat => _excludeBoat;
 
     public void Awake() { _instance = this; SlotDestroyTarget = _slotDestroyTarget ? _slotDestroyTarget : transform; }
     public void Start() { AvailableItems = _availableItems.Where(i => i).ToArray(); UpdatePrizesText(); }
@@ -50,7 +47,7 @@ public class SlotMachine : MonoBehaviour
     {
         if (itemIndices == null || skinIndices == null || wanted >= itemIndices.Length) return;
         IsRolling = true;
-        Roller = roller;
+        _roller = roller;
         _itemIndex = itemIndices[wanted];
         _skinIndex = skinIndices[wanted];
         _rollEndTime = Time.time + (_instance ? _instance._rollDuration : 0f);
@@ -62,9 +59,9 @@ public class SlotMachine : MonoBehaviour
     private void OnRollFinished()
     {
         IsRolling = false;
-        if (Roller && Roller == Player.LocalPlayer) SaveManager.UnlockSkin(_itemIndex, _skinIndex);
+        if (_roller && _roller == Player.LocalPlayer) SaveManager.UnlockSkin(_itemIndex, _skinIndex);
         if (_rollerText) _rollerText.text = "";
-        Roller = null;
+        _roller = null;
     }
 }
 
@@ -119,7 +116,6 @@ public class GrillBox : MonoBehaviour
     private bool _isUnlocked;
     private float _cookSpeed = 0.05f;
     private ParticleSystem _fire;
-    public bool IsUnlocked => _isUnlocked;
     public void OnUnlockedGrill() { _isUnlocked = true; if (_fire) _fire.Play(); }
     private void OnTriggerStay(Collider other)
     {

@@ -152,6 +152,7 @@ public class Bird : Creature
     public byte AnimState { get; private set; }
     public float Speed { get; private set; } = 5f;
     public Vector3 ServerPos => transform.position;
+    protected override void Awake() { base.Awake(); BirdManager.Birds.Add(this); }
     public void SetAnimState(byte state) => AnimState = state;
     public void SetSpeed(float speed) => Speed = speed;
     public void SetAttackingFood(Item item) => AttackingItem = item;
@@ -162,7 +163,7 @@ public class Bird : Creature
 public class BirdManager : NetworkBehaviour
 {
     public static BirdManager Instance { get; private set; }
-    public readonly List<Bird> Birds = new List<Bird>();
+    public static readonly List<Bird> Birds = new List<Bird>();
     private void Awake() => Instance = this;
     public void SimulateBird(Bird bird)
     {

@@ -19,7 +19,6 @@ public class Island : MonoBehaviour
     public static Vector3 IslandPos { get; set; }
     public static float IslandSize { get; set; }
     private float _islandSize = 150f;
-    public float Size => _islandSize;
     private void Awake() { CurIsland = this; IslandPos = transform.position; IslandSize = _islandSize; }
     private void OnDestroy() { if (CurIsland == this) CurIsland = null; }
 }
@@ -32,7 +31,6 @@ public class IslandManager : MonoBehaviour
     public static int TotalIslands { get => _totalIslands; set => _totalIslands = value; }
     public static bool IsInitialized { get; private set; }
     public static bool IsLoading { get; private set; }
-    public static byte LoadedIsland { get; private set; } = byte.MaxValue;
     public static IslandManager Instance { get; private set; }
     public static bool IsMainIsland(byte island) { var info = GetIslandInfo(island); return info != null && !info.IsMiniIsland; }
     public static bool IsMiniIsland(byte island) { var info = GetIslandInfo(island); return info != null && info.IsMiniIsland; }
@@ -46,7 +44,6 @@ public class IslandManager : MonoBehaviour
         if (_loadedScene.IsValid() && _loadedScene.isLoaded) yield return SceneManager.UnloadSceneAsync(_loadedScene);
         yield return SceneManager.LoadSceneAsync(info.SceneName, LoadSceneMode.Additive);
         _loadedScene = SceneManager.GetSceneByName(info.SceneName);
-        LoadedIsland = island;
         IsLoading = false; IsInitialized = true;
     }
 }

@@ -119,7 +119,12 @@ public class Item : NetworkBehaviour
     public virtual void OnPickUp() { }
     public virtual void OnDrop() { }
     public void Drop() { SetSyncedHolder(null, true); IsInInventory = false; OnDrop(); }
-    public virtual void LoadFromSave(SavedItem savedItem) { }
+    public virtual void LoadFromSave(SavedItem savedItem)
+    {
+        if (savedItem == null) return;
+        _syncedRandomWeight.Value = savedItem.Weight; _killScoreMultiplier.Value = savedItem.KillScoreMultiplier;
+        _cookness.Value = savedItem.Cookness; _curSkin.Value = savedItem.SkinIndex;
+    }
     public void DestroyByWater() => DestroyItem(0, 255);
     public void DestroyItem(byte reason = 0, byte slot = 255)
     {
@@ -186,7 +191,6 @@ public class Melee : Tool
 {
     public SharpnessUpgrade[] _sharpnessUpgrades = { new SharpnessUpgrade() };
     public readonly SyncVar<byte> _sharpnessIndex = new SyncVar<byte>();
-    public byte _maxSharpnessUpgrade;
     public byte SharpnessIndex => _sharpnessIndex.Value;
 }
 [System.Serializable] public class SharpnessUpgrade { public int _cost; public int _damage; public int Cost => _cost; public int Damage => _damage; }
@@ -243,7 +247,6 @@ public class BaitInfo : ScriptableObject
     public string _name;
     public LocalizedString _nameLocalized = new LocalizedString();
     public string _description;
-    public LocalizedString _descriptionLocalized = new LocalizedString();
     public Mesh _mesh;
     public Mesh _meshForNpc;
     public int _cost;
@@ -280,7 +283,12 @@ public class Bait : Item
     }
     public void ResetTimeUnderWater() { TimeUnderWater = 0f; RandomizedCatchTime = Info ? Random.Range(Info.CatchTimeMinMax.x, Info.CatchTimeMinMax.y) : 5f; }
     public void AddItemOnBait(Item item, bool asServer) { if (asServer) ServerItemOnBait = item; if (item) item.transform.position = transform.TransformPoint(Info ? Info._hookPoint : Vector3.zero); }
-    private void FixedUpdate() { if (Info && !ServerItemOnBait && transform.position.y < WaterManager.WaterHeight) TimeUnderWater += Time.fixedDeltaTime; }
+    private void FixedUpdate()
+    {
+        if (!Info || ServerItemOnBait || transform.position.y >= WaterManager.WaterHeight) return;
+        TimeUnderWater += Time.fixedDeltaTime;
+        if (IsServerInitialized && CreatureManager.Instance) CreatureManager.Instance.FindFishForBait(this);
+    }
 }
 
 public class BaitSlot : MonoBehaviour

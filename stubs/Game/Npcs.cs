@@ -22,7 +22,6 @@ public class Interactable : MonoBehaviour
     protected Collider _interactCol;
     protected Transform _textTarget;
     protected GameObject[] _modelsToOutline = new GameObject[0];
-    public bool IsHovered { get; private set; }
     public Transform TextTarget => _textTarget ? _textTarget : transform;
     public virtual bool InteractableWhenHoldingItem => false;
     public static Interactable Get(Collider col)
@@ -34,8 +33,8 @@ public class Interactable : MonoBehaviour
     }
     protected virtual void OnEnable() { if (_interactCol) _byCollider[_interactCol] = this; }
     protected virtual void OnDisable() { if (_interactCol && Get(_interactCol) == this) _byCollider.Remove(_interactCol); }
-    public virtual void Hover() => IsHovered = true;
-    public virtual void UnHover() => IsHovered = false;
+    public virtual void Hover() { }
+    public virtual void UnHover() { }
     public virtual void Interact(Player player) { }
 }
 
@@ -74,10 +73,8 @@ public class NPC : MonoBehaviour
     private byte _questIndex;
     public byte ID => _id;
     public List<NPCQuest> Quests => _quests;
-    public byte QuestIndex => _questIndex;
     public NPCQuest CurrentQuest => _quests.Count == 0 ? null : _quests[Mathf.Min(_questIndex, _quests.Count - 1)];
     public string LastText { get; private set; }
-    public bool IsSpeaking => _speakMovementsLeft > 0;
 
     private void Awake() => NPCManager.Register(this);
     private void OnDestroy() => NPCManager.Unregister(this);

@@ -49,7 +49,6 @@ public class PlayerManager : MonoBehaviour
 
 public class PlayerInventory : NetworkBehaviour
 {
-    public const int HotbarSlots = 9;
     public int _startingSlots = 9;
     public readonly SyncDictionary<byte, Item> _items = new SyncDictionary<byte, Item>();
     public readonly SyncVar<int> _syncedCurSlot = new SyncVar<int>(-1);

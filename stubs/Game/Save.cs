@@ -69,7 +69,6 @@ public static class SaveSystem
     public static string Folder { get => _folder ??= Path.Combine(Application.persistentDataPath, "Saves"); set => _folder = value; }
     private static string PathOf(string name) => Path.Combine(Folder, name + ".json");
     public static void SaveServer(string name, string saveString) { Directory.CreateDirectory(Folder); File.WriteAllText(PathOf(name), saveString); }
-    public static void DeleteServer(string name) { if (File.Exists(PathOf(name))) File.Delete(PathOf(name)); }
     public static List<string> LoadAllServers() => Directory.Exists(Folder) ? Directory.GetFiles(Folder, "*.json").OrderBy(f => f).Select(File.ReadAllText).ToList() : new List<string>();
     public static void SaveLocal(string saveString) { Directory.CreateDirectory(Folder); File.WriteAllText(Path.Combine(Folder, "local.dat"), saveString); }
     public static string LoadLocal() { var p = Path.Combine(Folder, "local.dat"); return File.Exists(p) ? File.ReadAllText(p) : null; }

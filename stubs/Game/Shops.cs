@@ -31,10 +31,8 @@ public class Purchasable : Interactable
     protected bool _customCanBuy;
     protected string _hoverString = "";
     public string HoverText { get; protected set; } = "";
-    public int CantBuyCount { get; private set; }
     public virtual int Cost => _isFree ? 0 : _customCost;
     public virtual Currency Currency => Currency.Money;
-    public bool IsFree => _isFree;
     public override void Hover()
     {
         base.Hover();
@@ -49,14 +47,13 @@ public class Purchasable : Interactable
         Buy(player);
     }
     protected virtual void Buy(Player player) { }
-    protected void CantBuyEffects() { CantBuyCount++; AudioManager.PlayClipAt("CantBuy", transform.position, true, AudioDistance.Close, 1f, 0f); }
+    protected void CantBuyEffects() { AudioManager.PlayClipAt("CantBuy", transform.position, true, AudioDistance.Close, 1f, 0f); }
     protected static Weapon HeldWeapon(Player player) => player.Holding ? player.Holding.HeldItem as Weapon : null;
 }
 
 public class ItemPurchasable : Purchasable
 {
     protected Item _itemToPurchase;
-    public Item ItemToPurchase => _itemToPurchase;
     public override bool InteractableWhenHoldingItem => true;
     public override Currency Currency => _itemToPurchase ? _itemToPurchase.Currency : Currency.Money;
     public override void Hover()
@@ -77,7 +74,6 @@ public class ItemPurchasable : Purchasable
 public class BaitPurchasable : Purchasable
 {
     protected BaitInfo _bait;
-    public BaitInfo Bait => _bait;
     public override bool InteractableWhenHoldingItem => true;
     public override int Cost => _isFree ? 0 : _customCost > 0 ? _customCost : _bait ? _bait.Cost : 0;
     public override void Hover() { if (_bait) _hoverString = _bait.NameLocalized.GetLocalizedString() is { Length: > 0 } n ? n : _bait.Name; base.Hover(); }
@@ -124,7 +120,6 @@ public class SharpnessPurchasable : Purchasable
 public class AttachmentPurchasable : Purchasable
 {
     protected AttachmentInfo _info;
-    public AttachmentInfo Info => _info;
     public override bool InteractableWhenHoldingItem => true;
     public override int Cost
     {
@@ -146,7 +141,6 @@ public class MotorPurchasable : Purchasable
 {
     protected byte _motorIndex;
     protected LocalizedString _motorNameLocalized;
-    public byte MotorIndex => _motorIndex;
     public override bool InteractableWhenHoldingItem => true;
     public override void Hover() { _hoverString = _motorNameLocalized != null ? _motorNameLocalized.GetLocalizedString() : "Motor"; base.Hover(); }
     protected override void Buy(Player player) => Server.Instance.BuyBoatMotor(player, _motorIndex, Cost);

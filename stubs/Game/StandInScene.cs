@@ -166,6 +166,7 @@ public static partial class StandInScene
         Add(Gun("Items/Purchasable/Assault Rifle", 54, 25000, "AssaultRifleAnimated", "AssaultRifle", "Rig/Gun/Attachments", true, 1, 30, 28, attachments, true));
         Add(Gun("Items/Purchasable/Pistol", 66, 4000, "Usp", "Pistol", "Rig/Gun/Attachments", false, 1, 12, 35, attachments, false));
         Add(Gun("Items/Purchasable/Shotgun", 68, 12000, "ShotgunAnimated", "Shotgun", "Rig/Gun/Barrels", false, 25, 6, 9, attachments, false));
+        Add(Gun("Items/Purchasable/SMG", 69, 18000, "SmgAnimated", "Smg", "Rig/Gun/Attachments", true, 1, 25, 20, attachments, false));
         Add(Gun("Items/Purchasable/Sniper Rifle", 70, 40000, "SniperAnimated", "Sniper", "Rig/Gun/Attachments", false, 1, 5, 120, attachments, true));
         Add(NewItem<Item>("Items/Trophies/Pufferfish Fin", 90, 0, 1500, 0.3f));
         Add(Creature<Fish>("Items/Creatures/Mackerel", 100, 150, 40, 1f));

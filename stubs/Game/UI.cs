@@ -18,7 +18,7 @@ public class Bonus
 
 public class BonusScoreRow : MonoBehaviour
 {
-    public TextMeshProUGUI _text;
+    private TextMeshProUGUI _text;
     public void SetBonus(Bonus bonus) { if (_text) _text.text = bonus == null ? "" : bonus.Name + " x" + bonus.Multiplier.ToString("0.##"); }
 }
 
@@ -38,8 +38,6 @@ public class ItemUI : MonoBehaviour
     private Vector3 _textOffset = new Vector3(0f, 0.5f, 0f);
     private string _shownText;
     public static ItemUI Instance => _instance;
-    public string LookAtText => _isShowingLookAtText && _lookingAtText ? _lookingAtText.text : "";
-    public Vector3 LookAtPosition => _lookAtTarget ? _lookAtTarget.position + _textOffset : Vector3.zero;
     private void Awake() => _instance = this;
     public void SetLookAtText(string text, Transform target)
     {
@@ -71,8 +69,6 @@ public class WeaponUI : MonoBehaviour
     private Item _inspectedItem;
     private TextMeshProUGUI _descriptionText;
     private string _extraDescription = "";
-    public Item InspectedItem => _inspectedItem;
-    public string Description => _descriptionText ? _descriptionText.text : "";
     public void UpdateInspectedItemText()
     {
         if (!_descriptionText) return;
@@ -127,7 +123,6 @@ public class JournalSlot : MonoBehaviour
 public class MapDot : MonoBehaviour
 {
     private Image _dot;
-    public Image Dot => _dot;
 }
 
 public class RadarUI : MonoBehaviour

@@ -65,6 +65,7 @@ public class Weapon : Tool
         if (_attachments) { _attachments.InitAttachments(this); Ammo = _attachments.AmmoPerMag; }
     }
     public override void OnPickUp() => _nextShot = 0f;
+    public override void LoadFromSave(SavedItem savedItem) { base.LoadFromSave(savedItem); if (_attachments) _attachments.LoadFromSave(savedItem); }
     public override void OnDrop() { _holdingFireInput = false; _holdingAdsInput = false; _isReloading = false; }
     public void PrimaryInput(InputAction.CallbackContext context) { _holdingFireInput = true; if (CanShoot()) Shoot(); else if (!_noQueueingShots) _queuedShoot = true; }
     public void PrimaryInputCancel(InputAction.CallbackContext context) { _holdingFireInput = false; _queuedShoot = false; }
@@ -241,7 +242,7 @@ public class Attachments : NetworkBehaviour
     }
     public BulletUpgrade GetNextBulletUpgrade(byte current) => current + 1 < _bulletUpgrades.Length ? _bulletUpgrades[current + 1] : null;
     public void UpgradeBullets() { if (GetNextBulletUpgrade(AmmoType) != null) _syncedAmmoType.Value++; }
-    public void LoadFromSave(SavedItem savedItem) { }
+    public void LoadFromSave(SavedItem savedItem) { if (savedItem != null && savedItem.AmmoType < _bulletUpgrades.Length) _syncedAmmoType.Value = savedItem.AmmoType; }
     public void OnBarrelChange(byte prev, byte next, bool asServer) { for (int i = 0; i < _barrelAttachments.Count; i++) if (_barrelAttachments[i]) _barrelAttachments[i].gameObject.SetActive(i == next); }
     public void OnSightChange(byte prev, byte next, bool asServer) => ToggleSightModels();
     public void OnMagChange(bool prev, bool next, bool asServer) { }

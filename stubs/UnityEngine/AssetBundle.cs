@@ -11,22 +11,14 @@ namespace UnityEngine
         sealed class Entry { public string type, path; public readonly List<(string node, string[] comps)> nodes = new List<(string, string[])>(); public Object built; }
         static readonly List<AssetBundle> loaded = new List<AssetBundle>();
         readonly List<Entry> entries = new List<Entry>();
-        public bool isStreamedSceneAssetBundle => false;
 
-        public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0, 0);
-        public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path, crc, 0);
-        public static AssetBundle LoadFromFile(string path, uint crc, ulong offset)
+        public static AssetBundle LoadFromFile(string path)
         {
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) return null;
             var full = Path.GetFullPath(path);
             if (loaded.Any(b => b && b.name == full)) { Debug.LogError("The AssetBundle '" + path + "' can't be loaded because another AssetBundle with the same files is already loaded."); return null; }
             return Parse(File.ReadAllLines(path), full);
         }
-        public static AssetBundleCreateRequest LoadFromFileAsync(string path) => new AssetBundleCreateRequest { assetBundle = LoadFromFile(path), isDone = true };
-        public static AssetBundle LoadFromMemory(byte[] binary) => binary == null ? null : Parse(System.Text.Encoding.UTF8.GetString(binary).Split('\n'), "memory:" + Guid.NewGuid());
-        public static AssetBundle LoadFromStream(Stream stream) { using var r = new StreamReader(stream); return Parse(r.ReadToEnd().Split('\n'), "stream:" + Guid.NewGuid()); }
-        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => loaded.Where(b => b).ToArray();
-        public static void UnloadAllAssetBundles(bool unloadAllObjects) { foreach (var b in loaded.ToArray()) b.Unload(unloadAllObjects); }
 
         static AssetBundle Parse(IEnumerable<string> lines, string name)
         {
@@ -115,12 +107,17 @@ namespace UnityEngine
                 {
                     var t = root.transform;
                     if (node != ".")
-                        foreach (var part in node.Split('/', StringSplitOptions.RemoveEmptyEntries))
+                    {
+                        // Each line makes its own last node, so a repeated line lists same-named siblings.
+                        var parts = node.Split('/', StringSplitOptions.RemoveEmptyEntries);
+                        for (int i = 0; i < parts.Length; i++)
                         {
-                            var next = t.Find(part);
+                            var part = parts[i];
+                            var next = i < parts.Length - 1 ? t.Find(part) : null;
                             if (!next) { next = new GameObject(part).transform; next.SetParentSilently(t, false); }
                             t = next;
                         }
+                    }
                     foreach (var cn in comps)
                     {
                         var ct = Resolve(cn);
@@ -140,7 +137,6 @@ namespace UnityEngine
         static Object As(Object o, Type type) => type.IsInstanceOfType(o) ? o : ((GameObject)o).GetComponent(type);
 
         public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
         public Object LoadAsset(string name, Type type)
         {
             if (destroyed) return null;
@@ -148,23 +144,15 @@ namespace UnityEngine
             var o = Build(e);
             return Fits(o, type) ? As(o, type) : null;
         }
-        public AssetBundleRequest LoadAssetAsync<T>(string name) where T : Object => LoadAssetAsync(name, typeof(T));
-        public AssetBundleRequest LoadAssetAsync(string name, Type type) { var r = new AssetBundleRequest { asset = LoadAsset(name, type) }; r.isDone = true; return r; }
         public T[] LoadAllAssets<T>() where T : Object => LoadAllAssets(typeof(T)).Cast<T>().ToArray();
-        public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
         public Object[] LoadAllAssets(Type type) => destroyed ? Array.Empty<Object>() : entries.Select(Build).Where(o => Fits(o, type)).Select(o => As(o, type)).ToArray();
-        public T[] LoadAssetWithSubAssets<T>(string name) where T : Object { var a = LoadAsset<T>(name); return a ? new[] { a } : Array.Empty<T>(); }
         public bool Contains(string name) => !destroyed && Find(name) != null;
         public string[] GetAllAssetNames() => entries.Select(e => e.path.ToLowerInvariant()).ToArray();
-        public string[] GetAllScenePaths() => Array.Empty<string>();
         public void Unload(bool unloadAllLoadedObjects)
         {
             if (unloadAllLoadedObjects) foreach (var e in entries) if (e.built) DestroyImmediate(e.built);
             entries.Clear(); loaded.Remove(this); DestroyNow();
         }
-        public AsyncOperation UnloadAsync(bool unloadAllLoadedObjects) { Unload(unloadAllLoadedObjects); return new AsyncOperation { isDone = true }; }
     }
 
-    public class AssetBundleRequest : ResourceRequest { public Object[] allAssets => asset ? new[] { asset } : Array.Empty<Object>(); }
-    public class AssetBundleCreateRequest : AsyncOperation { public AssetBundle assetBundle { get; internal set; } }
 }

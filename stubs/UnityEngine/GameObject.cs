@@ -37,9 +37,7 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool isStatic { get; set; }
         public string tag { get => _tag; set => _tag = string.IsNullOrEmpty(value) ? "Untagged" : value; }
-        public bool CompareTag(string tag) => _tag == tag;
         public Scene scene => new Scene(sceneHandle);
-        public ulong sceneCullingMask => 0;
         internal bool InPlay => sceneHandle != 0;
         public bool activeSelf => activeFlag;
         public bool activeInHierarchy => activeFlag && (tr._parent == null || tr._parent.go.activeInHierarchy);
@@ -80,7 +78,7 @@ namespace UnityEngine
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
         public Component AddComponent(Type componentType)
         {
-            if (destroyed) throw new MissingReferenceException("The object of type 'GameObject' has been destroyed.");
+            if (destroyed) throw new InvalidOperationException("The object of type 'GameObject' has been destroyed.");
             if (typeof(Transform).IsAssignableFrom(componentType))
             {
                 if (componentType == typeof(RectTransform) && !(tr is RectTransform)) ReplaceTransform(new RectTransform());
@@ -135,12 +133,7 @@ namespace UnityEngine
         static bool Fits<T>(Component c) => c is T && !c.destroyed;
         public T GetComponent<T>() { foreach (var c in comps) if (Fits<T>(c)) return (T)(object)c; return default; }
         public Component GetComponent(Type type) => comps.FirstOrDefault(c => !c.destroyed && type.IsInstanceOfType(c));
-        public Component GetComponent(string type) => comps.FirstOrDefault(c => !c.destroyed && (c.GetType().Name == type || c.GetType().FullName == type));
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool TryGetComponent(Type type, out Component component) { component = GetComponent(type); return component != null; }
         public T[] GetComponents<T>() => comps.Where(Fits<T>).Cast<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
-        public Component[] GetComponents(Type type) => comps.Where(c => !c.destroyed && type.IsInstanceOfType(c)).ToArray();
 
         IEnumerable<GameObject> Tree(bool includeInactive)
         {
@@ -154,36 +147,11 @@ namespace UnityEngine
         }
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) { foreach (var g in Tree(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
-        public Component GetComponentInChildren(Type type, bool includeInactive = false) => Tree(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c != null);
         public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
         public T[] GetComponentsInChildren<T>(bool includeInactive) => Tree(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
-        public void GetComponentsInChildren<T>(List<T> results) => GetComponentsInChildren(false, results);
-        public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => Tree(includeInactive).SelectMany(g => g.GetComponents(type)).ToArray();
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive) { foreach (var g in Parents(includeInactive)) { var c = g.GetComponent<T>(); if (c != null) return c; } return default; }
-        public Component GetComponentInParent(Type type, bool includeInactive = false) => Parents(includeInactive).Select(g => g.GetComponent(type)).FirstOrDefault(c => c != null);
-        public T[] GetComponentsInParent<T>() => GetComponentsInParent<T>(false);
-        public T[] GetComponentsInParent<T>(bool includeInactive) => Parents(includeInactive).SelectMany(g => g.GetComponents<T>()).ToArray();
 
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            bool found = false;
-            foreach (var c in comps.OfType<MonoBehaviour>().ToArray())
-            {
-                var m = c.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).FirstOrDefault(x => x.Name == methodName && x.GetParameters().Length <= 1);
-                if (m == null) continue;
-                found = true;
-                try { m.Invoke(c, m.GetParameters().Length == 0 ? null : new[] { value }); }
-                catch (TargetInvocationException e) { Debug.LogException(e.InnerException, c); }
-            }
-            if (!found && options == SendMessageOptions.RequireReceiver) Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options);
-        public void BroadcastMessage(string methodName, object parameter = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
-        {
-            foreach (var g in Tree(false)) g.SendMessage(methodName, parameter, SendMessageOptions.DontRequireReceiver);
-        }
 
         public static GameObject Find(string name)
         {
@@ -199,9 +167,6 @@ namespace UnityEngine
             }
             return null;
         }
-        public static GameObject FindWithTag(string tag) => FindGameObjectsWithTag(tag).FirstOrDefault();
-        public static GameObject FindGameObjectWithTag(string tag) => FindWithTag(tag);
-        public static GameObject[] FindGameObjectsWithTag(string tag) => all.Where(g => g && g.InPlay && g.activeInHierarchy && g._tag == tag).ToArray();
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -223,7 +188,7 @@ namespace UnityEngine
             bool was = buildingPrefab; buildingPrefab = true;
             try
             {
-                var g = new GameObject(src.name) { activeFlag = src.activeFlag, layer = src.layer, _tag = src._tag, isStatic = src.isStatic, hideFlags = src.hideFlags };
+                var g = new GameObject(src.name) { activeFlag = src.activeFlag, layer = src.layer, _tag = src._tag, isStatic = src.isStatic };
                 if (src.tr is RectTransform && !(g.tr is RectTransform)) g.ReplaceTransform(new RectTransform());
                 map[src] = g; map[src.tr] = g.tr;
                 g.tr.lp = src.tr.lp; g.tr.lr = src.tr.lr; g.tr.ls = src.tr.ls;
@@ -251,7 +216,7 @@ namespace UnityEngine
             if (fieldCache.TryGetValue(type, out var f)) return f;
             var list = new List<FieldInfo>();
             for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Transform) && t != typeof(Object); t = t.BaseType)
-                list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(x => !x.IsInitOnly && !x.IsNotSerialized));
+                list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(x => !x.IsInitOnly && !x.IsDefined(typeof(NonSerializedAttribute))));
             return fieldCache[type] = list.ToArray();
         }
 
@@ -270,7 +235,7 @@ namespace UnityEngine
             if (t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(object) || typeof(Object).IsAssignableFrom(t) || t.IsValueType) return true;
             if (t.IsArray) return CopyableType(t.GetElementType());
             if (t.IsGenericType && (t.GetGenericTypeDefinition() == typeof(List<>) || t.GetGenericTypeDefinition() == typeof(Dictionary<,>) || t.GetGenericTypeDefinition() == typeof(HashSet<>))) return t.GetGenericArguments().All(CopyableType);
-            return t.IsSerializable && !typeof(Delegate).IsAssignableFrom(t) && !(t.Namespace ?? "").StartsWith("System");
+            return t.IsDefined(typeof(SerializableAttribute), false) && !typeof(Delegate).IsAssignableFrom(t) && !(t.Namespace ?? "").StartsWith("System");
         }
 
         static object CopyValue(object v, Dictionary<Object, Object> map, int depth)
@@ -307,11 +272,10 @@ namespace UnityEngine
                 foreach (var f in bt.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
                     var fv = f.GetValue(v);
-                    if (!f.IsNotSerialized && Copyable(f.FieldType, fv, depth + 1)) f.SetValue(copy, CopyValue(fv, map, depth + 1));
+                    if (!f.IsDefined(typeof(NonSerializedAttribute)) && Copyable(f.FieldType, fv, depth + 1)) f.SetValue(copy, CopyValue(fv, map, depth + 1));
                 }
             return copy;
         }
     }
 
-    public class MissingReferenceException : Exception { public MissingReferenceException(string message) : base(message) { } }
 }

@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop (UnityEngine): frames, Time, coroutines, Invoke and deferred Destroy, driven by the host.
+// Stand-in for Unity's player loop (UnityEngine): frames, Time, coroutines and deferred Destroy, driven by the host.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,12 +11,9 @@ namespace UnityEngine
         static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly List<(Object obj, float at)> destroys = new List<(Object, float)>();
-        static readonly List<Invocation> invokes = new List<Invocation>();
         static readonly List<Action> pending = new List<Action>();
         static float fixedAccumulator;
-        public static bool Quitting { get; private set; }
-
-        sealed class Invocation { public MonoBehaviour owner; public string method; public float at, rate; }
+        internal static bool Quitting;
 
         internal static void Register(MonoBehaviour b) => behaviours.Add(b);
         internal static void Next(Action work) => pending.Add(work);
@@ -44,7 +41,6 @@ namespace UnityEngine
                 finally { Time.inFixed = false; }
             }
             foreach (var b in list) if (b.started && Runs(b)) b.Call("Update");
-            RunInvokes();
             Resume(Coroutine.Wait.Frame);
             Animation.StepAll(Time.deltaTime); ParticleSystem.StepAll(Time.deltaTime); AudioSource.StepAll(Time.deltaTime);
             foreach (var b in list) if (b.started && Runs(b)) b.Call("LateUpdate");
@@ -60,7 +56,7 @@ namespace UnityEngine
             foreach (var b in Live()) if (b.go && b.go.InPlay) b.Call("OnApplicationQuit");
             Application.RaiseQuitting();
             foreach (var g in GameObject.all.Where(g => g.InPlay && g.tr._parent == null).ToList()) Object.DestroyImmediate(g);
-            coroutines.Clear(); invokes.Clear(); destroys.Clear();
+            coroutines.Clear(); destroys.Clear();
         }
 
         static List<MonoBehaviour> Live() => behaviours.Where(b => !b.destroyed && b.go && b.go.InPlay).OrderBy(b => b.order).ToList();
@@ -92,20 +88,6 @@ namespace UnityEngine
             foreach (var c in coroutines.Where(c => c.owner == (object)owner && match(c)).ToList()) { c.done = true; coroutines.Remove(c); }
         }
         internal static void StopAll(MonoBehaviour owner) => Stop(owner, _ => true);
-
-        internal static void AddInvoke(MonoBehaviour owner, string method, float time, float rate) => invokes.Add(new Invocation { owner = owner, method = method, at = Time.time + time, rate = rate });
-        internal static void CancelInvoke(MonoBehaviour owner, string method) => invokes.RemoveAll(i => i.owner == (object)owner && (method == null || i.method == method));
-        internal static bool IsInvoking(MonoBehaviour owner, string method) => invokes.Any(i => i.owner == (object)owner && (method == null || i.method == method));
-        static void RunInvokes()
-        {
-            foreach (var i in invokes.ToArray())
-            {
-                if (!i.owner) { invokes.Remove(i); continue; }
-                if (i.at > Time.time || !Runs(i.owner)) continue;
-                if (i.rate > 0) i.at += i.rate; else invokes.Remove(i);
-                i.owner.Call(i.method);
-            }
-        }
     }
 
     public static class Time
@@ -113,28 +95,19 @@ namespace UnityEngine
         static float t, dt;
         internal static bool inFixed;
         public static float time { get => inFixed ? fixedTime : t; internal set => t = value; }
-        public static double timeAsDouble => time;
         public static float deltaTime { get => inFixed ? fixedDeltaTime : dt; private set => dt = value; }
-        public static bool inFixedTimeStep => inFixed;
         public static float unscaledTime { get; private set; }
-        public static double unscaledTimeAsDouble => unscaledTime;
         public static float unscaledDeltaTime { get; private set; }
-        public static float smoothDeltaTime => deltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedUnscaledDeltaTime => fixedDeltaTime;
-        public static float fixedTime { get; internal set; }
+        internal static float fixedTime;
         public static float timeScale { get; set; } = 1f;
-        public static float maximumDeltaTime { get; set; } = 1f / 3f;
         public static int frameCount { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
-        public static float timeSinceLevelLoad => time - levelLoadTime;
-        internal static float levelLoadTime;
         internal static void Advance(float step)
         {
             frameCount++;
             unscaledDeltaTime = step; unscaledTime += step; realtimeSinceStartup += step;
-            deltaTime = Math.Min(step, maximumDeltaTime) * timeScale; time = t + deltaTime;
+            deltaTime = Math.Min(step, 1f / 3f) * timeScale; time = t + deltaTime;
         }
     }
 
@@ -174,10 +147,9 @@ namespace UnityEngine
         internal enum Wait { Frame, Fixed, EndOfFrame }
         internal MonoBehaviour owner;
         internal IEnumerator root;
-        internal string method;
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal bool done;
-        Wait kind; int frame, fixedStep; float until = float.NegativeInfinity; Func<bool> until2;
+        Wait kind; int frame; float until = float.NegativeInfinity; Func<bool> until2;
 
         internal bool Ready(Wait k)
         {

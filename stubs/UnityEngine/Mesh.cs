@@ -22,18 +22,13 @@ namespace UnityEngine
         public bool isReadable => true;
         public int vertexCount => verts.Length;
         public int subMeshCount { get => subs.Count; set { while (subs.Count < value) subs.Add(Array.Empty<int>()); if (value > 0 && subs.Count > value) subs.RemoveRange(value, subs.Count - value); } }
-        public int blendShapeCount => 0;
         public Vector3[] vertices { get => verts.ToArray(); set { verts = value?.ToArray() ?? Array.Empty<Vector3>(); } }
         public Vector3[] normals { get => norms.ToArray(); set => norms = value?.ToArray() ?? Array.Empty<Vector3>(); }
-        public Vector4[] tangents { get => tans.ToArray(); set => tans = value?.ToArray() ?? Array.Empty<Vector4>(); }
         public Color[] colors { get => cols.ToArray(); set => cols = value?.ToArray() ?? Array.Empty<Color>(); }
-        public Color32[] colors32 { get => cols.Select(c => (Color32)c).ToArray(); set => cols = value?.Select(c => (Color)c).ToArray() ?? Array.Empty<Color>(); }
         Vector2[] UV(int ch) => uvs[ch].Select(v => (Vector2)v).ToArray();
         void UV(int ch, Vector2[] v) => uvs[ch] = v?.Select(x => (Vector4)x).ToArray() ?? Array.Empty<Vector4>();
         public Vector2[] uv { get => UV(0); set => UV(0, value); }
-        public Vector2[] uv2 { get => UV(1); set => UV(1, value); }
         public Vector2[] uv3 { get => UV(2); set => UV(2, value); }
-        public Vector2[] uv4 { get => UV(3); set => UV(3, value); }
         public BoneWeight[] boneWeights { get => weights.ToArray(); set => weights = value?.ToArray() ?? Array.Empty<BoneWeight>(); }
         public Matrix4x4[] bindposes { get => binds.ToArray(); set => binds = value?.ToArray() ?? Array.Empty<Matrix4x4>(); }
         public int[] triangles
@@ -49,34 +44,16 @@ namespace UnityEngine
             for (int i = 0; i < 8; i++) uvs[i] = Array.Empty<Vector4>();
             subs = new List<int[]> { Array.Empty<int>() }; weights = Array.Empty<BoneWeight>(); bounds = default;
         }
-        public void MarkDynamic() { }
-        public void MarkModified() { }
-        public void UploadMeshData(bool markNoLongerReadable) { }
-        public void Optimize() { }
         public void SetVertices(List<Vector3> inVertices) => verts = inVertices.ToArray();
         public void SetVertices(Vector3[] inVertices) => verts = inVertices.ToArray();
-        public void GetVertices(List<Vector3> result) { result.Clear(); result.AddRange(verts); }
-        public void SetNormals(List<Vector3> inNormals) => norms = inNormals.ToArray();
-        public void SetNormals(Vector3[] inNormals) => norms = inNormals.ToArray();
-        public void GetNormals(List<Vector3> result) { result.Clear(); result.AddRange(norms); }
-        public void SetTangents(List<Vector4> inTangents) => tans = inTangents.ToArray();
-        public void SetTangents(Vector4[] inTangents) => tans = inTangents.ToArray();
-        public void GetTangents(List<Vector4> result) { result.Clear(); result.AddRange(tans); }
         public void SetColors(List<Color> inColors) => cols = inColors.ToArray();
         public void SetColors(Color[] inColors) => cols = inColors.ToArray();
-        public void SetColors(List<Color32> inColors) => colors32 = inColors.ToArray();
-        public void SetColors(Color32[] inColors) => colors32 = inColors;
-        public void GetColors(List<Color> result) { result.Clear(); result.AddRange(cols); }
         public void SetUVs(int channel, List<Vector2> u) => uvs[channel] = u.Select(x => (Vector4)x).ToArray();
         public void SetUVs(int channel, Vector2[] u) => uvs[channel] = u.Select(x => (Vector4)x).ToArray();
         public void SetUVs(int channel, List<Vector3> u) => uvs[channel] = u.Select(x => (Vector4)x).ToArray();
         public void SetUVs(int channel, Vector3[] u) => uvs[channel] = u.Select(x => (Vector4)x).ToArray();
         public void SetUVs(int channel, List<Vector4> u) => uvs[channel] = u.ToArray();
         public void SetUVs(int channel, Vector4[] u) => uvs[channel] = u.ToArray();
-        public void GetUVs(int channel, List<Vector2> result) { result.Clear(); result.AddRange(uvs[channel].Select(v => (Vector2)v)); }
-        public void GetUVs(int channel, List<Vector3> result) { result.Clear(); result.AddRange(uvs[channel].Select(v => (Vector3)v)); }
-        public void GetUVs(int channel, List<Vector4> result) { result.Clear(); result.AddRange(uvs[channel]); }
-        public void SetBoneWeights(BoneWeight[] w) => weights = w.ToArray();
 
         void CheckIndices(int[] t) { foreach (var i in t) if (i < 0 || i >= verts.Length) throw new ArgumentException("Mesh.SetTriangles: some indices are referencing out of bounds vertices."); }
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true, 0);
@@ -90,11 +67,6 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex = 0) => SetTriangles(triangles.ToArray(), submesh, calculateBounds, baseVertex);
         public int[] GetTriangles(int submesh) => submesh >= 0 && submesh < subs.Count ? subs[submesh].ToArray() : throw new IndexOutOfRangeException("submesh");
         public void GetTriangles(List<int> triangles, int submesh) { triangles.Clear(); triangles.AddRange(GetTriangles(submesh)); }
-        public int[] GetIndices(int submesh) => GetTriangles(submesh);
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetTriangles(indices, submesh, calculateBounds, baseVertex);
-        public void SetIndices(List<int> indices, MeshTopology topology, int submesh, bool calculateBounds = true, int baseVertex = 0) => SetTriangles(indices.ToArray(), submesh, calculateBounds, baseVertex);
-        public MeshTopology GetTopology(int submesh) => MeshTopology.Triangles;
-        public uint GetIndexCount(int submesh) => (uint)subs[submesh].Length;
 
         public void RecalculateBounds()
         {

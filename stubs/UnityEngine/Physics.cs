@@ -10,7 +10,6 @@ namespace UnityEngine
     [Flags] public enum RigidbodyConstraints { None = 0, FreezePositionX = 2, FreezePositionY = 4, FreezePositionZ = 8, FreezeRotationX = 16, FreezeRotationY = 32, FreezeRotationZ = 64, FreezePosition = 14, FreezeRotation = 112, FreezeAll = 126 }
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
-    public enum PhysicsMaterialCombine { Average, Minimum = 2, Multiply = 1, Maximum = 3 }
 
     public struct RaycastHit
     {
@@ -18,25 +17,9 @@ namespace UnityEngine
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public Vector3 barycentricCoordinate { get; set; }
-        public int triangleIndex { get; internal set; }
-        public Vector2 textureCoord => default;
         public Collider collider => col;
         public Transform transform => col ? col.transform : null;
         public Rigidbody rigidbody => col ? col.attachedRigidbody : null;
-        public ArticulationBody articulationBody => null;
-    }
-    public sealed class ArticulationBody : Behaviour { }
-
-    public class PhysicsMaterial : Object
-    {
-        public PhysicsMaterial() { }
-        public PhysicsMaterial(string name) { this.name = name; }
-        public float dynamicFriction { get; set; } = 0.6f;
-        public float staticFriction { get; set; } = 0.6f;
-        public float bounciness { get; set; }
-        public PhysicsMaterialCombine frictionCombine { get; set; }
-        public PhysicsMaterialCombine bounceCombine { get; set; }
     }
 
     public class Collider : Component
@@ -44,12 +27,7 @@ namespace UnityEngine
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public float contactOffset { get; set; } = 0.01f;
-        public PhysicsMaterial sharedMaterial { get; set; }
-        public PhysicsMaterial material { get => sharedMaterial ??= new PhysicsMaterial(); set => sharedMaterial = value; }
         public LayerMask excludeLayers { get; set; }
-        public LayerMask includeLayers { get; set; }
-        public int layerOverridePriority { get; set; }
-        public bool providesContacts { get; set; }
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>(true);
         internal readonly HashSet<Collider> ignored = new HashSet<Collider>(ReferenceEqualityComparer.Instance);
         internal bool Live => !destroyed && enabled && go && go.InPlay && go.activeInHierarchy;
@@ -67,7 +45,6 @@ namespace UnityEngine
             }
         }
         public Vector3 ClosestPoint(Vector3 position) => Closest(position);
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Physics.Cast(this, ray.origin, ray.direction, maxDistance, 0, out hitInfo);
 
         internal static float MaxAbs(Vector3 s) => Math.Max(Math.Abs(s.x), Math.Max(Math.Abs(s.y), Math.Abs(s.z)));
@@ -176,7 +153,6 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }
-        public MeshColliderCookingOptions cookingOptions { get; set; } = MeshColliderCookingOptions.DefaultCookingOptions;
         internal override Bounds LocalBounds => sharedMesh ? sharedMesh.bounds : default;
         internal override bool RayLocal(Vector3 o, Vector3 d, float inflate, out float t, out Vector3 n)
         {
@@ -185,7 +161,7 @@ namespace UnityEngine
             var m = transform.localToWorldMatrix; var v = sharedMesh.vertices.Select(m.MultiplyPoint3x4).ToArray(); var tri = sharedMesh.triangles;
             if (inflate > 0)
             {
-                var b = bounds; b.Expand(inflate * 2f);
+                var b = bounds; b.extents += Vector3.one * inflate;
                 if (!RayBox(o, d, b.min, b.max, out t, out n)) return false;
                 return true;
             }
@@ -203,7 +179,6 @@ namespace UnityEngine
         }
         internal override Vector3 Closest(Vector3 p) => bounds.ClosestPoint(p);
     }
-    [Flags] public enum MeshColliderCookingOptions { None = 0, CookForFasterSimulation = 2, EnableMeshCleaning = 4, WeldColocatedVertices = 8, UseFastMidphase = 16, DefaultCookingOptions = 30 }
 
     public class Rigidbody : Component
     {
@@ -211,125 +186,52 @@ namespace UnityEngine
         public Vector3 linearVelocity { get => velocity; set => velocity = value; }
         public Vector3 angularVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public float drag { get; set; }
-        public float linearDamping { get => drag; set => drag = value; }
-        public float angularDrag { get; set; } = 0.05f;
-        public float angularDamping { get => angularDrag; set => angularDrag = value; }
+        public float linearDamping { get; set; }
+        public float angularDamping { get; set; } = 0.05f;
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
-        public bool detectCollisions { get; set; } = true;
-        public bool freezeRotation { get => (constraints & RigidbodyConstraints.FreezeRotation) == RigidbodyConstraints.FreezeRotation; set => constraints = value ? constraints | RigidbodyConstraints.FreezeRotation : constraints & ~RigidbodyConstraints.FreezeRotation; }
         public RigidbodyConstraints constraints { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass => transform.TransformPoint(centerOfMass);
-        public Vector3 inertiaTensor { get; set; } = Vector3.one;
+        public Vector3 worldCenterOfMass => transform.position;
         public float maxAngularVelocity { get; set; } = 7f;
-        public float maxDepenetrationVelocity { get; set; } = 1e10f;
         public float maxLinearVelocity { get; set; } = 1e16f;
-        public float sleepThreshold { get; set; } = 0.005f;
-        public int solverIterations { get; set; } = 6;
-        public int solverVelocityIterations { get; set; } = 1;
-        public LayerMask excludeLayers { get; set; }
-        public LayerMask includeLayers { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        bool sleeping;
         public void MovePosition(Vector3 position) => transform.position = position;
         public void MoveRotation(Quaternion rot) => transform.rotation = rot;
-        public void Move(Vector3 position, Quaternion rotation) { MovePosition(position); MoveRotation(rotation); }
         static Vector3 Delta(Vector3 f, ForceMode mode, float mass) => mode switch
         {
             ForceMode.Force => f * Time.fixedDeltaTime / mass, ForceMode.Acceleration => f * Time.fixedDeltaTime, ForceMode.Impulse => f / mass, _ => f
         };
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) { velocity += Delta(force, mode, mass); sleeping = false; } }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) => AddForce(new Vector3(x, y, z), mode);
-        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) { if (!isKinematic) velocity += Delta(force, mode, mass); }
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) { if (!isKinematic) angularVelocity += Delta(torque, mode, mass); }
-        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force) { AddForce(force, mode); AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode); }
-        public void AddExplosionForce(float explosionForce, Vector3 explosionPosition, float explosionRadius, float upwardsModifier = 0f, ForceMode mode = ForceMode.Force)
-        {
-            var d = worldCenterOfMass - explosionPosition; float dist = d.magnitude;
-            if (explosionRadius > 0 && dist > explosionRadius) return;
-            float k = explosionRadius > 0 ? 1 - dist / explosionRadius : 1;
-            AddForce((d.normalized + Vector3.up * upwardsModifier).normalized * explosionForce * k, mode);
-        }
-        public Vector3 GetPointVelocity(Vector3 worldPoint) => velocity + Vector3.Cross(angularVelocity, worldPoint - worldCenterOfMass);
-        public Vector3 GetRelativePointVelocity(Vector3 relativePoint) => GetPointVelocity(transform.TransformPoint(relativePoint));
-        public void ResetCenterOfMass() => centerOfMass = Vector3.zero;
-        public void ResetInertiaTensor() => inertiaTensor = Vector3.one;
-        public void Sleep() { sleeping = true; velocity = Vector3.zero; angularVelocity = Vector3.zero; }
-        public void WakeUp() => sleeping = false;
-        public bool IsSleeping() => sleeping;
-        public Vector3 ClosestPointOnBounds(Vector3 position) => GetComponentsInChildren<Collider>().Select(c => c.ClosestPointOnBounds(position)).OrderBy(p => (p - position).sqrMagnitude).DefaultIfEmpty(position).First();
+        public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
     }
-
-    [Serializable] public struct JointLimits { public float min { get; set; } public float max { get; set; } public float bounciness { get; set; } public float bounceMinVelocity { get; set; } public float contactDistance { get; set; } }
-    [Serializable] public struct JointSpring { public float spring; public float damper; public float targetPosition; }
-    [Serializable] public struct JointMotor { public float targetVelocity { get; set; } public float force { get; set; } public bool freeSpin { get; set; } }
 
     public class Joint : Component
     {
         public Rigidbody connectedBody { get; set; }
-        public Vector3 anchor { get; set; }
-        public Vector3 axis { get; set; } = Vector3.right;
-        public Vector3 connectedAnchor { get; set; }
-        public bool autoConfigureConnectedAnchor { get; set; } = true;
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
-        public bool enablePreprocessing { get; set; } = true;
-        public float massScale { get; set; } = 1f;
-        public float connectedMassScale { get; set; } = 1f;
-        public Vector3 currentForce => Vector3.zero;
-        public Vector3 currentTorque => Vector3.zero;
     }
 
     public class HingeJoint : Joint
     {
-        public bool useLimits { get; set; }
-        public JointLimits limits { get; set; }
-        public bool useSpring { get; set; }
-        public JointSpring spring { get; set; }
         public bool useMotor { get; set; }
-        public JointMotor motor { get; set; }
-        public bool extendedLimits { get; set; }
-        public bool useAcceleration { get; set; }
-        public float angle
-        {
-            get
-            {
-                var a = axis.normalized; var rel = connectedBody ? Quaternion.Inverse(connectedBody.rotation) * transform.rotation : transform.localRotation;
-                rel.ToAngleAxis(out float ang, out var ax); if (ang > 180) ang -= 360;
-                return Vector3.Dot(ax, a) < 0 ? -ang : ang;
-            }
-        }
-        public float velocity => GetComponent<Rigidbody>() is Rigidbody rb ? Vector3.Dot(rb.angularVelocity, transform.TransformDirection(axis).normalized) * Mathf.Rad2Deg : 0f;
     }
-    public class FixedJoint : Joint { }
 
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4, DefaultRaycastLayers = -5, AllLayers = -1;
+        public const int DefaultRaycastLayers = -5, AllLayers = -1;
         public static Vector3 gravity { get; set; } = new Vector3(0, -9.81f, 0);
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static float defaultContactOffset { get; set; } = 0.01f;
         public static void SyncTransforms() { }
-        public static void Simulate(float step) { }
-        static readonly HashSet<(int, int)> ignoredLayers = new HashSet<(int, int)>();
 
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
             if (!collider1 || !collider2) return;
             if (ignore) { collider1.ignored.Add(collider2); collider2.ignored.Add(collider1); } else { collider1.ignored.Remove(collider2); collider2.ignored.Remove(collider1); }
         }
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2) => collider1.ignored.Contains(collider2);
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true) { if (ignore) { ignoredLayers.Add((layer1, layer2)); ignoredLayers.Add((layer2, layer1)); } else { ignoredLayers.Remove((layer1, layer2)); ignoredLayers.Remove((layer2, layer1)); } }
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => ignoredLayers.Contains((layer1, layer2));
 
         static IEnumerable<Collider> Colliders(int mask, QueryTriggerInteraction q)
         {
@@ -359,25 +261,16 @@ namespace UnityEngine
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst(origin, direction, maxDistance, 0, layerMask, queryTriggerInteraction, out _);
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst(origin, direction, maxDistance, 0, layerMask, queryTriggerInteraction, out hitInfo);
-        public static bool Raycast(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst(ray.origin, ray.direction, maxDistance, 0, layerMask, queryTriggerInteraction, out _);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst(ray.origin, ray.direction, maxDistance, 0, layerMask, queryTriggerInteraction, out hitInfo);
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastAll(origin, direction, maxDistance, 0, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastAll(ray.origin, ray.direction, maxDistance, 0, layerMask, queryTriggerInteraction);
         static int Fill<T>(T[] src, T[] dst) { int n = Math.Min(src.Length, dst.Length); Array.Copy(src, dst, n); return n; }
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(CastAll(origin, direction, maxDistance, 0, layerMask, queryTriggerInteraction), results);
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(CastAll(ray.origin, ray.direction, maxDistance, 0, layerMask, queryTriggerInteraction), results);
         public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst(start, end - start, (end - start).magnitude, 0, layerMask, queryTriggerInteraction, out _);
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst(start, end - start, (end - start).magnitude, 0, layerMask, queryTriggerInteraction, out hitInfo);
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction, out hitInfo);
-        public static bool SphereCast(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst(ray.origin, ray.direction, maxDistance, radius, layerMask, queryTriggerInteraction, out _);
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst(ray.origin, ray.direction, maxDistance, radius, layerMask, queryTriggerInteraction, out hitInfo);
         public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastAll(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction);
-        public static RaycastHit[] SphereCastAll(Ray ray, float radius, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastAll(ray.origin, ray.direction, maxDistance, radius, layerMask, queryTriggerInteraction);
         public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(CastAll(origin, direction, maxDistance, radius, layerMask, queryTriggerInteraction), results);
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst(center, direction, maxDistance, Collider.MaxAbs(halfExtents), layerMask, queryTriggerInteraction, out _);
         public static bool BoxCast(Vector3 center, Vector3 halfExtents, Vector3 direction, out RaycastHit hitInfo, Quaternion orientation = default, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst(center, direction, maxDistance, Collider.MaxAbs(halfExtents), layerMask, queryTriggerInteraction, out hitInfo);
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst((point1 + point2) / 2f, direction, maxDistance, radius + (point2 - point1).magnitude / 2f, layerMask, queryTriggerInteraction, out _);
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => CastFirst((point1 + point2) / 2f, direction, maxDistance, radius + (point2 - point1).magnitude / 2f, layerMask, queryTriggerInteraction, out hitInfo);
 
         // Overlap: alternate projections between the query shape and each convex collider.
         internal static bool Overlaps(Collider c, Vector3 start, Func<Vector3, Vector3> shapeClosest)
@@ -401,16 +294,13 @@ namespace UnityEngine
         public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(OverlapSphere(position, radius, layerMask, queryTriggerInteraction), results);
         public static bool CheckSphere(Vector3 position, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Query((point0 + point1) / 2f, p => CapsuleClosest(point0, point1, radius, p), layerMask, queryTriggerInteraction);
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(OverlapCapsule(point0, point1, radius, layerMask, queryTriggerInteraction), results);
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
         public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var o = Quaternion.Dot(orientation, orientation) < 1e-6f ? Quaternion.identity : orientation;
             return Query(center, p => BoxClosest(center, halfExtents, o, p), layerMask, queryTriggerInteraction);
         }
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int mask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => Fill(OverlapBox(center, halfExtents, orientation, mask, queryTriggerInteraction), results);
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapBox(center, halfExtents, orientation, layermask, queryTriggerInteraction).Length > 0;
-        public static Vector3 ClosestPoint(Vector3 point, Collider collider, Vector3 position, Quaternion rotation) => collider.ClosestPoint(point);
 
         // Trigger messages: each fixed step, pairs of a trigger and another collider (one of them with a rigidbody) that overlap get Enter/Stay/Exit.
         static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
@@ -421,7 +311,7 @@ namespace UnityEngine
             foreach (var t in all.Where(c => c.isTrigger))
                 foreach (var o in all)
                 {
-                    if (o == t || (o.isTrigger && o.GetInstanceID() < t.GetInstanceID() && now.Contains((o, t))) || t.ignored.Contains(o) || GetIgnoreLayerCollision(t.gameObject.layer, o.gameObject.layer)) continue;
+                    if (o == t || (o.isTrigger && o.GetInstanceID() < t.GetInstanceID() && now.Contains((o, t))) || t.ignored.Contains(o)) continue;
                     if (!t.attachedRigidbody && !o.attachedRigidbody) continue;
                     if (!t.bounds.Intersects(o.bounds) || !Overlaps(o, t.bounds.center, t.Closest)) continue;
                     now.Add((t, o));

@@ -8,7 +8,6 @@ namespace UnityEngine.SceneManagement
 {
     public enum LoadSceneMode { Single, Additive }
     public enum LocalPhysicsMode { None = 0, Physics2D = 1, Physics3D = 2 }
-    public enum UnloadSceneOptions { None, UnloadAllEmbeddedSceneObjects }
 
     public struct LoadSceneParameters
     {
@@ -24,16 +23,13 @@ namespace UnityEngine.SceneManagement
         internal Scene(int handle) { h = handle; }
         internal SceneManager.Data D => SceneManager.Get(h);
         public int handle => h;
-        public string name { get => D?.name; set { if (D != null) D.name = value; } }
+        public string name => D?.name;
         public string path => D?.path ?? "";
         public int buildIndex => D?.buildIndex ?? -1;
         public bool isLoaded => D?.loaded ?? false;
-        public bool isDirty => false;
         public bool IsValid() => D != null;
-        public int rootCount => Roots().Count();
         IEnumerable<GameObject> Roots() { int hh = h; return GameObject.all.Where(g => !g.destroyed && g.sceneHandle == hh && g.tr._parent == null); }
         public GameObject[] GetRootGameObjects() => Roots().ToArray();
-        public void GetRootGameObjects(List<GameObject> rootGameObjects) { rootGameObjects.Clear(); rootGameObjects.AddRange(Roots()); }
         internal int RootIndex(GameObject g) => Roots().ToList().IndexOf(g);
         public static bool operator ==(Scene a, Scene b) => a.h == b.h;
         public static bool operator !=(Scene a, Scene b) => a.h != b.h;
@@ -65,8 +61,6 @@ namespace UnityEngine.SceneManagement
         public static void RegisterScene(string sceneName, Action build) => builders[sceneName] = build;
 
         public static int sceneCount => scenes.Count;
-        public static int loadedSceneCount => scenes.Count(s => s.loaded);
-        public static int sceneCountInBuildSettings => builders.Count + 1;
         public static Scene GetActiveScene() => new Scene(active);
         public static bool SetActiveScene(Scene scene)
         {
@@ -77,13 +71,6 @@ namespace UnityEngine.SceneManagement
         }
         public static Scene GetSceneAt(int index) => index >= 0 && index < scenes.Count ? new Scene(scenes[index].handle) : throw new ArgumentException("Invalid scene index");
         public static Scene GetSceneByName(string name) => new Scene(scenes.FirstOrDefault(s => s.name == name || s.path == name)?.handle ?? 0);
-        public static Scene GetSceneByBuildIndex(int buildIndex) => new Scene(scenes.FirstOrDefault(s => s.buildIndex == buildIndex)?.handle ?? 0);
-        public static Scene CreateScene(string sceneName) => CreateScene(sceneName, new CreateSceneParameters());
-        public static Scene CreateScene(string sceneName, CreateSceneParameters parameters)
-        {
-            if (scenes.Any(s => s.name == sceneName)) throw new ArgumentException("A scene named '" + sceneName + "' is already loaded");
-            return new Scene(Add(sceneName, -1).handle);
-        }
         public static void MoveGameObjectToScene(GameObject go, Scene scene)
         {
             if (!go || !scene.IsValid() || go.transform.parent != null) throw new ArgumentException("MoveGameObjectToScene needs a root GameObject and a valid scene");
@@ -94,7 +81,6 @@ namespace UnityEngine.SceneManagement
 
         public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
         public static void LoadScene(string sceneName, LoadSceneMode mode) => Load(sceneName, mode);
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters) => Load(sceneName, parameters.loadSceneMode);
         public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode) => Async(() => Load(sceneName, mode));
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters) => Async(() => Load(sceneName, parameters.loadSceneMode));
@@ -117,7 +103,7 @@ namespace UnityEngine.SceneManagement
             finally { creating = prev; }
             var scene = new Scene(d.handle);
             foreach (var g in scene.GetRootGameObjects()) if (g.activeInHierarchy) g.Activate();
-            if (mode == LoadSceneMode.Single) { Time.levelLoadTime = Time.time; SetActiveScene(scene); }
+            if (mode == LoadSceneMode.Single) SetActiveScene(scene);
             sceneLoaded?.Invoke(scene, mode);
             return scene;
         }
@@ -132,19 +118,11 @@ namespace UnityEngine.SceneManagement
             sceneUnloaded?.Invoke(scene);
         }
 
-        public static AsyncOperation UnloadSceneAsync(Scene scene) => UnloadSceneAsync(scene, UnloadSceneOptions.None);
-        public static AsyncOperation UnloadSceneAsync(Scene scene, UnloadSceneOptions options)
+        public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
             var d = Get(scene.handle);
             if (d == null || d.handle == DontDestroyOnLoadHandle || scenes.Count <= 1) return null;
             return Async(() => { if (scenes.Contains(d)) Unload(d); });
         }
-        public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-    }
-
-    public struct CreateSceneParameters
-    {
-        public LocalPhysicsMode localPhysicsMode;
-        public CreateSceneParameters(LocalPhysicsMode physicsMode) { localPhysicsMode = physicsMode; }
     }
 }

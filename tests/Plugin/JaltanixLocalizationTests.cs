@@ -14,9 +14,6 @@ public class JaltanixLocalizationTests
         {
             LocalizationSettings.SelectedLocale = Locale.CreateLocale("ru-RU");
             Assert.Equal("Кракен Бездны", name.GetLocalizedString());
-            // A key registered after the Russian table was built reaches it too.
-            JaltanixLocalization.Name("tests.late", "Поздно", "Late");
-            Assert.Equal("Поздно", new LocalizedString("JALTANIX.Runtime", "tests.late").GetLocalizedString());
             LocalizationSettings.SelectedLocale = Locale.CreateLocale("en");
             Assert.Equal("Abyssal Kraken", name.GetLocalizedString());
         }

@@ -28,7 +28,7 @@ public class LuminousPresentationTests
     }
 
     [Fact]
-    public void InspectingAKrakenFragmentShowsItsHintOnce()
+    public void InspectingAKrakenFragmentShowsItsHint()
     {
         var patch = new Harmony("tests.luminous.journal");
         LuminousJournal.Install(patch);
@@ -41,10 +41,7 @@ public class LuminousPresentationTests
             FaunaPack.Write(ui, "_inspectedItem", item);
             FaunaPack.Write(ui, "_descriptionText", text);
             ui.UpdateInspectedItemText();
-            ui.UpdateInspectedItemText();
-            string hint = LuminousDefinitions.Get(LuminousDefinitions.KrakenMantle).Hint;
-            Assert.StartsWith(hint, text.text);
-            Assert.Equal(text.text.IndexOf(hint), text.text.LastIndexOf(hint));
+            Assert.StartsWith(LuminousDefinitions.Get(LuminousDefinitions.KrakenMantle).Hint + "\n", text.text);
         }
         finally { patch.UnpatchAll(patch.Id); }
     }

@@ -93,7 +93,7 @@ namespace UnityEngine.Localization.Tables
 {
     public interface ITableProvider
     {
-        AsyncOperationHandle<TTable> ProvideTableAsync<TTable>(string tableCollectionName, Locale locale) where TTable : LocalizationTable => default;
+        AsyncOperationHandle<TTable> ProvideTableAsync<TTable>(string tableCollectionName, Locale locale) where TTable : LocalizationTable;
     }
 
     public struct TableReference
