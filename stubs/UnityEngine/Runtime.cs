@@ -8,22 +8,32 @@ namespace UnityEngine
 {
     public enum SystemLanguage { English = 10, Russian = 30, Unknown = 43 }
 
+    public enum LogType { Error = 0, Assert = 1, Warning = 2, Log = 3, Exception = 4 }
+
     public static class Debug
     {
-        static void Write(string level, object message) => (level == null ? Console.Out : Console.Error).WriteLine((level == null ? "" : "[" + level + "] ") + (message?.ToString() ?? "Null"));
-        public static void Log(object message) => Write(null, message);
-        public static void Log(object message, Object context) => Write(null, message);
-        public static void LogWarning(object message) => Write("Warning", message);
-        public static void LogWarning(object message, Object context) => Write("Warning", message);
-        public static void LogError(object message) => Write("Error", message);
-        public static void LogError(object message, Object context) => Write("Error", message);
-        public static void LogException(Exception exception) => Write("Exception", exception);
-        public static void LogException(Exception exception, Object context) => Write("Exception", exception);
+        static void Write(LogType type, object message)
+        {
+            var text = message?.ToString() ?? "Null";
+            (type == LogType.Log ? Console.Out : Console.Error).WriteLine((type == LogType.Log ? "" : "[" + type + "] ") + text);
+            Application.RaiseLog(text, type);
+        }
+        public static void Log(object message) => Write(LogType.Log, message);
+        public static void Log(object message, Object context) => Write(LogType.Log, message);
+        public static void LogWarning(object message) => Write(LogType.Warning, message);
+        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
+        public static void LogError(object message) => Write(LogType.Error, message);
+        public static void LogError(object message, Object context) => Write(LogType.Error, message);
+        public static void LogException(Exception exception) => Write(LogType.Exception, exception);
+        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
     }
 
     public static class Application
     {
         public static event Action quitting;
+        public delegate void LogCallback(string condition, string stackTrace, LogType type);
+        public static event LogCallback logMessageReceived;
+        internal static void RaiseLog(string text, LogType type) => logMessageReceived?.Invoke(text, "", type);
         internal static void RaiseQuitting() => quitting?.Invoke();
         static readonly string root = Path.Combine(Path.GetTempPath(), "unity-standin-" + Environment.ProcessId);
         static string Dir(string sub) { var d = Path.Combine(root, sub); Directory.CreateDirectory(d); return d; }

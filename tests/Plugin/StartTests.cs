@@ -6,6 +6,7 @@ using BepInEx.Logging;
 using FishNet.Managing;
 using FishNet.Managing.Object;
 using FishNet.Object;
+using HarmonyLib;
 using JALTANIX.Host;
 using TORTENEX.DLC.JALTANIX.Content.Island7;
 using TORTENEX.DLC.JALTANIX.Content.Island8;
@@ -26,7 +27,10 @@ public class StartTests
     public void ThePluginStartsEveryPackAndRegistersItsContentBeforeTheHostConnects()
     {
         var log = new Lines();
+        var escaped = new List<string>();
+        Application.LogCallback unity = (text, trace, type) => { if (type == LogType.Exception) escaped.Add(text); };
         BepInEx.Logging.Logger.Listeners.Add(log);
+        Application.logMessageReceived += unity;
         try
         {
             Assert.Single(Chainloader.Load(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins")));
@@ -51,7 +55,11 @@ public class StartTests
 
             Assert.True(Session.Host(60));
             Assert.DoesNotContain(log.All, e => (e.Level & (LogLevel.Error | LogLevel.Fatal)) != 0);
+            Assert.Empty(escaped);
+            // On quit the plug-in's OnDestroy undoes its hooks; only the save guard is kept for the process.
+            HostLoop.Quit();
+            Assert.Equal(new[] { "jaltanix.save.content.integrity" }, Harmony.GetAllPatchedMethods().SelectMany(m => Harmony.GetPatchInfo(m).Owners).Distinct());
         }
-        finally { BepInEx.Logging.Logger.Listeners.Remove(log); HostLoop.Quit(); }
+        finally { BepInEx.Logging.Logger.Listeners.Remove(log); Application.logMessageReceived -= unity; }
     }
 }
