@@ -71,6 +71,7 @@ public class PlayerInventory : NetworkBehaviour
     }
     public override void OnStartServer() { for (byte i = 0; i < _startingSlots; i++) if (!_items.ContainsKey(i)) _items[i] = null; }
     public override void OnStopServer() { }
+    public override void OnStartClient() { var hotbar = GameObject.Find("Hotbar"); if (IsOwner && hotbar) _itemSlots.AddRange(hotbar.GetComponentsInChildren<InventorySlot>(true)); }
     public override void OnStopClient() { }
 
     public int GetOpenSlot(int selected)
@@ -103,14 +104,24 @@ public class PlayerInventory : NetworkBehaviour
     }
     public void ServerSetSyncedCurSlot(int slot) => _syncedCurSlot.Value = slot;
     public void LocalTrySelectSlot(int slot) { if (slot == CurSlot) slot = -1; ApplySlot(slot); if (Server.Instance) Server.Instance.SelectInvSlot(_player, slot); }
-    public void ApplySlot(int slot) { _localCurSlot = slot; UpdateHeldItem(slot); }
+    public void ApplySlot(int slot)
+    {
+        if (_localCurSlot >= 0 && _localCurSlot < _itemSlots.Count) _itemSlots[_localCurSlot].Deselect();
+        _localCurSlot = slot; UpdateHeldItem(slot);
+        if (slot >= 0 && slot < _itemSlots.Count) _itemSlots[slot].Select();
+    }
     public void UpdateHeldItem(int slot)
     {
         if (!_player || !_player.Holding) return;
         _player.Holding.SetHeldItem(slot >= 0 && _items.TryGetValue((byte)slot, out var item) ? item : null);
     }
     public void OnCurSlotChange(int prev, int next, bool asServer) { if (!asServer) ApplySlot(next); }
-    public void OnItemsChange(SyncDictionaryOperation op, byte index, Item item, bool asServer) { if (!asServer && index == CurSlot) UpdateHeldItem(CurSlot); }
+    public void OnItemsChange(SyncDictionaryOperation op, byte index, Item item, bool asServer)
+    {
+        if (asServer) return;
+        if (IsOwner && index < _itemSlots.Count) _itemSlots[index].SetItem(item);
+        if (index == CurSlot) UpdateHeldItem(CurSlot);
+    }
     public void ServerBoughtBait(byte index)
     {
         while (_ownedBaits.Count < index) _ownedBaits.Add(0);

@@ -211,7 +211,7 @@ public class SaveManager : MonoBehaviour
             saved.InventoryItems = player.Inventory._items.Where(p => p.Value).Select(p => ItemToSavedItem(p.Key, p.Value)).ToList();
             saved.OwnedBaits = new List<int>(player.Inventory._ownedBaits);
         }
-        save.WorldItems = ItemManager.Items.Values.Where(CanSaveWorldItem).Select(i => new SavedWorldItem { Item = ItemToSavedItem(-1, i) }).ToList();
+        save.WorldItems = ItemManager.Items.Values.Distinct().Where(CanSaveWorldItem).Select(i => new SavedWorldItem { Item = ItemToSavedItem(-1, i) }).ToList();
         SaveSystem.SaveServer(save.Name, JsonSerializer.Serialize(save, Json));
         if (Instance) Instance._nextAutoSave = Time.time + Instance._autoSaveInterval;
     }

@@ -86,7 +86,7 @@ public class WeaponUI : MonoBehaviour
 public class InventorySlot : MonoBehaviour
 {
     private MeshFilter _filter;
-    private Component _itemImage;
+    private RawImage _itemImage;
     private RectTransform _slot;
     private TextMeshProUGUI _amountText;
     public Item Item { get; private set; }

@@ -196,7 +196,7 @@ namespace UnityEngine
         }
         public Material material { get { Instance(); return sharedMaterial; } set { instanced = true; sharedMaterial = value; } }
         public Material[] materials { get { Instance(); return sharedMaterials; } set { instanced = true; sharedMaterials = value; } }
-        public void SetPropertyBlock(MaterialPropertyBlock properties) { block ??= new MaterialPropertyBlock(); properties.CopyTo(block); }
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { if (properties == null) { block = null; return; } block ??= new MaterialPropertyBlock(); properties.CopyTo(block); }
         public void SetPropertyBlock(MaterialPropertyBlock properties, int materialIndex) => SetPropertyBlock(properties);
     }
 

@@ -16,6 +16,12 @@ namespace UnityEngine.UI
 
     public abstract class MaskableGraphic : Graphic { }
 
+    public class RawImage : MaskableGraphic
+    {
+        public Texture texture { get; set; }
+        public Rect uvRect { get; set; } = new Rect(0, 0, 1, 1);
+    }
+
     public class Image : MaskableGraphic
     {
         public enum Type { Simple, Sliced, Tiled, Filled }
