@@ -97,7 +97,7 @@ public class Item : NetworkBehaviour
     public void SetCookness(float cookness) => _cookness.Value = cookness;
     public void SetBettingMultiplier(float multiplier) => _bettingMultiplier.Value = multiplier;
     public void SetDamp() => _isDamp.Value = true;
-    public void SetDrip(bool drip = true) => _isDamp.Value = drip;
+    public void SetDrip(bool drip = true) { if (this is Creature c) c._isDrip.Value = drip; }
     public void ServerSetSkin(byte to) => _curSkin.Value = to;
     public void ServerSetAttachedRod(FishingRod rod) => _attachedRod.Value = rod;
 

@@ -136,7 +136,7 @@ public class Server : NetworkBehaviour
     public void RpcLogic___BuyBulletUpgrade___1996094309(Weapon weapon)
     {
         var attachments = weapon ? weapon.Attachments : null;
-        var upgrade = attachments ? attachments.GetNextBulletUpgrade(attachments.AmmoType) : null;
+        var upgrade = attachments ? attachments.GetNextBulletUpgrade(byte.MaxValue) : null;
         if (upgrade == null || !weapon.SyncedHolder || !MoneyManager.CanAfford(upgrade.Cost)) return;
         MoneyManager.RemoveMoney(upgrade.Cost, weapon.SyncedHolder);
         attachments.UpgradeBullets();

@@ -89,7 +89,7 @@ public class BulletPurchasable : Purchasable
         get
         {
             var weapon = Player.LocalPlayer ? HeldWeapon(Player.LocalPlayer) : null;
-            var next = weapon && weapon.Attachments ? weapon.Attachments.GetNextBulletUpgrade(weapon.Attachments.AmmoType) : null;
+            var next = weapon && weapon.Attachments ? weapon.Attachments.GetNextBulletUpgrade(_maxBulletUpgrade) : null;
             return _isFree || next == null ? 0 : next.Cost;
         }
     }

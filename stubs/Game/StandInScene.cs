@@ -209,6 +209,7 @@ public static partial class StandInScene
         weapon._handTransformsLeft = new HandTransforms(true, new Vector3(-0.1f, -0.1f, 0.3f), Quaternion.identity, (Quaternion[])fingers.Clone(), weapon.HandModelLeft);
         weapon._fullAuto = auto; weapon._projectileCountPerShot = pellets; weapon._timeBetweenShots = auto ? 0.1f : 0.4f; weapon._spread = pellets > 1 ? 6f : 0.5f;
         weapon._casingParticle = Node(root, sway + "/Rig/Gun/Casing").AddComponent<ParticleSystem>();
+        weapon._casingParticle.GetComponent<ParticleSystemRenderer>().sharedMaterial = _material;
         weapon._weaponInfo = new WeaponInfo { Weapon = weapon, ProjectileType = ScriptableObject.CreateInstance<ProjectileType>(), ProjectileDamage = damage, ProjectileForce = 300f };
         var a = Node(root, sway + "/" + mounts).AddComponent<Attachments>();
         weapon._attachments = a;
@@ -291,6 +292,14 @@ public static partial class StandInScene
         hands._player = player;
         hands.HandBoneRight = Node(hands.transform, "Armature/HandR").transform;
         hands.HandBoneLeft = Node(hands.transform, "Armature/HandL").transform;
+        // Five three-joint finger chains with an end bone under each wrist, as the hand rig names them.
+        foreach (var (side, wrist) in new[] { ("l", hands.HandBoneLeft), ("r", hands.HandBoneRight) })
+            for (int f = 0; f < 5; f++)
+            {
+                var joint = wrist;
+                foreach (var part in new[] { "low", "mid", "tip", "end" })
+                    (joint = Node(joint, side + "_" + new[] { "thumb", "index", "middle", "ring", "pinky" }[f] + "_" + part).transform).localPosition = part == "low" ? new Vector3(0.02f * f - 0.04f, 0f, 0.06f) : new Vector3(0f, 0f, 0.025f);
+            }
         hands.HandsMesh = (SkinnedMeshRenderer)Model(hands.transform, "HandsMesh", true);
         Node(go.transform, "Arms", typeof(PlayerArms));
         var body = Node(go.transform, "Body", typeof(PlayerBody)).GetComponent<PlayerBody>();

@@ -240,8 +240,8 @@ public class Attachments : NetworkBehaviour
         else if (_laserSight && _laserSight.Info == info) _syncedLaser.Value = true;
         else if (info && info == _extendedMagInfo) _syncedExtendedMag.Value = true;
     }
-    public BulletUpgrade GetNextBulletUpgrade(byte current) => current + 1 < _bulletUpgrades.Length ? _bulletUpgrades[current + 1] : null;
-    public void UpgradeBullets() { if (GetNextBulletUpgrade(AmmoType) != null) _syncedAmmoType.Value++; }
+    public BulletUpgrade GetNextBulletUpgrade(byte maxUpgrade) => AmmoType < maxUpgrade && AmmoType + 1 < _bulletUpgrades.Length ? _bulletUpgrades[AmmoType + 1] : null;
+    public void UpgradeBullets() { if (GetNextBulletUpgrade(byte.MaxValue) != null) _syncedAmmoType.Value++; }
     public void LoadFromSave(SavedItem savedItem) { if (savedItem != null && savedItem.AmmoType < _bulletUpgrades.Length) _syncedAmmoType.Value = savedItem.AmmoType; }
     public void OnBarrelChange(byte prev, byte next, bool asServer) { for (int i = 0; i < _barrelAttachments.Count; i++) if (_barrelAttachments[i]) _barrelAttachments[i].gameObject.SetActive(i == next); }
     public void OnSightChange(byte prev, byte next, bool asServer) => ToggleSightModels();

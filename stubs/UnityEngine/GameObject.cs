@@ -216,9 +216,11 @@ namespace UnityEngine
             if (fieldCache.TryGetValue(type, out var f)) return f;
             var list = new List<FieldInfo>();
             for (var t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(Behaviour) && t != typeof(Component) && t != typeof(Transform) && t != typeof(Object); t = t.BaseType)
-                list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(x => !x.IsInitOnly && !x.IsDefined(typeof(NonSerializedAttribute))));
+                list.AddRange(t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly).Where(x => !x.IsInitOnly && !x.IsDefined(typeof(NonSerializedAttribute)) && (x.IsPublic || x.IsDefined(typeof(SerializeField)) || StandIn(t))));
             return fieldCache[type] = list.ToArray();
         }
+        // Stand-in types hold only the engine's and the game's serialized state; other assemblies keep Unity's rule.
+        static bool StandIn(Type t) => t.Assembly == typeof(Object).Assembly || t.Assembly.GetName().Name is "Assembly-CSharp" or "FishNet.Runtime";
 
         internal static void CopyFields(object src, object dst, Dictionary<Object, Object> map)
         {

@@ -632,7 +632,7 @@ namespace TORTENEX.DLC.JALTANIX.Progression
         /// </summary>
         private static void GiveBait(Player player, byte id, int count)
         {
-            var index = GameInfo.GetIndexOfBait(GameInfo.AllBaits.First(b => b.name == FaunaDefinition.All[id - 220].Id)); while (player.Inventory._ownedBaits.Count < index) player.Inventory._ownedBaits.Add(0);
+            var index = GameInfo.GetIndexOfBait(GameInfo.AllBaits.First(b => b && b.name == FaunaDefinition.All[id - 220].Id)); while (player.Inventory._ownedBaits.Count < index) player.Inventory._ownedBaits.Add(0);
             player.Inventory._ownedBaits[index - 1] += count;
         }
         private static void GrantChart(Player player, Progress p)

@@ -1,0 +1,326 @@
+using System;
+using System.Linq;
+using TMPro;
+using TORTENEX.DLC.JALTANIX.Content.Fauna;
+using TORTENEX.DLC.JALTANIX.Content.Island7;
+using TORTENEX.DLC.JALTANIX.Progression;
+using UnityEngine;
+using Xunit;
+using Q = TORTENEX.DLC.JALTANIX.Content.Island7.FrostboundQuest;
+using R = TORTENEX.DLC.JALTANIX.Content.Island7.FrostboundQuestRules;
+using E = TORTENEX.DLC.JALTANIX.Content.Island7.JaltanixEquipmentRules;
+
+public class Island7RuleTests
+{
+    [Fact]
+    public void QuestsOpenOneAfterAnotherAndAcceptOnlyOnce()
+    {
+        var p = new FrostboundProgress();
+        Assert.False(R.Accept(p, Q.FirstHole));
+        p.Unlocked = true;
+        Assert.False(R.Available(p, Q.ThickIce));
+        Assert.True(R.Accept(p, Q.FirstHole));
+        Assert.False(R.Accept(p, Q.FirstHole));
+        p.FishMask = 3;
+        Assert.True(R.Objectives(p, Q.FirstHole, false, false));
+        p.EiraFirstDone = true;
+        Assert.Equal(Q.ThickIce, R.Current(p, 203));
+        Assert.True(R.Accept(p, Q.ThickIce));
+        Assert.False(R.Objectives(p, Q.ThickIce, false, false));
+        // Holt's Warden needs the kill and the held core; Lynn's ColdCore opens only once the Warden is killed and done.
+        p.HuntRewarded = true;
+        Assert.Equal(Q.Warden, R.Current(p, 204));
+        Assert.True(R.Accept(p, Q.Warden));
+        Assert.False(R.Objectives(p, Q.Warden, true, false));
+        p.WardenKilled = true;
+        Assert.True(R.Objectives(p, Q.Warden, true, false));
+        p.WardenDone = true;
+        Assert.True(R.Available(p, Q.ColdCore));
+        p.ResearchDone = true;
+        Assert.Equal(Q.Heart, R.Current(p, 205));
+        Assert.False(R.Available(p, Q.Recovery));
+        Assert.True(R.Accept(p, Q.Heart));
+        Assert.True(p.WyvernUnlocked);
+    }
+
+    [Fact]
+    public void OldSavesAreRebuiltFromTheLegacyFlagsAndNewerOnesOnlyBackfilled()
+    {
+        var legacy = new FrostboundProgress { Version = 1, FisherAccepted = true, WardenKilled = true, FishMask = 0xFF, Hunts = 0xF };
+        Assert.True(R.Migrate(legacy));
+        Assert.True(legacy.EiraFirstDone && legacy.EiraSecondAccepted && legacy.FisherPaid && legacy.HuntRewarded && legacy.WardenAccepted);
+        Assert.False(legacy.WardenDone);
+        Assert.Equal((31, 7, 3), (legacy.FishMask, legacy.Hunts, legacy.Version));
+        var v2 = new FrostboundProgress { Version = 2, WardenDone = true };
+        Assert.True(R.Migrate(v2));
+        Assert.True(v2.HuntRewarded && v2.Version == 3);
+        Assert.False(R.Migrate(v2));
+    }
+
+    [Fact]
+    public void TheIceCoreCooldownRoundsUpAndEndsAtItsDeadline()
+    {
+        long now = 1000 * TimeSpan.TicksPerSecond, deadline = FrostboundRituals.CoreDeadline(now);
+        Assert.Equal(600, FrostboundRituals.CoreRemaining(deadline, now));
+        Assert.Equal(1, FrostboundRituals.CoreRemaining(deadline, deadline - 1));
+        Assert.Equal(0, FrostboundRituals.CoreRemaining(deadline, deadline));
+        Assert.Throws<OverflowException>(() => FrostboundRituals.CoreDeadline(long.MaxValue));
+    }
+
+    [Fact]
+    public void ArmorAbsorbsItsTierShareUntilItBreaksAndUpgradesKeepTheWornFraction()
+    {
+        var state = new JaltanixEquipmentState { ArmorTier = 2, Version = 2 };
+        Assert.Equal(1000, E.Absorb(state, 1000));
+        Assert.True(E.EquipPurchasedArmor(state));
+        Assert.False(E.EquipPurchasedArmor(state));
+        state.CurrentArmor = 400;
+        Assert.Equal(600, E.Absorb(state, 1000));
+        Assert.False(state.HasBodyArmor);
+        var worn = new JaltanixEquipmentState { HasBodyArmor = true, CurrentArmor = 750, Version = 2 };
+        Assert.False(E.UpgradeArmor(worn, 1));
+        Assert.True(E.UpgradeArmor(worn, 2));
+        Assert.Equal((1500, 3000), (worn.CurrentArmor, worn.ArmorMax));
+        // A save from before version 2 keeps its fraction of the old maximum.
+        var old = new JaltanixEquipmentState { ArmorTier = 3, HasBodyArmor = true, CurrentArmor = 100, ArmorMax = 200, Version = 1 };
+        old.Normalize();
+        Assert.Equal((2500, 5000, 2), (old.CurrentArmor, old.ArmorMax, old.Version));
+    }
+
+    [Fact]
+    public void BackpackLevelsOpenFourPerIslandAndItsSlotsStopAtTheGrid()
+    {
+        Assert.Equal((-1, 4, 12), (E.MaxLevel(5), E.MaxLevel(7), E.MaxLevel(20)));
+        Assert.Equal((6, 27), (E.BackpackCapacity(1), E.BackpackCapacity(12)));
+        Assert.Throws<ArgumentOutOfRangeException>(() => E.UpgradePrice(12));
+    }
+
+    [Fact]
+    public void FrostBaitOddsMoveTheRareShareAndRollEncountersInOrder()
+    {
+        Assert.Equal(new[] { 3500, 3300, 2500, 0, 700 }, FrostboundBaitOdds.Normal(1, 214, .07f));
+        Assert.Equal(new[] { 1200, 1600, 3000, 800, 3400 }, FrostboundBaitOdds.Normal(1, 215, .07f));
+        Assert.Equal(new byte[] { 209, 210, 211, 0 }, new[] { 1599, 1600, 3799, 3800 }.Select(r => FrostboundBaitOdds.RollEncounter(215, r)));
+    }
+
+    [Fact]
+    public void ShopGoodsLieAlongTheShelfAtItsWidthAndGroundedBodiesRiseOutOfTheFloor()
+    {
+        var mesh = new Mesh { bounds = new Bounds(new Vector3(0f, 1.5f, 0f), new Vector3(1f, 3f, .5f)) };
+        var model = new GameObject("merchandise").transform;
+        FrostboundDisplayGeometry.Fit(model, mesh, .6f);
+        var placed = new Bounds(model.TransformPoint(new Vector3(-.5f, 0f, -.25f)), Vector3.zero);
+        placed.Encapsulate(model.TransformPoint(new Vector3(.5f, 3f, .25f)));
+        Assert.Equal(.6f, placed.size.x, 3);
+        Assert.Equal(-.3f, placed.min.y, 3);
+        Assert.Equal(0f, placed.center.x, 3);
+        var parent = new GameObject("actor").transform; var body = new GameObject("body").transform; body.SetParent(parent, false);
+        var part = new GameObject("part").AddComponent<MeshFilter>(); part.transform.SetParent(body, false);
+        part.sharedMesh = new Mesh { bounds = new Bounds(Vector3.zero, Vector3.one) };
+        Assert.Equal(.525f, FrostboundDisplayGeometry.KeepAboveFloor(body, new[] { part }), 3);
+        part.transform.localPosition = Vector3.up;
+        Assert.Equal(0f, FrostboundDisplayGeometry.KeepAboveFloor(body, new[] { part }));
+        UnityEngine.Object.Destroy(model.gameObject); UnityEngine.Object.Destroy(parent.gameObject);
+    }
+}
+
+[Collection("started game")]
+public class Island7Tests
+{
+    private readonly StartedGame game;
+    public Island7Tests(StartedGame game) { this.game = game; }
+
+    static int Bait(Player p, byte id) { int i = GameInfo.GetIndexOfBait(FrostboundPack.Instance.Baits[id]); return p.Inventory._ownedBaits.Count < i ? 0 : p.Inventory._ownedBaits[i - 1]; }
+
+    [Fact]
+    public void EirasFirstQuestIsOfferedAcceptedAndTurnedInForItsReward()
+    {
+        var pack = FrostboundPack.Instance; var player = game.Player;
+        var island = new GameObject("frost island").transform;
+        foreach (var name in new[] { "Eira", "Holt", "Lynn" })
+        {
+            var marker = new GameObject("F7_" + name).transform; marker.SetParent(island, false);
+            marker.position = player.Transform.position + new Vector3(2f, 0f, 0f); pack.Markers[name] = marker;
+        }
+        var shared = RustwaterProgression.Get(player); var saved = shared.Frostbound;
+        var p = shared.Frostbound = new FrostboundProgress { Unlocked = true };
+        int money = MoneyManager.GetMoney(), baits = Bait(player, 214), escaped = game.Escaped.Count;
+        try
+        {
+            FrostboundQuests.Bind(island);
+            var eira = NPCManager.GetNpc(203);
+            void Talk() { eira.OnInteract(player); StartedGame.Frames(45); }
+            Talk();
+            Assert.False(FrostboundQuestRules.Accepted(p, FrostboundQuest.FirstHole));
+            Assert.Equal(FrostboundDialogue.Render(203, FrostboundQuest.FirstHole, FrostboundLine.Greeting, 0, 0, 0, FaunaNames.Russian), PlayerUI.NpcText);
+            Talk();
+            Assert.True(p.EiraFirstAccepted && p.StarterGranted);
+            Assert.Equal(baits + 2, Bait(player, 214));
+            Talk();
+            Assert.False(p.EiraFirstDone);
+            p.FishMask = 3;
+            Talk();
+            Assert.True(p.EiraFirstDone);
+            Assert.Equal(money + 125000, MoneyManager.GetMoney());
+            Assert.Equal(baits + 5, Bait(player, 214));
+            Assert.Equal(escaped, game.Escaped.Count);
+        }
+        finally
+        {
+            FrostboundQuests.Shutdown(); UnityEngine.Object.Destroy(island.gameObject); pack.Markers.Clear();
+            shared.Frostbound = saved; MoneyManager.SetMoney(money);
+            player.Inventory._ownedBaits[GameInfo.GetIndexOfBait(pack.Baits[214]) - 1] = baits;
+            StartedGame.Frames(2);
+        }
+    }
+
+    [Fact]
+    public void PickingUpAFrostLarvaTokenTurnsItIntoBait()
+    {
+        var player = game.Player; int baits = Bait(player, 214);
+        var token = FrostboundPack.Instance.Spawn(214, player.Transform.position + Vector3.up);
+        token.PickUp(player, true, true);
+        StartedGame.Frames(2);
+        Assert.Equal(baits + 1, Bait(player, 214));
+        Assert.True(!token || token.IsDestroying);
+        Assert.NotSame(token, player.Holding.HeldItem);
+        player.Inventory._ownedBaits[GameInfo.GetIndexOfBait(FrostboundPack.Instance.Baits[214]) - 1] = baits;
+    }
+
+    [Fact]
+    public void AShopWeaponIsChargedAtItsDisplayedPriceAndHandedOver()
+    {
+        var player = game.Player; int money = MoneyManager.GetMoney(); var held = player.Holding.HeldItem;
+        var shop = new GameObject("shop").AddComponent<ItemPurchasable>();
+        shop.transform.position = player.Transform.position + Vector3.forward;
+        FaunaPack.Write(shop, "_itemToPurchase", GameInfo.GetSpawnable(240));
+        JaltanixPurchaseTransactions.RegisterDisplay(shop, false, 1000);
+        Item bought = null;
+        try
+        {
+            shop.Hover();
+            Assert.EndsWith("$1,000", shop.HoverText);
+            MoneyManager.SetMoney(999);
+            shop.Interact(player); StartedGame.Frames(2);
+            Assert.Equal(999, MoneyManager.GetMoney());
+            MoneyManager.SetMoney(5000);
+            shop.Interact(player); StartedGame.Frames(2);
+            bought = player.Holding.HeldItem;
+            Assert.Equal(240, bought.ID);
+            Assert.Equal(4000, MoneyManager.GetMoney());
+            Assert.Same(player, bought.SyncedHolder);
+        }
+        finally
+        {
+            if (bought && bought != held) { bought.SetSyncedHolder(null, true); bought.DestroyItem(0, 255); }
+            if (held) { player.Inventory.RemoveItem(held); held.SetSyncedHolder(player, true); }
+            player.Holding.SetHeldItem(held); MoneyManager.SetMoney(money);
+            UnityEngine.Object.Destroy(shop.gameObject); StartedGame.Frames(2);
+        }
+    }
+
+    [Fact]
+    public void FrostbiteSlowsTheLocalPlayerOnlyWhileOnTheIsland()
+    {
+        var pack = FrostboundPack.Instance; var player = game.Player; var movement = player.Movement;
+        pack.Island = new GameObject("frost island").transform;
+        pack.Island.position = player.Transform.position;
+        try
+        {
+            FrostbiteSystem.Apply(player);
+            movement.UpdateMoveSpeed();
+            Assert.Equal(5f * .91f, movement.MoveSpeed, 3);
+            Assert.Equal(5f, movement._walkSpeed);
+            pack.Island.position += new Vector3(500f, 0f, 0f);
+            movement.UpdateMoveSpeed();
+            Assert.Equal(5f, movement.MoveSpeed);
+        }
+        finally { UnityEngine.Object.Destroy(pack.Island.gameObject); pack.Island = null; StartedGame.Frames(70); movement.UpdateMoveSpeed(); }
+    }
+
+    [Fact]
+    public void BodyArmorTakesItsShareOfAHitButNotOfOtherHarm()
+    {
+        var player = game.Player; var state = JaltanixPlayerEquipment.Get(player); int escaped = game.Escaped.Count;
+        Assert.True(E.EquipPurchasedArmor(state));
+        try
+        {
+            Server.Instance.HitPlayer(player, 40, Vector3.zero, player.Transform.position, 3);
+            StartedGame.Frames(2);
+            Assert.Equal(90, player.Vitals.Health);
+            Assert.Equal(1470, state.CurrentArmor);
+            // The HUD shows the armor ring beside Food while it is worn.
+            Assert.True(GameObject.Find("JALTANIX Armor Vitals"));
+            Assert.Equal(escaped, game.Escaped.Count);
+            player.Vitals.TakeDamage(10, Vector3.zero, Vector3.zero, true);
+            Assert.Equal(80, player.Vitals.Health);
+        }
+        finally { state.HasBodyArmor = false; state.CurrentArmor = 0; player.Vitals.ResetVitals(); StartedGame.Frames(2); }
+    }
+
+    [Fact]
+    public void AFrostFishSellsForItsCappedValueAndASnowMinionForNothing()
+    {
+        var fish = new GameObject("herring").AddComponent<Item>(); fish.SetID(204);
+        fish.SetRandomizedWeight(1.05f); fish.SetKillscoreMultiplier(3f);
+        Assert.Equal(1.1f, fish.KillScoreMultiplier, 3);
+        Assert.Equal(49500, fish.TotalWorth);
+        fish.SetKillscoreMultiplier(float.NaN);
+        Assert.Equal(47250, fish.TotalWorth);
+        // A snow minion's actor, kept from starting as the template's is.
+        fish.gameObject.SetActive(false); fish.gameObject.AddComponent<FrostboundActor>().Temporary = true;
+        Assert.Equal(0, fish.TotalWorth);
+        UnityEngine.Object.Destroy(fish.gameObject);
+    }
+
+    [Fact]
+    public void AFrostPetrelNoticesANearbyPlayerAndDivesAtThem()
+    {
+        var player = game.Player;
+        var bird = (Bird)FrostboundPack.Instance.Spawn(237, player.Transform.position + new Vector3(15f, 12f, 0f));
+        var actor = bird.GetComponent<FrostboundPetrelActor>();
+        actor.Home = bird.transform.position;
+        try
+        {
+            StartedGame.Frames(20);
+            Assert.Equal(FrostboundPetrelActor.Flight.Notice, actor.State);
+            for (int i = 0; i < 20 && player.Vitals.Health == 100; i++) StartedGame.Frames(30);
+            Assert.Equal(76, player.Vitals.Health);
+            Assert.Equal(FrostboundPetrelActor.Flight.Rise, actor.State);
+        }
+        finally { bird.DestroyItem(0, 255); player.Vitals.ResetVitals(); StartedGame.Frames(2); }
+    }
+
+    [Fact]
+    public void InspectingAnIslandFishShowsItsDescription()
+    {
+        var item = new GameObject("pike").AddComponent<Item>(); item.SetID(206);
+        var ui = new GameObject("weapon ui").AddComponent<WeaponUI>();
+        var text = new GameObject("description").AddComponent<TextMeshProUGUI>();
+        FaunaPack.Write(ui, "_inspectedItem", item);
+        FaunaPack.Write(ui, "_descriptionText", text);
+        ui.UpdateInspectedItemText();
+        var d = FrostboundDefinitions.Get(206);
+        Assert.StartsWith((FaunaNames.Russian ? d.RussianDescription : d.EnglishDescription) + "\n", text.text);
+        UnityEngine.Object.Destroy(item.gameObject); UnityEngine.Object.Destroy(ui.gameObject); UnityEngine.Object.Destroy(text.gameObject);
+    }
+
+    [Fact]
+    public void APenguinShotDeadNearbyCountsForHoltsHunt()
+    {
+        var player = game.Player; var shared = RustwaterProgression.Get(player); var saved = shared.Frostbound;
+        var p = shared.Frostbound = new FrostboundProgress { Unlocked = true };
+        // Spawned as FrostboundPack.Spawn does, without the island floor it anchors to.
+        var penguin = (Creature)UnityEngine.Object.Instantiate(FrostboundPack.Instance.Templates[209], player.Transform.position + new Vector3(20f, 0f, 0f), Quaternion.identity);
+        Server.Instance.ServerManager.Spawn(penguin.gameObject);
+        int escaped = game.Escaped.Count;
+        try
+        {
+            Server.Instance.HitCreature(penguin, player, penguin.MaxHp, penguin.transform.position, Vector3.forward);
+            StartedGame.Frames(3);
+            Assert.Equal(1, p.Hunts);
+            Assert.Equal(escaped, game.Escaped.Count);
+        }
+        finally { shared.Frostbound = saved; penguin.DestroyItem(0, 255); player.Vitals.ResetVitals(); StartedGame.Frames(2); }
+    }
+}
