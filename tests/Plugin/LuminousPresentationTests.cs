@@ -20,8 +20,10 @@ public class LuminousPresentationTests
         fish.gameObject.AddComponent<LuminousFishAnimation>();
         HostLoop.Frame(.1f);
         var first = tail.localRotation;
-        HostLoop.Frame(.1f);
-        Assert.True(Quaternion.Angle(first, tail.localRotation) > .5f);
+        // Several samples, so a frame that lands on the mirror point of a swing does not hide the beat.
+        float moved = 0f;
+        for (int i = 0; i < 4; i++) { HostLoop.Frame(.07f); moved = Mathf.Max(moved, Quaternion.Angle(first, tail.localRotation)); }
+        Assert.True(moved > .5f);
         fish._hp.Value = 0;
         HostLoop.Frame(.1f);
         Assert.True(Quaternion.Angle(Quaternion.identity, tail.localRotation) < .01f);
