@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
 using Xunit;
+using JALTANIX.Host;
 
 [Collection("started game")]
 public class FaunaTests
@@ -48,7 +49,7 @@ public class FaunaTests
         finally
         {
             bait.DestroyItem(); rod.DestroyItem(); inventory._ownedBaits[slot - 1] = 0; inventory.ServerSetCurBait(before);
-            game.Player.Vitals.ResetVitals(); StartedGame.Frames(2);
+            game.Player.Vitals.ResetVitals(); Session.Frames(2);
         }
     }
     static Creature[] Living(byte id) => Object.FindObjectsOfType<Creature>().Where(c => c.ID == id && !c.IsDestroying).ToArray();
@@ -72,7 +73,7 @@ public class FaunaTests
         var before = player.Inventory._ownedBaits.Count >= slot ? player.Inventory._ownedBaits[slot - 1] : 0;
         var token = Spawn(229, player.transform.position + Vector3.forward);
         token.SetSyncedHolder(player, true);
-        StartedGame.Frames(10);
+        Session.Frames(10);
         Assert.Equal(before + 1, player.Inventory._ownedBaits[slot - 1]);
         Assert.True(token.IsDestroying);
         player.Inventory._ownedBaits[slot - 1] = before;
@@ -97,7 +98,7 @@ public class FaunaTests
         var shark = (AttackingFish)Spawn(232, player.transform.position + new Vector3(0f, 0f, 400f));
         try
         {
-            StartedGame.Frames(2);
+            Session.Frames(2);
             Assert.Equal(100000, shark.Hp);
             Assert.Same(shark, BossManager.Boss);
             Assert.False(BossUI.Shown);
@@ -109,7 +110,7 @@ public class FaunaTests
             shark.transform.position += new Vector3(0f, 0f, 400f);
             FaunaPack.Write(shark, "_canPickUp", false);
             shark._hp.Value = 0;
-            StartedGame.Frames(20);
+            Session.Frames(20);
             Assert.InRange(Object.FindObjectsOfType<Item>().Count(i => i.ID == 231 && !i.IsDestroying), 1, 2);
             Assert.True(shark.CanPickUp);
             Assert.Null(BossManager.Boss);
@@ -119,7 +120,7 @@ public class FaunaTests
         finally
         {
             foreach (var left in Object.FindObjectsOfType<Item>()) if (left.ID == 231 || left.ID == 232) left.DestroyItem();
-            player.Vitals.ResetVitals(); StartedGame.Frames(2);
+            player.Vitals.ResetVitals(); Session.Frames(2);
         }
     }
 
@@ -248,17 +249,17 @@ public class FaunaTests
         Cast("jaltanix.colossal_shrimp_bait", 2, new Vector3(0f, -2f, 8f), slot =>
         {
             FaunaPack.Read<Transform>(FaunaPack.Instance, "_island").gameObject.AddComponent<TORTENEX.DLC.JALTANIX.Core.JaltanixBossHud>().Configure(default);
-            StartedGame.Frames(30);
+            Session.Frames(30);
             var shrimp = Living(234).Single(); var attempt = Object.FindObjectOfType<JaltanixBossBaitAttempt>();
             Assert.Equal(1, game.Player.Inventory._ownedBaits[slot - 1]);
             Assert.True(attempt.Spawned);
             string Text(string name) => Object.FindObjectsOfType<TMPro.TextMeshProUGUI>().Single(t => t.name == name).text;
             Assert.Equal(("COLOSSAL SHRIMP", "325 000 / 325 000", "PHASE I"), (Text("Creature name"), Text("HP current max"), Text("Phase")));
             shrimp._hp.Value = 150000;
-            StartedGame.Frames(2);
+            Session.Frames(2);
             Assert.Equal((2, "PHASE II"), (shrimp.GetComponent<ColossalShrimpBrain>().Phase, Text("Phase")));
             attempt.transform.position = new Vector3(0f, 1f, 8f);
-            StartedGame.Frames(2);
+            Session.Frames(2);
             Assert.False(attempt.Spawned);
         });
     }
@@ -270,13 +271,13 @@ public class FaunaTests
         var before = LocalizationSettings.SelectedLocale;
         try
         {
-            LocalizationSettings.SelectedLocale = Locale.CreateLocale("ru-RU"); StartedGame.Frames(61);
+            LocalizationSettings.SelectedLocale = Locale.CreateLocale("ru-RU"); Session.Frames(61);
             Assert.Equal("Угорь кораблекрушений", eel.GetName());
             Assert.StartsWith("LVL1: бюджетная", Bait("jaltanix.rust_worm").Description);
-            LocalizationSettings.SelectedLocale = Locale.CreateLocale("en"); StartedGame.Frames(61);
+            LocalizationSettings.SelectedLocale = Locale.CreateLocale("en"); Session.Frames(61);
             Assert.Equal("Wreck Eel", eel.GetName());
         }
-        finally { LocalizationSettings.SelectedLocale = before; StartedGame.Frames(61); Object.Destroy(eel.gameObject); }
+        finally { LocalizationSettings.SelectedLocale = before; Session.Frames(61); Object.Destroy(eel.gameObject); }
     }
 
     [Fact]

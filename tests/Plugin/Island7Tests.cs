@@ -9,6 +9,7 @@ using Xunit;
 using Q = TORTENEX.DLC.JALTANIX.Content.Island7.FrostboundQuest;
 using R = TORTENEX.DLC.JALTANIX.Content.Island7.FrostboundQuestRules;
 using E = TORTENEX.DLC.JALTANIX.Content.Island7.JaltanixEquipmentRules;
+using JALTANIX.Host;
 
 public class Island7RuleTests
 {
@@ -149,7 +150,7 @@ public class Island7Tests
         {
             FrostboundQuests.Bind(island);
             var eira = NPCManager.GetNpc(203);
-            void Talk() { eira.OnInteract(player); StartedGame.Frames(45); }
+            void Talk() { eira.OnInteract(player); Session.Frames(45); }
             Talk();
             Assert.False(FrostboundQuestRules.Accepted(p, FrostboundQuest.FirstHole));
             Assert.Equal(FrostboundDialogue.Render(203, FrostboundQuest.FirstHole, FrostboundLine.Greeting, 0, 0, 0, FaunaNames.Russian), PlayerUI.NpcText);
@@ -170,7 +171,7 @@ public class Island7Tests
             FrostboundQuests.Shutdown(); UnityEngine.Object.Destroy(island.gameObject); pack.Markers.Clear();
             shared.Frostbound = saved; MoneyManager.SetMoney(money);
             player.Inventory._ownedBaits[GameInfo.GetIndexOfBait(pack.Baits[214]) - 1] = baits;
-            StartedGame.Frames(2);
+            Session.Frames(2);
         }
     }
 
@@ -180,7 +181,7 @@ public class Island7Tests
         var player = game.Player; int baits = Bait(player, 214);
         var token = FrostboundPack.Instance.Spawn(214, player.Transform.position + Vector3.up);
         token.PickUp(player, true, true);
-        StartedGame.Frames(2);
+        Session.Frames(2);
         Assert.Equal(baits + 1, Bait(player, 214));
         Assert.True(!token || token.IsDestroying);
         Assert.NotSame(token, player.Holding.HeldItem);
@@ -201,10 +202,10 @@ public class Island7Tests
             shop.Hover();
             Assert.EndsWith("$1,000", shop.HoverText);
             MoneyManager.SetMoney(999);
-            shop.Interact(player); StartedGame.Frames(2);
+            shop.Interact(player); Session.Frames(2);
             Assert.Equal(999, MoneyManager.GetMoney());
             MoneyManager.SetMoney(5000);
-            shop.Interact(player); StartedGame.Frames(2);
+            shop.Interact(player); Session.Frames(2);
             bought = player.Holding.HeldItem;
             Assert.Equal(240, bought.ID);
             Assert.Equal(4000, MoneyManager.GetMoney());
@@ -215,7 +216,7 @@ public class Island7Tests
             if (bought && bought != held) { bought.SetSyncedHolder(null, true); bought.DestroyItem(0, 255); }
             if (held) { player.Inventory.RemoveItem(held); held.SetSyncedHolder(player, true); }
             player.Holding.SetHeldItem(held); MoneyManager.SetMoney(money);
-            UnityEngine.Object.Destroy(shop.gameObject); StartedGame.Frames(2);
+            UnityEngine.Object.Destroy(shop.gameObject); Session.Frames(2);
         }
     }
 
@@ -235,7 +236,7 @@ public class Island7Tests
             movement.UpdateMoveSpeed();
             Assert.Equal(5f, movement.MoveSpeed);
         }
-        finally { UnityEngine.Object.Destroy(pack.Island.gameObject); pack.Island = null; StartedGame.Frames(70); movement.UpdateMoveSpeed(); }
+        finally { UnityEngine.Object.Destroy(pack.Island.gameObject); pack.Island = null; Session.Frames(70); movement.UpdateMoveSpeed(); }
     }
 
     [Fact]
@@ -246,7 +247,7 @@ public class Island7Tests
         try
         {
             Server.Instance.HitPlayer(player, 40, Vector3.zero, player.Transform.position, 3);
-            StartedGame.Frames(2);
+            Session.Frames(2);
             Assert.Equal(90, player.Vitals.Health);
             Assert.Equal(1470, state.CurrentArmor);
             // The HUD shows the armor ring beside Food while it is worn.
@@ -255,7 +256,7 @@ public class Island7Tests
             player.Vitals.TakeDamage(10, Vector3.zero, Vector3.zero, true);
             Assert.Equal(80, player.Vitals.Health);
         }
-        finally { state.HasBodyArmor = false; state.CurrentArmor = 0; player.Vitals.ResetVitals(); StartedGame.Frames(2); }
+        finally { state.HasBodyArmor = false; state.CurrentArmor = 0; player.Vitals.ResetVitals(); Session.Frames(2); }
     }
 
     [Fact]
@@ -282,13 +283,13 @@ public class Island7Tests
         actor.Home = bird.transform.position;
         try
         {
-            StartedGame.Frames(20);
+            Session.Frames(20);
             Assert.Equal(FrostboundPetrelActor.Flight.Notice, actor.State);
-            for (int i = 0; i < 20 && player.Vitals.Health == 100; i++) StartedGame.Frames(30);
+            for (int i = 0; i < 20 && player.Vitals.Health == 100; i++) Session.Frames(30);
             Assert.Equal(76, player.Vitals.Health);
             Assert.Equal(FrostboundPetrelActor.Flight.Rise, actor.State);
         }
-        finally { bird.DestroyItem(0, 255); player.Vitals.ResetVitals(); StartedGame.Frames(2); }
+        finally { bird.DestroyItem(0, 255); player.Vitals.ResetVitals(); Session.Frames(2); }
     }
 
     [Fact]
@@ -317,10 +318,10 @@ public class Island7Tests
         try
         {
             Server.Instance.HitCreature(penguin, player, penguin.MaxHp, penguin.transform.position, Vector3.forward);
-            StartedGame.Frames(3);
+            Session.Frames(3);
             Assert.Equal(1, p.Hunts);
             Assert.Equal(escaped, game.Escaped.Count);
         }
-        finally { shared.Frostbound = saved; penguin.DestroyItem(0, 255); player.Vitals.ResetVitals(); StartedGame.Frames(2); }
+        finally { shared.Frostbound = saved; penguin.DestroyItem(0, 255); player.Vitals.ResetVitals(); Session.Frames(2); }
     }
 }

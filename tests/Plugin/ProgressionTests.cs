@@ -9,6 +9,7 @@ using UnityEngine.SceneManagement;
 using Xunit;
 using Progress = TORTENEX.DLC.JALTANIX.Progression.RustwaterProgression.Progress;
 using World = TORTENEX.DLC.JALTANIX.Progression.RustwaterProgression.World;
+using JALTANIX.Host;
 
 public class ProgressionRuleTests
 {
@@ -139,7 +140,7 @@ public class ProgressionGameTests
             Assert.Equal(0x85, saved.AmmoType);
             Assert.Equal(0x85, SaveManager.ItemToSavedItem(-1, item).AmmoType);
         }
-        finally { item.DestroyItem(); StartedGame.Frames(1); }
+        finally { item.DestroyItem(); Session.Frames(1); }
     }
 
     [Fact]
@@ -190,10 +191,10 @@ public class ProgressionGameTests
             MoneyManager.SetMoney(1000);
             foreach (byte id in new byte[] { 228, 235 })
             {
-                Server.Instance.BuyItem(id, player, null, at, Quaternion.identity, false); StartedGame.Frames(2);
+                Server.Instance.BuyItem(id, player, null, at, Quaternion.identity, false); Session.Frames(2);
                 Assert.False(player.Holding.HeldItem);
             }
-            Server.Instance.BuyItem(30, player, null, at, Quaternion.identity, false); StartedGame.Frames(2);
+            Server.Instance.BuyItem(30, player, null, at, Quaternion.identity, false); Session.Frames(2);
             Assert.Equal(30, player.Holding.HeldItem.ID);
             Assert.Equal(940, MoneyManager.GetMoney());
         }
@@ -201,7 +202,7 @@ public class ProgressionGameTests
         {
             var held = player.Holding.HeldItem; player.Holding.SetHeldItem(before);
             if (held && held != before) held.DestroyItem();
-            MoneyManager.SetMoney(money); StartedGame.Frames(1);
+            MoneyManager.SetMoney(money); Session.Frames(1);
         }
     }
 
@@ -219,7 +220,7 @@ public class ProgressionGameTests
         try
         {
             // A binding is retried at most every five seconds.
-            while (Time.unscaledTime < (float)AccessTools.Field(typeof(RustwaterProgression), "_retryAt").GetValue(null)) StartedGame.Frames(30);
+            while (Time.unscaledTime < (float)AccessTools.Field(typeof(RustwaterProgression), "_retryAt").GetValue(null)) Session.Frames(30);
             RustwaterProgression.Bind(island);
             // The borrowed native casino and grill would leave with this island: they stay where they are.
             Object.DestroyImmediate(island.GetComponentInChildren<RustwaterVanillaFacilities>());
@@ -235,7 +236,7 @@ public class ProgressionGameTests
     }
 
     // Talks are rate-limited to one every 0.65 s.
-    void Talk(byte npc) { var who = NPCManager.GetNpc(npc); game.Player.transform.position = who.transform.position; who.OnInteract(game.Player); StartedGame.Frames(45); }
+    void Talk(byte npc) { var who = NPCManager.GetNpc(npc); game.Player.transform.position = who.transform.position; who.OnInteract(game.Player); Session.Frames(45); }
 
     [Fact]
     public void BramsArrivalQuestIsAcceptedAndOnThreeCatchesPaysItsRewardOnce() => AtRustwaterHub(() =>
@@ -301,7 +302,7 @@ public class ProgressionGameTests
     }
 
     // The island binding makes the dock the current island; the first island is current again once it is gone.
-    static void UnloadDock(Scene scene, Island island) { SceneManager.UnloadSceneAsync(scene); StartedGame.Frames(2); Island.CurIsland = island; }
+    static void UnloadDock(Scene scene, Island island) { SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = island; }
 
     [Fact]
     public void AMotorIsBoughtOnlyAtItsIslandStationAndCostsTheServerPrice()
@@ -316,12 +317,12 @@ public class ProgressionGameTests
             Assert.True(station);
             Assert.Equal(7, boat._motors.Count);
             MoneyManager.SetMoney(3_000_000);
-            Server.Instance.BuyBoatMotor(player, 3, 1); StartedGame.Frames(2);
+            Server.Instance.BuyBoatMotor(player, 3, 1); Session.Frames(2);
             Assert.Equal(0, boat.MotorIndex);
             player.transform.position = station.transform.position + Vector3.up;
-            Server.Instance.BuyBoatMotor(player, 4, 1); StartedGame.Frames(2);
+            Server.Instance.BuyBoatMotor(player, 4, 1); Session.Frames(2);
             Assert.Equal(0, boat.MotorIndex);
-            Server.Instance.BuyBoatMotor(player, 3, 1); StartedGame.Frames(2);
+            Server.Instance.BuyBoatMotor(player, 3, 1); Session.Frames(2);
             Assert.Equal(3, boat.MotorIndex);
             Assert.Equal(900_000, MoneyManager.GetMoney());
             Assert.Equal(boat._motors[2].Force * 1.22f, boat._motors[3].Force, 3);
@@ -340,14 +341,14 @@ public class ProgressionGameTests
         {
             gun.SetSyncedHolder(player, true); player.Holding.SetHeldItem(gun);
             MoneyManager.SetMoney(5_000_000);
-            Server.Instance.BuyBulletUpgrade(gun); StartedGame.Frames(2);
+            Server.Instance.BuyBulletUpgrade(gun); Session.Frames(2);
             Assert.Equal(6, gun.Attachments.AmmoType);
             player.transform.position = scene.GetRootGameObjects()[0].transform.Find("Bullet upgrade").position;
-            Server.Instance.BuyBulletUpgrade(gun); StartedGame.Frames(2);
+            Server.Instance.BuyBulletUpgrade(gun); Session.Frames(2);
             Assert.Equal(7, gun.Attachments.AmmoType);
             // On the dock the hub's equipment discount applies.
             Assert.Equal(5_000_000 - RustwaterEconomy.EquipmentPrice(JaltanixDamageLadders.Get(240).Cost[7]), MoneyManager.GetMoney());
-            Server.Instance.BuyBulletUpgrade(gun); StartedGame.Frames(2);
+            Server.Instance.BuyBulletUpgrade(gun); Session.Frames(2);
             Assert.Equal(7, gun.Attachments.AmmoType);
         }
         finally { player.Holding.SetHeldItem(null); gun.DestroyItem(); MoneyManager.SetMoney(money); player.transform.position = home; UnloadDock(scene, island); }

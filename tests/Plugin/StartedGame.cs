@@ -32,7 +32,6 @@ public sealed class StartedGame : ILogListener, IDisposable
     public void LogEvent(object sender, LogEventArgs e) => Lines.Add(e);
     private void Unity(string text, string trace, LogType type) { if (type == LogType.Exception) Escaped.Add(text); }
     public IEnumerable<LogEventArgs> Failures => Lines.Where(e => (e.Level & (LogLevel.Error | LogLevel.Fatal)) != 0);
-    public static void Frames(int count) => Session.Frames(count);
 
     public void Dispose()
     {

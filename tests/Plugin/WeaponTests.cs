@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
+using JALTANIX.Host;
 
 [Collection("started game")]
 public class WeaponTests
@@ -38,7 +39,7 @@ public class WeaponTests
             Assert.Equal("AK\n$" + 3_500_000.ToString("N0"), display.HoverText);
             display.UnHover();
         }
-        finally { Object.Destroy(stray.gameObject); SceneManager.UnloadSceneAsync(scene); StartedGame.Frames(2); }
+        finally { Object.Destroy(stray.gameObject); SceneManager.UnloadSceneAsync(scene); Session.Frames(2); }
     }
 
     [Fact]
@@ -58,16 +59,16 @@ public class WeaponTests
             byte index = GameInfo.GetIndexOfAttachment(JaltanixVerticalForegrip.Info);
             var kick = ak.Attachments.ScreenRecoilAmount;
             MoneyManager.SetMoney(JaltanixVerticalForegrip.Cost, Currency.StashBucks);
-            Server.Instance.BuyAttachment(ak, index); StartedGame.Frames(30);
+            Server.Instance.BuyAttachment(ak, index); Session.Frames(30);
             Assert.Equal(0, MoneyManager.GetMoney(Currency.StashBucks));
             Assert.True(ak.Attachments.HasAttachment(JaltanixVerticalForegrip.Info));
             Assert.Equal(new Vector2(kick.x * .65f, kick.y * .55f), ak.Attachments.ScreenRecoilAmount);
-            Server.Instance.BuyAttachment(ak, index); StartedGame.Frames(2);
+            Server.Instance.BuyAttachment(ak, index); Session.Frames(2);
             Assert.False(ak.Attachments.HasAttachment(JaltanixVerticalForegrip.Info));
             Assert.Equal(kick, ak.Attachments.ScreenRecoilAmount);
             Assert.Equal(0, MoneyManager.GetMoney(Currency.StashBucks));
         }
-        finally { player.Holding.SetHeldItem(null); ak.DestroyItem(); MoneyManager.SetMoney(bucks, Currency.StashBucks); SceneManager.UnloadSceneAsync(scene); StartedGame.Frames(2); }
+        finally { player.Holding.SetHeldItem(null); ak.DestroyItem(); MoneyManager.SetMoney(bucks, Currency.StashBucks); SceneManager.UnloadSceneAsync(scene); Session.Frames(2); }
     }
 
     [Fact]
@@ -100,7 +101,7 @@ public class WeaponTests
                 var info = WeaponPack.Read<WeaponInfo>(GameInfo.GetSpawnable(id), "_weaponInfo");
                 int before = fish.Hp;
                 ProjectileManager.Instance.AddProjectiles(game.Player, info, true, new Vector3(5000f, 500f, 5000f), new[] { Vector3.forward }, 0, 1, false, false);
-                StartedGame.Frames(10);
+                Session.Frames(10);
                 Assert.Equal(id == 240 ? 6 : 100, before - fish.Hp);
             }
         }
@@ -160,13 +161,13 @@ public class WeaponTests
         var ak = New(242);
         try
         {
-            StartedGame.Frames(1);
+            Session.Frames(1);
             var parts = ak.GetComponent<JaltanixWeapon>().Visual.GetComponentsInChildren<MeshRenderer>(true).Where(r => r.GetComponent<MeshFilter>().sharedMesh?.name.StartsWith("JALTANIX 20261006 authored ") == true).ToArray();
             var authored = parts.Select(r => r.sharedMaterials).ToArray();
             Assert.NotEmpty(parts);
-            ak.ServerSetSkin(138); StartedGame.Frames(1);
+            ak.ServerSetSkin(138); Session.Frames(1);
             Assert.All(parts, r => Assert.Equal("JALTANIX finish jaltanix.finish.242.11", r.sharedMaterials[0].name));
-            ak.ServerSetSkin(0); StartedGame.Frames(1);
+            ak.ServerSetSkin(0); Session.Frames(1);
             Assert.Equal(authored, parts.Select(r => r.sharedMaterials));
             Assert.Equal(0, JaltanixSkinCatalog.Normalize(242, 5));
             Assert.Equal(138, JaltanixSkinCatalog.Normalize(242, 138));
