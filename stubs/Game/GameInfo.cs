@@ -23,6 +23,7 @@ public class GameInfo : MonoBehaviour
     public static LayerMask BoatLayer = 1 << 10;
     public static LayerMask ProjectileHitLayer = 1 << 0 | 1 << 8 | 1 << 10 | 1 << 11 | 1 << 12;
     public static Color CommonColor = new Color(0.8f, 0.8f, 0.8f);
+    public static Color UncommonColor = new Color(0.3f, 0.85f, 0.3f);
     public static Color RareColor = new Color(0.25f, 0.55f, 1f);
     public static Color LegendaryColor = new Color(1f, 0.7f, 0.1f);
     public static AnimationCurve CooknessWorthCurve = new AnimationCurve(new Keyframe(0f, 1f), new Keyframe(0.5f, 1.5f), new Keyframe(1f, 0.5f));

@@ -20,4 +20,12 @@ public class ContentCatalogTests
         Assert.Equal(all.Length, catalog.Count);
         Assert.True(catalog.TryGet("jaltanix.tempest_160", out var ray) && ray.Kind == ContentKind.Encounter);
     }
+
+    [Fact]
+    public void AnIdNeedsALocalNameAfterThePrefix()
+    {
+        var catalog = new ContentCatalog();
+        Assert.Throws<System.ArgumentException>(() => catalog.TryGet("jaltanix.", out _));
+        Assert.False(catalog.TryGet("jaltanix.a", out _));
+    }
 }

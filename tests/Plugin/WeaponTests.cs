@@ -176,6 +176,19 @@ public class WeaponTests
     }
 
     [Fact]
+    public void AnUncommonBoatFinishIsAnnouncedAsUncommonInItsColour()
+    {
+        var boat = BoatManager.Boat; var skin = boat.CurSkin; var driver = boat.Driver;
+        boat.ServerSetDriver(game.Player);
+        try
+        {
+            boat.ServerSetSkin(192); Session.Frames(1);
+            Assert.Equal("<color=#" + ColorUtility.ToHtmlStringRGB(GameInfo.UncommonColor) + ">Boat finish 1 · Uncommon</color>", ChatManager.Messages.Last());
+        }
+        finally { boat.ServerSetSkin(skin); boat.ServerSetDriver(driver); Session.Frames(1); }
+    }
+
+    [Fact]
     public void ASlotMachineOffersOnlyFinishesUnlockedByItsIslandAndPrefersOnesThePlayerLacks()
     {
         var seven = JaltanixSkinRewards.Eligible(JaltanixSkinCatalog.All, 7);

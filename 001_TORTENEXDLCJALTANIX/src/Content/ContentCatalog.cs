@@ -15,10 +15,10 @@ public sealed class ContentCatalog{readonly Dictionary<string,IContentDefinition
  /// </summary>
  public bool TryGet(string id,out IContentDefinition definition){ValidateId(id);return _definitions.TryGetValue(id,out definition);}
  /// <summary>
- /// Length over 4 requires at least one character after the "jaltanix." prefix; only lowercase ASCII
+ /// At least one character is required after the "jaltanix." prefix; only lowercase ASCII
  /// letters, digits, dot, underscore and dash are accepted.
  /// </summary>
- public static void ValidateId(string id){if(string.IsNullOrWhiteSpace(id)||!id.StartsWith("jaltanix.",StringComparison.Ordinal)||id.Length<=4)throw new ArgumentException("Content ID must begin with jaltanix. and contain a local name.","id");foreach(char c in id)if(!(c>='a'&&c<='z'||c>='0'&&c<='9'||c=='.'||c=='_'||c=='-'))throw new ArgumentException("Content ID must use lowercase ASCII letters, digits, dot, underscore or dash.","id");}
+ public static void ValidateId(string id){if(string.IsNullOrWhiteSpace(id)||!id.StartsWith("jaltanix.",StringComparison.Ordinal)||id.Length<=9)throw new ArgumentException("Content ID must begin with jaltanix. and contain a local name.","id");foreach(char c in id)if(!(c>='a'&&c<='z'||c>='0'&&c<='9'||c=='.'||c=='_'||c=='-'))throw new ArgumentException("Content ID must use lowercase ASCII letters, digits, dot, underscore or dash.","id");}
 }
 /// <summary>
 /// The loader type must exist, since GetType is called with throwOnError true.

@@ -13,11 +13,11 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons { internal static class Jaltanix
  /// <summary>
  /// A null skin means the factory skin, and its label carries no rarity.
  /// </summary>
- internal static string Label(JaltanixSkinDefinition skin,bool russian)=>skin==null?(russian?"Заводской":"Factory"):(russian?skin.Russian:skin.English)+" · "+(skin.Rarity==Rarity.Common?(russian?"Обычный":"Common"):skin.Rarity==Rarity.Rare?(russian?"Редкий":"Rare"):(russian?"Легендарный":"Legendary"));
+ internal static string Label(JaltanixSkinDefinition skin,bool russian)=>skin==null?(russian?"Заводской":"Factory"):(russian?skin.Russian:skin.English)+" · "+(skin.Rarity==Rarity.Common?(russian?"Обычный":"Common"):skin.Rarity==Rarity.Uncommon?(russian?"Необычный":"Uncommon"):skin.Rarity==Rarity.Rare?(russian?"Редкий":"Rare"):(russian?"Легендарный":"Legendary"));
  /// <summary>
  /// Only real skins are wrapped in a rarity colour tag; the factory label stays plain.
  /// </summary>
- internal static string Caption(JaltanixSkinDefinition skin){string text=Label(skin,FaunaNames.Russian);if(skin==null)return text;Color colour=skin.Rarity==Rarity.Common?GameInfo.CommonColor:skin.Rarity==Rarity.Rare?GameInfo.RareColor:GameInfo.LegendaryColor;return "<color=#"+ColorUtility.ToHtmlStringRGB(colour)+">"+text+"</color>";}
+ internal static string Caption(JaltanixSkinDefinition skin){string text=Label(skin,FaunaNames.Russian);if(skin==null)return text;Color colour=skin.Rarity==Rarity.Common?GameInfo.CommonColor:skin.Rarity==Rarity.Uncommon?GameInfo.UncommonColor:skin.Rarity==Rarity.Rare?GameInfo.RareColor:GameInfo.LegendaryColor;return "<color=#"+ColorUtility.ToHtmlStringRGB(colour)+">"+text+"</color>";}
  internal static void Install(Harmony h){h.Patch(AccessTools.Method(typeof(SlotMachine),"OnRollFinished"),postfix:new HarmonyMethod(typeof(JaltanixSkinUI),"Result"));h.Patch(AccessTools.Method(typeof(Item),"OnCurSkinChange"),postfix:new HarmonyMethod(typeof(JaltanixSkinUI),"Selected"));h.Patch(AccessTools.Method(typeof(Boat),"OnSkinChange"),postfix:new HarmonyMethod(typeof(JaltanixSkinUI),"BoatSelected"));}
  /// <summary>
  /// Only rolls on a non-zero island are relabelled, and only when the won item and skin match a
