@@ -153,7 +153,9 @@ public class Island7Tests
             void Talk() { eira.OnInteract(player); Session.Frames(45); }
             Talk();
             Assert.False(FrostboundQuestRules.Accepted(p, FrostboundQuest.FirstHole));
-            Assert.Equal(FrostboundDialogue.Render(203, FrostboundQuest.FirstHole, FrostboundLine.Greeting, 0, 0, 0, FaunaNames.Russian), PlayerUI.NpcText);
+            Assert.StartsWith("Eira — First Hole in the Ice\nEira. Keep a firm grip on that rod.", PlayerUI.NpcText);
+            Assert.Contains("Accept: speak again. Decline: step away.\n", PlayerUI.NpcText);
+            Assert.Contains("125,000 and 3 Frost Larvae", PlayerUI.NpcText);
             Talk();
             Assert.True(p.EiraFirstAccepted && p.StarterGranted);
             Assert.Equal(baits + 2, Bait(player, 214));

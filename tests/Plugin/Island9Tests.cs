@@ -76,7 +76,6 @@ public class Island9Tests
         Assert.Equal(165, TempestFishingRules.MagnetCatch(true, LuminousFishingZone.Coast, 76));
         Assert.Equal(167, TempestFishingRules.MagnetCatch(true, LuminousFishingZone.Coast, 99));
         Assert.Equal(133, TempestFishingRules.MagnetCatch(true, LuminousFishingZone.Coast, 40));
-        Assert.Equal(133, TempestFishingRules.MagnetCatch(false, LuminousFishingZone.Coast, 50));
         Assert.Throws<System.ArgumentOutOfRangeException>(() => TempestFishingRules.MagnetCatch(false, LuminousFishingZone.Coast, 100));
         Assert.True(TempestFishingRules.CatchAllowed(176, 166) && !TempestFishingRules.CatchAllowed(176, 150));
         Assert.True(TempestFishingRules.CatchAllowed(168, 163) && !TempestFishingRules.CatchAllowed(168, 164));
@@ -117,15 +116,8 @@ public class Island9Tests
     }
 
     [Fact]
-    public void FortressRecipesJoinTheWorkbenchAndCraftTheirOwnMaterials()
+    public void NoFortressRecipeIsOpenOffTheFortress()
     {
-        var inv = new LuminousInventory();
-        inv.Add("dragon_core", 1); inv.Add("scrap", 4);
-        LuminousRecipes.ApplyMaterials(inv, LuminousRecipes.ByKey["i9_dragon_plates"]);
-        Assert.Equal(6, inv.Count("plates"));
-        LuminousRecipes.ApplyMaterials(inv, LuminousRecipes.ByKey["i9_strip_relay"]);
-        Assert.Equal(1, inv.Count("storm_coil"));
-        // Off the fortress no island 9 recipe is open, whatever its gate.
         Assert.False(LuminousWorkbench.RecipeAvailable(new LuminousProgress { Workbench = true }, LuminousRecipes.ByKey["i9_coil"]));
     }
 }

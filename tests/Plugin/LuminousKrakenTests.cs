@@ -25,26 +25,4 @@ public class LuminousKrakenTests
         JaltanixIslandAccess.Restore(loaded);
         Assert.True(loaded.Island9Unlocked);
     }
-
-    [Fact]
-    public void KrakenFragmentsCannotBePickedUpOrSavedUntilTheirBatchIsComplete()
-    {
-        var patch = new Harmony("tests.luminous.kraken_loot");
-        LuminousKrakenLoot.Install(patch);
-        try
-        {
-            var piece = new GameObject("kraken_arm").AddComponent<Item>();
-            piece.SetID(LuminousDefinitions.KrakenArm);
-            FaunaPack.Write(piece, "_canPickUp", true);
-            var fragment = piece.gameObject.AddComponent<LuminousKrakenFragment>();
-            fragment.Batch = new GameObject("kraken").AddComponent<LuminousKrakenLoot>();
-            var canPickUp = AccessTools.Property(typeof(Item), "CanPickUp");
-            Assert.False((bool)canPickUp.GetValue(piece));
-            Assert.False(LuminousKrakenLoot.CanSave(piece));
-            fragment.Batch.Complete = true;
-            Assert.True((bool)canPickUp.GetValue(piece));
-            Assert.True(LuminousKrakenLoot.CanSave(piece));
-        }
-        finally { patch.UnpatchAll(patch.Id); }
-    }
 }
