@@ -45,8 +45,11 @@ public class PatcherTests
         Assert.Equal(false, online.GetField("TeleportBoats").GetValue(null));
         var manager = Activator.CreateInstance(online);
         online.GetMethod("SpawnIsland", new[] { typeof(byte) }).Invoke(manager, new object[] { (byte)8 });
-        Assert.Equal((byte)8, online.GetField("LastSpawnedIsland").GetValue(manager));
-        Assert.Equal(false, online.GetField("LastSpawnForced").GetValue(manager));
+        // A bare manager has no server to spawn on; the wrapper hands its island on, unforced, to the game's spawn.
+        var wrapper = module.GetType("OnlineIslandManager").Methods.Single(m => m.Name == "SpawnIsland" && m.Parameters.Count == 1).Body.Instructions;
+        var call = wrapper.Single(i => i.OpCode == Mono.Cecil.Cil.OpCodes.Call);
+        Assert.Equal(4, ((MethodReference)call.Operand).Parameters.Count);
+        Assert.Equal(new[] { "ldarg.0", "ldarg.1", "ldc.i4.0", "ldnull" }, wrapper.Take(4).Select(i => i.OpCode.Name));
 
         var projectiles = game.GetType("ProjectileManager");
         var eight = projectiles.GetMethods().Where(m => m.Name.StartsWith("AddProjectile") && m.GetParameters().Length == 8).ToArray();

@@ -27,7 +27,8 @@ public class IslandManager : MonoBehaviour
 {
     private static int _totalIslands = 6;
     private static readonly List<IslandInfo> _islands = new List<IslandInfo>();
-    private static Scene _loadedScene;
+    private static int _builtIslands;
+    private static byte _loadedIsland;
     public static int TotalIslands { get => _totalIslands; set => _totalIslands = value; }
     public static bool IsInitialized { get; private set; }
     public static bool IsLoading { get; private set; }
@@ -36,15 +37,26 @@ public class IslandManager : MonoBehaviour
     public static bool IsMiniIsland(byte island) { var info = GetIslandInfo(island); return info != null && info.IsMiniIsland; }
     public static IslandInfo GetIslandInfo(int index) => index >= 0 && index < _islands.Count ? _islands[index] : null;
     public static void AddIsland(IslandInfo info) => _islands.Add(info);
-    private void Awake() => Instance = this;
+    // The game's build holds the scenes of the islands it has at its start; an island added later has none there.
+    private void Awake() { Instance = this; _builtIslands = _islands.Count; }
     public void LoadIsland(byte island) { var info = GetIslandInfo(island); if (info != null && !IsLoading) StartCoroutine(Load(island, info)); }
     private IEnumerator Load(byte island, IslandInfo info)
     {
         IsLoading = true; IsInitialized = false;
-        if (_loadedScene.IsValid() && _loadedScene.isLoaded) yield return SceneManager.UnloadSceneAsync(_loadedScene);
-        yield return SceneManager.LoadSceneAsync(info.SceneName, LoadSceneMode.Additive);
-        _loadedScene = SceneManager.GetSceneByName(info.SceneName);
-        IsLoading = false; IsInitialized = true;
+        // The island left goes first, whoever loaded its scene.
+        var left = SceneManager.GetSceneByName(GetIslandInfo(_loadedIsland).SceneName);
+        if (left.IsValid() && left.isLoaded)
+        {
+            yield return SceneManager.UnloadSceneAsync(left);
+            if (ItemManager.Instance) ItemManager.Instance.OnIslandUnloaded(_loadedIsland);
+        }
+        _loadedIsland = island;
+        if (island < _builtIslands)
+        {
+            yield return SceneManager.LoadSceneAsync(info.SceneName, LoadSceneMode.Additive);
+            IsInitialized = true;
+        }
+        IsLoading = false;
     }
 }
 
@@ -52,8 +64,6 @@ public class OnlineIslandManager : NetworkBehaviour
 {
     public static bool TeleportPlayers;
     public static bool TeleportBoats;
-    public byte LastSpawnedIsland;
-    public bool LastSpawnForced;
     private readonly SyncVar<byte> _maxIslandUnlocked = new SyncVar<byte>(1);
     private readonly SyncVar<byte> _curIsland = new SyncVar<byte>(0);
     public static OnlineIslandManager Instance { get; private set; }
@@ -71,7 +81,6 @@ public class OnlineIslandManager : NetworkBehaviour
     }
     public void SpawnIsland(byte islandIndex, bool force, Player requester, Vector2? position)
     {
-        LastSpawnedIsland = islandIndex; LastSpawnForced = force;
         if (!gameObject || !IsServerInitialized || IslandManager.GetIslandInfo(islandIndex) == null || !force && islandIndex >= _maxIslandUnlocked.Value) return;
         _curIsland.Value = islandIndex;
         var save = SaveManager.CurServerSave;

@@ -6,25 +6,36 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
 using BepInEx;
+using Mono.Cecil;
 using UnityEngine;
 
 namespace JALTANIX.Host
 {
     public static class Chainloader
     {
-        /// <summary>Loads every plug-in in <paramref name="plugins"/>; Awake runs inside AddComponent, as in Unity.</summary>
+        /// <summary>
+        /// Loads every plug-in in <paramref name="plugins"/> as BepInEx orders them: the [BepInPlugin] types are read
+        /// from the files without loading them and started by GUID, each assembly loaded just before its first plug-in.
+        /// Awake runs inside AddComponent, as in Unity.
+        /// </summary>
         public static List<BaseUnityPlugin> Load(string plugins)
         {
-            var started = new List<BaseUnityPlugin>();
+            var found = new List<(string Guid, string Type, string File)>();
             foreach (var file in Directory.GetFiles(plugins, "*.dll"))
+                using (var module = ModuleDefinition.ReadModule(file))
+                    foreach (var type in module.Types)
+                    {
+                        var plugin = type.CustomAttributes.FirstOrDefault(a => a.AttributeType.FullName == typeof(BepInPlugin).FullName);
+                        if (plugin != null) found.Add(((string)plugin.ConstructorArguments[0].Value, type.FullName, file));
+                    }
+            var started = new List<BaseUnityPlugin>();
+            var loaded = new Dictionary<string, Assembly>();
+            foreach (var (guid, type, file) in found.OrderBy(p => p.Guid, StringComparer.InvariantCultureIgnoreCase))
             {
-                var assembly = Resolve(file);
-                foreach (var type in assembly.GetTypes().Where(t => typeof(BaseUnityPlugin).IsAssignableFrom(t) && t.GetCustomAttribute<BepInPlugin>() != null))
-                {
-                    var owner = new GameObject(type.GetCustomAttribute<BepInPlugin>().GUID);
-                    UnityEngine.Object.DontDestroyOnLoad(owner);
-                    started.Add((BaseUnityPlugin)owner.AddComponent(type));
-                }
+                if (!loaded.TryGetValue(file, out var assembly)) loaded[file] = assembly = Resolve(file);
+                var owner = new GameObject(guid);
+                UnityEngine.Object.DontDestroyOnLoad(owner);
+                started.Add((BaseUnityPlugin)owner.AddComponent(assembly.GetType(type)));
             }
             return started;
         }

@@ -48,6 +48,8 @@ namespace UnityEngine.SceneManagement
         static readonly Data dontDestroy = new Data { handle = DontDestroyOnLoadHandle, buildIndex = -1, name = "DontDestroyOnLoad", path = "", loaded = true };
         static readonly Dictionary<string, Action> builders = new Dictionary<string, Action>(StringComparer.OrdinalIgnoreCase);
         static int creating;
+        // The scene being unloaded keeps its name and path for the sceneUnloaded handlers, as Unity hands it to them.
+        static Data unloading;
 
         public static event UnityAction<Scene, LoadSceneMode> sceneLoaded;
         public static event UnityAction<Scene> sceneUnloaded;
@@ -55,7 +57,7 @@ namespace UnityEngine.SceneManagement
 
         static SceneManager() { active = Add("Main", 0).handle; }
         static Data Add(string name, int buildIndex) { var d = new Data { handle = nextHandle++, buildIndex = buildIndex, name = name, path = "Assets/Scenes/" + name + ".unity", loaded = true }; scenes.Add(d); return d; }
-        internal static Data Get(int h) => h == DontDestroyOnLoadHandle ? dontDestroy : scenes.FirstOrDefault(s => s.handle == h);
+        internal static Data Get(int h) => h == DontDestroyOnLoadHandle ? dontDestroy : h == unloading?.handle ? unloading : scenes.FirstOrDefault(s => s.handle == h);
         internal static int ActiveHandle => creating != 0 ? creating : active;
 
         public static void RegisterScene(string sceneName, Action build) => builders[sceneName] = build;
@@ -115,7 +117,9 @@ namespace UnityEngine.SceneManagement
             d.loaded = false;
             scenes.Remove(d);
             if (active == d.handle) active = scenes.FirstOrDefault()?.handle ?? 0;
-            sceneUnloaded?.Invoke(scene);
+            unloading = d;
+            try { sceneUnloaded?.Invoke(scene); }
+            finally { unloading = null; }
         }
 
         public static AsyncOperation UnloadSceneAsync(Scene scene)

@@ -6,6 +6,7 @@ using TORTENEX.DLC.JALTANIX.Content.Fauna;
 using UnityEngine;
 using UnityEngine.Localization;
 using UnityEngine.Localization.Settings;
+using UnityEngine.SceneManagement;
 using Xunit;
 using JALTANIX.Host;
 
@@ -16,23 +17,31 @@ public class FaunaTests
     public FaunaTests(StartedGame game) { this.game = game; }
 
     static Item Spawn(byte id, Vector3 at) => (Item)AccessTools.Method(typeof(FaunaPack), "Spawn").Invoke(FaunaPack.Instance, new object[] { id, at });
-    // Island 6's level is not in the stand-in: the pack is bound to a bare island whose Deep fish zone lies at `zone`;
-    // its once-a-second rebinding (which would also bind Rustwater's NPCs) is held off while it lasts.
+    // Island 6's level is not in the stand-in: the island loader loads a bare island 6 whose Deep fish zone lies at `zone`,
+    // with its own arena floor and a level plaza where the pack binds Rustwater's NPCs and shop; the player stays put.
     static void OnRustwater(Vector3 zone, System.Action test)
     {
-        var pack = FaunaPack.Instance; var island = new GameObject("Rustwater island").transform;
-        island.position = new Vector3(100f, 0f, 100f); // off the stand-in's ground, with its own arena floor, clear of the shop NPCs
-        var floor = new GameObject("arena floor").AddComponent<BoxCollider>(); floor.size = new Vector3(30f, 2f, 30f);
-        floor.transform.SetParent(island, false); floor.transform.localPosition = new Vector3(0f, -1f, 12f);
-        var marker = new GameObject("JALTANIX_FishZone_Deep").transform; marker.position = zone;
-        var markers = FaunaPack.Read<System.Collections.Generic.Dictionary<string, Transform>>(pack, "_markers");
-        FaunaPack.Write(pack, "_island", island); FaunaPack.Write(pack, "_nextScan", float.MaxValue); markers[marker.name] = marker;
+        var pack = FaunaPack.Instance; var home = OnlineIslandManager.ActiveIsland;
+        SceneManager.RegisterScene("JALTANIX_Island_06", () =>
+        {
+            var island = new GameObject("IslandHolder").transform;
+            island.position = new Vector3(100f, 0f, 100f); // off the stand-in's ground
+            var floor = new GameObject("arena floor").AddComponent<BoxCollider>(); floor.size = new Vector3(30f, 2f, 30f);
+            floor.transform.SetParent(island, false); floor.transform.localPosition = new Vector3(0f, -1f, 12f);
+            var markers = new GameObject("FutureContentMarkers").transform; markers.SetParent(island, false);
+            var marker = new GameObject("JALTANIX_FishZone_Deep").transform; marker.SetParent(markers, false); marker.position = zone;
+            var plaza = new GameObject("plaza").AddComponent<BoxCollider>(); plaza.size = new Vector3(40f, 2f, 40f);
+            plaza.gameObject.layer = LayerMask.NameToLayer("Level"); plaza.transform.SetParent(island, false); plaza.transform.localPosition = new Vector3(-40f, -1f, -36f);
+            foreach (var name in new[] { "JALTANIX_NPC_Marlowe_Spawn", "JALTANIX_Shop_Spawn", "ServicePlaza_KeepClear" })
+            { var spot = new GameObject(name).transform; spot.SetParent(island, false); spot.localPosition = new Vector3(-40f, 0f, -40f + 4f * spot.GetSiblingIndex()); }
+        });
+        IslandTravelTests.Travel(IslandTravelTests.Index("JALTANIX_Island_06")); Session.Frames(61); // the pack looks for the island once a second
         try { test(); }
         finally
         {
             foreach (var boss in Object.FindObjectsOfType<Creature>()) if (boss.ID == 232 || boss.ID == 234) boss.DestroyItem();
-            FaunaPack.Write(pack, "_island", null); FaunaPack.Write(pack, "_nextScan", 0f); FaunaPack.Write(pack, "_birdAt", 0f); markers.Clear();
-            Object.Destroy(island.gameObject); Object.Destroy(marker.gameObject);
+            FaunaPack.Write(pack, "_birdAt", 0f);
+            IslandTravelTests.Travel(home);
         }
     }
     // Casts bait `id` from a rod in the player's hand to `at` on Rustwater (its fish zone there), `charges` of it equipped.
@@ -248,7 +257,6 @@ public class FaunaTests
     {
         Cast("jaltanix.colossal_shrimp_bait", 2, new Vector3(0f, -2f, 8f), slot =>
         {
-            FaunaPack.Read<Transform>(FaunaPack.Instance, "_island").gameObject.AddComponent<TORTENEX.DLC.JALTANIX.Core.JaltanixBossHud>().Configure(default);
             Session.Frames(30);
             var shrimp = Living(234).Single(); var attempt = Object.FindObjectOfType<JaltanixBossBaitAttempt>();
             Assert.Equal(1, game.Player.Inventory._ownedBaits[slot - 1]);

@@ -16,7 +16,7 @@ public class StartTests
     [Fact]
     public void ThePluginStartsEveryPackAndRegistersItsContentBeforeTheHostConnects()
     {
-        Assert.Equal(1, game.Plugins);
+        Assert.Equal(2, game.Plugins); // the plug-in and the island loader beside it
         Assert.Contains(game.Lines, e => e.Data.ToString().Contains("Core 1.0.2 loaded"));
         Assert.Empty(game.Failures);
         Assert.Empty(game.Escaped);
