@@ -22,6 +22,7 @@ public static partial class StandInScene
     {
         var probe = GameObject.CreatePrimitive(PrimitiveType.Cube);
         _cube = probe.GetComponent<MeshFilter>().sharedMesh; _material = probe.GetComponent<MeshRenderer>().sharedMaterial;
+        _material.mainTexture = new Texture2D(4, 4) { name = "Blank" };
         UnityEngine.Object.DestroyImmediate(probe);
 
         NetworkManager = new GameObject("NetworkManager").AddComponent<NetworkManager>();
@@ -242,6 +243,10 @@ public static partial class StandInScene
             Model(a._laserSight.transform, "Model");
             a._laserSight.gameObject.SetActive(false);
         }
+        a._extendedMag = Node(a.transform, "ExtendedMag").AddComponent<Attachment>();
+        a._extendedMag._info = a._extendedMagInfo;
+        Model(a._extendedMag.transform, "Model");
+        a._extendedMag.gameObject.SetActive(false);
         return weapon;
     }
 

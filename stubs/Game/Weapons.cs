@@ -185,6 +185,7 @@ public class Attachments : NetworkBehaviour
     public LaserSight _laserSight;
     public BulletUpgrade[] _bulletUpgrades = { new BulletUpgrade() };
     public AttachmentInfo _extendedMagInfo;
+    public Attachment _extendedMag;
     public Dictionary<AttachmentInfo, int> _attachmentCosts = new Dictionary<AttachmentInfo, int>();
     public int _extendedMagCost = 1000;
     public int _defaultAmmoPerMag = 10;
@@ -245,7 +246,7 @@ public class Attachments : NetworkBehaviour
     public void LoadFromSave(SavedItem savedItem) { if (savedItem != null && savedItem.AmmoType < _bulletUpgrades.Length) _syncedAmmoType.Value = savedItem.AmmoType; }
     public void OnBarrelChange(byte prev, byte next, bool asServer) { for (int i = 0; i < _barrelAttachments.Count; i++) if (_barrelAttachments[i]) _barrelAttachments[i].gameObject.SetActive(i == next); }
     public void OnSightChange(byte prev, byte next, bool asServer) => ToggleSightModels();
-    public void OnMagChange(bool prev, bool next, bool asServer) { }
+    public void OnMagChange(bool prev, bool next, bool asServer) { if (_extendedMag) _extendedMag.gameObject.SetActive(next); }
     public void ToggleSightModels() { for (int i = 0; i < _sights.Count; i++) if (_sights[i]) _sights[i].gameObject.SetActive(i == Sight); }
 }
 

@@ -76,8 +76,8 @@ namespace UnityEngine
                 "Texture2D" => new Texture2D(4, 4) { name = leaf },
                 "Texture" => new Texture2D(4, 4) { name = leaf },
                 "Sprite" => Sprite.Create(new Texture2D(4, 4) { name = leaf }, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f)),
-                "Mesh" => new Mesh { name = leaf },
-                "Material" => new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = leaf },
+                "Mesh" => Mesh.Box(leaf),
+                "Material" => Blank(leaf),
                 "Shader" => NewShader(e.path),
                 "AudioClip" => AudioClip.Blank(leaf, 1f),
                 "TextAsset" => new TextAsset("") { name = leaf },
@@ -88,6 +88,8 @@ namespace UnityEngine
             e.built = o;
             return o;
         }
+        // A placeholder material carries the blank texture, as the code measures a material by its textures.
+        static Material Blank(string name) => new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = name, mainTexture = new Texture2D(4, 4) { name = name } };
         static Shader NewShader(string leaf) { var s = new Shader { name = leaf }; Shader.Register(s); return s; }
         static Object Create(string type, string leaf)
         {
@@ -123,9 +125,9 @@ namespace UnityEngine
                         var ct = Resolve(cn);
                         if (ct == null || !typeof(Component).IsAssignableFrom(ct)) { Debug.LogWarning("AssetBundle placeholder: unknown component '" + cn + "' on " + e.path + ":" + node); continue; }
                         var c = t.gameObject.GetComponent(ct) ?? t.gameObject.AddComponent(ct);
-                        if (c is MeshFilter mf && !mf.sharedMesh) mf.sharedMesh = new Mesh { name = t.name };
-                        if (c is SkinnedMeshRenderer smr && !smr.sharedMesh) smr.sharedMesh = new Mesh { name = t.name };
-                        if (c is Renderer r && r.sharedMaterials.Length == 0) r.sharedMaterial = new Material(Shader.Find("Universal Render Pipeline/Lit")) { name = t.name };
+                        if (c is MeshFilter mf && !mf.sharedMesh) mf.sharedMesh = Mesh.Box(t.name);
+                        if (c is SkinnedMeshRenderer smr && !smr.sharedMesh) smr.sharedMesh = Mesh.Box(t.name);
+                        if (c is Renderer r && r.sharedMaterials.Length == 0) r.sharedMaterial = Blank(t.name);
                     }
                 }
                 return root;

@@ -142,6 +142,14 @@ namespace UnityEngine
         }
         internal override Object CloneAsset() { var c = new Mesh(); c.CopyFrom(this); return c; }
 
+        // A blank placeholder's mesh: a plain unit box standing on its origin, so a part that the code pivots turns at its base.
+        internal static Mesh Box(string name)
+        {
+            var m = Primitive(PrimitiveType.Cube); m.name = name;
+            m.verts = m.verts.Select(v => v + Vector3.up * 0.5f).ToArray(); m.RecalculateBounds();
+            return m;
+        }
+
         internal static Mesh Primitive(PrimitiveType type)
         {
             var m = new Mesh { name = type.ToString() };
