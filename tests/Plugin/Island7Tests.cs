@@ -5,6 +5,7 @@ using TORTENEX.DLC.JALTANIX.Content.Fauna;
 using TORTENEX.DLC.JALTANIX.Content.Island7;
 using TORTENEX.DLC.JALTANIX.Progression;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using Q = TORTENEX.DLC.JALTANIX.Content.Island7.FrostboundQuest;
 using R = TORTENEX.DLC.JALTANIX.Content.Island7.FrostboundQuestRules;
@@ -130,6 +131,29 @@ public class Island7Tests
 {
     private readonly StartedGame game;
     public Island7Tests(StartedGame game) { this.game = game; }
+
+    // Island 7's level is not in the stand-in: a scene holding its ground and the markers and cabins the code names.
+    internal static Scene LoadIsland7()
+    {
+        SceneManager.RegisterScene("JALTANIX_Island_07", () =>
+        {
+            var island = new GameObject("IslandHolder").transform;
+            island.position = new Vector3(6000f, 0f, 6000f);
+            Transform Add(string name, Vector3 at) { var t = new GameObject(name).transform; t.SetParent(island, false); t.localPosition = at; return t; }
+            var ground = Add("Ground", new Vector3(0f, -1f, 0f));
+            ground.gameObject.layer = LayerMask.NameToLayer("Level"); ground.gameObject.AddComponent<BoxCollider>().size = new Vector3(400f, 2f, 400f);
+            var cabin = Add("Cabin_FisherSupply", new Vector3(10f, 0f, 10f)); Add("Floor", Vector3.zero).SetParent(cabin, false);
+            var bench = Add("Workbench", Vector3.up); bench.SetParent(cabin, false);
+            bench.gameObject.AddComponent<BoxCollider>().size = new Vector3(2f, 1f, 1f);
+            Add("Cabin_BaitTackle", new Vector3(-10f, 0f, 10f));
+            foreach (var (name, x, z) in new[] { ("Eira", 0, 0), ("Holt", 2, 0), ("Lynn", 4, 0), ("WeaponShop", 0, 20), ("BackpackShop", 8, 12), ("ArmorShop", 12, 12), ("AmmoShop", 16, 12), ("Supplies", -20, 20), ("WardenArena", 100, 30), ("WyvernAltar", 60, -60), ("ColdCave", -60, -60), ("FishCave", -60, 60), ("FishLake", 60, 60), ("FishOffshore", 150, 0) })
+                Add("F7_" + name, new Vector3(x, 0f, z));
+            for (int i = 0; i < 22; i++) { if (i < 18) Add("F7_ArmorySlot" + i.ToString("00"), new Vector3(-30f + i * 1.5f, 1f, 30f)); Add("F7_BaitSlot" + i.ToString("00"), new Vector3(-30f + i * 1.5f, 1f, -30f)); }
+            for (int i = 0; i < 9; i++) Add("F7_UpgradeSlot" + i.ToString("00"), new Vector3(-30f + i * 1.5f, 1f, 40f));
+        });
+        SceneManager.LoadScene("JALTANIX_Island_07", LoadSceneMode.Additive);
+        return SceneManager.GetSceneByName("JALTANIX_Island_07");
+    }
 
     static int Bait(Player p, byte id) { int i = GameInfo.GetIndexOfBait(FrostboundPack.Instance.Baits[id]); return p.Inventory._ownedBaits.Count < i ? 0 : p.Inventory._ownedBaits[i - 1]; }
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using HarmonyLib;
 using Newtonsoft.Json;
 using TORTENEX.DLC.JALTANIX.Content.Island7;
@@ -206,22 +207,31 @@ public class ProgressionGameTests
         }
     }
 
-    // Island 6's level is not in the stand-in: the Rustwater NPCs are bound to a bare island holding their three markers.
+    // Island 6's level is not in the stand-in: a scene holding its ground and the three markers the Rustwater NPCs
+    // stand at, bound by the fauna pack's own scan. The first island is current again once it is gone.
     void AtRustwaterHub(System.Action test)
     {
         var player = game.Player; var home = player.transform.position; int money = MoneyManager.GetMoney();
-        var baits = new List<int>(player.Inventory._ownedBaits);
-        var island = new GameObject("Rustwater island").transform;
-        island.position = new Vector3(-3000f, 0f, -3000f);
-        foreach (var (name, x) in new[] { ("JALTANIX_NPC_Marlowe_Spawn", -8f), ("JALTANIX_Shop_Spawn", 0f), ("ServicePlaza_KeepClear", 8f) })
-        { var marker = new GameObject(name).transform; marker.SetParent(island, false); marker.localPosition = new Vector3(x, 1f, 0f); }
+        var baits = new List<int>(player.Inventory._ownedBaits); var current = Island.CurIsland;
+        SceneManager.RegisterScene("JALTANIX_Island_06", () =>
+        {
+            var holder = new GameObject("IslandHolder").transform;
+            holder.position = new Vector3(-3000f, 0f, -3000f);
+            var ground = new GameObject("Ground"); ground.layer = LayerMask.NameToLayer("Level");
+            ground.transform.SetParent(holder, false); ground.transform.localPosition = Vector3.down;
+            ground.AddComponent<BoxCollider>().size = new Vector3(60f, 2f, 60f);
+            var markers = new GameObject("FutureContentMarkers").transform; markers.SetParent(holder, false);
+            foreach (var (name, x) in new[] { ("JALTANIX_NPC_Marlowe_Spawn", -8f), ("JALTANIX_Shop_Spawn", 0f), ("ServicePlaza_KeepClear", 8f) })
+            { var marker = new GameObject(name).transform; marker.SetParent(markers, false); marker.localPosition = new Vector3(x, 1f, 0f); }
+        });
+        SceneManager.LoadScene("JALTANIX_Island_06", LoadSceneMode.Additive);
+        var scene = SceneManager.GetSceneByName("JALTANIX_Island_06"); var island = scene.GetRootGameObjects()[0].transform;
         var p = RustwaterProgression.Get(player);
         var saved = JsonConvert.DeserializeObject<Progress>(JsonConvert.SerializeObject(p));
         try
         {
-            // A binding is retried at most every five seconds.
-            while (Time.unscaledTime < (float)AccessTools.Field(typeof(RustwaterProgression), "_retryAt").GetValue(null)) Session.Frames(30);
-            RustwaterProgression.Bind(island);
+            // The pack looks for the island every second and retries a binding at most every five seconds.
+            for (int i = 0; i < 600 && !island.GetComponentInChildren<RustwaterVanillaFacilities>(); i++) Session.Frames(1);
             // The borrowed native casino and grill would leave with this island: they stay where they are.
             Object.DestroyImmediate(island.GetComponentInChildren<RustwaterVanillaFacilities>());
             test();
@@ -231,8 +241,37 @@ public class ProgressionGameTests
             foreach (var f in typeof(Progress).GetFields()) if (f.FieldType == typeof(int) || f.FieldType == typeof(bool)) f.SetValue(p, f.GetValue(saved));
             player.Inventory._ownedBaits.Clear(); player.Inventory._ownedBaits.AddRange(baits);
             MoneyManager.SetMoney(money); player.transform.position = home;
-            Object.DestroyImmediate(island.gameObject);
+            SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current;
         }
+    }
+
+    [Fact]
+    public void TheIsland7ArmoryAndTheRustwaterHubBindFromTheirShippedPlaceholdersAndTheHubSellsABackpack()
+    {
+        var current = Island.CurIsland; var scene = Island7Tests.LoadIsland7(); var island7 = scene.GetRootGameObjects()[0].transform;
+        try
+        {
+            // The pack looks for the island every second.
+            for (int i = 0; i < 300 && !island7.Find("Frostbound native shops"); i++) Session.Frames(1);
+            var armory = island7.Find("Frostbound native shops");
+            Assert.True(armory && armory.gameObject.activeSelf);
+            Assert.Equal(new[] { "Backpack", "BodyArmor", "AmmoSupply" }.Select(m => "JALTANIX Equipment " + m), armory.GetComponentsInChildren<JaltanixEquipmentPurchasable>().Select(c => c.name));
+        }
+        finally { SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current; }
+        AtRustwaterHub(() =>
+        {
+            var player = game.Player; var state = JaltanixPlayerEquipment.Get(player);
+            var counter = GameObject.Find("JALTANIX Equipment Backpack").GetComponent<JaltanixEquipmentPurchasable>();
+            try
+            {
+                player.transform.position = counter.transform.position;
+                MoneyManager.SetMoney(400_000);
+                counter.Interact(player); Session.Frames(2);
+                Assert.True(state.BackpackOwned);
+                Assert.Equal(50_000, MoneyManager.GetMoney());
+            }
+            finally { state.BackpackOwned = false; state.BackpackLevel = 0; }
+        });
     }
 
     // Talks are rate-limited to one every 0.65 s.

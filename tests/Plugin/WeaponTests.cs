@@ -29,17 +29,18 @@ public class WeaponTests
     public void TheAKDisplayBindsOnlyOnIsland7AndOffersTheAKAtItsPrice()
     {
         var stray = new GameObject("AK display").AddComponent<ItemPurchasable>();
-        ItemPurchasable display = null;
-        var scene = Island7(() => display = new GameObject("AK display").AddComponent<ItemPurchasable>());
+        var current = Island.CurIsland; var scene = Island7Tests.LoadIsland7(); var island = scene.GetRootGameObjects()[0].transform;
         try
         {
             Assert.Throws<InvalidOperationException>(() => JaltanixAKShop.BindIsland7Display(stray));
-            JaltanixAKShop.BindIsland7Display(display);
+            // The pack looks for the island every second and binds its armory, the AK's display among them.
+            for (int i = 0; i < 300 && !island.Find("Frostbound native shops"); i++) Session.Frames(1);
+            var display = island.Find("Frostbound native shops/Native display 242").GetComponent<ItemPurchasable>();
             display.Hover();
             Assert.Equal("AK\n$" + 3_500_000.ToString("N0"), display.HoverText);
             display.UnHover();
         }
-        finally { Object.Destroy(stray.gameObject); SceneManager.UnloadSceneAsync(scene); Session.Frames(2); }
+        finally { Object.Destroy(stray.gameObject); SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current; }
     }
 
     [Fact]
