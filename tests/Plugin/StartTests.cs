@@ -17,9 +17,9 @@ public class StartTests
     public void ThePluginStartsEveryPackAndRegistersItsContentBeforeTheHostConnects()
     {
         Assert.Equal(2, game.Plugins); // the plug-in and the island loader beside it
-        Assert.Contains(game.Lines, e => e.Data.ToString().Contains("Core 1.0.2 loaded"));
-        Assert.Empty(game.Failures);
-        Assert.Empty(game.Escaped);
+        Assert.Contains(game.StartLines, e => e.Data.ToString().Contains("Core 1.0.2 loaded"));
+        Assert.Empty(game.StartFailures);
+        Assert.Empty(game.StartEscaped);
         Assert.True(FrostboundPack.Instance.Ready && LuminousPack.Instance.Ready && TempestPack.Instance.Ready);
 
         var ids = Enumerable.Range(240, 7).Concat(Enumerable.Range(220, 17)).Concat(Enumerable.Range(204, 16)).Concat(Enumerable.Range(120, 57));

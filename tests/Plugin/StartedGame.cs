@@ -18,6 +18,9 @@ public sealed class StartedGame : ILogListener, IDisposable
     public readonly List<LogEventArgs> Lines = new List<LogEventArgs>();
     public readonly List<string> Escaped = new List<string>();
     public readonly int Plugins;
+    // What the start itself logged and let escape, before any test ran.
+    public readonly LogEventArgs[] StartLines;
+    public readonly string[] StartEscaped;
     public Player Player { get; }
 
     public StartedGame()
@@ -27,11 +30,12 @@ public sealed class StartedGame : ILogListener, IDisposable
         Plugins = Chainloader.Load(Path.Combine(AppContext.BaseDirectory, "BepInEx", "plugins")).Count;
         Session.Boot(120);
         Player = Session.Host(60);
+        StartLines = Lines.ToArray(); StartEscaped = Escaped.ToArray();
     }
 
     public void LogEvent(object sender, LogEventArgs e) => Lines.Add(e);
     private void Unity(string text, string trace, LogType type) { if (type == LogType.Exception) Escaped.Add(text); }
-    public IEnumerable<LogEventArgs> Failures => Lines.Where(e => (e.Level & (LogLevel.Error | LogLevel.Fatal)) != 0);
+    public IEnumerable<LogEventArgs> StartFailures => StartLines.Where(e => (e.Level & (LogLevel.Error | LogLevel.Fatal)) != 0);
 
     public void Dispose()
     {
