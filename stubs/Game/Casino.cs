@@ -115,8 +115,9 @@ public class GrillBox : MonoBehaviour
 {
     private bool _isUnlocked;
     private float _cookSpeed = 0.05f;
-    private ParticleSystem _fire;
-    public void OnUnlockedGrill() { _isUnlocked = true; if (_fire) _fire.Play(); }
+    private ParticleSystem _grillParticles;
+    private ParticleSystem _smokeParticles;
+    public void OnUnlockedGrill() { _isUnlocked = true; if (_grillParticles) _grillParticles.Play(); if (_smokeParticles) _smokeParticles.Play(); }
     private void OnTriggerStay(Collider other)
     {
         if (!_isUnlocked || !Server.Instance || !Server.Instance.IsServerInitialized) return;

@@ -33,10 +33,11 @@ public class Purchasable : Interactable
     public string HoverText { get; protected set; } = "";
     public virtual int Cost => _isFree ? 0 : _customCost;
     public virtual Currency Currency => Currency.Money;
+    protected virtual char CostPrefix => '$';
     public override void Hover()
     {
         base.Hover();
-        HoverText = Cost > 0 ? _hoverString + "\n$" + Cost.ToString("N0") : _hoverString;
+        HoverText = Cost > 0 ? _hoverString + "\n" + CostPrefix + Cost.ToString("N0") : _hoverString;
         PlayerUI.SetLookAtText(HoverText, TextTarget);
     }
     public override void UnHover() { base.UnHover(); PlayerUI.HideLookAtText(HoverText); HoverText = ""; }
@@ -54,8 +55,10 @@ public class Purchasable : Interactable
 public class ItemPurchasable : Purchasable
 {
     protected Item _itemToPurchase;
+    private char _costPrefix = '$';
     public override bool InteractableWhenHoldingItem => true;
     public override Currency Currency => _itemToPurchase ? _itemToPurchase.Currency : Currency.Money;
+    protected override char CostPrefix => _costPrefix;
     public override void Hover()
     {
         if (_itemToPurchase)

@@ -54,6 +54,7 @@ public static partial class StandInScene
         Manager<BoatManager>("BoatManager");
         new GameObject("PlayerManager").AddComponent<PlayerManager>();
         var ui = new GameObject("PlayerUI");
+        ui.AddComponent<Canvas>();
         ui.AddComponent<CanvasGroup>();
         var playerUI = ui.AddComponent<PlayerUI>();
         playerUI._mainCanvas = ui.GetComponent<CanvasGroup>();
@@ -159,7 +160,7 @@ public static partial class StandInScene
         Add(NewItem<FishingRod>("Items/Purchasable/Fishing Rod", 10, 500, 250, 1f));
         Add(NewItem<FishingRod>("Items/Purchasable/Pro Fishing Rod", 11, 7500, 3500, 1.2f));
         Add(NewItem<Item>("Items/Purchasable/Beer", 30, 60, 20, 0.5f));
-        Add(NewItem<Radio>("Items/Purchasable/Radio", 67, 1500, 700, 1.5f));
+        Add(BuildRadio());
         Add(NewItem<Explosive>("Items/Purchasable/Grenade", 57, 2500, 1000, 0.6f));
         Add(NewItem<Explosive>("Items/Purchasable/Dynamite", 60, 3500, 1500, 0.8f));
         Add(NewItem<Melee>("Items/Purchasable/Knife", 63, 1200, 600, 0.4f));
@@ -182,7 +183,23 @@ public static partial class StandInScene
         var shark = Creature<AttackingFish>("Items/Creatures/Bosses/Goblin Shark", 110, 25000, 5000, 60f);
         shark._bossType = BossType.Boss; shark._onHitDamage = 25;
         Add(shark);
+        var hook = NewItem<Bait>("Items/Bait", 20, 0, 0, 0.1f);
+        hook._meshFilter = hook.transform.Find("Model").GetComponent<MeshFilter>();
         return items;
+    }
+
+    private static Radio BuildRadio()
+    {
+        var radio = NewItem<Radio>("Items/Purchasable/Radio", 67, 1500, 700, 1.5f);
+        AudioSource Speaker(string name)
+        {
+            var source = Node(radio.transform, "Speakers/" + name).AddComponent<AudioSource>();
+            source.clip = Clip("Radio " + name); source.loop = true; source.spatialBlend = 1f; source.maxDistance = 30f;
+            return source;
+        }
+        var channels = Array.ConvertAll(new[] { 92f, 100f, 108f }, f => new RadioChannel { Frequency = f, _channelSource = Speaker(f.ToString("0.0")) });
+        Set(Set(radio, "_channels", channels), "_noiseSource", Speaker("Noise"));
+        return radio;
     }
 
     private static T Creature<T>(string path, byte id, int worth, int hp, float weight) where T : Creature

@@ -302,4 +302,20 @@ public class FaunaTests
         }
         finally { player.Holding.SetHeldItem(null); fish.DestroyItem(); bird.DestroyItem(); }
     }
+
+    [Fact]
+    public void ACatchPutInTheHotbarShowsItsOwnModelInTheSlot()
+    {
+        var player = game.Player; var fish = SaveManager.SavedItemToItem(new SavedItem { ItemID = 221, Position = player.transform.position });
+        int slot = player.Inventory.GetOpenSlot(-1);
+        try
+        {
+            Server.Instance.SetItemHolder(fish, player, null); Session.Frames(1);
+            Server.Instance.PutItemInInventory(player, fish, (byte)slot); Session.Frames(2);
+            var model = player.Inventory._itemSlots[slot].transform.Find("Model");
+            Assert.Equal("JALTANIX native slot visual", model.GetComponent<MeshFilter>().sharedMesh.name);
+            Assert.All(model.GetComponent<Renderer>().sharedMaterials, m => Assert.Equal("JALTANIX slot-owned snapshot", m.name));
+        }
+        finally { player.Inventory.RemoveItem(fish); fish.DestroyItem(); Session.Frames(2); }
+    }
 }

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using HarmonyLib;
 using Newtonsoft.Json;
 using TORTENEX.DLC.JALTANIX.Content.Island7;
@@ -222,8 +223,6 @@ public class ProgressionGameTests
             // A binding is retried at most every five seconds.
             while (Time.unscaledTime < (float)AccessTools.Field(typeof(RustwaterProgression), "_retryAt").GetValue(null)) Session.Frames(30);
             RustwaterProgression.Bind(island);
-            // The borrowed native casino and grill would leave with this island: they stay where they are.
-            Object.DestroyImmediate(island.GetComponentInChildren<RustwaterVanillaFacilities>());
             test();
         }
         finally
@@ -352,5 +351,32 @@ public class ProgressionGameTests
             Assert.Equal(7, gun.Attachments.AmmoType);
         }
         finally { player.Holding.SetHeldItem(null); gun.DestroyItem(); MoneyManager.SetMoney(money); player.transform.position = home; UnloadDock(scene, island); }
+    }
+
+    [Fact]
+    public void ABoughtRadioOnAStationSilencesTheGamesChannelForItsOwnStream()
+    {
+        var player = game.Player; var before = player.Holding.HeldItem; int money = MoneyManager.GetMoney();
+        player.Holding.SetHeldItem(null);
+        try
+        {
+            MoneyManager.SetMoney(2000);
+            Server.Instance.BuyItem(67, player, null, player.transform.position, Quaternion.identity, false); Session.Frames(2);
+            var radio = (Radio)player.Holding.HeldItem;
+            Assert.Equal(500, MoneyManager.GetMoney());
+            // The dial starts on 100.0, a station at full strength: the game's channel there goes quiet and the two
+            // stream sources, set up like that channel, play at the radio's volume.
+            var channel = ((RadioChannel[])AccessTools.Field(typeof(Radio), "_channels").GetValue(radio)).Single(c => c.Frequency == 100f)._channelSource;
+            Assert.Equal(0f, channel.volume);
+            var streams = radio.GetComponents<AudioSource>();
+            Assert.Equal(2, streams.Length);
+            Assert.All(streams, s => Assert.Equal((0.5f, channel.maxDistance, channel.spatialBlend), (s.volume, s.maxDistance, s.spatialBlend)));
+        }
+        finally
+        {
+            var held = player.Holding.HeldItem; player.Holding.SetHeldItem(before);
+            if (held && held != before) held.DestroyItem();
+            MoneyManager.SetMoney(money); Session.Frames(1);
+        }
     }
 }

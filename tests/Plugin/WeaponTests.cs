@@ -36,8 +36,12 @@ public class WeaponTests
             Assert.Throws<InvalidOperationException>(() => JaltanixAKShop.BindIsland7Display(stray));
             JaltanixAKShop.BindIsland7Display(display);
             display.Hover();
+            Session.Frames(1);
             Assert.Equal("AK\n$" + 3_500_000.ToString("N0"), display.HoverText);
+            // On a plug-in island the game's look-at label takes the plug-in's layout.
+            Assert.Equal("<b>AK</b>\n<size=22>$" + 3_500_000.ToString("N0") + "</size>", ItemUI.Instance.transform.Find("LookAtText").GetComponent<TMPro.TextMeshProUGUI>().text);
             display.UnHover();
+            Session.Frames(1);
         }
         finally { Object.Destroy(stray.gameObject); SceneManager.UnloadSceneAsync(scene); Session.Frames(2); }
     }
