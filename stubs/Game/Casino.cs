@@ -92,11 +92,8 @@ public class MachineSlot : MonoBehaviour
 {
     private MeshFilter _filter;
     private Renderer _renderer;
-    public byte ItemIndex { get; private set; }
-    public byte SkinIndex { get; private set; }
     public void SetIndex(byte itemIndex, byte skinIndex)
     {
-        ItemIndex = itemIndex; SkinIndex = skinIndex;
         var item = itemIndex == 255 ? null : GameInfo.IDToItem(itemIndex);
         if (_filter) _filter.sharedMesh = item ? item.Mesh : itemIndex == 255 && BoatManager.Boat ? BoatManager.Boat.GetComponentInChildren<MeshFilter>()?.sharedMesh : null;
         if (_renderer) _renderer.enabled = _filter && _filter.sharedMesh;

@@ -13,10 +13,8 @@ public static partial class StandInScene
     static partial void LoadServices();
     private static Mesh _cube;
     private static Material _material;
-    private static readonly List<GameObject> _prefabs = new List<GameObject>();
     public static NetworkManager NetworkManager { get; private set; }
     public static Player PlayerPrefab { get; private set; }
-    public static IReadOnlyList<GameObject> Prefabs => _prefabs;
 
     public static void Load()
     {
@@ -119,7 +117,6 @@ public static partial class StandInScene
     {
         Resources.Register(path, root);
         root.SetActive(true);
-        _prefabs.Add(root);
     }
 
     private static T NewItem<T>(string path, byte id, int cost, int worth, float weight) where T : Item

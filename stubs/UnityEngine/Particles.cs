@@ -1,7 +1,6 @@
 // Stand-in for Unity's particle system (UnityEngine): module values held per system; particles emitted, aged and moved each frame, never drawn.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace UnityEngine
 {
@@ -16,7 +15,7 @@ namespace UnityEngine
     {
         internal static readonly List<ParticleSystem> all = new List<ParticleSystem>();
         readonly List<Particle> particles = new List<Particle>();
-        bool playing = true, paused, emitting = true;
+        bool playing = true, emitting = true;
         float emitCarry, time;
         internal Dictionary<string, object> values = new Dictionary<string, object>();
         public ParticleSystem() { all.Add(this); }
@@ -92,21 +91,17 @@ namespace UnityEngine
         public ShapeModule shape => new ShapeModule { s = this };
         public VelocityOverLifetimeModule velocityOverLifetime => new VelocityOverLifetimeModule { s = this };
 
-        public bool isPlaying => playing && !paused;
         public int particleCount => particles.Count;
 
         IEnumerable<ParticleSystem> Tree(bool withChildren) => withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         public void Play() => Play(true);
-        public void Play(bool withChildren) { foreach (var p in Tree(withChildren)) { p.playing = true; p.paused = false; p.emitting = true; } }
-        public void Pause(bool withChildren = true) { foreach (var p in Tree(withChildren)) p.paused = true; }
+        public void Play(bool withChildren) { foreach (var p in Tree(withChildren)) { p.playing = true; p.emitting = true; } }
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting)
         {
             foreach (var p in Tree(withChildren)) { p.emitting = false; if (stopBehavior == ParticleSystemStopBehavior.StopEmittingAndClear) { p.particles.Clear(); p.playing = false; p.time = 0; } }
         }
         public void Clear(bool withChildren = true) { foreach (var p in Tree(withChildren)) p.particles.Clear(); }
-        public bool IsAlive(bool withChildren = true) => Tree(withChildren).Any(p => p.particles.Count > 0 || (p.playing && p.emitting));
-        public void Simulate(float t, bool withChildren = true, bool restart = true, bool fixedTimeStep = true) { foreach (var p in Tree(withChildren)) p.Step(t); }
         public void Emit(int count)
         {
             var m = main; var v = velocityOverLifetime;
@@ -136,7 +131,7 @@ namespace UnityEngine
 
         internal void Step(float dt)
         {
-            if (!playing || paused || dt <= 0) return;
+            if (!playing || dt <= 0) return;
             time += dt;
             for (int i = particles.Count - 1; i >= 0; i--)
             {
