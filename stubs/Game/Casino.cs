@@ -92,11 +92,8 @@ public class MachineSlot : MonoBehaviour
 {
     private MeshFilter _filter;
     private Renderer _renderer;
-    public byte ItemIndex { get; private set; }
-    public byte SkinIndex { get; private set; }
     public void SetIndex(byte itemIndex, byte skinIndex)
     {
-        ItemIndex = itemIndex; SkinIndex = skinIndex;
         var item = itemIndex == 255 ? null : GameInfo.IDToItem(itemIndex);
         if (_filter) _filter.sharedMesh = item ? item.Mesh : itemIndex == 255 && BoatManager.Boat ? BoatManager.Boat.GetComponentInChildren<MeshFilter>()?.sharedMesh : null;
         if (_renderer) _renderer.enabled = _filter && _filter.sharedMesh;
@@ -115,8 +112,9 @@ public class GrillBox : MonoBehaviour
 {
     private bool _isUnlocked;
     private float _cookSpeed = 0.05f;
-    private ParticleSystem _fire;
-    public void OnUnlockedGrill() { _isUnlocked = true; if (_fire) _fire.Play(); }
+    private ParticleSystem _grillParticles;
+    private ParticleSystem _smokeParticles;
+    public void OnUnlockedGrill() { _isUnlocked = true; if (_grillParticles) _grillParticles.Play(); if (_smokeParticles) _smokeParticles.Play(); }
     private void OnTriggerStay(Collider other)
     {
         if (!_isUnlocked || !Server.Instance || !Server.Instance.IsServerInitialized) return;

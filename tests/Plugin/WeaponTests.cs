@@ -37,8 +37,12 @@ public class WeaponTests
             for (int i = 0; i < 300 && !island.Find("Frostbound native shops"); i++) Session.Frames(1);
             var display = island.Find("Frostbound native shops/Native display 242").GetComponent<ItemPurchasable>();
             display.Hover();
+            Session.Frames(1);
             Assert.Equal("AK\n$" + 3_500_000.ToString("N0"), display.HoverText);
+            // On a plug-in island the game's look-at label takes the plug-in's layout.
+            Assert.Equal("<b>AK</b>\n<size=22>$" + 3_500_000.ToString("N0") + "</size>", ItemUI.Instance.transform.Find("LookAtText").GetComponent<TMPro.TextMeshProUGUI>().text);
             display.UnHover();
+            Session.Frames(1);
         }
         finally { Object.Destroy(stray.gameObject); SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current; }
     }
