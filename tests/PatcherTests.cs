@@ -54,8 +54,7 @@ public class PatcherTests
         var owner = Activator.CreateInstance(projectiles);
         var single = eight.Single(m => m.Name == "AddProjectile");
         single.Invoke(owner, new object[] { null, null, true, default(UnityEngine.Vector3), default(UnityEngine.Vector3), 1u, 2u, true });
-        Assert.Equal(1, projectiles.GetField("Added").GetValue(owner));
-        Assert.Equal(false, projectiles.GetField("LastNinth").GetValue(owner));
+        Assert.Single((System.Collections.IEnumerable)projectiles.GetField("Projectiles").GetValue(owner));
     }
 
     [Fact]

@@ -44,7 +44,12 @@ public class Creature : Item
     public void ServerTakeDamage(int damage) { if (_hp.Value > 0) _hp.Value = Mathf.Max(0, _hp.Value - damage); }
     public void ServerSetDrip(bool drip) => _isDrip.Value = drip;
     public override void LoadFromSave(SavedItem savedItem) { base.LoadFromSave(savedItem); }
-    protected virtual void OnHealthChange(int prev, int next, bool asServer) { if (next <= 0 && prev > 0 && Rig) Rig.useGravity = true; }
+    protected virtual void OnHealthChange(int prev, int next, bool asServer)
+    {
+        if (next > 0 || prev <= 0) return;
+        if (Rig) Rig.useGravity = true;
+        if (asServer) SaveManager.GetSavedCreature(this).BeenKilled = true;
+    }
 }
 
 public class Fish : Creature

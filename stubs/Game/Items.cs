@@ -104,6 +104,7 @@ public class Item : NetworkBehaviour
     public void SetSyncedHolder(Player newHolder, bool asServer = true)
     {
         if (newHolder) { LastHolder = newHolder; HasBeenHeld = true; }
+        if (newHolder && asServer && Creature) SaveManager.GetSavedCreature(Creature).BeenCaught = true;
         _syncedHolder.Value = newHolder;
         Holder = newHolder;
     }
@@ -181,8 +182,7 @@ public class Tool : Item
     public Transform SwayTransform;
     public HandTransforms HandTransformsRight => _handTransformsRight;
     public HandTransforms HandTransformsLeft => _handTransformsLeft;
-    public bool InspectPlaying { get; private set; }
-    public virtual void PlayInspectAnim(bool calledFromLocal) => InspectPlaying = true;
+    public virtual void PlayInspectAnim(bool calledFromLocal) { if (_anim) _anim.Play("Inspect"); }
     public virtual bool TryActivateAnimatedHands(Player player) => player && HandsMesh;
     public override void LoadFromSave(SavedItem savedItem) { base.LoadFromSave(savedItem); }
 }

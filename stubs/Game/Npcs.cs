@@ -88,7 +88,7 @@ public class NPC : MonoBehaviour
     {
         if (!Server.Instance || !Server.Instance.IsServerInitialized || !_quests.Any(q => q && (q.Type == QuestType.Money || q.Type == QuestType.Sell))) return;
         var item = ItemManager.Get(other);
-        if (!item || item.SyncedHolder || item.IsDestroying || item.IgnoredByMoneyNPC || !item.Creature) return;
+        if (!item || item.SyncedHolder || item.IsDestroying || item.IgnoredByMoneyNPC) return;
         int worth = item.TotalWorth;
         MoneyManager.AddMoney(worth, item.LastHolder);
         item.DestroyItem();
@@ -121,7 +121,6 @@ public class NPC : MonoBehaviour
             : quest.Type == QuestType.Get && quest.ItemToGet ? "Bring me a " + quest.ItemToGet.GetName() + ". (" + progression + "/1)"
             : quest.Title;
         LastText = name + ": " + line;
-        NpcUI.NPCDialougeOpen = true;
         PlayerUI.SetNpcText(LastText, _characterInteractable ? _characterInteractable.TextTarget : transform);
         _speakMovementsLeft = (byte)Mathf.Clamp(LastText.Length / 5, 4, 80);
         if (isActiveAndEnabled) StartCoroutine(SpeakEffects());

@@ -49,7 +49,7 @@ public class PlayerManager : MonoBehaviour
 
 public class PlayerInventory : NetworkBehaviour
 {
-    public int _startingSlots = 9;
+    public int _startingSlots = 7;
     public readonly SyncDictionary<byte, Item> _items = new SyncDictionary<byte, Item>();
     public readonly SyncVar<int> _syncedCurSlot = new SyncVar<int>(-1);
     public readonly SyncVar<int> _curBait = new SyncVar<int>();
@@ -115,7 +115,7 @@ public class PlayerInventory : NetworkBehaviour
         if (!_player || !_player.Holding) return;
         _player.Holding.SetHeldItem(slot >= 0 && _items.TryGetValue((byte)slot, out var item) ? item : null);
     }
-    public void OnCurSlotChange(int prev, int next, bool asServer) { if (!asServer) ApplySlot(next); }
+    public void OnCurSlotChange(int prev, int next, bool asServer) { if (asServer) return; ApplySlot(next); UpdateHeldItem(next); }
     public void OnItemsChange(SyncDictionaryOperation op, byte index, Item item, bool asServer)
     {
         if (asServer) return;
@@ -131,7 +131,7 @@ public class PlayerInventory : NetworkBehaviour
     public void ServerOnBaitUsed()
     {
         int index = _curBait.Value;
-        if (index < 1 || _ownedBaits.Count < index) return;
+        if (index < 1 || _ownedBaits.Count < index || index < GameInfo.AllBaits.Count && GameInfo.AllBaits[index] && Random.Range(0f, 100f) >= GameInfo.AllBaits[index].LostOnBaitChance) return;
         if (--_ownedBaits[index - 1] <= 0) { _ownedBaits[index - 1] = 0; _curBait.Value = 0; }
     }
     public void ServerSetCurBait(int index) => _curBait.Value = index;
@@ -210,11 +210,17 @@ public class PlayerHolding : NetworkBehaviour
         if (old) old.OnDrop();
         HeldItem = item; UninitializedHeldItem = item;
         if (item && _player) item.PickUp(_player, false, false);
+        UninitializedHeldItem = null;
     }
     public void ChangeSkinInput(InputAction.CallbackContext context)
     {
         if (!HeldItem || !HeldItem.SkinPreset || HeldItem.SkinPreset.Skins.Count == 0) return;
-        HeldItem.ServerSetSkin((byte)((HeldItem.CurSkin + 1) % HeldItem.SkinPreset.Skins.Count));
+        int count = HeldItem.SkinPreset.Skins.Count;
+        for (int step = 1; step <= count; step++)
+        {
+            byte next = (byte)((HeldItem.CurSkin + step) % count);
+            if (SaveManager.GetSkin(HeldItem.ID, next, true) == next) { HeldItem.ServerSetSkin(next); return; }
+        }
     }
 }
 
@@ -271,7 +277,7 @@ public class PlayerUI : MonoBehaviour
     public static void UpdateLookAtText(string text) => LookAtText = text;
     public static void HideLookAtText(string text) { if (LookAtText == text) { LookAtText = null; LookAtTarget = null; } }
     public static void SetLookAtColor(Color color) => LookAtColor = color;
-    public static void SetNpcText(string text, Transform target) { NpcText = text; LookAtTarget = target; }
+    public static void SetNpcText(string text, Transform target) { NpcText = text; LookAtTarget = target; NpcUI.NPCDialougeOpen = true; }
     public static void ShowInspectInfo(Item item, string extra) => InspectedItem = item;
 }
 

@@ -203,6 +203,7 @@ public static partial class StandInScene
         weapon.HandModelLeft = Node(root, sway + "/Rig/Gun/LeftHand").transform;
         weapon.HandsMesh = (SkinnedMeshRenderer)Model(root, sway + "/Hands", true);
         weapon._anim = Node(root, sway).AddComponent<Animation>();
+        foreach (var (clip, seconds) in new[] { ("Reload", 2f), ("Inspect", 3f) }) { var c = new AnimationClip { name = clip }; c.SetCurve("", typeof(Transform), "localPosition.z", AnimationCurve.Linear(0f, 0f, seconds, 0f)); weapon._anim.AddClip(c, clip); }
         var fingers = new Quaternion[15];
         for (int i = 0; i < fingers.Length; i++) fingers[i] = Quaternion.Euler(10f * (i % 3), 0f, 0f);
         weapon._handTransformsRight = new HandTransforms(true, new Vector3(0.1f, -0.1f, 0f), Quaternion.identity, fingers, weapon.HandModelRight);
@@ -227,16 +228,16 @@ public static partial class StandInScene
         var iron = Node(a.transform, "Sights/Iron Sights").AddComponent<Sight>();
         iron._adsPos = new Vector3(0f, -0.06f, 0.25f); iron._sniperUiPos = Node(iron.transform, "SniperUiPos").transform;
         a._sights.Add(iron);
+        var sight = Node(a.transform, "Sights/Red Dot Sight").AddComponent<RedDotSight>();
+        sight._info = attachments["Red Dot Sight"]; sight._adsPos = new Vector3(0f, -0.08f, 0.2f);
+        sight._sniperUiPos = Node(sight.transform, "SniperUiPos").transform;
+        sight._redDotCanvas = Node(sight.transform, "Canvas/RedDot", typeof(RectTransform)).GetComponent<RectTransform>();
+        sight._redDot = sight._redDotCanvas.gameObject.AddComponent<UnityEngine.UI.Image>();
+        Model(sight.transform, "Model", false, "AssaultRifleRedRot");
+        sight.gameObject.SetActive(false);
+        a._sights.Add(sight);
         if (optics)
         {
-            var sight = Node(a.transform, "Sights/Red Dot Sight").AddComponent<RedDotSight>();
-            sight._info = attachments["Red Dot Sight"]; sight._adsPos = new Vector3(0f, -0.08f, 0.2f);
-            sight._sniperUiPos = Node(sight.transform, "SniperUiPos").transform;
-            sight._redDotCanvas = Node(sight.transform, "Canvas/RedDot", typeof(RectTransform)).GetComponent<RectTransform>();
-            sight._redDot = sight._redDotCanvas.gameObject.AddComponent<UnityEngine.UI.Image>();
-            Model(sight.transform, "Model", false, "AssaultRifleRedRot");
-            sight.gameObject.SetActive(false);
-            a._sights.Add(sight);
             a._laserSight = Node(a.transform, "LaserSight").AddComponent<LaserSight>();
             a._laserSight._info = attachments["Laser Sight"];
             Model(a._laserSight.transform, "Model");

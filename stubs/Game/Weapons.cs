@@ -74,10 +74,12 @@ public class Weapon : Tool
     private bool CanShoot() => !_isReloading && Ammo > 0 && Time.time >= _nextShot;
     public void Reload(bool calledFromLocal)
     {
-        if (!_attachments || Ammo >= _attachments.AmmoPerMag) return;
-        _isReloading = false;
-        Ammo = _attachments.AmmoPerMag;
+        if (!_attachments || _isReloading || Ammo >= _attachments.AmmoPerMag) return;
+        _activeReloadAnimName = Ammo == 0 && _anim && _anim["ReloadLast"] != null ? "ReloadLast" : "Reload";
+        _isReloading = true; _queueReload = false;
+        if (!_anim || !_anim.Play(_activeReloadAnimName)) FinishReload();
     }
+    private void FinishReload() { _isReloading = false; Ammo = _attachments.AmmoPerMag; }
     public void Shoot()
     {
         if (Ammo <= 0) { _queueReload = true; return; }
@@ -106,6 +108,7 @@ public class Weapon : Tool
     public void SetRecoilSprings() => _modelRecoil = Vector3.zero;
     private void Update()
     {
+        if (_isReloading && (!_anim || !_anim.IsPlaying(_activeReloadAnimName))) FinishReload();
         if (_fullAuto && _holdingFireInput && CanShoot() || _queuedShoot && CanShoot()) Shoot();
         _aimPercent = Mathf.MoveTowards(_aimPercent, IsAds ? 1f : 0f, Time.deltaTime * 5f);
         _modelRecoil = Vector3.Lerp(_modelRecoil, Vector3.zero, Time.deltaTime * 10f);
@@ -277,29 +280,25 @@ public class ProjectileManager : NetworkBehaviour
     public readonly List<Projectile> Projectiles = new List<Projectile>();
     public readonly Dictionary<Projectile, ProjectileType> Types = new Dictionary<Projectile, ProjectileType>();
     public float _catchUpSpeed = 1f;
-    public int Added;
-    public bool LastNinth;
     private void Awake() => Instance = this;
     public void AddProjectile(Player player, WeaponInfo info, bool local, Vector3 position, Vector3 direction, uint tick, uint id, bool hit, bool ninth)
     {
-        var projectile = new Projectile(player, info, local, position, direction, tick, id);
-        Track(projectile, info, ninth); Added++;
+        Track(new Projectile(player, info, local, position, direction, tick, id), info);
     }
     public void AddProjectiles(Player player, WeaponInfo info, bool local, Vector3 position, Vector3[] directions, uint tick, uint id, bool hit, bool ninth)
     {
-        for (int i = 0; i < directions.Length; i++) { var projectile = new Projectile(player, info, local, position, directions[i], tick, id + (uint)i); Track(projectile, info, ninth); }
-        Added += directions.Length;
+        for (int i = 0; i < directions.Length; i++) Track(new Projectile(player, info, local, position, directions[i], tick, id + (uint)i), info);
     }
-    private void Track(Projectile projectile, WeaponInfo info, bool ninth) { Projectiles.Add(projectile); Types[projectile] = info?.ProjectileType; LastNinth = ninth; }
+    private void Track(Projectile projectile, WeaponInfo info) { Projectiles.Add(projectile); Types[projectile] = info?.ProjectileType; }
     private float HitScan(Projectile projectile, ProjectileType type)
     {
         var step = projectile.Velocity * Time.fixedDeltaTime;
         if (Physics.Raycast(projectile.Position, step.normalized, out var hit, step.magnitude, GameInfo.ProjectileHitLayer, QueryTriggerInteraction.Ignore)) { Hit(projectile, type, hit); return hit.distance; }
         return -1f;
     }
-    private void UpdateProjectileScan(Projectile projectile, ProjectileType type)
+    private void UpdateProjectileScan(Projectile projectile, ProjectileType type) => HitScan(projectile, type);
+    private void Move(Projectile projectile)
     {
-        if (HitScan(projectile, type) >= 0f) return;
         projectile.Position += projectile.Velocity * Time.fixedDeltaTime;
         projectile.Velocity += Vector3.down * projectile.Gravity * Time.fixedDeltaTime;
         if ((projectile.Position - projectile.SpawnPos).sqrMagnitude > 1000000f) projectile.Done = true;
@@ -315,7 +314,11 @@ public class ProjectileManager : NetworkBehaviour
     }
     private void FixedUpdate()
     {
-        foreach (var projectile in Projectiles.ToArray()) if (!projectile.Done) UpdateProjectileScan(projectile, Types[projectile]);
+        foreach (var projectile in Projectiles.ToArray())
+        {
+            if (!projectile.Done) UpdateProjectileScan(projectile, Types[projectile]);
+            if (!projectile.Done) Move(projectile);
+        }
         Projectiles.RemoveAll(p => p.Done);
     }
 }

@@ -161,7 +161,7 @@ namespace UnityEngine.InputSystem
     public class Keyboard : InputDevice
     {
         public Keyboard() : base("Keyboard") { }
-        public static Keyboard current { get; private set; }
+        public static Keyboard current { get; private set; } = new Keyboard();
         public KeyControl escapeKey { get; } = new KeyControl("escape");
         public KeyControl leftShiftKey { get; } = new KeyControl("leftShift");
         public KeyControl rightShiftKey { get; } = new KeyControl("rightShift");
