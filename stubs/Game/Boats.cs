@@ -30,6 +30,7 @@ public class Boat : NetworkBehaviour
     {
         BoatManager.Boat = this;
         if (!HiddenPhysicsRig) HiddenPhysicsRig = GetComponent<Rigidbody>();
+        if (HiddenPhysicsRig) HiddenPhysicsRig.useGravity = false; // the hull rides the surface: no buoyancy is rebuilt here, so no gravity either
         _curSkin.OnChange += OnSkinChange;
         _motorIndex.OnChange += (prev, next, asServer) => ApplyMotor(next);
         ApplyMotor(MotorIndex);
@@ -99,6 +100,15 @@ public class RigidbodySync : NetworkBehaviour
     }
     public void SendPosRotToObservers() { _receivedPos = transform.position; _receivedRot = transform.rotation; }
     public void ApplyReceivedPosRot() { transform.position = _receivedPos; transform.rotation = _receivedRot; }
-    public void TickUpdate() { if (IsSimulatedLocal && IsServerInitialized) SendPosRotToObservers(); else if (!IsSimulatedLocal) ApplyReceivedPosRot(); }
+    public void TickUpdate() { if (IsSimulatedLocal && IsServerInitialized) { Float(); SendPosRotToObservers(); } else if (!IsSimulatedLocal) ApplyReceivedPosRot(); }
+    // The simulating side rescues an item that fell under the level and buoys it at its float points under water.
+    private void Float()
+    {
+        var item = GetComponent<Item>();
+        if (!item || !_rig || _rig.isKinematic) return;
+        if (DazedUtils.TryMoveItemFromUnderLevel(item)) { _rig.linearVelocity = Vector3.zero; return; }
+        foreach (var info in item.FloatInfos)
+            if (info != null && info.Point && info.Point.position.y < WaterManager.GetWaterHeight(info.Point.position)) _rig.AddForceAtPosition(Vector3.up * info.Force, info.Point.position);
+    }
     private void FixedUpdate() { if (_isInitialized && IsSpawned) TickUpdate(); }
 }

@@ -107,6 +107,7 @@ public class Item : NetworkBehaviour
         if (newHolder && asServer && Creature) SaveManager.GetSavedCreature(Creature).BeenCaught = true;
         _syncedHolder.Value = newHolder;
         Holder = newHolder;
+        if (RigidbodySync) RigidbodySync.Freeze(newHolder);
     }
     public void ReconcileLocalHolderWithSyncedHolder() => Holder = SyncedHolder;
     public void ReleasedByBird() { BirdHolder = null; if (Holder && !SyncedHolder) Holder = null; }

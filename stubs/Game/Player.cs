@@ -171,9 +171,10 @@ public class PlayerMovement : NetworkBehaviour
     public CapsuleCollider _col;
     public bool Sprinting;
     public float MoveSpeed { get; private set; }
-    private void Awake() { if (!_rig) _rig = GetComponent<Rigidbody>(); if (!_col) _col = GetComponent<CapsuleCollider>(); UpdateMoveSpeed(); }
+    private void Awake() { if (!_rig) _rig = GetComponent<Rigidbody>(); if (!_col) _col = GetComponent<CapsuleCollider>(); if (_rig) _rig.useGravity = false; UpdateMoveSpeed(); }
     public void UpdateMoveSpeed() => MoveSpeed = Sprinting ? _sprintSpeed : _walkSpeed;
-    private void FixedUpdate() => UpdateMoveSpeed();
+    // With no move input the walk brings a pushed body back to rest; the stand-in movement keeps the player on its feet, so the body takes no free fall.
+    private void FixedUpdate() { UpdateMoveSpeed(); if (_rig && !_rig.isKinematic) _rig.linearVelocity = Vector3.MoveTowards(_rig.linearVelocity, Vector3.zero, MoveSpeed * 10f * Time.fixedDeltaTime); }
 }
 
 public class PlayerHands : MonoBehaviour

@@ -188,7 +188,7 @@ public static partial class StandInScene
     private static T Creature<T>(string path, byte id, int worth, int hp, float weight) where T : Creature
     {
         var creature = NewItem<T>(path, id, 0, worth, weight);
-        creature._maxHp = hp; creature._bossType = BossType.None;
+        creature._maxHp = hp; creature._bossType = BossType.None; creature.Rig.useGravity = false;
         if (creature is AttackingFish attacking) attacking._onHitDamage = 10;
         return creature;
     }

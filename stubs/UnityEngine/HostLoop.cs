@@ -35,6 +35,7 @@ namespace UnityEngine
                 try
                 {
                     foreach (var b in list) if (b.started && Runs(b)) b.Call("FixedUpdate");
+                    Physics.Simulate();
                     Physics.StepTriggers();
                     Resume(Coroutine.Wait.Fixed);
                 }

@@ -302,6 +302,17 @@ namespace UnityEngine
         }
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layermask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => OverlapBox(center, halfExtents, orientation, layermask, queryTriggerInteraction).Length > 0;
 
+        // Each fixed step, non-kinematic rigidbodies move by their velocity, gaining gravity where they use it.
+        internal static void Simulate()
+        {
+            foreach (var body in Object.FindObjectsOfType<Rigidbody>())
+            {
+                if (body.isKinematic || body.destroyed || !body.go || !body.go.InPlay || !body.go.activeInHierarchy) continue;
+                if (body.useGravity) body.velocity += gravity * Time.fixedDeltaTime;
+                body.transform.position += body.velocity * Time.fixedDeltaTime;
+            }
+        }
+
         // Trigger messages: each fixed step, pairs of a trigger and another collider (one of them with a rigidbody) that overlap get Enter/Stay/Exit.
         static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
         internal static void StepTriggers()
