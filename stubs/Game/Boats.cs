@@ -23,8 +23,6 @@ public class Boat : NetworkBehaviour
     public Player Driver => _driver.Value;
     public Player Holder => Driver;
     public SkinPreset SkinPreset => _skinPreset;
-    public float MaxVelocity => _maxVelocity;
-    public BoatMotor CurMotor => _curMotor;
 
     private void Awake()
     {
@@ -42,7 +40,6 @@ public class Boat : NetworkBehaviour
     }
     public void ServerSetMotor(byte index) => _motorIndex.Value = index;
     public void ServerSetSkin(byte to) => _curSkin.Value = to;
-    public void ServerSetDriver(Player driver) => _driver.Value = driver;
     private void OnSkinChange(byte prev, byte next, bool asServer) { }
     private void FixedUpdate()
     {
@@ -75,7 +72,6 @@ public class RigidbodySync : NetworkBehaviour
     private Vector3 _receivedPos;
     private Quaternion _receivedRot = Quaternion.identity;
     public bool IsSimulatedLocal { get; private set; }
-    public bool IsFloating => _isFloating;
 
     private void Awake() { _rig = GetComponent<Rigidbody>(); _isInitialized = true; }
     public override void OnStartServer() { ToggleSimulation(true); }

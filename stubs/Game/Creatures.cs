@@ -27,10 +27,8 @@ public class Creature : Item
     public int Hp => _hp.Value;
     public bool IsDead => _hp.Value <= 0;
     public bool IsDrip => _isDrip.Value;
-    public bool IsShiny => _isShiny.Value;
     public int HpToRestore => _hpToRestore;
     public bool ExcludeFromJournal => _excludeFromJournal;
-    public bool IgnoreDeathByWater => _ignoreDeathByWater;
     public BossType BossType => _bossType;
     public BaitInfo BaitForCreature { get; private set; }
     public Vector3 FakeWorldVelocity { get; protected set; }
@@ -38,11 +36,9 @@ public class Creature : Item
     public bool HasTarget => Target;
 
     protected override void Awake() { base.Awake(); _hp.OnChange += OnHealthChange; _isShiny.OnChange += (prev, next, asServer) => ApplyShiny(next); ApplyShiny(false); }
-    public void ServerSetShiny(bool shiny) => _isShiny.Value = shiny;
     private void ApplyShiny(bool shiny) { if (_enableOnShiny) _enableOnShiny.SetActive(shiny); if (_disableOnShiny) _disableOnShiny.SetActive(!shiny); }
     public override void OnStartServer() { _hp.Value = MaxHp; }
     public void ServerTakeDamage(int damage) { if (_hp.Value > 0) _hp.Value = Mathf.Max(0, _hp.Value - damage); }
-    public void ServerSetDrip(bool drip) => _isDrip.Value = drip;
     public override void LoadFromSave(SavedItem savedItem) { base.LoadFromSave(savedItem); }
     protected virtual void OnHealthChange(int prev, int next, bool asServer)
     {

@@ -263,7 +263,6 @@ public class BaitInfo : ScriptableObject
     public Mesh MeshForNpc => _meshForNpc;
     public int Cost => _cost;
     public float LostOnBaitChance => _lostOnBaitChance;
-    public bool RequireReelingToCatch => _requireReelingToCatch;
     public Vector2 CatchTimeMinMax => _catchTimeMinMax;
     public List<ItemInfoWeight> ItemWeights => _itemWeights;
 }

@@ -45,23 +45,11 @@ public class Server : NetworkBehaviour
         Ref(w, weapon);
         Send(w, RpcReader___BuyBulletUpgrade___1996094309);
     }
-    public void ReloadWeapon(Weapon weapon)
-    {
-        var w = new PooledWriter();
-        Ref(w, weapon);
-        Send(w, RpcReader___ReloadWeapon___1996094309);
-    }
     public void BuyAttachment(Weapon weapon, byte attachmentIndex)
     {
         var w = new PooledWriter();
         Ref(w, weapon); w.WriteUInt8Unpacked(attachmentIndex);
         Send(w, RpcReader___BuyAttachment___2937188526);
-    }
-    public void FinishEatingCreature(Creature creature, Player player)
-    {
-        var w = new PooledWriter();
-        Ref(w, creature); Ref(w, player);
-        Send(w, RpcReader___FinishEatingCreature___1039939981);
     }
     public void HitCreature(Creature creature, Player player, int damage, Vector3 point, Vector3 direction)
     {
@@ -166,6 +154,7 @@ public class Server : NetworkBehaviour
     {
         if (!creature || creature.IsDead || damage <= 0) return;
         creature.ServerTakeDamage(damage);
+        if (creature.IsDead && player && player.KillScore) player.KillScore.AddKillScore(creature.GetName(), creature.TotalWorth, new System.Collections.Generic.List<Bonus>());
         if (creature.Rig && !creature.SyncedHolder) creature.Rig.AddForceAtPosition(direction, point, ForceMode.Impulse);
     }
     public void RpcLogic___HitPlayer___2449261505(Player player, int damage, Vector3 force, Vector3 point, byte hitType, Player attacker)
@@ -226,20 +215,10 @@ public class Server : NetworkBehaviour
         var weapon = Ref<Weapon>(PooledReader0);
         if (IsServerInitialized) RpcLogic___BuyBulletUpgrade___1996094309(weapon);
     }
-    private void RpcReader___ReloadWeapon___1996094309(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
-    {
-        var weapon = Ref<Weapon>(PooledReader0);
-        if (IsServerInitialized) RpcLogic___ReloadWeapon___1996094309(weapon);
-    }
     private void RpcReader___BuyAttachment___2937188526(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
     {
         var weapon = Ref<Weapon>(PooledReader0); var attachmentIndex = PooledReader0.ReadUInt8Unpacked();
         if (IsServerInitialized) RpcLogic___BuyAttachment___2937188526(weapon, attachmentIndex);
-    }
-    private void RpcReader___FinishEatingCreature___1039939981(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
-    {
-        var creature = Ref<Creature>(PooledReader0); var player = Ref<Player>(PooledReader0);
-        if (IsServerInitialized) RpcLogic___FinishEatingCreature___1039939981(creature, player);
     }
     private void RpcReader___HitCreature___215526726(PooledReader PooledReader0, Channel channel, NetworkConnection conn)
     {

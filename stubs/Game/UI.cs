@@ -255,6 +255,14 @@ public static class ClientSettings
 
 public static class LocalizationManager
 {
-    public static LocalizedString KilledLocalized { get; set; } = new LocalizedString();
+    // The game's own UI strings, shipped as an English string table.
+    static LocalizationManager()
+    {
+        var table = ScriptableObject.CreateInstance<UnityEngine.Localization.Tables.StringTable>();
+        table.SharedData = ScriptableObject.CreateInstance<UnityEngine.Localization.Tables.SharedTableData>(); table.SharedData.TableCollectionName = "UI";
+        table.AddEntry("Killed", "Killed");
+        Resources.Register("UI_en", table);
+    }
+    public static LocalizedString KilledLocalized { get; set; } = new LocalizedString("UI", "Killed");
     public static LocalizedString AttachmentsLocalized { get; set; } = new LocalizedString();
 }

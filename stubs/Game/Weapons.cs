@@ -24,7 +24,6 @@ public class WeaponInfo
 public class ProjectileType : ScriptableObject
 {
     public float WidthRadius = 0.05f;
-    public float MaxDistance = 1000f;
 }
 
 public class Weapon : Tool
@@ -54,7 +53,6 @@ public class Weapon : Tool
     public Attachments Attachments => _attachments;
     public WeaponInfo WeaponInfo => _weaponInfo;
     public bool IsAds => _holdingAdsInput && !_isReloading;
-    public bool IsReloading => _isReloading;
     public int ShotsFired { get; private set; }
 
     protected override void Awake()

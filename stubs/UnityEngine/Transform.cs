@@ -52,8 +52,6 @@ namespace UnityEngine
         public Transform GetChild(int index) => index >= 0 && index < children.Count ? children[index] : throw new ArgumentOutOfRangeException(nameof(index), "Transform child out of bounds");
         public int GetSiblingIndex() => _parent == null ? gameObject.scene.RootIndex(gameObject) : _parent.children.IndexOf(this);
         public void SetSiblingIndex(int index) { if (_parent == null) return; var l = _parent.children; l.Remove(this); l.Insert(Math.Clamp(index, 0, l.Count), this); }
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
-        public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
         public bool IsChildOf(Transform parent) { for (var t = this; t != null; t = t._parent) if (t == parent) return true; return false; }
         public Transform Find(string n)
         {

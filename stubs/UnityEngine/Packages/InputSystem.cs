@@ -67,7 +67,6 @@ namespace UnityEngine.InputSystem
             string control = path.Substring(path.LastIndexOf('/') + 1);
             return control.Length == 0 ? "" : char.ToUpperInvariant(control[0]) + control.Substring(1);
         }
-        public bool IsPressed() => enabled && m_Control.isPressed;
         public bool WasPressedThisFrame() => enabled && pressedFrame == Time.frameCount;
 
         public void Press()
@@ -161,11 +160,10 @@ namespace UnityEngine.InputSystem
     public class Keyboard : InputDevice
     {
         public Keyboard() : base("Keyboard") { }
-        public static Keyboard current { get; private set; } = new Keyboard();
+        public static Keyboard current { get; } = new Keyboard();
         public KeyControl escapeKey { get; } = new KeyControl("escape");
         public KeyControl leftShiftKey { get; } = new KeyControl("leftShift");
         public KeyControl rightShiftKey { get; } = new KeyControl("rightShift");
-        public void MakeCurrent() => current = this;
     }
 }
 

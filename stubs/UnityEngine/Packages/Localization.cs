@@ -76,8 +76,10 @@ namespace UnityEngine.Localization.Settings
         public ITableProvider TableProvider { get; set; }
         public AsyncOperationHandle<StringTable> GetTableAsync(TableReference tableReference, Locale locale = null)
         {
-            string table = tableReference.TableCollectionName;
-            return TableProvider == null || table == null ? default : TableProvider.ProvideTableAsync<StringTable>(table, locale ?? LocalizationSettings.SelectedLocale);
+            string table = tableReference.TableCollectionName; locale ??= LocalizationSettings.SelectedLocale;
+            var handle = TableProvider == null || table == null ? default : TableProvider.ProvideTableAsync<StringTable>(table, locale);
+            // A provider that cannot give the table hands back an invalid handle, and the table the project ships is loaded instead.
+            return handle.IsValid() || table == null || !locale ? handle : AddressableAssets.Addressables.ResourceManager.CreateCompletedOperation(Resources.Load<StringTable>(table + "_" + locale.Identifier.Code), null);
         }
         public StringTable GetTable(TableReference tableReference, Locale locale = null) => GetTableAsync(tableReference, locale).Result;
         public string GetLocalizedString(TableReference tableReference, TableEntryReference tableEntryReference, Locale locale = null)
