@@ -223,6 +223,27 @@ public class FaunaTests
     }
 
     [Fact]
+    public void ARifleShotAtSharkSawFrom20MetresArrivesAndHurtsIt()
+    {
+        var player = game.Player; var home = player.transform.position;
+        player.transform.position = home + new Vector3(0f, 0f, 300f); // out at sea, off the island's ground
+        try
+        {
+            Cast("jaltanix.predator_bait", 1, player.transform.position + new Vector3(0f, -2f, 10f), slot =>
+            {
+                for (int i = 0; i < 48 && Living(232).Length == 0; i++) HostLoop.Frame(.25f);
+                var shark = Living(232).Single(); int hp = shark.Hp;
+                var aim = shark.transform.position;
+                var info = FaunaPack.Read<WeaponInfo>(GameInfo.GetSpawnable(54), "_weaponInfo");
+                ProjectileManager.Instance.AddProjectile(player, info, true, aim - Vector3.forward * 20f, Vector3.forward, 0, 1, false, false);
+                Session.Frames(12);
+                Assert.True(shark.Hp < hp);
+            });
+        }
+        finally { player.transform.position = home; }
+    }
+
+    [Fact]
     public void PredatorBaitInAFishZoneSummonsOneSharkSawAndSpendsOneCharge()
     {
         var player = game.Player; var inventory = player.Inventory; var home = player.transform.position;

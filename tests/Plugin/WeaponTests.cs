@@ -72,6 +72,24 @@ public class WeaponTests
     }
 
     [Fact]
+    public void TheAKsReloadKeyRefillsItsMagazineOverItsReloadTime()
+    {
+        var player = game.Player;
+        var ak = SaveManager.SavedItemToItem(new SavedItem { ItemID = 242, Position = player.transform.position }).Weapon;
+        try
+        {
+            ak.SetSyncedHolder(player, true); player.Holding.SetHeldItem(ak);
+            ak.Shoot(); int full = ak.Attachments.AmmoPerMag;
+            ak.ReloadInput(default);
+            Session.Frames(150); // 2.5 s of its 2.75 s reload
+            Assert.Equal((true, full - 1), (ak._isReloading, ak.Ammo));
+            Session.Frames(30);
+            Assert.Equal((false, full), (ak._isReloading, ak.Ammo));
+        }
+        finally { player.Holding.SetHeldItem(null); ak.DestroyItem(); Session.Frames(2); }
+    }
+
+    [Fact]
     public void BarracudaDamageKeepsFullPowerUpTo8MetresThenFallsToAFloor()
     {
         Assert.Equal(100, BarracudaDamageRules.AtDistance(100, 8));
