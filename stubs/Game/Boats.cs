@@ -23,13 +23,12 @@ public class Boat : NetworkBehaviour
     public Player Driver => _driver.Value;
     public Player Holder => Driver;
     public SkinPreset SkinPreset => _skinPreset;
-    public float MaxVelocity => _maxVelocity;
-    public BoatMotor CurMotor => _curMotor;
 
     private void Awake()
     {
         BoatManager.Boat = this;
         if (!HiddenPhysicsRig) HiddenPhysicsRig = GetComponent<Rigidbody>();
+        if (HiddenPhysicsRig) HiddenPhysicsRig.useGravity = false; // the hull rides the surface: no buoyancy is rebuilt here, so no gravity either
         _curSkin.OnChange += OnSkinChange;
         _motorIndex.OnChange += (prev, next, asServer) => ApplyMotor(next);
         ApplyMotor(MotorIndex);
@@ -41,7 +40,6 @@ public class Boat : NetworkBehaviour
     }
     public void ServerSetMotor(byte index) => _motorIndex.Value = index;
     public void ServerSetSkin(byte to) => _curSkin.Value = to;
-    public void ServerSetDriver(Player driver) => _driver.Value = driver;
     private void OnSkinChange(byte prev, byte next, bool asServer) { }
     private void FixedUpdate()
     {
@@ -74,7 +72,6 @@ public class RigidbodySync : NetworkBehaviour
     private Vector3 _receivedPos;
     private Quaternion _receivedRot = Quaternion.identity;
     public bool IsSimulatedLocal { get; private set; }
-    public bool IsFloating => _isFloating;
 
     private void Awake() { _rig = GetComponent<Rigidbody>(); _isInitialized = true; }
     public override void OnStartServer() { ToggleSimulation(true); }
@@ -99,6 +96,15 @@ public class RigidbodySync : NetworkBehaviour
     }
     public void SendPosRotToObservers() { _receivedPos = transform.position; _receivedRot = transform.rotation; }
     public void ApplyReceivedPosRot() { transform.position = _receivedPos; transform.rotation = _receivedRot; }
-    public void TickUpdate() { if (IsSimulatedLocal && IsServerInitialized) SendPosRotToObservers(); else if (!IsSimulatedLocal) ApplyReceivedPosRot(); }
+    public void TickUpdate() { if (IsSimulatedLocal && IsServerInitialized) { Float(); SendPosRotToObservers(); } else if (!IsSimulatedLocal) ApplyReceivedPosRot(); }
+    // The simulating side rescues an item that fell under the level and buoys it at its float points under water.
+    private void Float()
+    {
+        var item = GetComponent<Item>();
+        if (!item || !_rig || _rig.isKinematic) return;
+        if (DazedUtils.TryMoveItemFromUnderLevel(item)) { _rig.linearVelocity = Vector3.zero; return; }
+        foreach (var info in item.FloatInfos)
+            if (info != null && info.Point && info.Point.position.y < WaterManager.GetWaterHeight(info.Point.position)) _rig.AddForceAtPosition(Vector3.up * info.Force, info.Point.position);
+    }
     private void FixedUpdate() { if (_isInitialized && IsSpawned) TickUpdate(); }
 }

@@ -104,8 +104,10 @@ public class Item : NetworkBehaviour
     public void SetSyncedHolder(Player newHolder, bool asServer = true)
     {
         if (newHolder) { LastHolder = newHolder; HasBeenHeld = true; }
+        if (newHolder && asServer && Creature) SaveManager.GetSavedCreature(Creature).BeenCaught = true;
         _syncedHolder.Value = newHolder;
         Holder = newHolder;
+        if (RigidbodySync) RigidbodySync.Freeze(newHolder);
     }
     public void ReconcileLocalHolderWithSyncedHolder() => Holder = SyncedHolder;
     public void ReleasedByBird() { BirdHolder = null; if (Holder && !SyncedHolder) Holder = null; }
@@ -181,8 +183,7 @@ public class Tool : Item
     public Transform SwayTransform;
     public HandTransforms HandTransformsRight => _handTransformsRight;
     public HandTransforms HandTransformsLeft => _handTransformsLeft;
-    public bool InspectPlaying { get; private set; }
-    public virtual void PlayInspectAnim(bool calledFromLocal) => InspectPlaying = true;
+    public virtual void PlayInspectAnim(bool calledFromLocal) { if (_anim) _anim.Play("Inspect"); }
     public virtual bool TryActivateAnimatedHands(Player player) => player && HandsMesh;
     public override void LoadFromSave(SavedItem savedItem) { base.LoadFromSave(savedItem); }
 }
@@ -262,7 +263,6 @@ public class BaitInfo : ScriptableObject
     public Mesh MeshForNpc => _meshForNpc;
     public int Cost => _cost;
     public float LostOnBaitChance => _lostOnBaitChance;
-    public bool RequireReelingToCatch => _requireReelingToCatch;
     public Vector2 CatchTimeMinMax => _catchTimeMinMax;
     public List<ItemInfoWeight> ItemWeights => _itemWeights;
 }
