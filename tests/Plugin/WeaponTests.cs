@@ -202,13 +202,13 @@ public class WeaponTests
     public void AnUncommonBoatFinishIsAnnouncedAsUncommonInItsColour()
     {
         var boat = BoatManager.Boat; var skin = boat.CurSkin; var driver = boat.Driver;
-        boat.ServerSetDriver(game.Player);
+        boat._driver.Value = game.Player; // the local player at the helm
         try
         {
             boat.ServerSetSkin(192); Session.Frames(1);
             Assert.Equal("<color=#" + ColorUtility.ToHtmlStringRGB(GameInfo.UncommonColor) + ">Boat finish 1 · Uncommon</color>", ChatManager.Messages.Last());
         }
-        finally { boat.ServerSetSkin(skin); boat.ServerSetDriver(driver); Session.Frames(1); }
+        finally { boat.ServerSetSkin(skin); boat._driver.Value = driver; Session.Frames(1); }
     }
 
     [Fact]
