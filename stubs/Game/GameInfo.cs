@@ -32,6 +32,7 @@ public class GameInfo : MonoBehaviour
     public static Camera CurCamera => Camera.main;
     public static IReadOnlyDictionary<byte, Item> AllItems => _allItems;
     public static List<BaitInfo> AllBaits => _allBaits;
+    public static List<Creature> AllCreatures => _allCreatures;
     public static List<AttachmentInfo> AllAttachments => _allAttachments;
 
     private void Awake()

@@ -267,13 +267,20 @@ public class PlayerUI : MonoBehaviour
     private static PlayerUI _instance;
     public CanvasGroup _mainCanvas;
     public VitalsUI _vitalsUI;
+    public JournalUI _journal;
     public static bool UIDisabled { get; set; }
     public static string LookAtText { get; private set; }
     public static Transform LookAtTarget { get; private set; }
     public static Color LookAtColor { get; private set; } = Color.white;
     public static string NpcText { get; private set; }
     public static Item InspectedItem { get; private set; }
-    private void Awake() => _instance = this;
+    private void Awake()
+    {
+        _instance = this;
+        // The journal page, hidden until the player opens it.
+        var page = new GameObject("Journal", typeof(RectTransform)); page.SetActive(false); page.transform.SetParent(transform, false);
+        _journal = page.AddComponent<JournalUI>();
+    }
     public static void SetLookAtText(string text, Transform target = null) { LookAtText = text; LookAtTarget = target; }
     public static void UpdateLookAtText(string text) => LookAtText = text;
     public static void HideLookAtText(string text) { if (LookAtText == text) { LookAtText = null; LookAtTarget = null; } }

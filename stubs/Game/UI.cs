@@ -118,6 +118,33 @@ public class JournalSlot : MonoBehaviour
         if (_nameText) _nameText.text = known ? creature.GetName() : "???";
         if (_baitText) _baitText.text = known && creature.BaitForCreature ? creature.BaitForCreature.Name : "";
     }
+    internal static JournalSlot Create(Transform page, int index)
+    {
+        var go = new GameObject("Slot" + index, typeof(RectTransform)); go.transform.SetParent(page, false);
+        var model = new GameObject("Model", typeof(RectTransform)); model.transform.SetParent(go.transform, false);
+        model.AddComponent<MeshRenderer>();
+        var slot = go.AddComponent<JournalSlot>();
+        slot._filter = model.AddComponent<MeshFilter>();
+        slot._nameText = new GameObject("Name", typeof(RectTransform)).AddComponent<TextMeshProUGUI>(); slot._nameText.transform.SetParent(go.transform, false);
+        slot._baitText = new GameObject("Bait", typeof(RectTransform)).AddComponent<TextMeshProUGUI>(); slot._baitText.transform.SetParent(go.transform, false);
+        return slot;
+    }
+}
+
+// The journal page: each time it is shown it fills one slot per journal creature, in the game's order.
+public class JournalUI : MonoBehaviour
+{
+    private readonly List<JournalSlot> _slots = new List<JournalSlot>();
+    private void OnEnable()
+    {
+        var creatures = GameInfo.AllCreatures;
+        while (_slots.Count < creatures.Count) _slots.Add(JournalSlot.Create(transform, _slots.Count));
+        for (int i = 0; i < _slots.Count; i++)
+        {
+            _slots[i].gameObject.SetActive(i < creatures.Count);
+            if (i < creatures.Count) _slots[i].SetCreature(creatures[i]);
+        }
+    }
 }
 
 public class MapDot : MonoBehaviour

@@ -1,3 +1,6 @@
+using System.Linq;
+using JALTANIX.Host;
+using TMPro;
 using TORTENEX.DLC.JALTANIX.Content.Island8;
 using TORTENEX.DLC.JALTANIX.Content.Island9;
 using TORTENEX.DLC.JALTANIX.Progression;
@@ -119,5 +122,34 @@ public class Island9Tests
     public void NoFortressRecipeIsOpenOffTheFortress()
     {
         Assert.False(LuminousWorkbench.RecipeAvailable(new LuminousProgress { Workbench = true }, LuminousRecipes.ByKey["i9_coil"]));
+    }
+
+    [Fact]
+    public void TheJournalNamesTheDragonsSealOnlyOnceTheDragonHasBeenKilled()
+    {
+        var journal = Object.FindObjectOfType<PlayerUI>()._journal.gameObject;
+        string Line()
+        {
+            journal.SetActive(true);
+            try { return journal.GetComponentsInChildren<JournalSlot>().Single(s => s.Creature.ID == 164).transform.Find("Bait").GetComponent<TextMeshProUGUI>().text; }
+            finally { journal.SetActive(false); }
+        }
+        var record = SaveManager.GetSavedCreature(GameInfo.GetSpawnable(164).Creature); bool killed = record.BeenKilled;
+        // The kill also counts for the fortress quest and pays its claim; both are put back after.
+        var q = TempestState.Get(); var personal = TempestState.Personal(game.Player); var inv = LuminousWorkbench.Inventory(game.Player);
+        var kills = (int[])q.Kills.Clone(); var claimed = (int[])personal.Claimed.Clone(); var materials = new System.Collections.Generic.Dictionary<string, int>(inv.Materials);
+        var dragon = SaveManager.SavedItemToItem(new SavedItem { ItemID = 164, Position = new Vector3(0f, 300f, 3000f) }).Creature;
+        try
+        {
+            record.BeenKilled = false;
+            Assert.Equal("", Line());
+            dragon.ServerTakeDamage(dragon.MaxHp); Session.Frames(1);
+            Assert.Equal("Stormcall Seal", Line());
+        }
+        finally
+        {
+            record.BeenKilled = killed; q.Kills = kills; personal.Claimed = claimed; inv.Materials = materials;
+            if (dragon && !dragon.IsDestroying) dragon.DestroyItem(); Session.Frames(1);
+        }
     }
 }

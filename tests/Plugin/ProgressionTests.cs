@@ -145,26 +145,21 @@ public class ProgressionGameTests
     }
 
     [Fact]
-    public void TheBrazierCooksFishButNotTheRazorgull()
+    public void TheBrazierCooksFishButNotTheRazorgull() => AtRustwaterHub(() =>
     {
-        var station = new GameObject("brazier");
-        station.AddComponent<JaltanixCookingStation>();
-        var grill = new GameObject("GrillBox");
-        grill.transform.SetParent(station.transform, false);
-        var box = grill.AddComponent<GrillBox>();
-        box.OnUnlockedGrill();
-        var fish = Object.Instantiate(GameInfo.GetSpawnable(220), new Vector3(0f, 60f, 0f), Quaternion.identity);
-        var gull = Object.Instantiate(GameInfo.GetSpawnable(233), new Vector3(0f, 60f, 0f), Quaternion.identity);
+        // The hub's brazier: the game's grill, borrowed and assembled by the hub's own binding.
+        var grill = Object.FindObjectsOfType<GrillBox>().Single(g => g.GetComponentInParent<JaltanixCookingStation>());
+        var grate = grill.GetComponent<BoxCollider>().bounds.center;
+        var fish = SaveManager.SavedItemToItem(new SavedItem { ItemID = 220, Position = grate });
+        var gull = SaveManager.SavedItemToItem(new SavedItem { ItemID = 233, Position = grate });
         try
         {
-            var stay = AccessTools.Method(typeof(GrillBox), "OnTriggerStay");
-            stay.Invoke(box, new object[] { fish.GetComponent<Collider>() });
-            stay.Invoke(box, new object[] { gull.GetComponent<Collider>() });
+            Session.Frames(10);
             Assert.True(fish.Cookness > 0f);
             Assert.Equal(0f, gull.Cookness);
         }
-        finally { Object.DestroyImmediate(fish.gameObject); Object.DestroyImmediate(gull.gameObject); Object.DestroyImmediate(station); }
-    }
+        finally { fish.DestroyItem(); gull.DestroyItem(); Session.Frames(1); }
+    });
 
     [Fact]
     public void AnIslandUnloadKeepsALiveItemWhoseRegistryKeyWasDestroyed()
@@ -207,8 +202,8 @@ public class ProgressionGameTests
         }
     }
 
-    // Island 6's level is not in the stand-in: a scene holding its ground and the three markers the Rustwater NPCs
-    // stand at, bound by the fauna pack's own scan. The first island is current again once it is gone.
+    // Island 6's level is not in the stand-in: a scene holding its ground, above the water, and the three markers the
+    // Rustwater NPCs stand at, bound by the fauna pack's own scan. The first island is current again once it is gone.
     void AtRustwaterHub(System.Action test)
     {
         var player = game.Player; var home = player.transform.position; int money = MoneyManager.GetMoney();
@@ -219,7 +214,7 @@ public class ProgressionGameTests
             holder.position = new Vector3(-3000f, 0f, -3000f);
             var ground = new GameObject("Ground"); ground.layer = LayerMask.NameToLayer("Level");
             ground.transform.SetParent(holder, false); ground.transform.localPosition = Vector3.down;
-            ground.AddComponent<BoxCollider>().size = new Vector3(60f, 2f, 60f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(60f, 4f, 60f);
             var markers = new GameObject("FutureContentMarkers").transform; markers.SetParent(holder, false);
             foreach (var (name, x) in new[] { ("JALTANIX_NPC_Marlowe_Spawn", -8f), ("JALTANIX_Shop_Spawn", 0f), ("ServicePlaza_KeepClear", 8f) })
             { var marker = new GameObject(name).transform; marker.SetParent(markers, false); marker.localPosition = new Vector3(x, 1f, 0f); }
@@ -230,8 +225,10 @@ public class ProgressionGameTests
         var saved = JsonConvert.DeserializeObject<Progress>(JsonConvert.SerializeObject(p));
         try
         {
-            // The pack looks for the island every second and retries a binding at most every five seconds.
-            for (int i = 0; i < 600 && !island.GetComponentInChildren<RustwaterVanillaFacilities>(); i++) Session.Frames(1);
+            // The pack looks for the island every second and retries a binding at most every five seconds; the hub's
+            // facilities then borrow the game's Island 4 and 5 scenes and come up once those are unloaded again.
+            bool Up() { var facilities = island.Find("JALTANIX V8 native facilities and shop"); return facilities && facilities.gameObject.activeSelf; }
+            for (int i = 0; i < 900 && !Up(); i++) Session.Frames(1);
             test();
         }
         finally
