@@ -28,7 +28,6 @@ namespace BepInEx
     {
         public static string BepInExRootPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "BepInEx");
         public static string ConfigPath { get; set; } = Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath { get; set; } = Path.Combine(BepInExRootPath, "plugins");
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

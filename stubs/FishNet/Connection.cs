@@ -12,14 +12,11 @@ namespace FishNet.Connection
         public NetworkManager NetworkManager { get; }
         public int ClientId { get; }
         public bool IsValid => ClientId >= 0;
-        public bool IsActive => IsValid && !Disconnecting && NetworkManager != null && NetworkManager.ServerManager.Clients.ContainsKey(ClientId);
         public bool IsAuthenticated { get; internal set; }
         public bool Disconnecting { get; internal set; }
         public bool IsLocalClient => IsValid && NetworkManager != null && NetworkManager.ClientManager.Connection == this;
         public bool IsHost => IsLocalClient && NetworkManager.IsServerStarted;
         public HashSet<NetworkObject> Objects { get; } = new HashSet<NetworkObject>();
-        public NetworkObject FirstObject { get; internal set; }
-        public void Disconnect(bool immediately) => NetworkManager?.ServerManager.Kick(this);
         public override string ToString() => "Id [" + ClientId + "]";
     }
 }

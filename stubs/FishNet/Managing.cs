@@ -55,8 +55,6 @@ namespace FishNet.Managing
         public bool IsServerStarted => ServerManager.Started;
         public bool IsClientStarted => ClientManager.Started;
         public bool IsHostStarted => IsServerStarted && IsClientStarted;
-        public bool IsServerOnlyStarted => IsServerStarted && !IsClientStarted;
-        public bool IsClientOnlyStarted => IsClientStarted && !IsServerStarted;
         public bool IsOffline => !IsServerStarted && !IsClientStarted;
 
         public NetworkObject GetSpawned(int objectId) => Spawned.TryGetValue(objectId, out var nob) ? nob : null;
@@ -257,7 +255,6 @@ namespace FishNet.Managing.Client
         public NetworkConnection Connection { get; private set; } = NetworkConnection.Empty;
         public Dictionary<int, NetworkConnection> Clients { get; } = new Dictionary<int, NetworkConnection>();
         public event Action<ClientConnectionStateArgs> OnClientConnectionState;
-        public event Action OnAuthenticated;
 
         public bool StartConnection()
         {
@@ -272,7 +269,6 @@ namespace FishNet.Managing.Client
             Started = true;
             OnClientConnectionState?.Invoke(new ClientConnectionStateArgs(LocalConnectionState.Started, 0));
             server.AddClient(Connection);
-            OnAuthenticated?.Invoke();
             foreach (var nob in NetworkManager.Spawned.Values.ToArray()) StartObject(nob);
             return true;
         }
@@ -345,7 +341,6 @@ namespace FishNet.Managing.Timing
         public ushort TickRate { get; set; } = 30;
         public double TickDelta => 1d / TickRate;
         public uint Tick { get; private set; }
-        public event Action OnPreTick, OnTick, OnPostTick;
 
         internal void Advance(float deltaTime)
         {
@@ -354,7 +349,6 @@ namespace FishNet.Managing.Timing
             while (_elapsed >= TickDelta)
             {
                 _elapsed -= TickDelta;
-                OnPreTick?.Invoke(); OnTick?.Invoke(); OnPostTick?.Invoke();
                 Tick++;
             }
         }
@@ -376,7 +370,6 @@ namespace FishNet.Managing.Object
     {
         public ushort CollectionId { get; internal set; }
         public List<NetworkObject> Prefabs { get; } = new List<NetworkObject>();
-        public int GetObjectCount() => Prefabs.Count;
         public NetworkObject GetObject(bool asServer, int id) => id >= 0 && id < Prefabs.Count ? Prefabs[id] : null;
         public void AddObject(NetworkObject networkObject, bool checkForDuplicates = false, bool initializeAdded = true)
         {

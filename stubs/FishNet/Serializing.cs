@@ -47,7 +47,6 @@ namespace FishNet.Serializing
         public void WriteChar(char value) => _out.Write(value);
         public void WriteString(string value) { _out.Write(value != null); if (value != null) _out.Write(value); }
         public void WriteBytesAndSize(byte[] value) { WriteInt32(value?.Length ?? -1); if (value != null) _out.Write(value); }
-        public void WriteVector2(Vector2 value) { WriteSingle(value.x); WriteSingle(value.y); }
         public void WriteVector3(Vector3 value) { WriteSingle(value.x); WriteSingle(value.y); WriteSingle(value.z); }
         public void WriteQuaternion(Quaternion value) { WriteSingle(value.x); WriteSingle(value.y); WriteSingle(value.z); WriteSingle(value.w); }
         public void WriteNetworkObject(NetworkObject value) => WriteInt32(value != null ? value.ObjectId : -1);
@@ -82,7 +81,6 @@ namespace FishNet.Serializing
         public char ReadChar() => _in.ReadChar();
         public string ReadStringAllocated() => _in.ReadBoolean() ? _in.ReadString() : null;
         public byte[] ReadBytesAndSizeAllocated() { int n = ReadInt32(); return n < 0 ? null : _in.ReadBytes(n); }
-        public Vector2 ReadVector2() => new Vector2(ReadSingle(), ReadSingle());
         public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
         public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
         public NetworkObject ReadNetworkObject() => Spawned(ReadInt32());

@@ -35,7 +35,6 @@ namespace FishNet.Object.Synchronizing
                 if (asServer && AlsoClient) OnChange?.Invoke(prev, value, false);
             }
         }
-        public void SetInitialValues(T value) => _value = value;
         public override string ToString() => _value?.ToString();
     }
 
@@ -64,7 +63,6 @@ namespace FishNet.Object.Synchronizing
             Collection.Remove(key); Raise(SyncDictionaryOperation.Remove, key, value); return true;
         }
         public void Clear() { Collection.Clear(); Raise(SyncDictionaryOperation.Clear, default, default); }
-        public void Dirty(TKey key) { if (Collection.TryGetValue(key, out var value)) Raise(SyncDictionaryOperation.Set, key, value); }
         public bool ContainsKey(TKey key) => Collection.ContainsKey(key);
         public bool TryGetValue(TKey key, out TValue value) => Collection.TryGetValue(key, out value);
         public int Count => Collection.Count;

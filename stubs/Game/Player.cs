@@ -148,13 +148,11 @@ public class PlayerVitals : NetworkBehaviour
     public readonly SyncVar<int> _fullness = new SyncVar<int>(_maxFullness);
     public int Health => _health.Value;
     public int Fullness => _fullness.Value;
-    public Vector3 LastHitForce { get; private set; }
     private void Awake() { if (!_player) _player = GetComponent<Player>(); }
     public void TakeDamage(int damage, Vector3 point, Vector3 force, bool fromServer)
     {
         int amount = Mathf.Abs(damage);
         if (amount == 0 || _health.Value <= 0) return;
-        LastHitForce = force;
         _health.Value = Mathf.Max(0, _health.Value - amount);
         if (_health.Value == 0 && _player && _player.Dying) _player.Dying.Die();
     }
@@ -184,8 +182,7 @@ public class PlayerHands : MonoBehaviour
     public Transform HandBoneLeft;
     public SkinnedMeshRenderer HandsMesh;
     public Item Item { get; private set; }
-    public bool HandMeshesOn { get; private set; }
-    public void ToggleHandMeshes(bool on) { HandMeshesOn = on; if (HandsMesh) HandsMesh.enabled = on; }
+    public void ToggleHandMeshes(bool on) { if (HandsMesh) HandsMesh.enabled = on; }
     public void MoveHandToItem(bool right, bool forced, Item itemOverride)
     {
         if (!_player) _player = GetComponentInParent<Player>();
@@ -244,9 +241,8 @@ public static class KillScoreCalculator
 
 public class PlayerCamera : MonoBehaviour
 {
-    public static bool MouseUnlocked { get; private set; }
     public Vector2 RecoilOffset { get; private set; }
-    public static void ToggleMouse(bool unlock) { MouseUnlocked = unlock; Cursor.visible = unlock; Cursor.lockState = unlock ? CursorLockMode.None : CursorLockMode.Locked; }
+    public static void ToggleMouse(bool unlock) { Cursor.visible = unlock; Cursor.lockState = unlock ? CursorLockMode.None : CursorLockMode.Locked; }
     public void Recoil(Vector2 value) => RecoilOffset += value;
     private void LateUpdate() => RecoilOffset = Vector2.Lerp(RecoilOffset, Vector2.zero, Time.deltaTime * 10f);
 }
@@ -320,11 +316,9 @@ public class PlayerDying : NetworkBehaviour
     public Player _player;
     public readonly SyncVar<bool> _isDead = new SyncVar<bool>();
     public bool IsDead => _isDead.Value;
-    public bool ResurrectPlayed { get; private set; }
     public void Die() => _isDead.Value = true;
     private void ResurrectEffect(bool respawn)
     {
-        ResurrectPlayed = true;
         _isDead.Value = false;
         if (!_player) _player = GetComponent<Player>();
         if (respawn && _player && _player.Vitals) _player.Vitals.ResetVitals();

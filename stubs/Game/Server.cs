@@ -69,12 +69,6 @@ public class Server : NetworkBehaviour
         Ref(w, player); Ref(w, item); w.WriteUInt8Unpacked(slot);
         Send(w, RpcReader___PutItemInInventory___3873472972);
     }
-    public void RemoveItemFromInventory(Player player, Item item)
-    {
-        var w = new PooledWriter();
-        Ref(w, player); Ref(w, item);
-        Send(w, RpcReader___RemoveItemFromInventory___241039439);
-    }
     public void SelectInvSlot(Player player, int slot)
     {
         var w = new PooledWriter();

@@ -16,11 +16,7 @@ public class Bonus
     public Bonus(string name, float multiplier) { Name = name; Multiplier = multiplier; }
 }
 
-public class BonusScoreRow : MonoBehaviour
-{
-    private TextMeshProUGUI _text;
-    public void SetBonus(Bonus bonus) { if (_text) _text.text = bonus == null ? "" : bonus.Name + " x" + bonus.Multiplier.ToString("0.##"); }
-}
+public class BonusScoreRow : MonoBehaviour { }
 
 public class DripText : MonoBehaviour
 {
@@ -184,10 +180,9 @@ public class RadarUI : MonoBehaviour
 public class MinimapHandler : MonoBehaviour
 {
     public static MinimapHandler instance;
-    public int Rescues { get; private set; }
     public bool ShowRescueMarker { get; private set; }
     private void Awake() => instance = this;
-    public void RescueCreature(bool showMarker) { Rescues++; ShowRescueMarker = showMarker; }
+    public void RescueCreature(bool showMarker) => ShowRescueMarker = showMarker;
 }
 
 public class VitalsUI : MonoBehaviour

@@ -63,7 +63,6 @@ namespace UnityEngine.SceneManagement
         public static void RegisterScene(string sceneName, Action build) => builders[sceneName] = build;
 
         public static int sceneCount => scenes.Count;
-        public static Scene GetActiveScene() => new Scene(active);
         public static bool SetActiveScene(Scene scene)
         {
             if (!scene.IsValid() || scene.handle == DontDestroyOnLoadHandle || !scene.isLoaded) return false;

@@ -13,7 +13,6 @@ namespace UnityEngine.ResourceManagement.AsyncOperations
         public Exception OperationException { get; }
         public bool IsDone => Status != AsyncOperationStatus.None;
         public bool IsValid() => IsDone;
-        public TObject WaitForCompletion() => Result;
         public event Action<AsyncOperationHandle<TObject>> Completed { add { if (IsDone) value?.Invoke(this); } remove { } }
         public static implicit operator AsyncOperationHandle(AsyncOperationHandle<TObject> handle) => new AsyncOperationHandle(handle.Result, handle.Status, handle.OperationException);
     }
