@@ -173,8 +173,20 @@ public class PlayerMovement : NetworkBehaviour
     public float MoveSpeed { get; private set; }
     private void Awake() { if (!_rig) _rig = GetComponent<Rigidbody>(); if (!_col) _col = GetComponent<CapsuleCollider>(); if (_rig) _rig.useGravity = false; UpdateMoveSpeed(); }
     public void UpdateMoveSpeed() => MoveSpeed = Sprinting ? _sprintSpeed : _walkSpeed;
-    // With no move input the walk brings a pushed body back to rest; the stand-in movement keeps the player on its feet, so the body takes no free fall.
-    private void FixedUpdate() { UpdateMoveSpeed(); if (_rig && !_rig.isKinematic) _rig.linearVelocity = Vector3.MoveTowards(_rig.linearVelocity, Vector3.zero, MoveSpeed * 10f * Time.fixedDeltaTime); }
+    private float _feet;
+    // With no move input the walk brings a pushed body back to rest; the stand-in movement keeps the player on its feet:
+    // a body thrown up falls back to the height it stood at (no ground contact is rebuilt, so it takes no free fall below).
+    private void FixedUpdate()
+    {
+        UpdateMoveSpeed();
+        if (!_rig || _rig.isKinematic) return;
+        var v = _rig.linearVelocity; float dt = Time.fixedDeltaTime, y = transform.position.y;
+        if (v == Vector3.zero) { _feet = y; return; }
+        var walk = Vector3.MoveTowards(new Vector3(v.x, 0f, v.z), Vector3.zero, MoveSpeed * 10f * dt);
+        float fall = v.y + Physics.gravity.y * dt;
+        if (y + fall * dt <= _feet) { transform.position = new Vector3(transform.position.x, _feet, transform.position.z); fall = 0f; }
+        _rig.linearVelocity = walk + Vector3.up * fall;
+    }
 }
 
 public class PlayerHands : MonoBehaviour

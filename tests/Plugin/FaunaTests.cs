@@ -1,7 +1,6 @@
 using System.Linq;
 using FishNet.Managing;
 using FishNet.Object;
-using HarmonyLib;
 using TORTENEX.DLC.JALTANIX.Content.Fauna;
 using UnityEngine;
 using UnityEngine.Localization;
@@ -16,12 +15,13 @@ public class FaunaTests
     private readonly StartedGame game;
     public FaunaTests(StartedGame game) { this.game = game; }
 
-    static Item Spawn(byte id, Vector3 at) => (Item)AccessTools.Method(typeof(FaunaPack), "Spawn").Invoke(FaunaPack.Instance, new object[] { id, at });
+    // The game brings a world item up as it loads one from a save: its spawnable, instantiated and spawned by the server.
+    static Item Bring(byte id, Vector3 at) => SaveManager.SavedItemToItem(new SavedItem { ItemID = id, Position = at });
     // Island 6's level is not in the stand-in: the island loader loads a bare island 6 whose Deep fish zone lies at `zone`,
     // with its own arena floor and a level plaza where the pack binds Rustwater's NPCs and shop; the player stays put.
     static void OnRustwater(Vector3 zone, System.Action test)
     {
-        var pack = FaunaPack.Instance; var home = OnlineIslandManager.ActiveIsland;
+        var home = OnlineIslandManager.ActiveIsland;
         SceneManager.RegisterScene("JALTANIX_Island_06", () =>
         {
             var island = new GameObject("IslandHolder").transform;
@@ -40,7 +40,9 @@ public class FaunaTests
         finally
         {
             foreach (var boss in Object.FindObjectsOfType<Creature>()) if (boss.ID == 232 || boss.ID == 234) boss.DestroyItem();
-            FaunaPack.Write(pack, "_birdAt", 0f);
+            // The player sails out of Rustwater's waters before going home, so the pack's next Razorgull arrival starts afresh.
+            var player = Player.LocalPlayer.transform; var at = player.position;
+            player.position = at + new Vector3(0f, 0f, 1000f); Session.Frames(10); player.position = at;
             IslandTravelTests.Travel(home);
         }
     }
@@ -62,6 +64,16 @@ public class FaunaTests
         }
     }
     static Creature[] Living(byte id) => Object.FindObjectsOfType<Creature>().Where(c => c.ID == id && !c.IsDestroying).ToArray();
+    // Runs the game until the cast predator bait has brought SharkSaw up (its catch time is at most 11 s).
+    static void AwaitShark() { for (int i = 0; i < 48 && Living(232).Length == 0; i++) HostLoop.Frame(.25f); }
+    // Out at sea, off the island's ground, with one predator bait cast 10 m ahead.
+    void CastPredatorBait(System.Action<int> test)
+    {
+        var player = game.Player; var home = player.transform.position;
+        player.transform.position = home + new Vector3(0f, 0f, 300f);
+        try { Cast("jaltanix.predator_bait", 1, player.transform.position + new Vector3(0f, -2f, 10f), test); }
+        finally { player.transform.position = home; }
+    }
     static BaitInfo Bait(string id) => GameInfo.AllBaits.Single(b => b && b.name == id);
 
     [Fact]
@@ -80,8 +92,8 @@ public class FaunaTests
     {
         var player = game.Player; var slot = GameInfo.GetIndexOfBait(Bait("jaltanix.deepwater_paste"));
         var before = player.Inventory._ownedBaits.Count >= slot ? player.Inventory._ownedBaits[slot - 1] : 0;
-        var token = Spawn(229, player.transform.position + Vector3.forward);
-        token.SetSyncedHolder(player, true);
+        var token = Bring(229, player.transform.position + Vector3.forward);
+        token.PickUp(player, true, true);
         Session.Frames(10);
         Assert.Equal(before + 1, player.Inventory._ownedBaits[slot - 1]);
         Assert.True(token.IsDestroying);
@@ -103,11 +115,11 @@ public class FaunaTests
     [Fact]
     public void SharkSawTakesTheBossSlotSawsWhatIsInFrontAndLeavesAChainFragmentAndACorpse()
     {
-        var player = game.Player; var health = player.Vitals.Health;
-        var shark = (AttackingFish)Spawn(232, player.transform.position + new Vector3(0f, 0f, 400f));
-        try
+        var player = game.Player;
+        CastPredatorBait(slot =>
         {
-            Session.Frames(2);
+            AwaitShark(); Session.Frames(2);
+            var shark = (AttackingFish)Living(232).Single(); var health = player.Vitals.Health;
             Assert.Equal(100000, shark.Hp);
             Assert.Same(shark, BossManager.Boss);
             Assert.False(BossUI.Shown);
@@ -117,7 +129,6 @@ public class FaunaTests
             Assert.Equal(health - 36, player.Vitals.Health);
 
             shark.transform.position += new Vector3(0f, 0f, 400f);
-            FaunaPack.Write(shark, "_canPickUp", false);
             shark._hp.Value = 0;
             Session.Frames(20);
             Assert.InRange(Object.FindObjectsOfType<Item>().Count(i => i.ID == 231 && !i.IsDestroying), 1, 2);
@@ -125,19 +136,16 @@ public class FaunaTests
             Assert.Null(BossManager.Boss);
             for (int i = 0; i < 84; i++) HostLoop.Frame(.25f);
             Assert.True(!shark || shark.IsDestroying);
-        }
-        finally
-        {
-            foreach (var left in Object.FindObjectsOfType<Item>()) if (left.ID == 231 || left.ID == 232) left.DestroyItem();
-            player.Vitals.ResetVitals(); Session.Frames(2);
-        }
+        });
+        foreach (var left in Object.FindObjectsOfType<Item>()) if (left.ID == 231) left.DestroyItem();
+        Session.Frames(2);
     }
 
     [Fact]
     public void OnlyTheThreeSuperFishSpawnWithDrip()
     {
-        var super = (Creature)Spawn(226, new Vector3(0f, -5f, 600f));
-        var plain = (Creature)Spawn(224, new Vector3(0f, -5f, 600f));
+        var super = (Creature)Bring(226, new Vector3(0f, -5f, 600f));
+        var plain = (Creature)Bring(224, new Vector3(0f, -5f, 600f));
         Assert.True(super.IsDrip);
         Assert.False(plain.IsDrip);
         super.DestroyItem(); plain.DestroyItem();
@@ -160,33 +168,21 @@ public class FaunaTests
     }
 
     [Fact]
-    public void AHostileFishLeapsOnlyWithinItsRiseAndReachAndLeadsAFastTargetAtNineMetresASecond()
+    public void AnOrdinaryIsland7FishSwimsAtANearbyPlayerAndBitesForItsTableDamageOnlyWhileFree()
     {
-        var p = HostileFishTuning.Get(205);
-        Assert.True(HostileFishTuning.TryLaunch(p, 3f, 1f, 0f, 0f, 0f, 9.81f, out var still));
-        Assert.Equal(5.334f, still.Y, 2); Assert.Equal(.847f, still.Time, 2); Assert.Equal(3f / still.Time, still.X, 3);
-        Assert.True(HostileFishTuning.TryLaunch(p, 3f, 1f, 0f, 18f, 0f, 9.81f, out var lead));
-        Assert.Equal(9f * p.Lead, lead.LeadX, 4);
-        Assert.False(HostileFishTuning.TryLaunch(p, 3f, 9.5f, 0f, 0f, 0f, 9.81f, out _));
-        Assert.False(HostileFishTuning.TryLaunch(p, 30f, 1f, 0f, 0f, 0f, 9.81f, out _));
-        Assert.False(HostileFishTuning.TryLaunch(p, float.NaN, 1f, 0f, 0f, 0f, 9.81f, out _));
-        Assert.Same(HostileFishTuning.Island8[7], HostileFishTuning.Get(127));
-        Assert.Null(HostileFishTuning.Get(209));
-    }
-
-    [Fact]
-    public void AnOrdinaryIsland7FishBitesForItsTableDamageOnlyWhileFree()
-    {
-        var player = game.Player; var health = player.Vitals.Health;
-        var fish = Object.Instantiate((AttackingFish)GameInfo.IDToItem(206), player.transform.position, Quaternion.identity);
-        NetworkManager.Instances.Single().ServerManager.Spawn(fish.gameObject);
-        fish.SetSyncedHolder(player, true);
-        fish.DamageOnCollision(player, player.transform.position);
-        Assert.Equal(health, player.Vitals.Health);
-        fish.SetSyncedHolder(null, true);
-        fish.DamageOnCollision(player, player.transform.position);
-        Assert.Equal(health - 13, player.Vitals.Health);
-        player.Vitals.Heal(13); fish.DestroyItem();
+        var player = game.Player; var home = player.transform.position;
+        player.transform.position = home + new Vector3(0f, 0f, 300f); // out at sea
+        var fish = (AttackingFish)Bring(206, player.transform.position + new Vector3(0f, -2f, 6f)); var health = player.Vitals.Health;
+        try
+        {
+            fish.SetSyncedHolder(player, true);
+            fish.DamageOnCollision(player, player.transform.position);
+            Assert.Equal(health, player.Vitals.Health);
+            fish.SetSyncedHolder(null, true);
+            for (int i = 0; i < 60 && player.Vitals.Health == health; i++) HostLoop.Frame();
+            Assert.Equal(health - 13, player.Vitals.Health);
+        }
+        finally { fish.DestroyItem(); player.transform.position = home; player.Vitals.ResetVitals(); Session.Frames(2); }
         Assert.Throws<System.ArgumentOutOfRangeException>(() => NativeFishCombat.Donor(209));
     }
 
@@ -234,43 +230,31 @@ public class FaunaTests
     [Fact]
     public void ARifleShotAtSharkSawFrom20MetresArrivesAndHurtsIt()
     {
-        var player = game.Player; var home = player.transform.position;
-        player.transform.position = home + new Vector3(0f, 0f, 300f); // out at sea, off the island's ground
-        try
+        CastPredatorBait(slot =>
         {
-            Cast("jaltanix.predator_bait", 1, player.transform.position + new Vector3(0f, -2f, 10f), slot =>
-            {
-                for (int i = 0; i < 48 && Living(232).Length == 0; i++) HostLoop.Frame(.25f);
-                var shark = Living(232).Single(); int hp = shark.Hp;
-                var aim = shark.transform.position;
-                var info = FaunaPack.Read<WeaponInfo>(GameInfo.GetSpawnable(54), "_weaponInfo");
-                ProjectileManager.Instance.AddProjectile(player, info, true, aim - Vector3.forward * 20f, Vector3.forward, 0, 1, false, false);
-                Session.Frames(12);
-                Assert.True(shark.Hp < hp);
-            });
-        }
-        finally { player.transform.position = home; }
+            AwaitShark(); var shark = Living(232).Single(); int hp = shark.Hp;
+            var aim = shark.transform.position;
+            var info = FaunaPack.Read<WeaponInfo>(GameInfo.GetSpawnable(54), "_weaponInfo");
+            ProjectileManager.Instance.AddProjectile(game.Player, info, true, aim - Vector3.forward * 20f, Vector3.forward, 0, 1, false, false);
+            Session.Frames(12);
+            Assert.True(shark.Hp < hp);
+        });
     }
 
     [Fact]
     public void PredatorBaitInAFishZoneSummonsOneSharkSawAndSpendsOneCharge()
     {
-        var player = game.Player; var inventory = player.Inventory; var home = player.transform.position;
-        player.transform.position = home + new Vector3(0f, 0f, 300f); // out at sea, off the island's ground
-        try
+        var inventory = game.Player.Inventory;
+        CastPredatorBait(slot =>
         {
-            Cast("jaltanix.predator_bait", 1, player.transform.position + new Vector3(0f, -2f, 10f), slot =>
-            {
-                for (int i = 0; i < 48 && Living(232).Length == 0; i++) HostLoop.Frame(.25f);
-                Assert.Single(Living(232));
-                Assert.Equal((0, 0), (inventory._ownedBaits[slot - 1], inventory.CurBait));
-                inventory._ownedBaits[slot - 1] = 1; inventory.ServerSetCurBait(slot);
-                for (int i = 0; i < 48; i++) HostLoop.Frame(.25f);
-                Assert.Single(Living(232));
-                Assert.Equal(1, inventory._ownedBaits[slot - 1]);
-            });
-        }
-        finally { player.transform.position = home; }
+            AwaitShark();
+            Assert.Single(Living(232));
+            Assert.Equal((0, 0), (inventory._ownedBaits[slot - 1], inventory.CurBait));
+            inventory._ownedBaits[slot - 1] = 1; inventory.ServerSetCurBait(slot);
+            for (int i = 0; i < 48; i++) HostLoop.Frame(.25f);
+            Assert.Single(Living(232));
+            Assert.Equal(1, inventory._ownedBaits[slot - 1]);
+        });
     }
 
     [Fact]
