@@ -98,7 +98,7 @@ namespace UnityEngine
         static readonly string[] names = new string[32];
         static LayerMask()
         {
-            foreach (var (i, n) in new[] { (0, "Default"), (1, "TransparentFX"), (2, "Ignore Raycast"), (4, "Water"), (5, "UI"), (7, "ItemPart"), (10, "BoatDynamic"), (11, "Level"), (12, "Item"), (13, "Interactable") }) names[i] = n;
+            foreach (var (i, n) in new[] { (0, "Default"), (1, "TransparentFX"), (2, "Ignore Raycast"), (4, "Water"), (5, "UI"), (7, "ItemPart"), (10, "BoatDynamic"), (11, "Level"), (12, "Item"), (21, "Interactable") }) names[i] = n;
         }
         int mask;
         public int value { get => mask; set => mask = value; }
