@@ -160,20 +160,17 @@ public class Island7Tests
     [Fact]
     public void EirasFirstQuestIsOfferedAcceptedAndTurnedInForItsReward()
     {
-        var pack = FrostboundPack.Instance; var player = game.Player;
-        var island = new GameObject("frost island").transform;
-        foreach (var name in new[] { "Eira", "Holt", "Lynn" })
-        {
-            var marker = new GameObject("F7_" + name).transform; marker.SetParent(island, false);
-            marker.position = player.Transform.position + new Vector3(2f, 0f, 0f); pack.Markers[name] = marker;
-        }
+        var pack = FrostboundPack.Instance; var player = game.Player; var home = player.transform.position; var current = Island.CurIsland;
         var shared = RustwaterProgression.Get(player); var saved = shared.Frostbound;
         var p = shared.Frostbound = new FrostboundProgress { Unlocked = true };
         int money = MoneyManager.GetMoney(), baits = Bait(player, 214), escaped = game.Escaped.Count;
+        var scene = LoadIsland7();
         try
         {
-            FrostboundQuests.Bind(island);
-            var eira = NPCManager.GetNpc(203);
+            // The pack looks for the island every second and brings its people there.
+            NPC eira = null;
+            for (int i = 0; i < 300 && !(eira = NPCManager.GetNpc(203)); i++) Session.Frames(1);
+            player.transform.position = eira.transform.position;
             void Talk() { eira.OnInteract(player); Session.Frames(45); }
             Talk();
             Assert.False(FrostboundQuestRules.Accepted(p, FrostboundQuest.FirstHole));
@@ -194,7 +191,7 @@ public class Island7Tests
         }
         finally
         {
-            FrostboundQuests.Shutdown(); UnityEngine.Object.Destroy(island.gameObject); pack.Markers.Clear();
+            SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current; player.transform.position = home;
             shared.Frostbound = saved; MoneyManager.SetMoney(money);
             player.Inventory._ownedBaits[GameInfo.GetIndexOfBait(pack.Baits[214]) - 1] = baits;
             Session.Frames(2);
