@@ -214,32 +214,34 @@ public class Island7Tests
     [Fact]
     public void AShopWeaponIsChargedAtItsDisplayedPriceAndHandedOver()
     {
-        var player = game.Player; int money = MoneyManager.GetMoney(); var held = player.Holding.HeldItem;
-        var shop = new GameObject("shop").AddComponent<ItemPurchasable>();
-        shop.transform.position = player.Transform.position + Vector3.forward;
-        FaunaPack.Write(shop, "_itemToPurchase", GameInfo.GetSpawnable(240));
-        JaltanixPurchaseTransactions.RegisterDisplay(shop, false, 1000);
+        var player = game.Player; int money = MoneyManager.GetMoney(); var held = player.Holding.HeldItem; var home = player.transform.position;
+        var current = Island.CurIsland; var scene = LoadIsland7(); var island = scene.GetRootGameObjects()[0].transform;
         Item bought = null;
         try
         {
-            shop.Hover();
-            Assert.EndsWith("$1,000", shop.HoverText);
-            MoneyManager.SetMoney(999);
+            // The pack looks for the island every second and binds its armory.
+            for (int i = 0; i < 300 && !island.Find("Frostbound native shops"); i++) Session.Frames(1);
+            var shop = island.Find("Frostbound native shops/Native display 240").GetComponent<ItemPurchasable>();
+            player.transform.position = shop.transform.position;
+            shop.Hover(); Session.Frames(1);
+            int price = int.Parse(shop.HoverText.Substring(shop.HoverText.LastIndexOf('$') + 1), System.Globalization.NumberStyles.AllowThousands);
+            shop.UnHover();
+            MoneyManager.SetMoney(price - 1);
             shop.Interact(player); Session.Frames(2);
-            Assert.Equal(999, MoneyManager.GetMoney());
-            MoneyManager.SetMoney(5000);
+            Assert.Equal(price - 1, MoneyManager.GetMoney());
+            MoneyManager.SetMoney(price + 1000);
             shop.Interact(player); Session.Frames(2);
             bought = player.Holding.HeldItem;
             Assert.Equal(240, bought.ID);
-            Assert.Equal(4000, MoneyManager.GetMoney());
+            Assert.Equal(1000, MoneyManager.GetMoney());
             Assert.Same(player, bought.SyncedHolder);
         }
         finally
         {
             if (bought && bought != held) { bought.SetSyncedHolder(null, true); bought.DestroyItem(0, 255); }
             if (held) { player.Inventory.RemoveItem(held); held.SetSyncedHolder(player, true); }
-            player.Holding.SetHeldItem(held); MoneyManager.SetMoney(money);
-            UnityEngine.Object.Destroy(shop.gameObject); Session.Frames(2);
+            player.Holding.SetHeldItem(held); MoneyManager.SetMoney(money); player.transform.position = home;
+            SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current;
         }
     }
 
