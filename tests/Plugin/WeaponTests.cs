@@ -17,14 +17,6 @@ public class WeaponTests
 
     static Weapon New(byte id) => (Weapon)Object.Instantiate(GameInfo.GetSpawnable(id));
 
-    // An Island 7 scene holding only what the test places in it.
-    static Scene Island7(Action build)
-    {
-        SceneManager.RegisterScene("JALTANIX_Island_07", build ?? (() => { }));
-        SceneManager.LoadScene("JALTANIX_Island_07", LoadSceneMode.Additive);
-        return SceneManager.GetSceneByName("JALTANIX_Island_07");
-    }
-
     [Fact]
     public void TheAKDisplayBindsOnlyOnIsland7AndOffersTheAKAtItsPrice()
     {
@@ -51,15 +43,13 @@ public class WeaponTests
     public void AForegripBoughtAtTheIsland7StandCutsTheAKsKickAndASecondBuyTakesItOffWithoutRefund()
     {
         var player = game.Player; var home = player.transform.position; int bucks = MoneyManager.GetMoney(Currency.StashBucks);
-        var scene = Island7(() =>
-        {
-            var stand = new GameObject("Foregrip stand").AddComponent<AttachmentPurchasable>();
-            WeaponPack.Write(stand, "_info", JaltanixVerticalForegrip.Info);
-            stand.transform.position = home + Vector3.right;
-        });
+        var current = Island.CurIsland; var scene = Island7Tests.LoadIsland7(); var island = scene.GetRootGameObjects()[0].transform;
         var ak = SaveManager.SavedItemToItem(new SavedItem { ItemID = 242, Position = home }).Weapon;
         try
         {
+            // The pack looks for the island every second and binds its armory, the foregrip's stand among them.
+            for (int i = 0; i < 300 && !island.Find("Frostbound native shops"); i++) Session.Frames(1);
+            player.transform.position = island.GetComponentInChildren<JaltanixForegripPurchasable>().transform.position;
             ak.SetSyncedHolder(player, true); player.Holding.SetHeldItem(ak);
             byte index = GameInfo.GetIndexOfAttachment(JaltanixVerticalForegrip.Info);
             var kick = ak.Attachments.ScreenRecoilAmount;
@@ -73,7 +63,7 @@ public class WeaponTests
             Assert.Equal(kick, ak.Attachments.ScreenRecoilAmount);
             Assert.Equal(0, MoneyManager.GetMoney(Currency.StashBucks));
         }
-        finally { player.Holding.SetHeldItem(null); ak.DestroyItem(); MoneyManager.SetMoney(bucks, Currency.StashBucks); SceneManager.UnloadSceneAsync(scene); Session.Frames(2); }
+        finally { player.Holding.SetHeldItem(null); ak.DestroyItem(); MoneyManager.SetMoney(bucks, Currency.StashBucks); player.transform.position = home; SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current; }
     }
 
     [Fact]
