@@ -133,7 +133,7 @@ public class Island7Tests
     public Island7Tests(StartedGame game) { this.game = game; }
 
     // Island 7's level is not in the stand-in: a scene holding its ground and the markers and cabins the code names.
-    internal static Scene LoadIsland7()
+    static Scene LoadIsland7()
     {
         SceneManager.RegisterScene("JALTANIX_Island_07", () =>
         {
@@ -155,43 +155,57 @@ public class Island7Tests
         return SceneManager.GetSceneByName("JALTANIX_Island_07");
     }
 
+    // Runs a test on island 7 once the pack's own scan has bound it (its people and armory come up in the same pass),
+    // then leaves the island.
+    internal static void OnIsland7(Action<Transform> test)
+    {
+        var current = Island.CurIsland; var scene = LoadIsland7(); var island = scene.GetRootGameObjects()[0].transform;
+        try
+        {
+            // The pack looks for the island every second.
+            for (int i = 0; i < 300 && !island.Find("Frostbound native shops"); i++) Session.Frames(1);
+            test(island);
+        }
+        finally { SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current; }
+    }
+
     static int Bait(Player p, byte id) { int i = GameInfo.GetIndexOfBait(FrostboundPack.Instance.Baits[id]); return p.Inventory._ownedBaits.Count < i ? 0 : p.Inventory._ownedBaits[i - 1]; }
 
     [Fact]
     public void EirasFirstQuestIsOfferedAcceptedAndTurnedInForItsReward()
     {
-        var pack = FrostboundPack.Instance; var player = game.Player; var home = player.transform.position; var current = Island.CurIsland;
+        var pack = FrostboundPack.Instance; var player = game.Player; var home = player.transform.position;
         var shared = RustwaterProgression.Get(player); var saved = shared.Frostbound;
         var p = shared.Frostbound = new FrostboundProgress { Unlocked = true };
         int money = MoneyManager.GetMoney(), baits = Bait(player, 214), escaped = game.Escaped.Count;
-        var scene = LoadIsland7();
         try
         {
-            // The pack looks for the island every second and brings its people there.
-            NPC eira = null;
-            for (int i = 0; i < 300 && !(eira = NPCManager.GetNpc(203)); i++) Session.Frames(1);
-            player.transform.position = eira.transform.position;
-            void Talk() { eira.OnInteract(player); Session.Frames(45); }
-            Talk();
-            Assert.False(FrostboundQuestRules.Accepted(p, FrostboundQuest.FirstHole));
-            Assert.StartsWith("Eira — First Hole in the Ice\nEira. Keep a firm grip on that rod.", PlayerUI.NpcText);
-            Assert.Contains("Accept: speak again. Decline: step away.\n", PlayerUI.NpcText);
-            Assert.Contains("125,000 and 3 Frost Larvae", PlayerUI.NpcText);
-            Talk();
-            Assert.True(p.EiraFirstAccepted && p.StarterGranted);
-            Assert.Equal(baits + 2, Bait(player, 214));
-            Talk();
-            Assert.False(p.EiraFirstDone);
-            p.FishMask = 3;
-            Talk();
-            Assert.True(p.EiraFirstDone);
-            Assert.Equal(money + 125000, MoneyManager.GetMoney());
-            Assert.Equal(baits + 5, Bait(player, 214));
-            Assert.Equal(escaped, game.Escaped.Count);
+            OnIsland7(_ =>
+            {
+                var eira = NPCManager.GetNpc(203);
+                player.transform.position = eira.transform.position;
+                void Talk() { eira.OnInteract(player); Session.Frames(45); }
+                Talk();
+                Assert.False(FrostboundQuestRules.Accepted(p, FrostboundQuest.FirstHole));
+                Assert.StartsWith("Eira — First Hole in the Ice\nEira. Keep a firm grip on that rod.", PlayerUI.NpcText);
+                Assert.Contains("Accept: speak again. Decline: step away.\n", PlayerUI.NpcText);
+                Assert.Contains("125,000 and 3 Frost Larvae", PlayerUI.NpcText);
+                Talk();
+                Assert.True(p.EiraFirstAccepted && p.StarterGranted);
+                Assert.Equal(baits + 2, Bait(player, 214));
+                Talk();
+                Assert.False(p.EiraFirstDone);
+                p.FishMask = 3;
+                Talk();
+                Assert.True(p.EiraFirstDone);
+                Assert.Equal(money + 125000, MoneyManager.GetMoney());
+                Assert.Equal(baits + 5, Bait(player, 214));
+                Assert.Equal(escaped, game.Escaped.Count);
+            });
         }
         finally
         {
-            SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current; player.transform.position = home;
+            player.transform.position = home;
             shared.Frostbound = saved; MoneyManager.SetMoney(money);
             player.Inventory._ownedBaits[GameInfo.GetIndexOfBait(pack.Baits[214]) - 1] = baits;
             Session.Frames(2);
@@ -215,33 +229,32 @@ public class Island7Tests
     public void AShopWeaponIsChargedAtItsDisplayedPriceAndHandedOver()
     {
         var player = game.Player; int money = MoneyManager.GetMoney(); var held = player.Holding.HeldItem; var home = player.transform.position;
-        var current = Island.CurIsland; var scene = LoadIsland7(); var island = scene.GetRootGameObjects()[0].transform;
         Item bought = null;
         try
         {
-            // The pack looks for the island every second and binds its armory.
-            for (int i = 0; i < 300 && !island.Find("Frostbound native shops"); i++) Session.Frames(1);
-            var shop = island.Find("Frostbound native shops/Native display 240").GetComponent<ItemPurchasable>();
-            player.transform.position = shop.transform.position;
-            shop.Hover(); Session.Frames(1);
-            int price = int.Parse(shop.HoverText.Substring(shop.HoverText.LastIndexOf('$') + 1), System.Globalization.NumberStyles.AllowThousands);
-            shop.UnHover();
-            MoneyManager.SetMoney(price - 1);
-            shop.Interact(player); Session.Frames(2);
-            Assert.Equal(price - 1, MoneyManager.GetMoney());
-            MoneyManager.SetMoney(price + 1000);
-            shop.Interact(player); Session.Frames(2);
-            bought = player.Holding.HeldItem;
-            Assert.Equal(240, bought.ID);
-            Assert.Equal(1000, MoneyManager.GetMoney());
-            Assert.Same(player, bought.SyncedHolder);
+            OnIsland7(island =>
+            {
+                var shop = island.Find("Frostbound native shops/Native display 240").GetComponent<ItemPurchasable>();
+                player.transform.position = shop.transform.position;
+                shop.Hover(); Session.Frames(1);
+                int price = int.Parse(shop.HoverText.Substring(shop.HoverText.LastIndexOf('$') + 1), System.Globalization.NumberStyles.AllowThousands);
+                shop.UnHover();
+                MoneyManager.SetMoney(price - 1);
+                shop.Interact(player); Session.Frames(2);
+                Assert.Equal(price - 1, MoneyManager.GetMoney());
+                MoneyManager.SetMoney(price + 1000);
+                shop.Interact(player); Session.Frames(2);
+                bought = player.Holding.HeldItem;
+                Assert.Equal(240, bought.ID);
+                Assert.Equal(1000, MoneyManager.GetMoney());
+                Assert.Same(player, bought.SyncedHolder);
+            });
         }
         finally
         {
             if (bought && bought != held) { bought.SetSyncedHolder(null, true); bought.DestroyItem(0, 255); }
             if (held) { player.Inventory.RemoveItem(held); held.SetSyncedHolder(player, true); }
             player.Holding.SetHeldItem(held); MoneyManager.SetMoney(money); player.transform.position = home;
-            SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current;
         }
     }
 

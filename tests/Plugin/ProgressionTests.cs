@@ -243,16 +243,12 @@ public class ProgressionGameTests
     [Fact]
     public void TheIsland7ArmoryAndTheRustwaterHubBindFromTheirShippedPlaceholdersAndTheHubSellsABackpack()
     {
-        var current = Island.CurIsland; var scene = Island7Tests.LoadIsland7(); var island7 = scene.GetRootGameObjects()[0].transform;
-        try
+        Island7Tests.OnIsland7(island7 =>
         {
-            // The pack looks for the island every second.
-            for (int i = 0; i < 300 && !island7.Find("Frostbound native shops"); i++) Session.Frames(1);
             var armory = island7.Find("Frostbound native shops");
             Assert.True(armory && armory.gameObject.activeSelf);
             Assert.Equal(new[] { "Backpack", "BodyArmor", "AmmoSupply" }.Select(m => "JALTANIX Equipment " + m), armory.GetComponentsInChildren<JaltanixEquipmentPurchasable>().Select(c => c.name));
-        }
-        finally { SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current; }
+        });
         AtRustwaterHub(() =>
         {
             var player = game.Player; var state = JaltanixPlayerEquipment.Get(player);

@@ -21,49 +21,51 @@ public class WeaponTests
     public void TheAKDisplayBindsOnlyOnIsland7AndOffersTheAKAtItsPrice()
     {
         var stray = new GameObject("AK display").AddComponent<ItemPurchasable>();
-        var current = Island.CurIsland; var scene = Island7Tests.LoadIsland7(); var island = scene.GetRootGameObjects()[0].transform;
         try
         {
-            Assert.Throws<InvalidOperationException>(() => JaltanixAKShop.BindIsland7Display(stray));
-            // The pack looks for the island every second and binds its armory, the AK's display among them.
-            for (int i = 0; i < 300 && !island.Find("Frostbound native shops"); i++) Session.Frames(1);
-            var display = island.Find("Frostbound native shops/Native display 242").GetComponent<ItemPurchasable>();
-            display.Hover();
-            Session.Frames(1);
-            Assert.Equal("AK\n$" + 3_500_000.ToString("N0"), display.HoverText);
-            // On a plug-in island the game's look-at label takes the plug-in's layout.
-            Assert.Equal("<b>AK</b>\n<size=22>$" + 3_500_000.ToString("N0") + "</size>", ItemUI.Instance.transform.Find("LookAtText").GetComponent<TMPro.TextMeshProUGUI>().text);
-            display.UnHover();
-            Session.Frames(1);
+            Island7Tests.OnIsland7(island =>
+            {
+                Assert.Throws<InvalidOperationException>(() => JaltanixAKShop.BindIsland7Display(stray));
+                // The armory the pack binds holds the AK's display.
+                var display = island.Find("Frostbound native shops/Native display 242").GetComponent<ItemPurchasable>();
+                display.Hover();
+                Session.Frames(1);
+                Assert.Equal("AK\n$" + 3_500_000.ToString("N0"), display.HoverText);
+                // On a plug-in island the game's look-at label takes the plug-in's layout.
+                Assert.Equal("<b>AK</b>\n<size=22>$" + 3_500_000.ToString("N0") + "</size>", ItemUI.Instance.transform.Find("LookAtText").GetComponent<TMPro.TextMeshProUGUI>().text);
+                display.UnHover();
+                Session.Frames(1);
+            });
         }
-        finally { Object.Destroy(stray.gameObject); SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current; }
+        finally { Object.Destroy(stray.gameObject); }
     }
 
     [Fact]
     public void AForegripBoughtAtTheIsland7StandCutsTheAKsKickAndASecondBuyTakesItOffWithoutRefund()
     {
         var player = game.Player; var home = player.transform.position; int bucks = MoneyManager.GetMoney(Currency.StashBucks);
-        var current = Island.CurIsland; var scene = Island7Tests.LoadIsland7(); var island = scene.GetRootGameObjects()[0].transform;
         var ak = SaveManager.SavedItemToItem(new SavedItem { ItemID = 242, Position = home }).Weapon;
         try
         {
-            // The pack looks for the island every second and binds its armory, the foregrip's stand among them.
-            for (int i = 0; i < 300 && !island.Find("Frostbound native shops"); i++) Session.Frames(1);
-            player.transform.position = island.GetComponentInChildren<JaltanixForegripPurchasable>().transform.position;
-            ak.SetSyncedHolder(player, true); player.Holding.SetHeldItem(ak);
-            byte index = GameInfo.GetIndexOfAttachment(JaltanixVerticalForegrip.Info);
-            var kick = ak.Attachments.ScreenRecoilAmount;
-            MoneyManager.SetMoney(JaltanixVerticalForegrip.Cost, Currency.StashBucks);
-            Server.Instance.BuyAttachment(ak, index); Session.Frames(30);
-            Assert.Equal(0, MoneyManager.GetMoney(Currency.StashBucks));
-            Assert.True(ak.Attachments.HasAttachment(JaltanixVerticalForegrip.Info));
-            Assert.Equal(new Vector2(kick.x * .65f, kick.y * .55f), ak.Attachments.ScreenRecoilAmount);
-            Server.Instance.BuyAttachment(ak, index); Session.Frames(2);
-            Assert.False(ak.Attachments.HasAttachment(JaltanixVerticalForegrip.Info));
-            Assert.Equal(kick, ak.Attachments.ScreenRecoilAmount);
-            Assert.Equal(0, MoneyManager.GetMoney(Currency.StashBucks));
+            Island7Tests.OnIsland7(island =>
+            {
+                // The armory the pack binds holds the foregrip's stand.
+                player.transform.position = island.GetComponentInChildren<JaltanixForegripPurchasable>().transform.position;
+                ak.SetSyncedHolder(player, true); player.Holding.SetHeldItem(ak);
+                byte index = GameInfo.GetIndexOfAttachment(JaltanixVerticalForegrip.Info);
+                var kick = ak.Attachments.ScreenRecoilAmount;
+                MoneyManager.SetMoney(JaltanixVerticalForegrip.Cost, Currency.StashBucks);
+                Server.Instance.BuyAttachment(ak, index); Session.Frames(30);
+                Assert.Equal(0, MoneyManager.GetMoney(Currency.StashBucks));
+                Assert.True(ak.Attachments.HasAttachment(JaltanixVerticalForegrip.Info));
+                Assert.Equal(new Vector2(kick.x * .65f, kick.y * .55f), ak.Attachments.ScreenRecoilAmount);
+                Server.Instance.BuyAttachment(ak, index); Session.Frames(2);
+                Assert.False(ak.Attachments.HasAttachment(JaltanixVerticalForegrip.Info));
+                Assert.Equal(kick, ak.Attachments.ScreenRecoilAmount);
+                Assert.Equal(0, MoneyManager.GetMoney(Currency.StashBucks));
+            });
         }
-        finally { player.Holding.SetHeldItem(null); ak.DestroyItem(); MoneyManager.SetMoney(bucks, Currency.StashBucks); player.transform.position = home; SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current; }
+        finally { player.Holding.SetHeldItem(null); ak.DestroyItem(); MoneyManager.SetMoney(bucks, Currency.StashBucks); player.transform.position = home; }
     }
 
     [Fact]
