@@ -89,8 +89,9 @@ public class OnlineIslandManager : NetworkBehaviour
     }
     private IEnumerator Teleport()
     {
-        while (IslandManager.IsLoading || !IslandManager.IsInitialized) yield return null;
-        if (TeleportPlayers) foreach (var player in PlayerManager.Players) if (player) player.transform.position = SpawnManager.GetPlayerSpawnPos(player.transform.position);
+        Vector3 position;
+        while (IslandManager.IsLoading || !SpawnManager.TryGetInitialPlayerSpawn(out position, out _)) yield return null;
+        if (TeleportPlayers) foreach (var player in PlayerManager.Players) if (player) player.transform.position = position;
         if (TeleportBoats && BoatManager.Boat) BoatManager.Boat.transform.SetPositionAndRotation(SpawnManager.BoatSpawnPosition, SpawnManager._boatSpawnRot);
         TeleportPlayers = TeleportBoats = false;
     }

@@ -132,7 +132,7 @@ public class AttachmentPurchasable : Purchasable
             return _isFree || !_info ? 0 : weapon && weapon.Attachments ? weapon.Attachments.GetAttachmentCost(_info) : _info.Cost;
         }
     }
-    public override void Hover() { if (_info) _hoverString = _info.name; base.Hover(); }
+    public override void Hover() { if (_info) _hoverString = _info.NameLocalized; base.Hover(); }
     protected override void Buy(Player player)
     {
         var weapon = HeldWeapon(player);

@@ -55,7 +55,7 @@ public class ItemUI : MonoBehaviour
         string text = PlayerUI.LookAtText;
         if (text == _shownText && (!_isShowingLookAtText || PlayerUI.LookAtTarget == _lookAtTarget)) return;
         if (text == null) { if (_isShowingLookAtText) HideLookAtText(_shownText); }
-        else if (!_isShowingLookAtText || PlayerUI.LookAtTarget != _lookAtTarget) SetLookAtText(text, PlayerUI.LookAtTarget);
+        else if (!_isShowingLookAtText || PlayerUI.LookAtTarget != _lookAtTarget) { SetLookAtText(text, PlayerUI.LookAtTarget); _shownText = text; }
         else UpdateLookAtText(text);
     }
 }
@@ -283,8 +283,9 @@ public static class LocalizationManager
         var table = ScriptableObject.CreateInstance<UnityEngine.Localization.Tables.StringTable>();
         table.SharedData = ScriptableObject.CreateInstance<UnityEngine.Localization.Tables.SharedTableData>(); table.SharedData.TableCollectionName = "UI";
         table.AddEntry("Killed", "Killed");
+        table.AddEntry("Attachments", "Attachments");
         Resources.Register("UI_en", table);
     }
     public static LocalizedString KilledLocalized { get; set; } = new LocalizedString("UI", "Killed");
-    public static LocalizedString AttachmentsLocalized { get; set; } = new LocalizedString();
+    public static LocalizedString AttachmentsLocalized { get; set; } = new LocalizedString("UI", "Attachments");
 }

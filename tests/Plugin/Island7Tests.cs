@@ -184,6 +184,12 @@ public class Island7Tests
             {
                 var eira = NPCManager.GetNpc(203);
                 player.transform.position = eira.transform.position;
+                // Looking at Eira shows the island's panel; looking away hides it.
+                var look = eira.GetComponentInChildren<NPCInteractable>(); var label = ItemUI.Instance.transform.Find("LookAtText").GetComponent<TMPro.TextMeshProUGUI>();
+                ItemUI.Instance.ForceHideLookAtText(); look.Hover(); Session.Frames(2);
+                Assert.StartsWith("<b>Eira", label.text);
+                look.UnHover(); Session.Frames(2);
+                Assert.Equal("", label.text);
                 void Talk() { eira.OnInteract(player); Session.Frames(45); }
                 Talk();
                 Assert.False(FrostboundQuestRules.Accepted(p, FrostboundQuest.FirstHole));
@@ -207,7 +213,7 @@ public class Island7Tests
         {
             player.transform.position = home;
             shared.Frostbound = saved; MoneyManager.SetMoney(money);
-            player.Inventory._ownedBaits[GameInfo.GetIndexOfBait(pack.Baits[214]) - 1] = baits;
+            int slot = GameInfo.GetIndexOfBait(pack.Baits[214]) - 1; if (slot < player.Inventory._ownedBaits.Count) player.Inventory._ownedBaits[slot] = baits;
             Session.Frames(2);
         }
     }

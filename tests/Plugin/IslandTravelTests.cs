@@ -1,3 +1,4 @@
+using System.IO;
 using JALTANIX.Host;
 using TORTENEX.DLC.JALTANIX.Progression;
 using UnityEngine;
@@ -52,6 +53,8 @@ public class IslandTravelTests
             Assert.Equal(six, OnlineIslandManager.ActiveIsland);
             Assert.True(SceneManager.GetSceneByName("JALTANIX_Island_06").isLoaded);
             Assert.Equal(spawnSix, SpawnManager.GetPlayerSpawnPos(default));
+            SaveManager.SaveServer(true);
+            Assert.Contains("\"Spawn\":{\"Version\":1,\"Scene\":\"JALTANIX_Island_06\"}", File.ReadAllText(Path.Combine(SaveSystem.Folder, StandInScene.WorldName + ".json")));
 
             // The final boss turned in with the chart opens island 7.
             progress.FinalBossTurnedIn = progress.NextIslandChart = true;

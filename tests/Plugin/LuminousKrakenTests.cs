@@ -74,11 +74,16 @@ public class LuminousKrakenTests
             Assert.True(q.KrakenTurnedIn && world.Island9Unlocked);
             Assert.Equal(vouchers + 7_500_000, MoneyManager.GetMoney(Currency.Vouchers));
             Assert.StartsWith("It's quiet. For the first time in forty years.", PlayerUI.NpcText);
+            // A Moon Triggerfish brought up swims with a beating tail.
+            var fish = SaveManager.SavedItemToItem(new SavedItem { ItemID = 144, Position = island.position + Vector3.down * 3f });
+            var tail = fish.transform.Find("LuminousVisual").GetComponentsInChildren<Transform>(true).Single(t => t.name == "Tail");
+            Session.Frames(1); var beat = tail.localRotation; Session.Frames(5);
+            Assert.NotEqual(beat, tail.localRotation);
             Assert.Equal(escaped, game.Escaped.Count);
         }
         finally
         {
-            foreach (var item in ItemManager.Items.Values.Distinct().Where(i => i && i.IsServerInitialized && (i.ID == 131 || i.ID == 143 || LuminousKrakenLoot.Fragment(i.ID))).ToArray()) item.DestroyItem(0, 255);
+            foreach (var item in ItemManager.Items.Values.Distinct().Where(i => i && i.IsServerInitialized && (i.ID == 131 || i.ID == 143 || i.ID == 144 || LuminousKrakenLoot.Fragment(i.ID))).ToArray()) item.DestroyItem(0, 255);
             (shared.Luminous, shared.Frostbound.HeartTurnedIn, world.Island7Unlocked, world.Island8Unlocked, world.Island9Unlocked, cap.Value, personal.Workbench) = saved;
             MoneyManager.SetMoney(vouchers, Currency.Vouchers); player.Holding.SetHeldItem(held); player.transform.position = home;
             SceneManager.UnloadSceneAsync(scene); Session.Frames(2); Island.CurIsland = current;

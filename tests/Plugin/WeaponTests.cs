@@ -50,7 +50,9 @@ public class WeaponTests
             Island7Tests.OnIsland7(island =>
             {
                 // The armory the pack binds holds the foregrip's stand.
-                player.transform.position = island.GetComponentInChildren<JaltanixForegripPurchasable>().transform.position;
+                var stand = island.GetComponentInChildren<JaltanixForegripPurchasable>();
+                player.transform.position = stand.transform.position;
+                stand.Hover(); Assert.StartsWith("Vertical Foregrip\n", PlayerUI.LookAtText); stand.UnHover();
                 ak.SetSyncedHolder(player, true); player.Holding.SetHeldItem(ak);
                 byte index = GameInfo.GetIndexOfAttachment(JaltanixVerticalForegrip.Info);
                 var kick = ak.Attachments.ScreenRecoilAmount;
@@ -59,6 +61,7 @@ public class WeaponTests
                 Assert.Equal(0, MoneyManager.GetMoney(Currency.StashBucks));
                 Assert.True(ak.Attachments.HasAttachment(JaltanixVerticalForegrip.Info));
                 Assert.Equal(new Vector2(kick.x * .65f, kick.y * .55f), ak.Attachments.ScreenRecoilAmount);
+                Assert.EndsWith("\n\n<b>Attachments</b>\nVertical Foregrip", ak.Attachments.GetAttachmentInfo());
                 Server.Instance.BuyAttachment(ak, index); Session.Frames(2);
                 Assert.False(ak.Attachments.HasAttachment(JaltanixVerticalForegrip.Info));
                 Assert.Equal(kick, ak.Attachments.ScreenRecoilAmount);
