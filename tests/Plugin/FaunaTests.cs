@@ -319,7 +319,7 @@ public class FaunaTests
     [Fact]
     public void ACatchPutInTheHotbarShowsItsOwnModelInTheSlot()
     {
-        var player = game.Player; var fish = SaveManager.SavedItemToItem(new SavedItem { ItemID = 221, Position = player.transform.position });
+        var player = game.Player; var fish = Bring(221, player.transform.position);
         int slot = player.Inventory.GetOpenSlot(-1);
         try
         {
