@@ -279,7 +279,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Fauna
             // Recover and Saw end on their timer. After a shore ram the shark must also be back
             // under the surface and off land first.
             if((_state==State.Recover||_state==State.Saw)&&now>=_until&&(!_shoreRam||(pos.y<water-.5f&&!TargetOnLand(pos,water)))) { _state=State.Chase; _shoreRam=false; }
-            if(_state==State.Chase&&_target&&!shoreTarget&&distance<=30f&&now>=_nextBreach&&!blocked)
+            if(_state==State.Chase&&_target&&distance<=30f&&now>=_nextBreach&&!blocked)
             {
                 _shoreRam=shoreTarget; _launchPoint=pos; _attackPoint=_lastTarget;
                 if(shoreTarget) ShoreAttackPoint(pos,_lastTarget,water,out _attackPoint);
