@@ -113,7 +113,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7 {
  if(!authored||!mesh)throw new InvalidOperationException("Missing authored Island7 visual "+d.ItemId);
  var clone=d.ItemId==238?FrostboundRituals.CoreVisual(go.transform,out mesh):UnityEngine.Object.Instantiate(authored,go.transform,false);clone.name="FrostboundVisual";
  if(d.ItemId==215)mesh=JaltanixVisualQuality.Krill(clone.transform);
- FaunaPack.Write(item,"_renderers",new List<Renderer>(clone.GetComponentsInChildren<Renderer>()));
+ FaunaPack.Write(item,"_renderers",new List<Renderer>(clone.GetComponentsInChildren<Renderer>(true)));
  FaunaPack.Write(item,"_skinRenderers",new List<Renderer>());FaunaPack.Write(item,"_mesh",mesh);
  FaunaPack.Write(item,"_worth",d.Worth);
  // Only creatures (Hp > 0) get a cost, set to twice their worth. Their weight grows by 3 per ID
@@ -126,7 +126,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7 {
  var collider=body.AddComponent<BoxCollider>();collider.center=mesh.bounds.center;collider.size=mesh.bounds.size;collider.isTrigger=(d.ItemId>=209&&d.ItemId<=213);FaunaPack.Write(item,"_worldColliders",new Collider[]{collider});
  // For 213 the mesh box is disabled. Per-part trigger boxes on Body, Head and both wings replace
  // the collider list, and child names that don't match are skipped.
- if(d.ItemId==213){collider.enabled=false;var colliders=new List<Collider>();foreach(var child in clone.GetComponentsInChildren<Transform>()){var size=child.name=="Body"?new Vector3(5f,6f,10f):child.name=="Head"?new Vector3(3,3,4):(child.name=="LeftWing"||child.name=="RightWing")?new Vector3(10,1,6):Vector3.zero;if(size==Vector3.zero)continue;var box=child.gameObject.AddComponent<BoxCollider>();box.isTrigger=true;box.size=size;box.center=child.name=="Body"?new Vector3(0,3,0):child.name=="LeftWing"?new Vector3(-5,0,-2):child.name=="RightWing"?new Vector3(5,0,-2):Vector3.zero;colliders.Add(box);}FaunaPack.Write(item,"_worldColliders",colliders.ToArray());}
+ if(d.ItemId==213){collider.enabled=false;var colliders=new List<Collider>();foreach(var child in clone.GetComponentsInChildren<Transform>(true)){var size=child.name=="Body"?new Vector3(5f,6f,10f):child.name=="Head"?new Vector3(3,3,4):(child.name=="LeftWing"||child.name=="RightWing")?new Vector3(10,1,6):Vector3.zero;if(size==Vector3.zero)continue;var box=child.gameObject.AddComponent<BoxCollider>();box.isTrigger=true;box.size=size;box.center=child.name=="Body"?new Vector3(0,3,0):child.name=="LeftWing"?new Vector3(-5,0,-2):child.name=="RightWing"?new Vector3(5,0,-2):Vector3.zero;colliders.Add(box);}FaunaPack.Write(item,"_worldColliders",colliders.ToArray());}
  // The solid box sits at the pivot for 211 and is raised by half its height for the others. For
  // example, 212's height of 8 puts its center at y = 4, so its bottom rests on the pivot.
  if(d.ItemId>=209&&d.ItemId<=213){var solid=new GameObject("Frostbound solid body");solid.transform.SetParent(go.transform,false);solid.layer=LayerMask.NameToLayer("ItemPart");solid.tag="Item";var floor=solid.AddComponent<BoxCollider>();floor.isTrigger=false;floor.size=d.ItemId==209?new Vector3(1.7f,3.5f,1.5f):d.ItemId==210?new Vector3(2.8f,3.5f,5.5f):d.ItemId==211?new Vector3(3.5f,3.5f,10):d.ItemId==212?new Vector3(5,8,4.5f):new Vector3(4.5f,5.5f,9);floor.center=d.ItemId==211?Vector3.zero:new Vector3(0,floor.size.y*.5f,0);var solids=FaunaPack.Read<Collider[]>(item,"_worldColliders").ToList();solids.Add(floor);FaunaPack.Write(item,"_worldColliders",solids.ToArray());}
