@@ -321,7 +321,7 @@ public class Island7Tests
     [Fact]
     public void AFrostPetrelNoticesANearbyPlayerAndDivesAtThem()
     {
-        var player = game.Player;
+        var player = game.Player; var at = player.Transform.position;
         var bird = (Bird)FrostboundPack.Instance.Spawn(237, player.Transform.position + new Vector3(15f, 12f, 0f));
         var actor = bird.GetComponent<FrostboundPetrelActor>();
         actor.Home = bird.transform.position;
@@ -332,8 +332,12 @@ public class Island7Tests
             for (int i = 0; i < 20 && player.Vitals.Health == 100; i++) Session.Frames(30);
             Assert.Equal(76, player.Vitals.Health);
             Assert.Equal(FrostboundPetrelActor.Flight.Rise, actor.State);
+            // The player gets away: the bird retreats and goes back to its patrol.
+            player.Transform.position = actor.Home + new Vector3(100f, 0f, 0f);
+            for (int i = 0; i < 20 && actor.State != FrostboundPetrelActor.Flight.Patrol; i++) Session.Frames(30);
+            Assert.Equal(FrostboundPetrelActor.Flight.Patrol, actor.State);
         }
-        finally { bird.DestroyItem(0, 255); player.Vitals.ResetVitals(); Session.Frames(2); }
+        finally { bird.DestroyItem(0, 255); player.Transform.position = at; player.Vitals.ResetVitals(); Session.Frames(2); }
     }
 
     [Fact]

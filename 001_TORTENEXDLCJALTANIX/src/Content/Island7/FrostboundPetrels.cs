@@ -74,8 +74,8 @@ internal sealed class FrostboundPetrelActor : MonoBehaviour
         Vector3 current = transform.position;
         if (target && (!target.IsServerInitialized || target.Vitals.Health <= 0 || Vector3.Distance(target.Transform.position, Home) > 92f)) target = null;
         // Losing the target mid-attack sends the bird to Retreat; Patrol, Perch and Takeoff do not
-        // need one.
-        if (target == null && State != Flight.Patrol && State != Flight.Perch && State != Flight.Takeoff) Enter(Flight.Retreat, 2f);
+        // need one, and a bird already in Retreat keeps its timer.
+        if (target == null && State != Flight.Patrol && State != Flight.Perch && State != Flight.Takeoff && State != Flight.Retreat) Enter(Flight.Retreat, 2f);
         if (State == Flight.Patrol && now >= NextAggro)
         {
             Player found = FaunaPack.Nearest(Home, 68f);
