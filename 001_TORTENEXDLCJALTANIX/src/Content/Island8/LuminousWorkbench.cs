@@ -194,7 +194,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
             if (!Near(p, "Workbench", 5.5f) || !LuminousRecipes.ByMaterial.TryGetValue(key, out material) || material.Price <= 0 || !MoneyManager.CanAfford(material.Price) || !busy.Add(p)) return false;
             // Only the count for this one key is saved. Rollback writes it straight back into
             // Materials.
-            var inv = Inventory(p); int before = inv.Count(key); bool paid = false;
+            var inv = Inventory(p); if (inv == null) { busy.Remove(p); return false; } int before = inv.Count(key); bool paid = false;
             try { MoneyManager.RemoveMoney(material.Price, p); paid = true; inv.Add(key, 1); RustwaterProgression.Commit(); Send(p, material.Name + " +1"); return true; }
             catch { inv.Materials[key] = before; if (paid) MoneyManager.AddMoney(material.Price, p); return false; }
             finally { busy.Remove(p); }
