@@ -252,6 +252,8 @@ internal static class JaltanixAKOpticMount
             shape.Loft(0, JaltanixWeaponPolish.S(-.05f, 0, .06f, BedThickness),
                 JaltanixWeaponPolish.S(.05f, 0, .06f, BedThickness));
             shape.Apply(visual, BedName, 0f);
+            if (!bedMaterial) bedMaterial = JaltanixHolographic.Matte("JALTANIX AK optic mounting steel",
+                new Color(.12f, .15f, .17f, 1f));
             bed.GetComponent<Renderer>().sharedMaterial = bedMaterial;
         }
         // Places the bed in visual space and then reparents it with world pose kept, so it follows
