@@ -89,5 +89,5 @@ public sealed class JaltanixHandRig: MonoBehaviour {
  /// <summary>
  /// Writes the ready finger poses back so the support-hand curl does not stay on the weapon.
  /// </summary>
- void OnDisable(){if(_weapon==null)return;Array.Copy(RightReady,_weapon.HandTransformsRight.FingerRots,RightReady.Length);Array.Copy(LeftReady,_weapon.HandTransformsLeft.FingerRots,LeftReady.Length);}
+ void OnDisable(){if(_weapon==null)return;Array.Copy(RightReady,_weapon.HandTransformsRight.FingerRots,RightReady.Length);if(_weapon.HandTransformsLeft.Parent==LeftTarget)Array.Copy(LeftReady,_weapon.HandTransformsLeft.FingerRots,LeftReady.Length);}
 }
