@@ -444,7 +444,7 @@ internal static class RustwaterNativeShop
 	{
 		Bounds result = default(Bounds);
 		bool found = false;
-		MeshFilter[] filters = ((Component)root).GetComponentsInChildren<MeshFilter>();
+		MeshFilter[] filters = ((Component)root).GetComponentsInChildren<MeshFilter>(true);
 		foreach (MeshFilter filter in filters)
 		{
 			// Text meshes are left out so labels do not affect sizing.
@@ -524,7 +524,7 @@ internal static class RustwaterNativeShop
 		// display parts before activation.
 		FaunaPack.Write(p, "_interactCol", collider);
 		FaunaPack.Write(p, "_textTarget", prompt);
-		FaunaPack.Write(p, "_modelsToOutline", ((IEnumerable<Renderer>)displayRoot.GetComponentsInChildren<Renderer>()).Where((Renderer r) => !((Component)r).GetComponent<TMP_Text>()).Select((Renderer r) => ((Component)r).gameObject)
+		FaunaPack.Write(p, "_modelsToOutline", ((IEnumerable<Renderer>)displayRoot.GetComponentsInChildren<Renderer>(true)).Where((Renderer r) => !((Component)r).GetComponent<TMP_Text>()).Select((Renderer r) => ((Component)r).gameObject)
 			.ToArray());
 		((Component)p).gameObject.SetActive(true);
 	}
