@@ -147,6 +147,7 @@ internal static class RustwaterServices
     private static void Patch(Type t,string name,string pre)=>_patch!.Patch(AccessTools.Method(t,name),prefix:new HarmonyMethod(typeof(RustwaterServices),pre));
     private static void Begin(NetworkConnection conn){ _caller=conn; }
     private static void End(){ _caller=null; }
+    private static void Connection(NetworkConnection conn,RemoteConnectionStateArgs args){ if(args.ConnectionState==RemoteConnectionState.Stopped) Sequences.Remove(conn); }
     private static int Capacity(Player player) => FaunaPack.Read<int>(player.Inventory,"_startingSlots")+player.Inventory.ExtraSlots;
     /// <summary>
     /// Only item bytes 240 and 241 are checked here; every other item passes through to the game
@@ -238,6 +239,7 @@ internal static class RustwaterServices
             HasHudState=r.ReadBoolean(),HudUnlocked=r.ReadBoolean(),
             HasGuideState=r.ReadBoolean(),GuideVisible=r.ReadBoolean()});
         _net.ServerManager.RegisterBroadcast<ServiceRequest>(Receive,true);_net.ClientManager.RegisterBroadcast<ServiceState>(State);
+        _net.ServerManager.OnRemoteConnectionState+=Connection;
     }
     private static void DrawHud()
     {
@@ -268,7 +270,7 @@ internal static class RustwaterServices
         _hud.text=show? weapon.GetName()+"\n"+weapon.Ammo+" / ∞" : "";
         _hud.color=show && weapon.Ammo==0? new(1f,.4f,.3f) : Color.white;
     }
-    internal static void Shutdown(){_patch?.UnpatchSelf();if(_net){_net.ServerManager.UnregisterBroadcast<ServiceRequest>(Receive);_net.ClientManager.UnregisterBroadcast<ServiceState>(State);}
+    internal static void Shutdown(){_patch?.UnpatchSelf();if(_net){_net.ServerManager.UnregisterBroadcast<ServiceRequest>(Receive);_net.ClientManager.UnregisterBroadcast<ServiceState>(State);_net.ServerManager.OnRemoteConnectionState-=Connection;}
         // Clearing these lets a later Start and Tick register again from scratch.
         if(_hud)UnityEngine.Object.Destroy(_hud.gameObject);_net=null;_localHudUnlocked=false;_hudStateRequested=false;Counters.Clear();}
 }
