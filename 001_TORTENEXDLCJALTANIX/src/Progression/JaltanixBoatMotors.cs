@@ -210,7 +210,7 @@ namespace TORTENEX.DLC.JALTANIX.Progression
             pedestal.transform.SetParent(root.transform, false);
             pedestal.transform.localPosition = new Vector3(0, 0.38f, 0);
             pedestal.transform.localScale = new Vector3(1.2f, 0.76f, 0.8f);
-            pedestal.GetComponent<Renderer>().sharedMaterial = model.GetComponentInChildren<Renderer>().sharedMaterial;
+            pedestal.GetComponent<Renderer>().sharedMaterial = model.GetComponentInChildren<Renderer>(true).sharedMaterial;
             root.layer = LayerMask.NameToLayer("Interactable"); root.tag = "Interactable";
             var col = root.AddComponent<BoxCollider>(); col.isTrigger = true; col.center = Vector3.up; col.size = new Vector3(1.5f, 2f, 1.3f);
             var labelHost = new GameObject("Localized motor offer", typeof(RectTransform));
@@ -231,7 +231,7 @@ namespace TORTENEX.DLC.JALTANIX.Progression
             AccessTools.Field(typeof(Interactable), "_interactCol").SetValue(purchase, col);
             AccessTools.Field(typeof(Interactable), "_textTarget").SetValue(purchase, labelHost.transform);
             AccessTools.Field(typeof(Interactable), "_modelsToOutline")
-                .SetValue(purchase, model.GetComponentsInChildren<Renderer>().Select(r => r.gameObject).ToArray());
+                .SetValue(purchase, model.GetComponentsInChildren<Renderer>(true).Select(r => r.gameObject).ToArray());
             // The station is registered before it is activated, so Buy can find it.
             purchases[purchase] = tier; stationScenes.Add(scene.name); root.SetActive(true);
             Debug.Log("[JALTANIX motors] " + Names[tier] + " station on " + scene.name + " supported by " + support.collider.name);

@@ -620,7 +620,7 @@ internal static class RustwaterNativeShop
 		RustwaterFurniture.Piece(tag, "Metal tag", new Vector3(0f, 0.12f, 0.01f), new Vector3(0.42f, 0.22f, 0.018f), RustwaterHubAssets.Trim);
 		RustwaterFurniture.Piece(tag, "Tag clip", new Vector3(0f, 0.23f, 0.024f), new Vector3(0.045f, 0.025f, 0.02f), RustwaterHubAssets.Steel);
 		// The tag pieces lose their colliders so they do not block the purchase trigger.
-		foreach (Collider collider in ((Component)tag).GetComponentsInChildren<Collider>())
+		foreach (Collider collider in ((Component)tag).GetComponentsInChildren<Collider>(true))
 		{
 			collider.enabled = false;
 		}

@@ -354,7 +354,7 @@ internal static class JaltanixPlayerEquipment
         {
             models.transform.localScale *= .7f;
             Bounds merchandise = default; bool first=true;
-            foreach (var renderer in models.GetComponentsInChildren<Renderer>())
+            foreach (var renderer in models.GetComponentsInChildren<Renderer>(true))
             { if (first) { merchandise=renderer.bounds; first=false; } else merchandise.Encapsulate(renderer.bounds); }
             // Shifts the scaled model so its bounds center sits over the counter position and its
             // base rests 0.85 above it, just over the 0.8 high tabletop.

@@ -278,7 +278,7 @@ internal sealed class LuminousPack : ICoreModule, IDisposable {
             visual = UnityEngine.Object.Instantiate(authored, clone.transform, false);
             visual.name = "LuminousVisual";
         }
-        FaunaPack.Write(item, "_renderers", new List<Renderer>(visual.GetComponentsInChildren<Renderer>()));
+        FaunaPack.Write(item, "_renderers", new List<Renderer>(visual.GetComponentsInChildren<Renderer>(true)));
         FaunaPack.Write(item, "_skinRenderers", new List<Renderer>());
         FaunaPack.Write(item, "_mesh", icon);
         FaunaPack.Write(item, "_worth", d.Worth);

@@ -189,14 +189,14 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
             var mesh = d.ItemId == 176 ? JaltanixMagnetVisuals.Icon() : d.ItemId == 164 ? dragonAssets.LoadAsset<Mesh>("Assets/TORTENEX_DLC_JALTANIX/StormDragonRework/Icon164.asset") : JaltanixSummoningVisuals.Contains(d.ItemId) ? JaltanixSummoningVisuals.Icon(d.ItemId) : JaltanixSalvageVisuals.Contains(d.ItemId) ? JaltanixSalvageVisuals.Icon(d.ItemId) : assets.LoadAsset<Mesh>("Assets/TORTENEX_DLC_JALTANIX/Island9/Icon" + d.ItemId + ".asset");
             if (!source || !mesh) throw new InvalidOperationException("Missing authored model " + d.ItemId);
             var visual = UnityEngine.Object.Instantiate(source, root.transform, false); visual.name = "TempestVisual";
-            FaunaPack.Write(item, "_renderers", new List<Renderer>(visual.GetComponentsInChildren<Renderer>())); FaunaPack.Write(item, "_skinRenderers", new List<Renderer>());
+            FaunaPack.Write(item, "_renderers", new List<Renderer>(visual.GetComponentsInChildren<Renderer>(true))); FaunaPack.Write(item, "_skinRenderers", new List<Renderer>());
             FaunaPack.Write(item, "_mesh", mesh); FaunaPack.Write(item, "_worth", d.Worth); FaunaPack.Write(item, "_cost", 0); FaunaPack.Write(item, "_ignoredByMoneyNPC", d.Worth == 0); FaunaPack.Write(item, "_weight", d.Hp > 0 ? 1f : 0.5f); FaunaPack.Write(item, "<IsQuestItem>k__BackingField", false);
             FaunaPack.Write(item, "_ignoredBySeagulls", true); FaunaPack.Write(item, "_sinks", false); FaunaPack.Write(item, "_canPickUp", true); FaunaPack.Write(item, "_heldPos", new Vector3(.2f,-.3f,-1.6f)); FaunaPack.Write(item, "_inventoryMeshScale", .25f);
             var hits = new List<Collider>();
             // The collider core is the mesh named CoreHull or Hull_Chest, falling back to the
             // first mesh filter in the visual.
-            var core = visual.GetComponentsInChildren<MeshFilter>().FirstOrDefault(f => f.name == "CoreHull" || f.name == "Hull_Chest") ?? visual.GetComponentInChildren<MeshFilter>();
-            if (d.Hp > 0) foreach (var filter in visual.GetComponentsInChildren<MeshFilter>().Where(f => f == core || f.name.StartsWith("Hull_", StringComparison.Ordinal) || f.name == "Broad swept ray wing" || f.name == "Storm wing membrane" || f.name == "Serrated rostrum" || f.name == "Body segment" || f.name == "Eel jaw" || f.name == "Open lower jaw")) {
+            var core = visual.GetComponentsInChildren<MeshFilter>(true).FirstOrDefault(f => f.name == "CoreHull" || f.name == "Hull_Chest") ?? visual.GetComponentInChildren<MeshFilter>(true);
+            if (d.Hp > 0) foreach (var filter in visual.GetComponentsInChildren<MeshFilter>(true).Where(f => f == core || f.name.StartsWith("Hull_", StringComparison.Ordinal) || f.name == "Broad swept ray wing" || f.name == "Storm wing membrane" || f.name == "Serrated rostrum" || f.name == "Body segment" || f.name == "Eel jaw" || f.name == "Open lower jaw")) {
                 var hit = new GameObject("Tempest hit"); hit.transform.SetParent(filter.transform, false); hit.layer = LayerMask.NameToLayer("ItemPart"); hit.tag = "Item";
                 // Only the core collider is solid; other body-part colliders are triggers so they
                 // register hits without pushing the body around.

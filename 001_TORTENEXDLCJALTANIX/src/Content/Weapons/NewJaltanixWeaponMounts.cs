@@ -46,7 +46,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
                     original.position = exit.position;
                     foreach (Renderer r in clone.GetComponentsInChildren<Renderer>(true))
                     {
-                        r.gameObject.layer = visual.GetComponentInChildren<Renderer>().gameObject.layer;
+                        r.gameObject.layer = visual.GetComponentInChildren<Renderer>(true).gameObject.layer;
                         looks.Add(r);
                     }
                 }
