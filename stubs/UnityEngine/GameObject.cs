@@ -137,7 +137,7 @@ namespace UnityEngine
 
         IEnumerable<GameObject> Tree(bool includeInactive)
         {
-            if (!includeInactive && !activeFlag) yield break;
+            if (!includeInactive && !activeInHierarchy) yield break;
             yield return this;
             foreach (var child in tr.children.ToArray()) foreach (var g in child.go.Tree(includeInactive)) yield return g;
         }
