@@ -77,6 +77,7 @@ if(saved)RustwaterProgression.Commit();}
 /// writes one byte and then a uint, and the reader must keep that same order.
 /// </summary>
 static void Register(NetworkManager manager){if(net)net.ServerManager.UnregisterBroadcast<FrostboundRitualRequest>(Receive);net=manager;GenericWriter<FrostboundRitualRequest>.SetWrite((w,p)=>{w.WriteUInt8Unpacked(p.Point);w.WriteUInt32(p.Sequence);});GenericReader<FrostboundRitualRequest>.SetRead(r=>new FrostboundRitualRequest{Point=r.ReadUInt8Unpacked(),Sequence=r.ReadUInt32()});net.ServerManager.RegisterBroadcast<FrostboundRitualRequest>(Receive,true);}
+internal static void Forget(Player player){if(player.Owner!=null)sequences.Remove(player.Owner);}
 internal static void Request(byte point){if(net&&net.IsClientStarted)net.ClientManager.Broadcast(new FrostboundRitualRequest{Point=point,Sequence=++sequence});}
 /// <summary>
 /// Requests are dropped unless their sequence is above the last one seen from this connection, and

@@ -382,7 +382,7 @@ internal static class JaltanixPlayerEquipment
         // session begin from low numbers.
         if (player.Owner != null) sequences.Remove(player.Owner);
         JaltanixPurchaseTransactions.Forget(player);
-        FrostbiteSystem.Forget(player); LuminousWorkbench.Forget(player);
+        FrostbiteSystem.Forget(player); LuminousWorkbench.Forget(player); FrostboundRituals.Forget(player);
     }
     private static void ResetSession()
     {
