@@ -219,8 +219,8 @@ namespace TORTENEX.DLC.JALTANIX.Content.Fauna
             float targetSprint = TargetSprintSpeed();
             // Chase speed is a fraction of the target's sprint speed, so players can always outrun
             // it. With the 7.5 fallback, phase 1 gives 6, phase 2 about 6.4 and phase 3 6.75.
-            float septimolSpeed = targetSprint * (_phase == 3 ? .90f : (_phase == 2 ? .85f : .80f));
-            Vector3 desired = toward; float planarSpeed = septimolSpeed;
+            float chaseSpeed = targetSprint * (_phase == 3 ? .90f : (_phase == 2 ? .85f : .80f));
+            Vector3 desired = toward; float planarSpeed = chaseSpeed;
             if (_action == Action.Intro || _action == Action.Windup)
             { planarSpeed = 0; desired = _lockedDirection.sqrMagnitude > .1f ? _lockedDirection : toward; }
             if (_action == Action.Circle) { desired = -toward; planarSpeed = 4; }

@@ -161,12 +161,12 @@ internal static class JaltanixRarity { static float rare;
  internal static float NativeRareFraction { get { if(rare>0)return rare;
   var candidates=GameInfo.AllBaits.Where(b=>b&&b.Cost>0&&!b.name.StartsWith("jaltanix.",StringComparison.Ordinal)&&b.name.IndexOf("Boss",StringComparison.OrdinalIgnoreCase)<0&&b.ItemWeights!=null&&b.ItemWeights.Count>=8);
   string reference=null;float best=float.PositiveInfinity;
-  foreach(var shared in candidates){
-   float[] weights=shared.ItemWeights.Where(w=>w!=null&&w.Weight>0&&w.Fishable&&w.Fishable.ItemToSpawn&&w.Fishable.ItemToSpawn.GetComponent<Fish>()&&w.Fishable.ItemToSpawn.GetComponent<Creature>().BossType==BossType.None).Select(w=>w.Weight).ToArray();
+  foreach(var bait in candidates){
+   float[] weights=bait.ItemWeights.Where(w=>w!=null&&w.Weight>0&&w.Fishable&&w.Fishable.ItemToSpawn&&w.Fishable.ItemToSpawn.GetComponent<Fish>()&&w.Fishable.ItemToSpawn.GetComponent<Creature>().BossType==BossType.None).Select(w=>w.Weight).ToArray();
    if(weights.Length<8)continue;
    // The rarest fish's share of its bait's pool. Example: weights 10,20,…,80 give 10/360 ≈ 2.8%.
    // The lowest share across all baits becomes the reference.
-   float candidate=weights.Min()/weights.Sum();if(candidate<best){best=candidate;reference=shared.name;}}
+   float candidate=weights.Min()/weights.Sum();if(candidate<best){best=candidate;reference=bait.name;}}
   if(reference!=null){rare=best;Debug.Log("[JALTANIX rarity] Native reference="+reference+" rare="+rare.ToString("P3"));return rare;} return 0;
  }}
  internal static float RustWeight(int zone,int fish,int bait) { float w=FaunaDefinition.ZoneWeights[zone][fish];

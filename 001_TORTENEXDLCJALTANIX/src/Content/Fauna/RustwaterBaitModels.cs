@@ -28,8 +28,8 @@ internal static class RustwaterBaitModels
                 foreach (float side in new[] { -1f, 1f }) { var color = new Color(.30f + i%3*.025f,.32f,.33f); shape.Tube(new[]{new Vector3(side*.042f,y,z-.06f),new Vector3(side*.042f,y,z+.06f)},new float[]{.035f,.035f},color,4); }
                 foreach (float offset in new[] { -.034f, .034f }) shape.Tube(new[]{new Vector3(-.072f,y,z+offset),new Vector3(.072f,y,z+offset)},new float[]{.014f,.014f},new Color(.53f,.49f,.38f),8);
                 // Fins alternate sides on even and odd segments.
-                float side2 = i % 2 == 0 ? -1f : 1f;
-                shape.Tube(new[]{new Vector3(side2*.043f,y+.020f,z-.025f),new Vector3(side2*.070f,y+.085f,z-.015f),new Vector3(side2*.075f,y+.110f,z+.045f)},new float[]{.032f,.035f,.002f},new Color(.60f,.62f,.6f),3);
+                float finSide = i % 2 == 0 ? -1f : 1f;
+                shape.Tube(new[]{new Vector3(finSide*.043f,y+.020f,z-.025f),new Vector3(finSide*.070f,y+.085f,z-.015f),new Vector3(finSide*.075f,y+.110f,z+.045f)},new float[]{.032f,.035f,.002f},new Color(.60f,.62f,.6f),3);
                 shape.Tube(new[]{new Vector3(0,y-.020f,z),new Vector3(0,y-.070f,z+.020f)},new float[]{.023f,.002f},rust,3);
             }
         }

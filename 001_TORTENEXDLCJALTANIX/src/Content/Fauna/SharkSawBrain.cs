@@ -75,10 +75,10 @@ namespace TORTENEX.DLC.JALTANIX.Content.Fauna
             SafeWrite(item,"_renderers",renderers);
             SafeWrite(item,"_skinRenderers",new List<Renderer>());
             // Prefer the body mesh for the item's own mesh slot; fall back to the first mesh found.
-            MeshFilter playerMesh=null; foreach(var f in model.GetComponentsInChildren<MeshFilter>(true))
-                if(f&&f.sharedMesh) { if(!playerMesh) playerMesh=f; var n=(f.name??string.Empty).ToLowerInvariant();
-                    if(n.Contains("massive predator hull")||n=="body"||n.StartsWith("body")) { playerMesh=f; break; } }
-            if(playerMesh&&playerMesh.sharedMesh) SafeWrite(item,"_mesh",playerMesh.sharedMesh);
+            MeshFilter bodyMesh=null; foreach(var f in model.GetComponentsInChildren<MeshFilter>(true))
+                if(f&&f.sharedMesh) { if(!bodyMesh) bodyMesh=f; var n=(f.name??string.Empty).ToLowerInvariant();
+                    if(n.Contains("massive predator hull")||n=="body"||n.StartsWith("body")) { bodyMesh=f; break; } }
+            if(bodyMesh&&bodyMesh.sharedMesh) SafeWrite(item,"_mesh",bodyMesh.sharedMesh);
             SafeWrite(item,"_inventoryMeshScale",0.3f);
             var brain=item.GetComponent<SharkSawBrain>(); if(!brain) brain=item.gameObject.AddComponent<SharkSawBrain>();
             if(!brain) throw new InvalidOperationException("Could not attach SharkSawBrain");
@@ -346,14 +346,14 @@ namespace TORTENEX.DLC.JALTANIX.Content.Fauna
             if(_state==State.Recover&&_shoreRam&&Physics.Raycast(pos+Vector3.up*10f,Vector3.down,out shoreBelow,30f,GameInfo.LevelLayer,QueryTriggerInteraction.Ignore)&&shoreBelow.point.y>water-2f)
                 vertical=Mathf.Max(vertical,Mathf.Clamp((shoreBelow.point.y+2f-pos.y)*5f,-2f,8f));
             var want=Quaternion.RotateTowards(_rig.rotation,Quaternion.LookRotation(move,Vector3.up),(_state==State.Ram?100:110)*dt);
-            var layout=want*Vector3.forward; layout.y=0f; layout.Normalize();
+            var heading=want*Vector3.forward; heading.y=0f; heading.Normalize();
             // Speed is cut to as little as 15% while the body still faces away from `move`, so the
             // shark turns before it speeds up.
-            speed*=Mathf.Lerp(.15f,1f,Mathf.Clamp01(Vector3.Dot(layout,new Vector3(move.x,0f,move.z).normalized)));
+            speed*=Mathf.Lerp(.15f,1f,Mathf.Clamp01(Vector3.Dot(heading,new Vector3(move.x,0f,move.z).normalized)));
             // When backing off after a shore ram, it stays put until it faces within 60° of its
             // way back.
-            if(_state==State.Recover&&_shoreRam&&Vector3.Dot(layout,move)<.5f) speed=0f;
-            var velocity=layout*speed+Vector3.up*vertical;
+            if(_state==State.Recover&&_shoreRam&&Vector3.Dot(heading,move)<.5f) speed=0f;
+            var velocity=heading*speed+Vector3.up*vertical;
             // Keep the shark under the surface when it is over open water.
             if(_state!=State.Ram&&pos.y>water-.3f&&!shoreTarget&&!landAhead && !(_state==State.Recover&&_shoreRam)) velocity.y=-5f;
             // Gravity, damping and spin are cleared each step so the velocity set below is the
