@@ -133,7 +133,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Fauna
             // Disabled only after bounds and colliders are built from the custom renderers.
             if(stockRenderers!=null) foreach(var r in stockRenderers) if(r) r.enabled=false;
             // Hide stock animators and joint motors; the custom model's own animator stays.
-            foreach(var a in item.GetComponentsInChildren<Animator>(true)) if(a&&(UnityEngine.Object)a.gameObject!=model) a.enabled=false;
+            foreach(var a in item.GetComponentsInChildren<Animator>(true)) if(a&&a.gameObject!=model) a.enabled=false;
             foreach(var h in item.GetComponentsInChildren<HingeJoint>(true)) if(h) h.useMotor=false;
             FaunaBossPhysics.Configure(item);
         }

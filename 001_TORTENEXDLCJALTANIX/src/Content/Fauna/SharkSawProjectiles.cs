@@ -44,7 +44,7 @@ patch.Patch(AccessTools.Method(typeof(ProjectileManager),"HitScan"),prefix:new H
 static bool Scan(ProjectileManager __instance,Projectile projectile,ProjectileType type)
 {
 if(!Find(projectile,type,out var hit))return true;
-var catchup=1f+(float)projectile.CatchingUpToDo*FaunaPack.Read<float>(__instance,"_catchUpSpeed");
+var catchup=1f+projectile.CatchingUpToDo*FaunaPack.Read<float>(__instance,"_catchUpSpeed");
 // Hits only within this physics step's travel, scaled up for catch-up steps; anything farther
 // waits for a later step while the native scan is still skipped.
 if(hit.distance<=projectile.Velocity.magnitude*catchup*Time.fixedDeltaTime)Hit.Invoke(__instance,new object[]{projectile,type,hit});
