@@ -53,7 +53,7 @@ internal sealed class JaltanixBirdStealing : MonoBehaviour
 		return true;
 	}
 	internal static void TryHeld(Bird bird,Player player)
-	{if(!bird||bird.ID!=237||!bird.IsServerInitialized||bird.CaughtItem||!player||!player.IsServerInitialized)return;
+	{if(!bird||bird.ID!=Island7.FrostboundDefinitions.Petrel||!bird.IsServerInitialized||bird.CaughtItem||!player||!player.IsServerInitialized)return;
 		// Only a bird with ID 237 within 3 units can steal, with a 50% chance per call.
 		Item held=player.Holding.HeldItem; if(!Edible(held)||held.SyncedHolder!=player||held.BirdHolder||Vector3.Distance(bird.transform.position,player.Transform.position)>3||Random.value>=.5f)return;
 		held.SetSyncedHolder(null,true);held.ReconcileLocalHolderWithSyncedHolder();player.Holding.SetHeldItem(null);bird.SetAttackingFood(held);
