@@ -16,7 +16,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Fauna
         private Rigidbody[] _bodies;
         private Action _action;
         private int _phase = 1;
-        private int _attack;
+        private int _rescues;
         private float _until;
         private float _nextTarget;
         private float _nextSample;
@@ -325,7 +325,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Fauna
                     // Rescues alternate between a 70-degree left and a 70-degree right offset from
                     // the target. After a rescue there is a 6-second gap before the next one can
                     // start.
-                    _unstickDirection = Avoid(position, Quaternion.Euler(0, _attack++ % 2 == 0 ? 70 : -70, 0) * toward);
+                    _unstickDirection = Avoid(position, Quaternion.Euler(0, _rescues++ % 2 == 0 ? 70 : -70, 0) * toward);
                     _unstickUntil = now + 2.6f; _rescueAt = now + 6; _stuck = 0; Enter(Action.Approach, 10);
                 }
             }
