@@ -4,7 +4,7 @@ using System;using System.Collections.Generic;using System.Linq;using System.Ref
 /// The cooldown is 600 s, which is 6,000,000,000 ticks. The addition is checked, so a deadline past
 /// long.MaxValue throws instead of wrapping.
 /// </summary>
-static class FrostboundRituals{internal const int RepeatBloodPrice=600000;internal const int IceCoreCooldownSeconds=600;internal static long CoreDeadline(long consumedUtcTicks)=>checked(consumedUtcTicks+600L*TimeSpan.TicksPerSecond);
+static class FrostboundRituals{internal const int RepeatBloodPrice=600000;internal const int IceCoreCooldownSeconds=600;internal static long CoreDeadline(long consumedUtcTicks)=>checked(consumedUtcTicks+IceCoreCooldownSeconds*TimeSpan.TicksPerSecond);
 /// <summary>
 /// Rounds up to whole seconds, so 1 tick left reports 1 s. It is capped at int.MaxValue and gives 0
 /// once the deadline has passed.

@@ -294,7 +294,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7 {
         /// Local selection is limited to hotbar indices below 9; backpack slots are chosen through
         /// Move instead.
         /// </summary>
-        private static bool LocalSelect(PlayerInventory __instance, int slot) { return slot < 9 && JaltanixPlayerEquipment.SlotAllowed(Owner(__instance), slot); }
+        private static bool LocalSelect(PlayerInventory __instance, int slot) { return slot < JaltanixEquipmentRules.NativeSlots && JaltanixPlayerEquipment.SlotAllowed(Owner(__instance), slot); }
         private static void OpenBegin(PlayerInventory __instance, ref int selected)
         { if (!JaltanixPlayerEquipment.SlotAllowed(Owner(__instance), selected) || !__instance._items.ContainsKey((byte)selected)) selected = -1; }
         private static void Open(PlayerInventory __instance, ref int __result)
@@ -303,7 +303,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7 {
         {
             // Indices from 9 up are backpack slots and skip the native change handler. Clients
             // still refresh the held item for the current slot.
-            if (index < 9) return true;
+            if (index < JaltanixEquipmentRules.NativeSlots) return true;
             if (!asServer) UpdateHeld.Invoke(__instance, new object[]{ __instance._syncedCurSlot.Value });
             return false;
         }
@@ -312,7 +312,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7 {
             if (asServer || !__instance.Owner.IsLocalClient) return;
             // When the server selects a backpack slot, the local hotbar highlight is cleared and
             // the local slot set to -1, because no hotbar slot is active.
-            if (next >= 9)
+            if (next >= JaltanixEquipmentRules.NativeSlots)
             {
                 int previous = __instance.Read<int>("_localCurSlot");
                 var slots = __instance.Read<List<InventorySlot>>("_itemSlots");
@@ -329,7 +329,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7 {
             if (state == null || !state.BackpackOwned) return;
             // Keys 9 through 35 give 27 backpack slots. Null entries reserve them without placing
             // items.
-            for (byte z = 9; z < 36; z++)
+            for (byte z = JaltanixEquipmentRules.NativeSlots; z < JaltanixEquipmentRules.NativeSlots + JaltanixEquipmentRules.GridSlots; z++)
                 if (!inventory._items.ContainsKey(z)) inventory._items[z] = null;
         }
         internal static void Move(Player p, byte requestSlot, int expected)
@@ -338,7 +338,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7 {
             // seven bits are an offset from backpack slot 9. For example, 130 means move backpack
             // slot 11 to primary, and 5 means act on slot 14.
             bool toPrimary = (requestSlot & 128) != 0;
-            int containerIndex = 9 + (requestSlot & 127);
+            int containerIndex = JaltanixEquipmentRules.NativeSlots + (requestSlot & 127);
             if (!JaltanixPlayerEquipment.SlotAllowed(p, containerIndex)) return;
             Item selected; p.Inventory._items.TryGetValue((byte)containerIndex, out selected);
             // The request carries the ObjectId the client saw in that slot, or -1 for empty. If

@@ -150,18 +150,18 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7
             bagText.transform.parent.gameObject.SetActive(state.BackpackOwned);
             // Backpack slots are inventory keys 9 and up, after the 9 native slots; only unlocked
             // slots holding a live item are counted. Example: capacity 10 counts keys 9..18.
-            bagText.text=local.Inventory._items.Count(k=>k.Key>=9&&k.Key<9+state.Capacity&&k.Value).ToString()+" / "+state.Capacity.ToString()+"   ["+JaltanixBackpackInput.Display+"]";
+            bagText.text=local.Inventory._items.Count(k=>k.Key>=JaltanixEquipmentRules.NativeSlots&&k.Key<JaltanixEquipmentRules.NativeSlots+state.Capacity&&k.Value).ToString()+" / "+state.Capacity.ToString()+"   ["+JaltanixBackpackInput.Display+"]";
             if(JaltanixBackpackInput.Pressed&&state.BackpackOwned&&!ChatManager.IsTyping){panel.SetActive(!panel.activeSelf);PlayerCamera.ToggleMouse(panel.activeSelf);}
             if(Open&&Keyboard.current!=null&&Keyboard.current.escapeKey.wasPressedThisFrame)Close();
             if(!state.BackpackOwned)Close();
             if(!Open)return;
             title.text=FrostboundQuests.Text("Рюкзак","Backpack")+" — "+state.Capacity.ToString()+FrostboundQuests.Text(" слотов\nКлик: взять / убрать предмет из рук • Shift-клик: в карманы • "," slots\nClick: equip / store held item • Shift-click: to pockets • ")+JaltanixBackpackInput.Display+FrostboundQuests.Text(": закрыть",": close");
-            for(int index=0;index<27;index++)
+            for(int index=0;index<JaltanixEquipmentRules.GridSlots;index++)
             {
                 // Grid slot index maps to inventory key 9+index; all 27 buttons exist at any
                 // capacity, and those at or past Capacity are shown locked and made
                 // non-interactable.
-                bool unlocked=index<state.Capacity;Item item;local.Inventory._items.TryGetValue((byte)(9+index),out item);
+                bool unlocked=index<state.Capacity;Item item;local.Inventory._items.TryGetValue((byte)(JaltanixEquipmentRules.NativeSlots+index),out item);
                 slots[index].interactable=unlocked;slots[index].image.color=!unlocked?new Color(.07f,.09f,.12f,.92f):item?new Color(.19f,.34f,.41f,.98f):new Color(.12f,.19f,.25f,.98f);
                 slotTexts[index].text=!unlocked?"×":item?item.GetName():(index+1).ToString();slotTexts[index].color=unlocked?Color.white:new Color(.35f,.42f,.48f);
             }
@@ -193,14 +193,14 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7
             RectTransform status=Rect("Backpack capacity",hud.transform,Vector2.zero,new Vector2(0,0),new Vector2(210,34));bagText=Text(status,font.font,"Capacity",new Vector2(15,0),new Vector2(155,32),19);Icon(status,"Backpack",new Vector2(-85,0));
             panel=Rect("JALTANIX backpack 3x9",main.transform,new Vector2(.5f,.5f),Vector2.zero,new Vector2(960,370)).gameObject;panel.AddComponent<Image>().color=new Color(.025f,.045f,.065f,.97f);
             title=Text(panel.transform,font.font,"Title",new Vector2(0,136),new Vector2(920,76),19);
-            for(int i=0;i<27;i++)
+            for(int i=0;i<JaltanixEquipmentRules.GridSlots;i++)
             {
                 // Copy of the loop variable so each click handler keeps its own slot index. Layout
                 // is 3 rows of 9, spaced 103 wide and 86 high, centred on the middle column
                 // (i%9-4).
                 int idx=i;RectTransform r=Rect("Backpack slot "+i,panel.transform,new Vector2(.5f,.5f),new Vector2((i%9-4)*103,55-i/9*86),new Vector2(97,79));Image image=r.gameObject.AddComponent<Image>();Button b=r.gameObject.AddComponent<Button>();b.targetGraphic=image;
                 b.onClick.AddListener(()=>{
-                    Player p=Player.LocalPlayer;if(!p)return;Item held;p.Inventory._items.TryGetValue((byte)(9+idx),out held);
+                    Player p=Player.LocalPlayer;if(!p)return;Item held;p.Inventory._items.TryGetValue((byte)(JaltanixEquipmentRules.NativeSlots+idx),out held);
                     bool shift=Keyboard.current!=null&&(Keyboard.current.leftShiftKey.isPressed||Keyboard.current.rightShiftKey.isPressed);
                     // The slot index and a Shift flag are packed into one byte: bit 7 (128) means
                     // shift-click, so indices 0..26 stay below it. An empty slot sends -1 as the

@@ -126,7 +126,7 @@ internal static class JaltanixPlayerEquipment
         // Backpack slots start at inventory key 9; with Capacity 4 the candidates are keys 9 to 12
         // and the first empty or null one is returned.
         for (int i = 0; i < state.Capacity; i++)
-            if (!p.Inventory._items.TryGetValue((byte)(9 + i), out var item) || !item) return 9 + i;
+            if (!p.Inventory._items.TryGetValue((byte)(JaltanixEquipmentRules.NativeSlots + i), out var item) || !item) return JaltanixEquipmentRules.NativeSlots + i;
         return -1;
     }
     internal static bool SlotAllowed(Player p, int slot)
@@ -136,9 +136,9 @@ internal static class JaltanixPlayerEquipment
         if (slot < 0) return slot == -1;
         // Keys below 9 are the base inventory, limited by starting slots plus extra slots; for
         // example 5 starting and 2 extra allow slots 0 to 6.
-        if (slot < 9) return slot < FaunaPack.Read<int>(p.Inventory, "_startingSlots") + p.Inventory.ExtraSlots;
+        if (slot < JaltanixEquipmentRules.NativeSlots) return slot < FaunaPack.Read<int>(p.Inventory, "_startingSlots") + p.Inventory.ExtraSlots;
         var state = Get(p);
-        return state != null && slot < 9 + state.Capacity;
+        return state != null && slot < JaltanixEquipmentRules.NativeSlots + state.Capacity;
     }
 
     internal static void Tick()
@@ -204,7 +204,7 @@ internal static class JaltanixPlayerEquipment
     {
         // Snapshots with a level above 12 or inconsistent armor values are ignored so the client
         // cache keeps only valid state.
-        if (reply.Level > 12 || !JaltanixEquipmentRules.ValidArmorSnapshot(reply.ArmorTier, reply.Current, reply.Max, reply.Armor)) return;
+        if (reply.Level > JaltanixEquipmentRules.LastBackpackLevel || !JaltanixEquipmentRules.ValidArmorSnapshot(reply.ArmorTier, reply.Current, reply.Max, reply.Armor)) return;
         krillClients[reply.Player] = reply.Krill;
         clients[reply.Player] = new() { Version = 2, BackpackOwned = reply.Backpack, BackpackLevel = reply.Level, HasBodyArmor = reply.Armor, CurrentArmor = reply.Current, ArmorMax = reply.Max, ArmorTier = reply.ArmorTier };
         if (Player.LocalPlayer && Player.LocalPlayer.ObjectId == reply.Player && !string.IsNullOrEmpty(reply.Message)) ChatManager.ChatMessage(reply.Message);
@@ -244,7 +244,7 @@ internal static class JaltanixPlayerEquipment
         if (request.Action == 2)
         {
             if (d.HasBodyArmor) { Send(player, FrostboundQuests.Text("Бронежилет уже надет.", "Body Armor already equipped.")); return; }
-            price = 300000;
+            price = JaltanixEquipmentRules.ArmorPrice;
         }
         else if (request.Action == 3)
         {
@@ -275,7 +275,7 @@ internal static class JaltanixPlayerEquipment
         if (action == 2)
         {
             int tier = d != null ? d.ArmorTier : 1;
-            return FrostboundQuests.Text("Бронежилет • уровень ", "Body Armor • level ") + tier + " — $" + 300000.ToString("N0") + "\n" + ArmorStatsLabel(tier) +
+            return FrostboundQuests.Text("Бронежилет • уровень ", "Body Armor • level ") + tier + " — $" + JaltanixEquipmentRules.ArmorPrice.ToString("N0") + "\n" + ArmorStatsLabel(tier) +
                 (d != null && d.HasBodyArmor ? "\n" + FrostboundQuests.Text("Уже надет • осталось ", "Equipped • remaining ") + d.CurrentArmor + " / " + d.ArmorMax : "");
         }
         return FrostboundQuests.Text("Боезапас — перезарядить\nБесконечный резерв • бесплатно", "Ammunition — reload\nUnlimited reserve • free");
@@ -284,9 +284,9 @@ internal static class JaltanixPlayerEquipment
     {
         var d = Get(Player.LocalPlayer);
         if (!(d?.BackpackOwned ?? false))
-            return FrostboundQuests.Text("Рюкзак LVL1 • +4 ячейки\nКупить — $", "Backpack LVL1 • +4 slots\nBuy — $") + 350000.ToString("N0");
-        string result = FrostboundQuests.Text("Рюкзак LVL", "Backpack LVL") + (d.BackpackLevel + 1) + " • " + d.Capacity + " / " + 27;
-        if (d.BackpackLevel == 12) return result + "\nMAX";
+            return FrostboundQuests.Text("Рюкзак LVL1 • +4 ячейки\nКупить — $", "Backpack LVL1 • +4 slots\nBuy — $") + JaltanixEquipmentRules.BaseBackpackPrice.ToString("N0");
+        string result = FrostboundQuests.Text("Рюкзак LVL", "Backpack LVL") + (d.BackpackLevel + 1) + " • " + d.Capacity + " / " + JaltanixEquipmentRules.GridSlots;
+        if (d.BackpackLevel == JaltanixEquipmentRules.LastBackpackLevel) return result + "\nMAX";
         if (d.BackpackLevel >= JaltanixEquipmentRules.MaxLevel(island)) return result + "\n" + NextIsland;
         int next = JaltanixEquipmentRules.BackpackCapacity(d.BackpackLevel + 1);
         return result + "\nLVL" + (d.BackpackLevel + 2) + " • " + d.Capacity + " → " + next + " (+" + (next - d.Capacity) + ")\n$" + JaltanixEquipmentRules.UpgradePrice(d.BackpackLevel).ToString("N0");
@@ -298,9 +298,9 @@ internal static class JaltanixPlayerEquipment
         var d = Get(p);
         // Only islands 6 to 9 sell backpacks, and each island caps the level through MaxLevel;
         // reaching the cap sends the next-island notice.
-        if (d == null || island < 6 || island > 9 || (d.BackpackOwned && d.BackpackLevel >= JaltanixEquipmentRules.MaxLevel(island)))
+        if (d == null || island < JaltanixEquipmentRules.FirstBackpackIsland || island > 9 || (d.BackpackOwned && d.BackpackLevel >= JaltanixEquipmentRules.MaxLevel(island)))
         { Send(p, NextIsland); return false; }
-        int price = d.BackpackOwned ? JaltanixEquipmentRules.UpgradePrice(d.BackpackLevel) : 350000;
+        int price = d.BackpackOwned ? JaltanixEquipmentRules.UpgradePrice(d.BackpackLevel) : JaltanixEquipmentRules.BaseBackpackPrice;
         if (!MoneyManager.CanAfford(price)) { Send(p, FrostboundQuests.Text("Недостаточно денег.", "Not enough money.")); return false; }
         // Old values are kept so a failed commit can restore ownership, level and money before
         // rethrowing, leaving no charge without the upgrade.
