@@ -512,7 +512,7 @@ internal sealed class FrostboundActor : MonoBehaviour
         }
         if (Time.time < targetAt && target) return; targetAt = Time.time + .35f;
         target = FaunaPack.Nearest(home, 180f);
-        if (!target && state != CombatState.AcquireTarget && (byte)state != 0)
+        if (!target && state != CombatState.AcquireTarget && state != CombatState.Idle)
             SetState(CombatState.AcquireTarget, .35f);
     }
 
@@ -540,7 +540,7 @@ internal sealed class FrostboundActor : MonoBehaviour
             if (Time.time >= stateUntil) SetState(CombatState.Idle, 1f);
             return;
         }
-        if ((byte)state == 0 || state == CombatState.AcquireTarget || state == CombatState.Recover)
+        if (state == CombatState.Idle || state == CombatState.AcquireTarget || state == CombatState.Recover)
         { SetState(Creature.ID == 213 ? CombatState.TakeOff : CombatState.Chase, Creature.ID == 213 ? 1.8f : 1f); return; }
         if (Creature.ID == 213) { WyvernTick(); return; }
         float distance = Vector3.Distance(transform.position, target.Transform.position);

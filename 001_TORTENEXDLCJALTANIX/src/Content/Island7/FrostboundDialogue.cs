@@ -52,7 +52,7 @@ static class FrostboundDialogue
       // Both fish quests use one mask over items 204..208. The first quest reads bits 0-1 (items
       // 204, 205); ThickIce reads bits 2-4 (items 206..208). For example, fish = 0b00101 marks 204
       // and 206 as caught.
-      if(q==default(FrostboundQuest)||q==FrostboundQuest.ThickIce)for(int i=q==default(FrostboundQuest)?0:2,n=q==default(FrostboundQuest)?2:5;i<n;i++){var d=FrostboundDefinitions.Get((byte)(204+i));row((fish&(1<<i))!=0,ru?d.Russian:d.English);}
+      if(q==FrostboundQuest.FirstHole||q==FrostboundQuest.ThickIce)for(int i=q==FrostboundQuest.FirstHole?0:2,n=q==FrostboundQuest.FirstHole?2:5;i<n;i++){var d=FrostboundDefinitions.Get((byte)(204+i));row((fish&(1<<i))!=0,ru?d.Russian:d.English);}
       // Bits 0-2 of hunts map to items 209..211.
       if(q==FrostboundQuest.BigTracks)for(int i=0;i<3;i++){var d=FrostboundDefinitions.Get((byte)(209+i));row((hunts&(1<<i))!=0,ru?d.Russian:d.English);}
       if(q==FrostboundQuest.Warden)

@@ -203,7 +203,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7
                 var visual = BaitDisplay(baits[i], krill ? KrillCounter() :
                     p.Position("BaitSlot" + i.ToString("00")));
                 var bait = krill ? visual.gameObject.AddComponent<FrostboundKrillPurchasable>() :
-                    (BaitPurchasable)visual.gameObject.AddComponent<BaitPurchasable>();
+                    visual.gameObject.AddComponent<BaitPurchasable>();
                 Configure(bait, visual);
                 FaunaPack.Write(bait, "_bait", baits[i]);
                 FaunaPack.Write(bait, "_customCost", baits[i].Cost);

@@ -278,7 +278,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7 {
             // itself or storable. Otherwise the server reconciles the client back and refuses.
             if (((restored == __0 || JaltanixPurchaseTransactions.CanStore(__1, restored)) && (current == __0 || JaltanixPurchaseTransactions.CanStore(__1, current))))
                 return true;
-            AccessTools.Method(typeof(Server), "TargetReconcileRejectedItemPickup").Invoke(__instance, new object[]{ ((NetworkBehaviour)__1).Owner, __0, restored });
+            AccessTools.Method(typeof(Server), "TargetReconcileRejectedItemPickup").Invoke(__instance, new object[]{ __1.Owner, __0, restored });
             Full(__1);
             return false;
         }
