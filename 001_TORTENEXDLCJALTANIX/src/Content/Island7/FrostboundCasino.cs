@@ -25,10 +25,10 @@ internal sealed class FrostboundCasino:MonoBehaviour
     }
     private static bool Anchor(FrostboundPack pack,string name,Vector3 near,out Transform marker)
     {
-        marker=null;Vector3 t=near;
+        marker=null;
         // Searches four rings of 4, 8, 12 and 16 metres at 30-degree steps; a spot must be ground
         // at least 0.25 above water with a clear 4.8 by 2.5 by 4.8 box above it.
-        for(int ring=1;ring<=4;ring++)for(int i=0;i<12;i++){Vector3 c=t+Quaternion.Euler(0f,i*30f,0f)*Vector3.forward*(ring*4f);RaycastHit hit;if(!RustwaterPlacement.Floor(pack.Island,c,out hit)||hit.point.y<=WaterManager.WaterHeight+.25f)continue;c.y=hit.point.y;if(Physics.CheckBox(c+Vector3.up*1.4f,new Vector3(2.4f,1.25f,2.4f),Quaternion.identity,GameInfo.LevelLayer,QueryTriggerInteraction.Ignore))continue;marker=new GameObject(name).transform;marker.SetParent(pack.Island,false);marker.position=c;marker.rotation=Quaternion.Euler(0f,180f,0f);return true;}
+        for(int ring=1;ring<=4;ring++)for(int i=0;i<12;i++){Vector3 c=near+Quaternion.Euler(0f,i*30f,0f)*Vector3.forward*(ring*4f);RaycastHit hit;if(!RustwaterPlacement.Floor(pack.Island,c,out hit)||hit.point.y<=WaterManager.WaterHeight+.25f)continue;c.y=hit.point.y;if(Physics.CheckBox(c+Vector3.up*1.4f,new Vector3(2.4f,1.25f,2.4f),Quaternion.identity,GameInfo.LevelLayer,QueryTriggerInteraction.Ignore))continue;marker=new GameObject(name).transform;marker.SetParent(pack.Island,false);marker.position=c;marker.rotation=Quaternion.Euler(0f,180f,0f);return true;}
         return false;
     }
 }

@@ -240,7 +240,7 @@ internal static class JaltanixPlayerEquipment
         if (!counters.TryGetValue(request.Action, out var counter) || !counter || !Island.CurIsland || counter.gameObject.scene != Island.CurIsland.gameObject.scene || Vector3.Distance(player.Transform.position, counter.position) > 5.5f) return;
         if (request.Action == 1)
         { BuyBackpack(player, counter.gameObject.scene.name == "JALTANIX_Island_06" ? 6 : 7); return; }
-        string message; int price;
+        int price;
         if (request.Action == 2)
         {
             if (d.HasBodyArmor) { Send(player, FrostboundQuests.Text("Бронежилет уже надет.", "Body Armor already equipped.")); return; }
@@ -259,8 +259,7 @@ internal static class JaltanixPlayerEquipment
         if (!MoneyManager.CanAfford(price)) { Send(player, FrostboundQuests.Text("Недостаточно денег.", "Not enough money.")); return; }
         MoneyManager.RemoveMoney(price, player);
         JaltanixEquipmentRules.EquipPurchasedArmor(d);
-        message = FrostboundQuests.Text("Бронежилет надет.", "Body Armor equipped.");
-        dirty = true; Send(player, message);
+        dirty = true; Send(player, FrostboundQuests.Text("Бронежилет надет.", "Body Armor equipped."));
         try { RustwaterProgression.Commit(); dirty = false; }
         catch (Exception e) { Debug.LogError($"[JALTANIX equipment] save pending: {e.Message}"); }
     }
