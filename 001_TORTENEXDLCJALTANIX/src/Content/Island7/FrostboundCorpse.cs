@@ -43,9 +43,9 @@ internal sealed class FrostboundCorpse : MonoBehaviour
         // The visual's rotation is never changed.
         if (!fitted && Time.unscaledTime - died > .06f)
         {
-            fitted = true; var cc = FrostboundGrounding.Body(creature);
+            fitted = true; var body = FrostboundGrounding.Body(creature);
             var visual = transform.Find("FrostboundVisual");
-            if (cc && visual)
+            if (body && visual)
             {
                 Bounds target = default; bool any = true;
                 foreach (var filter in visual.GetComponentsInChildren<MeshFilter>())
@@ -55,14 +55,14 @@ internal sealed class FrostboundCorpse : MonoBehaviour
                     // space, so rotated or scaled child meshes are still enclosed.
                     for (int sx = -1; sx <= 1; sx += 2) for (int sy = -1; sy <= 1; sy += 2) for (int sz = -1; sz <= 1; sz += 2)
                         {
-                            var p = cc.transform.InverseTransformPoint(filter.transform.TransformPoint(b.center + Vector3.Scale(b.extents, new Vector3(sx, sy, sz))));
+                            var p = body.transform.InverseTransformPoint(filter.transform.TransformPoint(b.center + Vector3.Scale(b.extents, new Vector3(sx, sy, sz))));
                             if (any) { target = new Bounds(p, Vector3.zero); any = false; } else target.Encapsulate(p);
                         }
                 }
                 // The lift only moves the visual up. If the lowest corner is at y = -0.3 the
                 // visual rises by 0.3, and a corner already above zero gives no lift.
                 float lift = Mathf.Max(0, -target.min.y); visual.localPosition += Vector3.up * lift; target.center += Vector3.up * lift;
-                cc.center = target.center; cc.size = target.size;
+                body.center = target.center; body.size = target.size;
             }
         }
         if (!rig.isKinematic)

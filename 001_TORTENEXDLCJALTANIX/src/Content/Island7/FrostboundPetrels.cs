@@ -82,7 +82,7 @@ internal sealed class FrostboundPetrelActor : MonoBehaviour
             int busy = 0;
             // At most two other petrels may be noticing, circling or diving at once; a third bird
             // that finds a player waits 3-7 seconds and tries again.
-            foreach (FrostboundPetrelActor pair in Live) if (pair && pair != this && (pair.State == Flight.Notice || pair.State == Flight.Circle || pair.State == Flight.Dive)) busy++;
+            foreach (FrostboundPetrelActor other in Live) if (other && other != this && (other.State == Flight.Notice || other.State == Flight.Circle || other.State == Flight.Dive)) busy++;
             if (found && busy < 2) { target = found; Enter(Flight.Notice, 0.65f + Index * 0.06f); Call(1.1f, 0.25f); }
             else NextAggro = now + Random.Range(3f, 7f);
         }

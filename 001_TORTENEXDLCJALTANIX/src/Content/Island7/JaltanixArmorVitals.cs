@@ -376,8 +376,8 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7 {
             {
                 // The held item is first removed from any slot that lists it, so it never sits
                 // under two keys after being added to the backpack.
-                var held_slot = p.Inventory._items.FirstOrDefault(delegate(KeyValuePair<byte, Item> k){ return k.Value == held; });
-                if (held_slot.Value) p.Inventory._items[held_slot.Key] = null;
+                var heldSlot = p.Inventory._items.FirstOrDefault(delegate(KeyValuePair<byte, Item> k){ return k.Value == held; });
+                if (heldSlot.Value) p.Inventory._items[heldSlot.Key] = null;
                 p.Inventory.AddItem((byte)containerIndex, held); p.Inventory.ServerSetSyncedCurSlot(-1);
             }
         }

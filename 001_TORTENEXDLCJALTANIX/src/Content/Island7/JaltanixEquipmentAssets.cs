@@ -187,12 +187,12 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7
 
         private static void Build()
         {
-            PlayerUI x=(PlayerUI)AccessTools.Field(typeof(PlayerUI),"_instance").GetValue(null);if(!x)return;
-            CanvasGroup main=FaunaPack.Read<CanvasGroup>(x,"_mainCanvas");TextMeshProUGUI font=x.GetComponentsInChildren<TextMeshProUGUI>(true).FirstOrDefault(t=>t.font);if(!main||!font)return;
+            PlayerUI ui=(PlayerUI)AccessTools.Field(typeof(PlayerUI),"_instance").GetValue(null);if(!ui)return;
+            CanvasGroup main=FaunaPack.Read<CanvasGroup>(ui,"_mainCanvas");TextMeshProUGUI fontSource=ui.GetComponentsInChildren<TextMeshProUGUI>(true).FirstOrDefault(t=>t.font);if(!main||!fontSource)return;
             hud=Rect("JALTANIX equipment HUD",main.transform,new Vector2(0,0),new Vector2(150,200),Vector2.zero).gameObject;
-            RectTransform status=Rect("Backpack capacity",hud.transform,Vector2.zero,new Vector2(0,0),new Vector2(210,34));bagText=Text(status,font.font,"Capacity",new Vector2(15,0),new Vector2(155,32),19);Icon(status,"Backpack",new Vector2(-85,0));
+            RectTransform status=Rect("Backpack capacity",hud.transform,Vector2.zero,new Vector2(0,0),new Vector2(210,34));bagText=Text(status,fontSource.font,"Capacity",new Vector2(15,0),new Vector2(155,32),19);Icon(status,"Backpack",new Vector2(-85,0));
             panel=Rect("JALTANIX backpack 3x9",main.transform,new Vector2(.5f,.5f),Vector2.zero,new Vector2(960,370)).gameObject;panel.AddComponent<Image>().color=new Color(.025f,.045f,.065f,.97f);
-            title=Text(panel.transform,font.font,"Title",new Vector2(0,136),new Vector2(920,76),19);
+            title=Text(panel.transform,fontSource.font,"Title",new Vector2(0,136),new Vector2(920,76),19);
             for(int i=0;i<JaltanixEquipmentRules.GridSlots;i++)
             {
                 // Copy of the loop variable so each click handler keeps its own slot index. Layout
@@ -207,7 +207,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7
                     // object id.
                     JaltanixPlayerEquipment.Request(10,(byte)(idx+(shift?128:0)),held?held.ObjectId:-1);
                 });
-                slots.Add(b);TextMeshProUGUI t=Text(r,font.font,"Item",Vector2.zero,new Vector2(89,72),14);t.enableAutoSizing=true;t.fontSizeMin=10;t.fontSizeMax=14;slotTexts.Add(t);
+                slots.Add(b);TextMeshProUGUI t=Text(r,fontSource.font,"Item",Vector2.zero,new Vector2(89,72),14);t.enableAutoSizing=true;t.fontSizeMin=10;t.fontSizeMax=14;slotTexts.Add(t);
             }
             panel.SetActive(false);
         }

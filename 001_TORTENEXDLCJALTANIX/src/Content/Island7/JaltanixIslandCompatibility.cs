@@ -338,11 +338,11 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7
                 // alternative shade is used, so islands 6 and 7 stay distinguishable from them.
                 for (int i = 0; i < Math.Min(5, dots.Length); i++)
                 {
-                    Image base_ = Marker(dots, i);
-                    if (base_)
+                    Image existing = Marker(dots, i);
+                    if (existing)
                     {
-                        if (Similar(base_.color, cached.Violet)) cached.Violet = new Color(0.72f, 0.11f, 0.54f);
-                        if (Similar(base_.color, cached.Teal)) cached.Teal = new Color(0.05f, 0.34f, 0.43f);
+                        if (Similar(existing.color, cached.Violet)) cached.Violet = new Color(0.72f, 0.11f, 0.54f);
+                        if (Similar(existing.color, cached.Teal)) cached.Teal = new Color(0.05f, 0.34f, 0.43f);
                     }
                 }
                 // Island 8's colour is the candidate with the largest smallest squared distance to
@@ -354,8 +354,8 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island7
                     float score = Math.Min(ColorDistance(candidate, cached.Violet), ColorDistance(candidate, cached.Teal));
                     for (int i = 0; i < dots.Length; i++) if (i != island6 && i != island7 && i != island8)
                     {
-                        Image base_ = Marker(dots, i);
-                        if (base_) score = Math.Min(score, ColorDistance(candidate, base_.color));
+                        Image existing = Marker(dots, i);
+                        if (existing) score = Math.Min(score, ColorDistance(candidate, existing.color));
                     }
                     if (score > bestDistance) { bestDistance = score; cached.Lime = candidate; }
                 }
