@@ -103,17 +103,17 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
         internal static bool Free(Creature c)
         {
             return c && LuminousDefinitions.Creature(c.ID) && c._hp.Value > 0 &&
-                !((Item)c).IsDestroying && !((NetworkBehaviour)c).IsDeinitializing &&
-                !((Item)c).SyncedHolder && !((Item)c).IsInInventory && !((Item)c).AttachedRod;
+                !c.IsDestroying && !c.IsDeinitializing &&
+                !c.SyncedHolder && !c.IsInInventory && !c.AttachedRod;
         }
         /// <summary>
         /// Scans every item, so the cost grows with the item count. Only server-initialized, living
         /// instances count.
         /// </summary>
-        internal static bool Alive(byte id) { return ItemManager.Items.Values.Any(i => i && i.ID == id && ((NetworkBehaviour)i).IsServerInitialized && !i.IsDestroying && i.Creature && i.Creature._hp.Value > 0); }
+        internal static bool Alive(byte id) { return ItemManager.Items.Values.Any(i => i && i.ID == id && i.IsServerInitialized && !i.IsDestroying && i.Creature && i.Creature._hp.Value > 0); }
         internal bool LocalEncounter(Player p)
         {
-            return Creature && LuminousDefinitions.Boss(Creature.ID) && Creature._hp.Value > 0 && !((Item)Creature).IsDestroying &&
+            return Creature && LuminousDefinitions.Boss(Creature.ID) && Creature._hp.Value > 0 && !Creature.IsDestroying &&
                 p && Vector3.Distance(p.Transform.position, transform.position) < 160f;
         }
         internal bool MusicEncounter(Player p)
@@ -144,12 +144,12 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
         }
         private static void Receive(LuminousPose p, Channel channel)
         {
-            LuminousActor b = Live.FirstOrDefault(a => a && a.Creature && ((NetworkBehaviour)a.Creature).ObjectId == p.Object);
+            LuminousActor b = Live.FirstOrDefault(a => a && a.Creature && a.Creature.ObjectId == p.Object);
             // Drop the pose unless it maps to a live actor on a client-only instance and every
             // field is in range. An older serial is always ignored. A repeat of the current serial
             // is ignored when its elapsed time trails the local clock by more than 0.15 s, so a
             // late unreliable copy cannot rewind the attack.
-            if (!b || ((NetworkBehaviour)b.Creature).IsServerInitialized || p.State > (byte)Brain.Reposition || p.Attack > 8 || p.Phase < 1 || p.Phase > 3 ||
+            if (!b || b.Creature.IsServerInitialized || p.State > (byte)Brain.Reposition || p.Attack > 8 || p.Phase < 1 || p.Phase > 3 ||
                 p.Duration <= 0f || p.Duration > 20f || float.IsNaN(p.Elapsed) || float.IsNaN(p.Remaining) ||
                 p.Serial < b.lastPose || (p.Serial == b.lastPose && p.Elapsed + .15f < Time.time - b.started) || !ValidPose(p)) return;
             // Ink end time is rebuilt the same way: server 3.2 s left plus local now, so each
@@ -184,7 +184,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
         {
             return new LuminousPose
             {
-                Object = ((NetworkBehaviour)Creature).ObjectId, Target = target ? ((NetworkBehaviour)target).ObjectId : -1, Serial = poseSerial,
+                Object = Creature.ObjectId, Target = target ? target.ObjectId : -1, Serial = poseSerial,
                 State = (byte)state, Attack = Attack, Phase = Phase, Elapsed = Time.time - started, Duration = duration,
                 Remaining = Remaining, Pattern = pattern, Aim = aim, Origin = origin, InkAt = inkAt,
                 InkRemaining = Mathf.Max(0f, inkUntil - Time.time)
@@ -199,7 +199,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
             observedAlive = Creature._hp.Value > 0;
             if (observedAlive) dead = false;
             definition = LuminousDefinitions.Get(Creature.ID);
-            rig = ((Item)Creature).Rig;
+            rig = Creature.Rig;
             bodies = GetComponentsInChildren<Rigidbody>(true);
             home = transform.position; born = Time.time;
             visual = transform.Find("LuminousVisual");
@@ -292,14 +292,14 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
         internal void RecordDeath(Creature creature)
         {
             // The dead flag makes the kill credit fire at most once and only on the server.
-            if (dead || !creature || !((NetworkBehaviour)creature).IsServerInitialized) return;
+            if (dead || !creature || !creature.IsServerInitialized) return;
             dead = true; LuminousQuests.Killed(creature);
         }
 
         private void FixedUpdate()
         {
             // Simulation is server-only. Clients just animate from received poses.
-            if (!Creature || !((NetworkBehaviour)Creature).IsServerInitialized || ((Item)Creature).IsDestroying) return;
+            if (!Creature || !Creature.IsServerInitialized || Creature.IsDestroying) return;
             if (Creature._hp.Value <= 0)
             {
                 // Only credit a kill if this instance was observed alive first.
@@ -316,7 +316,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
             // killed, so RecordDeath is not reached.
             if (Creature.ID >= 128 && Remaining <= 0f)
             {
-                ((Item)Creature).DestroyItem(0, 255);
+                Creature.DestroyItem(0, 255);
                 return;
             }
             // If the shared simulation refuses the creature, nothing below moves it this tick.
@@ -401,7 +401,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
             foreach (Player p in PlayerManager.AlivePlayers)
             {
                 // One hit per player per strike, tracked by object id until the next Enter.
-                if (!p || p.Vitals.Health <= 0 || victims.Contains(((NetworkBehaviour)p).ObjectId)) continue;
+                if (!p || p.Vitals.Health <= 0 || victims.Contains(p.ObjectId)) continue;
                 Vector3 pTarget = p.Transform.position; Vector3 diff = pTarget - transform.position; float d = Flat(diff);
                 bool hit = false; int damage = definition.Damage;
                 if (Creature.ID == 131)
@@ -453,7 +453,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
                 // other creature.
                 if (hit && (Creature.ID == 131 || !Physics.Linecast(transform.position, pTarget + Vector3.up * .5f, GameInfo.LevelLayer, QueryTriggerInteraction.Ignore)))
                 {
-                    victims.Add(((NetworkBehaviour)p).ObjectId); DamageHits++;
+                    victims.Add(p.ObjectId); DamageHits++;
                     Vector3 push = diff; push.y = 0f;
                     Server.Instance.RpcLogic___HitPlayer___2449261505(p, damage, push.normalized * 5f + Vector3.up * 1.5f, pTarget, 3, null);
                 }
@@ -481,7 +481,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
             float elapsed = Time.time - started;
             // Bosses broadcast a pose every 0.1 s from the server. Enter resets send so a state
             // change goes out on the next frame.
-            if (LuminousDefinitions.Boss(Creature.ID) && ((NetworkBehaviour)Creature).IsServerInitialized && Free(Creature) && Time.time >= send)
+            if (LuminousDefinitions.Boss(Creature.ID) && Creature.IsServerInitialized && Free(Creature) && Time.time >= send)
             { send = Time.time + .1f; Island7.FrostboundSimulation.Publish(Creature); net.ServerManager.Broadcast(Pose(), true, Channel.Unreliable); }
             if (Creature.ID == 131) { KrakenVisual(alive); return; }
             float pulse = state == Brain.Telegraph ? 1.8f + Mathf.Sin(elapsed * 18f) * .7f : state == Brain.Recover ? .9f : .45f;
@@ -797,7 +797,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
         {
             // The key packs object id and pulse, so 16 pulses per player stay distinct. Surge hits
             // use pulse 8.
-            int key = ((NetworkBehaviour)p).ObjectId * 16 + pulse;
+            int key = p.ObjectId * 16 + pulse;
             if (victims.Contains(key) || Physics.Linecast(from, p.Transform.position + Vector3.up, GameInfo.LevelLayer, QueryTriggerInteraction.Ignore)) return;
             victims.Add(key); DamageHits++;
             Server.Instance.RpcLogic___HitPlayer___2449261505(p, damage, (p.Transform.position - rig.position).normalized * 3f + Vector3.up, p.Transform.position, (byte)3, null);
@@ -935,7 +935,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
         {
             foreach (Player p in PlayerManager.AlivePlayers)
             {
-                if (!p || p.Vitals.Health <= 0 || victims.Contains(((NetworkBehaviour)p).ObjectId)) continue;
+                if (!p || p.Vitals.Health <= 0 || victims.Contains(p.ObjectId)) continue;
                 Vector3 at = p.Transform.position; Vector3 d = at - origin; float ring = Flat(d); bool hit = false;
                 if (Attack == 3) hit = LuminousMiniRules.RingHit(ring, elapsed, Creature.ID) && Mathf.Abs(d.y) < 5f;
                 else if (Attack == 4) hit = LuminousMiniRules.BurstHit(Flat(at - aim), elapsed) && Mathf.Abs(at.y - aim.y) < 4f;
@@ -955,7 +955,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
                 Vector3 sourceForLine = Attack == 4 ? aim + Vector3.up : transform.position;
                 if (hit && !Physics.Linecast(sourceForLine, at + Vector3.up * .6f, GameInfo.LevelLayer, QueryTriggerInteraction.Ignore))
                 {
-                    victims.Add(((NetworkBehaviour)p).ObjectId); DamageHits++;
+                    victims.Add(p.ObjectId); DamageHits++;
                     int damage = Mathf.RoundToInt(definition.Damage * (Phase > 1 ? 1.12f : 1f));
                     Vector3 push = at - transform.position; push.y = 0f;
                     Server.Instance.RpcLogic___HitPlayer___2449261505(p, damage, push.normalized * 6f + Vector3.up * 1.5f, at, 3, null);
