@@ -22,14 +22,14 @@ internal sealed class LuminousContainers : MonoBehaviour {
     /// </summary>
     private static LuminousContainers live;
     private static NetworkManager net;
-    private readonly Transform[] models = new Transform[24];
-    private readonly GameObject[] points = new GameObject[24];
-    private readonly bool[] consumed = new bool[24];
-    private readonly string[] keys = new string[24];
+    private readonly Transform[] models = new Transform[LuminousSalvageRules.ContainerCount];
+    private readonly GameObject[] points = new GameObject[LuminousSalvageRules.ContainerCount];
+    private readonly bool[] consumed = new bool[LuminousSalvageRules.ContainerCount];
+    private readonly string[] keys = new string[LuminousSalvageRules.ContainerCount];
     private LuminousPack pack;
     private void Start() {
         live = this; pack = LuminousPack.Instance;
-        for (int i = 0; i < 24; i++) {
+        for (int i = 0; i < LuminousSalvageRules.ContainerCount; i++) {
             keys[i] = "Salvage" + i;
             models[i] = pack.Island.Find("LuminousAtoll/SalvageContainer" + i.ToString("00"));
             Transform legacy = pack.Island.Find("JALTANIX Island8 Salvage" + i);
@@ -45,7 +45,7 @@ internal sealed class LuminousContainers : MonoBehaviour {
     }
     private static void Receive(LuminousContainerOpen reply, Channel channel) {
         // Index values from the network are range-checked before the arrays are used.
-        if (live && reply.Index < 24 && LuminousSalvageRules.Consumed(reply.Ready)) live.Remove(reply.Index);
+        if (live && reply.Index < LuminousSalvageRules.ContainerCount && LuminousSalvageRules.Consumed(reply.Ready)) live.Remove(reply.Index);
     }
     private void Remove(int index) {
         // Removal is idempotent, so broadcasts and saved state can both trigger it.
@@ -62,7 +62,7 @@ internal sealed class LuminousContainers : MonoBehaviour {
     private void Reconcile() {
         LuminousProgress progress = LuminousWorkbench.Progress();
         if (progress == null || progress.SalvageReady == null) return;
-        for (int i = 0; i < 24; i++) if (!consumed[i]) { progress.SalvageReady.TryGetValue(keys[i], out long longReady); if (LuminousSalvageRules.Consumed(longReady)) Remove(i); }
+        for (int i = 0; i < LuminousSalvageRules.ContainerCount; i++) if (!consumed[i]) { progress.SalvageReady.TryGetValue(keys[i], out long longReady); if (LuminousSalvageRules.Consumed(longReady)) Remove(i); }
     }
     internal static bool TryOpen(Player p, int index) {
         LuminousPack pack = LuminousPack.Instance;

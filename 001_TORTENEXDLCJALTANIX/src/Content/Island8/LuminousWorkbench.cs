@@ -224,7 +224,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
                 AddPoint(key, 3, key, LuminousQuests.ExploreLabel(key), new Vector3(1.2f, 1.4f, 1.2f));
             LuminousPack.Instance.Island.gameObject.AddComponent<LuminousBloomMarker>();
             // 24 salvage containers, Salvage0 to Salvage23, each keyed by its own marker name.
-            for (int i = 0; i < 24; i++) AddPoint("Salvage" + i, 3, "Salvage" + i, Text("Затонувший контейнер\nИзвлечь находку", "Sunken container\nRecover salvage"), new Vector3(1.3f, .9f, 1.3f));
+            for (int i = 0; i < LuminousSalvageRules.ContainerCount; i++) AddPoint("Salvage" + i, 3, "Salvage" + i, Text("Затонувший контейнер\nИзвлечь находку", "Sunken container\nRecover salvage"), new Vector3(1.3f, .9f, 1.3f));
         }
         internal static LuminousPoint AddPoint(string marker, byte action, string key, string label, Vector3 size)
         {

@@ -131,7 +131,7 @@ internal sealed class LuminousWorld : MonoBehaviour
         LuminousPack pack = LuminousPack.Instance; if (pack == null || !pack.Markers.TryGetValue(key, out Transform marker) || !marker || !LuminousWorkbench.Near(p, key, 5f)) return false;
         LuminousProgress progress = LuminousWorkbench.Progress(p); LuminousInventory inventory = LuminousWorkbench.Inventory(p); if (progress == null || inventory == null) return false;
         // The key suffix after "Salvage" must parse to a nest index in 0..23.
-        if (key.StartsWith("Salvage", StringComparison.Ordinal)) { if (!int.TryParse(key.Substring(7), out int nest) || nest is < 0 or >= 24) return false; return LuminousContainers.TryOpen(p, nest); }
+        if (key.StartsWith("Salvage", StringComparison.Ordinal)) { if (!int.TryParse(key.Substring(7), out int nest) || nest is < 0 or >= LuminousSalvageRules.ContainerCount) return false; return LuminousContainers.TryOpen(p, nest); }
         if (key == "BloomSample") { if (!Bloom) { LuminousWorkbench.Send(p, LuminousWorkbench.Text("Риф пока спокоен. Дождись цветения.", "The reef is quiet. Wait for the bloom.")); return false; }
             // The sample is given only the first time, because bit 1 guards it. The message
             // repeats on every visit.
