@@ -25,7 +25,7 @@ internal sealed class LuminousCorpse : MonoBehaviour {
     private void FixedUpdate() {
         if (!creature || creature._hp.Value > 0 || creature.IsDestroying) return;
         // Creature ID 131 is excluded from the corpse behaviour.
-        if (creature.ID == 131) return;
+        if (creature.ID == LuminousDefinitions.Kraken) return;
         // The death setup runs once: it makes the body pickable and turns its world colliders
         // solid.
         if (!dead) {

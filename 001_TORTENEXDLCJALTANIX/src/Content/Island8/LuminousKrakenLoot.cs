@@ -18,7 +18,7 @@ internal sealed class LuminousKrakenLoot : MonoBehaviour
     /// Four tentacle sections and two mantle chunks: 4 × 750,000 + 2 × 1,125,000 is the Kraken's
     /// own worth of 5,250,000.
     /// </summary>
-    internal static readonly byte[] Parts = { 148, 148, 148, 148, 149, 149 };
+    internal static readonly byte[] Parts = { LuminousDefinitions.KrakenArm, LuminousDefinitions.KrakenArm, LuminousDefinitions.KrakenArm, LuminousDefinitions.KrakenArm, LuminousDefinitions.KrakenMantle, LuminousDefinitions.KrakenMantle };
     private readonly Item[] pieces = new Item[6];
     private Creature creature;
     private float retry;

@@ -184,7 +184,7 @@ internal sealed class LuminousPack : ICoreModule, IDisposable {
                 // Bait indices must fit in a byte; three more baits are added below, so the list
                 // must stay under 255 after adding them.
                 if (allBaits.Count + 3 >= 255) throw new InvalidOperationException("Bait index space exhausted");
-                foreach (byte baitId in new byte[] { 140, 141, 142 }) {
+                foreach (byte baitId in new byte[] { LuminousDefinitions.CoralGrub, LuminousDefinitions.LumenRoe, LuminousDefinitions.AbyssFlesh }) {
                     // Each bait is cloned from the first non-null native bait so it inherits every
                     // field not overwritten here.
                     BaitInfo bait = UnityEngine.Object.Instantiate(allBaits.First(x => x));
@@ -216,7 +216,7 @@ internal sealed class LuminousPack : ICoreModule, IDisposable {
                 foreach (byte id in LuminousDefinitions.All.Where(d => d.Hp > 0).Select(d => d.ItemId)) {
                     // Creature 131 gets no preferred bait; every other creature looks up its
                     // preferred bait, which must be one of 140–142 or the indexer throws.
-                    BaitInfo preferred = id == 131 ? null : Baits[LuminousDefinitions.PreferredBait(id)];
+                    BaitInfo preferred = id == LuminousDefinitions.Kraken ? null : Baits[LuminousDefinitions.PreferredBait(id)];
                     AccessTools.Property(typeof(Creature), "BaitForCreature").SetValue(Templates[id].GetComponent<Creature>(), preferred, null);
                 }
                 LuminousShops.ConfigureWeapons();
@@ -258,7 +258,7 @@ internal sealed class LuminousPack : ICoreModule, IDisposable {
         foreach (Animator animator in clone.GetComponentsInChildren<Animator>(true)) animator.enabled = false;
         foreach (Collider collider in clone.GetComponentsInChildren<Collider>(true)) collider.enabled = false;
         if (LuminousKrakenLoot.Fragment(d.ItemId)) {
-            visual = LuminousKrakenGeometry.Create(Visual("Creature131"), d.ItemId == 148, out icon);
+            visual = LuminousKrakenGeometry.Create(Visual("Creature131"), d.ItemId == LuminousDefinitions.KrakenArm, out icon);
             visual.transform.SetParent(clone.transform, false);
             clone.AddComponent<LuminousKrakenFragment>();
             FaunaPack.Write(item, "<IsQuestItem>k__BackingField", false);
@@ -348,7 +348,7 @@ internal sealed class LuminousPack : ICoreModule, IDisposable {
             FaunaPack.Write(creature, "_bossHpMultiplier", 0f);
             FaunaPack.Write(creature, "_bossTimeInSeconds", 1800f);
             // 131 is the mega boss; others are bosses only if LuminousDefinitions.Boss says so.
-            FaunaPack.Write(creature, "_bossType", d.ItemId == 131 ? BossType.MegaBoss : LuminousDefinitions.Boss(d.ItemId) ? BossType.Boss : BossType.None);
+            FaunaPack.Write(creature, "_bossType", d.ItemId == LuminousDefinitions.Kraken ? BossType.MegaBoss : LuminousDefinitions.Boss(d.ItemId) ? BossType.Boss : BossType.None);
             FaunaPack.Write(creature, "_excludeFromJournal", false);
             FaunaPack.Write(creature, "_ignoreDeathByWater", true);
             FaunaPack.Write(creature, "_dripMesh", icon);
@@ -363,7 +363,7 @@ internal sealed class LuminousPack : ICoreModule, IDisposable {
             else FaunaBossPhysics.Configure(item);
             clone.AddComponent<LuminousActor>();
             clone.AddComponent<LuminousCorpse>();
-            if (d.ItemId == 131) clone.AddComponent<LuminousKrakenLoot>();
+            if (d.ItemId == LuminousDefinitions.Kraken) clone.AddComponent<LuminousKrakenLoot>();
             if (d.ItemId >= 144) clone.AddComponent<LuminousFishAnimation>();
         }
         // The clone must keep the donor's exact NetworkBehaviour type sequence; a different layout

@@ -127,7 +127,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
             recipes.Add(new LuminousRecipe("trigger","Electronic Trigger Unit","Электронный спусковой блок",1,0,"trigger","electronics:3,sensor:2,wire:3,precision_trigger:1,jelly:2,battery:2",1,0,0,2));
             recipes.Add(new LuminousRecipe("armor_ii","Body Armor — Level II","Бронежилет — уровень II",2,5000000,"armor_ii","chitin:8,fabric:6,plates:4,membrane:4,coral_glass:3",1,0,0,4));
             recipes.Add(new LuminousRecipe("ironstorm","Ironstorm LMG","Стальной шторм",2,7000000,"ironstorm","weapon_parts:12,receiver:3,barrel:3,feed:3,housing:3,trigger:2,chitin:6,bone_tendon:2,lubricant:3",1,0,244,8));
-            recipes.Add(new LuminousRecipe("beacon","Abyss Beacon","Маяк Бездны",2,0,"beacon","crown_core:1,manta_membrane:1,bone_tendon:1,trigger:2,housing:2,gland:4,optical_glass:2,jelly:3",1,0,143,9));
+            recipes.Add(new LuminousRecipe("beacon","Abyss Beacon","Маяк Бездны",2,0,"beacon","crown_core:1,manta_membrane:1,bone_tendon:1,trigger:2,housing:2,gland:4,optical_glass:2,jelly:3",1,0,LuminousDefinitions.Beacon,9));
             return recipes.ToArray();
         }
 

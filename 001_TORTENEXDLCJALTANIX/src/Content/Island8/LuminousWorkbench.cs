@@ -206,14 +206,14 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
             {
                 // && binds tighter than ||. The beacon route needs the recipe, plus either
                 // accepted bit 512 or the Kraken turned in, and no boss alive.
-                var q = Progress(p); if (q == null || !q.BeaconRecipe || (q.Accepted & 512) == 0 && !q.KrakenTurnedIn || BossManager.Boss || LuminousActor.Alive(131)) return false;
-                var beacon = FrostboundRituals.Owned(p, 143); if (!beacon) return false; boss = LuminousPack.Instance.Spawn(131, LuminousPack.Instance.Position("Kraken")); boss.GetComponent<LuminousActor>().EngagedBy = p;
+                var q = Progress(p); if (q == null || !q.BeaconRecipe || (q.Accepted & 512) == 0 && !q.KrakenTurnedIn || BossManager.Boss || LuminousActor.Alive(LuminousDefinitions.Kraken)) return false;
+                var beacon = FrostboundRituals.Owned(p, LuminousDefinitions.Beacon); if (!beacon) return false; boss = LuminousPack.Instance.Spawn(LuminousDefinitions.Kraken, LuminousPack.Instance.Position("Kraken")); boss.GetComponent<LuminousActor>().EngagedBy = p;
                 // The spawn is confirmed before the beacon is consumed. If the boss never came up,
                 // the catch destroys it and the player keeps the beacon.
                 if (!boss.IsServerInitialized || !boss.Creature || boss.Creature._hp.Value <= 0) throw new InvalidOperationException("Kraken spawn not confirmed");
                 FrostboundRituals.Consume(p, beacon); consumed = true; RustwaterProgression.Commit(); Send(p, Text("Маяк замолчал. Глубина отвечает.", "The beacon falls silent. The deep answers.")); return true;
             }
-            catch (Exception e) { if (boss) boss.DestroyItem(0, 255); if (consumed) LuminousPack.Instance.Grant(p, 143); Debug.LogError("[JALTANIX Island8 beacon] rollback: " + e); return false; }
+            catch (Exception e) { if (boss) boss.DestroyItem(0, 255); if (consumed) LuminousPack.Instance.Grant(p, LuminousDefinitions.Beacon); Debug.LogError("[JALTANIX Island8 beacon] rollback: " + e); return false; }
             finally { busy.Remove(p); }
         }
         internal static void Bind()

@@ -84,7 +84,7 @@ internal sealed class LuminousWorld : MonoBehaviour
         // 1.0 and 1.6.
         if (Time.time >= coralAt) { coralAt = Time.time + .1f; block.SetFloat("_Emission", Bloom ? 1.3f + Mathf.Sin(c * 2f) * .3f : .22f); foreach (var r in bloomCoral) r.SetPropertyBlock(block); }
         if (pack.Markers.TryGetValue("SonarActive", out Transform sonar) && sonar) sonar.gameObject.SetActive(progress != null && progress.SonarOnline);
-        if (pack.Markers.TryGetValue("DistantTentacle", out Transform tentacle) && tentacle) tentacle.gameObject.SetActive(progress != null && progress.SonarOnline && !LuminousActor.Alive(131) && c % 95f > 88f);
+        if (pack.Markers.TryGetValue("DistantTentacle", out Transform tentacle) && tentacle) tentacle.gameObject.SetActive(progress != null && progress.SonarOnline && !LuminousActor.Alive(Kraken) && c % 95f > 88f);
     }
 
     private void Hazards(float clock)
@@ -118,7 +118,7 @@ internal sealed class LuminousWorld : MonoBehaviour
         if (LuminousActor.Live.Count(a => a && a.Creature && Ordinary(a.Creature.ID) && LuminousActor.Free(a.Creature)) >= WildFishPopulationLimit) return; Player[] players = PlayerManager.AlivePlayers.Where(LuminousWorkbench.ValidPlayer).ToArray(); if (players.Length == 0) return;
         // A species is eligible only if some player is within 130 m of its habitat marker and it
         // is under the per-species cap. Id 125 is excluded while 131 is alive.
-        bool kraken = LuminousActor.Alive(131); byte[] allowed = OrdinaryIds.Where(id => (id != 125 || !kraken) && players.Any(p => Vector3.Distance(p.Transform.position, pack.Position("Fauna" + Habitat(id))) < 130f) && LuminousActor.Live.Count(a => a && a.Creature && a.Creature.ID == id && LuminousActor.Free(a.Creature)) < WildFishPerSpeciesLimit).ToArray();
+        bool kraken = LuminousActor.Alive(Kraken); byte[] allowed = OrdinaryIds.Where(id => (id != 125 || !kraken) && players.Any(p => Vector3.Distance(p.Transform.position, pack.Position("Fauna" + Habitat(id))) < 130f) && LuminousActor.Live.Count(a => a && a.Creature && a.Creature.ID == id && LuminousActor.Free(a.Creature)) < WildFishPerSpeciesLimit).ToArray();
         // During Bloom there is a 45% chance of restricting the pick to the night subset, if any
         // of them are eligible.
         if (allowed.Length == 0) return; if (Bloom && UnityEngine.Random.value < .45f) { byte[] night = allowed.Where(id => id is 120 or 121 or 125 or 144 or 145).ToArray(); if (night.Length > 0) allowed = night; }
