@@ -144,27 +144,27 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
         }
         private static void Receive(LuminousPose p, Channel channel)
         {
-            LuminousActor b = Live.FirstOrDefault(a => a && a.Creature && a.Creature.ObjectId == p.Object);
+            LuminousActor actor = Live.FirstOrDefault(a => a && a.Creature && a.Creature.ObjectId == p.Object);
             // Drop the pose unless it maps to a live actor on a client-only instance and every
             // field is in range. An older serial is always ignored. A repeat of the current serial
             // is ignored when its elapsed time trails the local clock by more than 0.15 s, so a
             // late unreliable copy cannot rewind the attack.
-            if (!b || b.Creature.IsServerInitialized || p.State > (byte)Brain.Reposition || p.Attack > 8 || p.Phase < 1 || p.Phase > 3 ||
+            if (!actor || actor.Creature.IsServerInitialized || p.State > (byte)Brain.Reposition || p.Attack > 8 || p.Phase < 1 || p.Phase > 3 ||
                 p.Duration <= 0f || p.Duration > 20f || float.IsNaN(p.Elapsed) || float.IsNaN(p.Remaining) ||
-                p.Serial < b.lastPose || (p.Serial == b.lastPose && p.Elapsed + .15f < Time.time - b.started) || !ValidPose(p)) return;
+                p.Serial < actor.lastPose || (p.Serial == actor.lastPose && p.Elapsed + .15f < Time.time - actor.started) || !ValidPose(p)) return;
             // Ink end time is rebuilt the same way: server 3.2 s left plus local now, so each
             // machine's own clock drives the boundary.
-            b.lastPose = p.Serial; b.inkAt = p.InkAt; b.inkUntil = Time.time + p.InkRemaining;
+            actor.lastPose = p.Serial; actor.inkAt = p.InkAt; actor.inkUntil = Time.time + p.InkRemaining;
             // Elapsed is rebased onto the local clock instead of copying the server's start time,
             // because Time.time differs between machines. Clamping to 0..20 keeps the rebased
             // start within the largest accepted duration.
-            b.state = (Brain)p.State; b.Attack = p.Attack; b.Phase = p.Phase; b.started = Time.time - Mathf.Clamp(p.Elapsed, 0f, 20f); b.duration = p.Duration;
+            actor.state = (Brain)p.State; actor.Attack = p.Attack; actor.Phase = p.Phase; actor.started = Time.time - Mathf.Clamp(p.Elapsed, 0f, 20f); actor.duration = p.Duration;
             // Remaining is stored with the unscaled receive time so the countdown keeps falling
             // between poses. For example, 900 received 4 s ago reads as 896.
-            b.aim = p.Aim; b.origin = p.Origin; b.heading = (p.Aim - p.Origin).normalized; b.remaining = Mathf.Clamp(p.Remaining, 0f, 1800f); b.pattern = p.Pattern; b.received = Time.unscaledTime;
+            actor.aim = p.Aim; actor.origin = p.Origin; actor.heading = (p.Aim - p.Origin).normalized; actor.remaining = Mathf.Clamp(p.Remaining, 0f, 1800f); actor.pattern = p.Pattern; actor.received = Time.unscaledTime;
             // Mini creatures keep a flat heading on clients, matching the server, which zeroes y
             // before normalizing.
-            if (b.Mini) { b.heading.y = 0f; b.heading.Normalize(); }
+            if (actor.Mini) { actor.heading.y = 0f; actor.heading.Normalize(); }
         }
         private static bool Finite(float f) { return !float.IsNaN(f) && !float.IsInfinity(f); }
         private static bool Finite(Vector3 v) { return Finite(v.x) && Finite(v.y) && Finite(v.z); }
@@ -547,10 +547,10 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
             }
             // The warning sound plays once per state change because heard remembers the last
             // state.
-            byte telegraph = (byte)state;
-            if (alive && heard != telegraph)
+            byte current = (byte)state;
+            if (alive && heard != current)
             {
-                heard = telegraph;
+                heard = current;
                 if (state == Brain.Telegraph) { AudioClip clip = LuminousPack.Instance.Audio(Creature.ID == 131 ? "KrakenWarning" : "CreatureWarning"); if (clip) voice.PlayOneShot(clip, Creature.ID == 131 ? .8f : .35f); }
             }
         }
@@ -988,10 +988,10 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
                 }
                 else Circle(danger, Attack == 4 ? aim : origin, Attack == 3 ? (state == Brain.Strike ? elapsed * LuminousMiniRules.RingSpeed(Creature.ID) : LuminousMiniRules.RingSpeed(Creature.ID) * 1.6f) : Attack == 4 ? 6f : Creature.ID == 130 ? 13f : 11f);
             }
-            byte telegraph = (byte)state;
-            if (alive && heard != telegraph)
+            byte current = (byte)state;
+            if (alive && heard != current)
             {
-                heard = telegraph;
+                heard = current;
                 if (state == Brain.Telegraph) { AudioClip clip = LuminousPack.Instance.Audio("CreatureWarning"); if (clip) voice.PlayOneShot(clip, .55f); }
             }
         }

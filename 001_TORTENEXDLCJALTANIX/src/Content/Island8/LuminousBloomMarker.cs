@@ -21,11 +21,11 @@ using Object = UnityEngine.Object;
 namespace TORTENEX.DLC.JALTANIX.Content.Island8 {
 internal sealed class LuminousBloomMarker : MonoBehaviour {
     private static readonly Color Gold = new Color(1f, .72f, .12f);
-    internal static Transform FindColony(LuminousPack value) {
-        Vector3 at = value.Position("BloomSample");
+    internal static Transform FindColony(LuminousPack pack) {
+        Vector3 at = pack.Position("BloomSample");
         // This returns the BloomColony child nearest the BloomSample position, or null when there
         // is none.
-        return value.Island.GetComponentsInChildren<Transform>(true).Where(t => t.name == "BloomColony").OrderBy(t => (t.position - at).sqrMagnitude).FirstOrDefault();
+        return pack.Island.GetComponentsInChildren<Transform>(true).Where(t => t.name == "BloomColony").OrderBy(t => (t.position - at).sqrMagnitude).FirstOrDefault();
     }
     private LuminousPack pack;
     private GameObject root;

@@ -35,10 +35,10 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8
         };
         internal static LuminousFishingZone Zone(float x, float z)
         {
-            var abyss = x * x + z * z;
+            var distanceSquared = x * x + z * z;
             // Any point within radius 110 of the origin is Abyss. It is tested first, so it wins
             // over the research circle.
-            if (abyss < 110f * 110f) return LuminousFishingZone.Abyss;
+            if (distanceSquared < 110f * 110f) return LuminousFishingZone.Abyss;
             var dx = x - 159f; var dz = z + 133f;
             // The research area is a circle of radius 48 centred at (159, -133). Squared distances
             // avoid a square root.

@@ -69,7 +69,7 @@ internal static class LuminousShops
         MeshFilter[] liveMeshes = assets.SelectMany(g => g.GetComponentsInChildren<MeshFilter>(true))
             .Where(f => f.sharedMesh && f.GetComponent<Renderer>()).ToArray();
         Bait baitTemplate = assets.SelectMany(g => g.GetComponentsInChildren<Bait>(true)).FirstOrDefault();
-        MeshFilter supplieMesh = baitTemplate ? baitTemplate.Read<MeshFilter>("_meshFilter") : null;
+        MeshFilter baitMesh = baitTemplate ? baitTemplate.Read<MeshFilter>("_meshFilter") : null;
         for (int i = 0; i < baits.Length; i++)
         {
             BaitInfo bait = baits[i];
@@ -87,7 +87,7 @@ internal static class LuminousShops
             {
                 // If no loaded item mesh matches the bait mesh, the materials of the first Bait
                 // prefab's mesh filter are used. Having neither aborts the build.
-                MeshFilter liveMesh = liveMeshes.FirstOrDefault(f => f.sharedMesh == bait.MeshForNpc) ?? supplieMesh;
+                MeshFilter liveMesh = liveMeshes.FirstOrDefault(f => f.sharedMesh == bait.MeshForNpc) ?? baitMesh;
                 if (!liveMesh) throw new InvalidOperationException("Missing bait material " + bait.name);
                 display = new GameObject("Bait " + bait.name).transform;
                 display.SetParent(root.transform, false); display.position = pos + Vector3.up * .35f;
@@ -155,7 +155,7 @@ internal static class LuminousShops
     private static void Counter(Vector3 surface, string name)
     {
         // The counter needs level geometry within 4 units below the surface, or the build aborts.
-        if (!Physics.Raycast(surface, Vector3.down, out var steelHit, 4f, GameInfo.LevelLayer, QueryTriggerInteraction.Ignore))
+        if (!Physics.Raycast(surface, Vector3.down, out var floorHit, 4f, GameInfo.LevelLayer, QueryTriggerInteraction.Ignore))
             throw new InvalidOperationException("No shop floor: " + name);
         RustwaterHubAssets.Load();
         Transform table = new GameObject("Supported counter " + name).transform;
@@ -375,9 +375,9 @@ internal static class LuminousShops
             AttachmentPurchasable p = display.gameObject.AddComponent<AttachmentPurchasable>(); Configure(p,display);
             p.Write("_info",info);
         }
-        Transform ord = Display(JaltanixVerticalForegrip.Display,UpgradePosition(slot++),"Vertical Foregrip",.55f);
-        JaltanixForegripPurchasable o = ord.gameObject.AddComponent<JaltanixForegripPurchasable>(); Configure(o,ord);
-        o.Write("_info", JaltanixVerticalForegrip.Info);
+        Transform foregrip = Display(JaltanixVerticalForegrip.Display,UpgradePosition(slot++),"Vertical Foregrip",.55f);
+        JaltanixForegripPurchasable grip = foregrip.gameObject.AddComponent<JaltanixForegripPurchasable>(); Configure(grip,foregrip);
+        grip.Write("_info", JaltanixVerticalForegrip.Info);
         Transform bullets = Display(FrostboundPack.Instance.EquipmentPrefab("NativeUpgrade_Bullets").transform, UpgradePosition(slot++),"Weapon damage upgrade",.55f);
         BulletPurchasable bu = bullets.gameObject.AddComponent<BulletPurchasable>(); Configure(bu,bullets);
         // 255 is the byte maximum, used here as the highest upgrade level.

@@ -217,11 +217,11 @@ public static class LuminousKrakenGeometry
         if (parts.Length == 0) throw new InvalidOperationException("Empty Kraken fragment");
         // The first vertex seeds the bounds, so the empty default box at the origin does not
         // inflate them.
-        Bounds bounds = default; bool initialized = true;
+        Bounds bounds = default; bool first = true;
         foreach (var f in parts) foreach (var v in f.sharedMesh.vertices)
         {
             Vector3 local = o.transform.InverseTransformPoint(f.transform.TransformPoint(v));
-            if (initialized) { bounds = new Bounds(local, Vector3.zero); initialized = false; }
+            if (first) { bounds = new Bounds(local, Vector3.zero); first = false; }
             else bounds.Encapsulate(local);
         }
         float extent = Mathf.Max(bounds.size.x, Mathf.Max(bounds.size.y, bounds.size.z));
