@@ -131,7 +131,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island8 {
         /// All is built in id order from 120 to 149 with no gaps, so All[id - 120] matches
         /// Contains.
         /// </summary>
-        internal static LuminousDefinition Get(byte id) { return Contains(id) ? All[id - 120] : null; }
+        internal static LuminousDefinition Get(byte id) { return Contains(id) ? All[id - First] : null; }
         /// <summary>
         /// Only the three baits 140-142 have a price. Every other id returns 0.
         /// </summary>

@@ -549,7 +549,7 @@ internal sealed class LuminousPack : ICoreModule, IDisposable {
         // The bait is found by reference equality of its weight list; an unknown list falls back
         // to bait 140.
         KeyValuePair<byte, BaitInfo> match = pack.Baits.FirstOrDefault(x => (object)x.Value.ItemWeights == weights);
-        byte baitId = match.Value ? match.Key : (byte)140;
+        byte baitId = match.Value ? match.Key : LuminousDefinitions.CoralGrub;
         Vector3 local = pack.Island.InverseTransformPoint(position);
         LuminousFishingZone zone = LuminousSalvageRules.Zone(local.x, local.z);
         // Junk rolls use 0–9999, junk picks 0–99, and catch rolls a fraction with six decimal
@@ -592,7 +592,7 @@ internal sealed class LuminousPack : ICoreModule, IDisposable {
         if (attempt.Reason == "rolled") return CentralHook(__instance, bait, central, nativeLevel);
         attempt.Reason = "rolled";
         KeyValuePair<byte, BaitInfo> match = pack.Baits.FirstOrDefault(x => x.Value == bait.Info);
-        byte id = LuminousDefinitions.SelectCatch(LuminousDefinitions.Weights(match.Value ? match.Key : (byte)140, LuminousWorld.Bloom), UnityEngine.Random.Range(0, 1000000) / 1e6, true);
+        byte id = LuminousDefinitions.SelectCatch(LuminousDefinitions.Weights(match.Value ? match.Key : LuminousDefinitions.CoralGrub, LuminousWorld.Bloom), UnityEngine.Random.Range(0, 1000000) / 1e6, true);
         // Ordinary results, an active boss, or an already living creature of that ID fall back to
         // the normal hook instead of a spawn.
         if (LuminousDefinitions.Ordinary(id) || BossManager.Boss) return CentralHook(__instance, bait, central, nativeLevel);
