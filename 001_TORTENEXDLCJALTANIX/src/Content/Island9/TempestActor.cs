@@ -103,30 +103,30 @@ internal sealed class TempestActor : MonoBehaviour
     }
     private static void Receive(TempestPose p, Channel channel)
     {
-        var b = Live.FirstOrDefault(x => x && x.Creature && x.Creature.ObjectId == p.Object);
+        var actor = Live.FirstOrDefault(x => x && x.Creature && x.Creature.ObjectId == p.Object);
         // Drops a pose for an unknown creature, for one this machine hosts, for an older serial
         // than the last one taken, or with any field out of range or not finite. Since the host
         // owns the creature, this handler only ever changes creatures on the other players.
-        if (!b || b.Creature.IsServerInitialized || p.Serial < b.lastReceived || p.State > 11 || p.Attack > 9 || p.Phase < 1 || p.Phase > 3 || !Finite(p.Duration) || p.Duration <= 0 || p.Duration > 20 || !Finite(p.Elapsed) || p.Elapsed < 0 || !Finite(p.Remaining) || !Finite(p.Aim) || !Finite(p.Origin) || !Finite(p.End)) return;
+        if (!actor || actor.Creature.IsServerInitialized || p.Serial < actor.lastReceived || p.State > 11 || p.Attack > 9 || p.Phase < 1 || p.Phase > 3 || !Finite(p.Duration) || p.Duration <= 0 || p.Duration > 20 || !Finite(p.Elapsed) || p.Elapsed < 0 || !Finite(p.Remaining) || !Finite(p.Aim) || !Finite(p.Origin) || !Finite(p.End)) return;
         // Unreliable poses repeat the same serial every 0.1 s. A repeat is dropped when its
         // elapsed time is more than 0.15 s behind the local clock, so a late copy cannot rewind
         // the timer. Example: started 1.0 s ago locally and the packet says 0.8 s, so 0.95 < 1.0
         // and it is dropped.
-        if (p.Serial == b.lastReceived && p.Elapsed + 0.15f < Time.time - b.started) return;
+        if (p.Serial == actor.lastReceived && p.Elapsed + 0.15f < Time.time - actor.started) return;
         // Trail data is checked apart from the rest; a bad trail rejects the whole pose, so no
         // field has been written yet.
         if (!Finite(p.TrailRemaining) || p.TrailRemaining < 0 || p.TrailRemaining > 2 || !Finite(p.TrailStart) || !Finite(p.TrailEnd)) return;
-        b.lastReceived = b.serial = p.Serial;
-        b.State = (TempestBrain)p.State; b.Attack = p.Attack; b.Phase = p.Phase;
+        actor.lastReceived = actor.serial = p.Serial;
+        actor.State = (TempestBrain)p.State; actor.Attack = p.Attack; actor.Phase = p.Phase;
         // The start time is rebuilt from the host's elapsed time, so Elapsed and Fraction line up
         // with the host. The clamp matches the 20 s limit on duration.
-        b.started = Time.time - Mathf.Clamp(p.Elapsed, 0, 20); b.duration = p.Duration;
-        b.aim = p.Aim; b.origin = p.Origin; b.end = p.End; b.remaining = p.Remaining;
+        actor.started = Time.time - Mathf.Clamp(p.Elapsed, 0, 20); actor.duration = p.Duration;
+        actor.aim = p.Aim; actor.origin = p.Origin; actor.end = p.End; actor.remaining = p.Remaining;
         // Unscaled time is stored so that Remaining keeps counting down on this machine between
         // packets.
-        b.received = Time.unscaledTime;
-        b.trailStart = p.TrailStart; b.trailEnd = p.TrailEnd;
-        b.trailUntil = Time.time + p.TrailRemaining;
+        actor.received = Time.unscaledTime;
+        actor.trailStart = p.TrailStart; actor.trailEnd = p.TrailEnd;
+        actor.trailUntil = Time.time + p.TrailRemaining;
     }
     private static bool Finite(float f) => !float.IsNaN(f) && !float.IsInfinity(f);
     private static bool Finite(Vector3 v) => Finite(v.x) && Finite(v.y) && Finite(v.z);
@@ -140,10 +140,10 @@ internal sealed class TempestActor : MonoBehaviour
         // Hit radius: 2.5 for 164, 1.3 for other encounter bosses, otherwise 10 % of size within
         // 0.22–0.65.
         bodyRadius = d.ItemId == 164 ? 2.5f : TempestDefinitions.Encounter(d.ItemId) ? 1.3f : Mathf.Clamp(d.Size * .1f, .22f, .65f);
-        var jaw0 = visual.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "LowerJaw"); mouthLocal = jaw0 ? transform.InverseTransformPoint(jaw0.position) : Vector3.forward * d.Size * .4f;
+        var jaw = visual.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "LowerJaw"); mouthLocal = jaw ? transform.InverseTransformPoint(jaw.position) : Vector3.forward * d.Size * .4f;
         // Without a jaw the mouth is the front tip of the rostrum mesh, or of the core hull; one
         // of them must exist.
-        if (!jaw0 && !Dragon) { var fs = visual.GetComponentsInChildren<MeshFilter>(); var m = fs.FirstOrDefault(f => f.name is "Serrated rostrum" or "Needle rostrum") ?? fs.First(f => f.name == "CoreHull"); var b = m.sharedMesh.bounds; mouthLocal = transform.InverseTransformPoint(m.transform.TransformPoint(b.center + Vector3.forward * b.extents.z)); }
+        if (!jaw && !Dragon) { var fs = visual.GetComponentsInChildren<MeshFilter>(); var m = fs.FirstOrDefault(f => f.name is "Serrated rostrum" or "Needle rostrum") ?? fs.First(f => f.name == "CoreHull"); var b = m.sharedMesh.bounds; mouthLocal = transform.InverseTransformPoint(m.transform.TransformPoint(b.center + Vector3.forward * b.extents.z)); }
         guardianBrain = GetComponent<TempestGuardianBrain>(); if (guardianBrain) guardianBrain.Actor = this;
         // The first attack waits 0.45 s plus 0.08 s × (ObjectId mod 5), so spawned groups do not
         // all strike together.
@@ -797,8 +797,8 @@ internal sealed class TempestActor : MonoBehaviour
             // this tick's motion. Any sample within 0.5 m of a hull counts.
             for (var j = 0; j < 3; j++) for (var vertical = -1; vertical <= 1; vertical++)
                 {
-                    var triangle = at + Vector3.up * vertical * .55f + velocity * (j * .5f);
-                    if ((c.ClosestPoint(triangle) - triangle).sqrMagnitude < .25f) return true;
+                    var sample = at + Vector3.up * vertical * .55f + velocity * (j * .5f);
+                    if ((c.ClosestPoint(sample) - sample).sqrMagnitude < .25f) return true;
                 }
         }
         return false;
@@ -912,13 +912,13 @@ internal sealed class TempestActor : MonoBehaviour
         if (aim.y > WaterManager.WaterHeight + 2)
             travelTime = Mathf.Max(travelTime, Mathf.Sqrt(2 * Mathf.Max(0, aim.y - origin.y) / Mathf.Abs(Physics.gravity.y)) + .22f);
         // The solver gets the body-to-mouth distance as an offset, except for attack 1 of 160.
-        var verticalOffset = d.ItemId == 160 && Attack == 1 ? 0 : Vector3.Distance(rig.position, Mouth);
+        var snout = d.ItemId == 160 && Attack == 1 ? 0 : Vector3.Distance(rig.position, Mouth);
         if (target && PhysicalFishContact(TargetPoint, 0))
         {
             // Already in contact with the target: strike in place without leaping.
             fishLeap = false; Enter(TempestBrain.Strike, .55f); return true;
         }
-        if (!TempestTrajectory.Solve(origin, aim, verticalOffset, travelTime, Physics.gravity, out flightVelocity))
+        if (!TempestTrajectory.Solve(origin, aim, snout, travelTime, Physics.gravity, out flightVelocity))
         {
             // With no solution the fish backs off 7 m and tries again.
             reposition = WaterPoint(origin - Horizontal(aim - origin) * 7);
@@ -1119,14 +1119,14 @@ internal sealed class TempestActor : MonoBehaviour
         var body = visual.Find("Body"); if (!body) return;
         claws = new Transform[2]; clawRests = new Quaternion[2]; clawPrevious = new Vector3[2];
         // Front leg and talon meshes of each side are moved under a new pivot joint.
-        var traps = body.GetComponentsInChildren<MeshFilter>(true).Where(f => f.name == "Dragon folded leg" || f.name == "Hooked talon").ToArray();
+        var legMeshes = body.GetComponentsInChildren<MeshFilter>(true).Where(f => f.name == "Dragon folded leg" || f.name == "Hooked talon").ToArray();
         for (var side = 0; side < 2; side++)
         {
             var sx = side == 0 ? -1 : 1;
             var pivot = new GameObject(side == 0 ? "Left foreclaw joint" : "Right foreclaw joint").transform;
             pivot.SetParent(body, false);
             pivot.localPosition = new Vector3(sx * .9f, -.5f, 1f);
-            foreach (var f in traps)
+            foreach (var f in legMeshes)
             {
                 var b = f.sharedMesh.bounds;
                 // Only leg and talon meshes on the front half and on this side go under the pivot.
@@ -1209,9 +1209,9 @@ internal sealed class TempestActor : MonoBehaviour
                 }
             if (Attack == 6 && (tell || strike))
             {
-                var direction = Horizontal(aim - origin); var lateral = Vector3.Cross(direction, Vector3.up); var depth = rig.position + direction * (tell ? 28 : Mathf.Max(0, t - .25f) * 40);
-                depth.y = aim.y; warning.enabled = true; warning.loop = false; warning.positionCount = 17; warning.widthMultiplier = tell ? .2f : 1.2f;
-                for (var i = 0; i < 17; i++) warning.SetPosition(i, depth + lateral * (i / 16f * 18 - 9) + Vector3.up * Mathf.Sin(i * .7f + Elapsed * 6) * .4f);
+                var direction = Horizontal(aim - origin); var lateral = Vector3.Cross(direction, Vector3.up); var waveFront = rig.position + direction * (tell ? 28 : Mathf.Max(0, t - .25f) * 40);
+                waveFront.y = aim.y; warning.enabled = true; warning.loop = false; warning.positionCount = 17; warning.widthMultiplier = tell ? .2f : 1.2f;
+                for (var i = 0; i < 17; i++) warning.SetPosition(i, waveFront + lateral * (i / 16f * 18 - 9) + Vector3.up * Mathf.Sin(i * .7f + Elapsed * 6) * .4f);
             }
             if (Attack == 9 && tell)
             { charge.intensity = 6; Arc(bolts[0], rig.position + Vector3.up * 26, Mouth, (int)(Elapsed * 8), .45f); }

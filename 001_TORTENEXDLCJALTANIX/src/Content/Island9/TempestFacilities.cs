@@ -16,14 +16,14 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
         {
             var pack = TempestPack.Instance;
 
-            var ot = SceneManager.GetSceneByName("Island4");
+            var island4 = SceneManager.GetSceneByName("Island4");
             // Island4 is loaded only when it is not already loaded, and it is unloaded again later
             // only in that case.
-            bool borrowedOt = !ot.isLoaded;
-            if (borrowedOt) yield return SceneManager.LoadSceneAsync("Island4", new LoadSceneParameters(LoadSceneMode.Additive, LocalPhysicsMode.Physics3D)); ot = SceneManager.GetSceneByName("Island4");
+            bool borrowedIsland4 = !island4.isLoaded;
+            if (borrowedIsland4) yield return SceneManager.LoadSceneAsync("Island4", new LoadSceneParameters(LoadSceneMode.Additive, LocalPhysicsMode.Physics3D)); island4 = SceneManager.GetSceneByName("Island4");
             try
             {
-                var oldGrill = ot.GetRootGameObjects().SelectMany(g => g.GetComponentsInChildren<GrillBox>(true)).FirstOrDefault();
+                var oldGrill = island4.GetRootGameObjects().SelectMany(g => g.GetComponentsInChildren<GrillBox>(true)).FirstOrDefault();
                 if (!oldGrill) throw new InvalidOperationException("Missing native grill");
                 // The grill's parent is cloned, when there is one, so the whole fixture comes
                 // along. It is kept inactive until it has been assembled.
@@ -39,19 +39,19 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
                 }
             }
             finally { JaltanixIslandCompatibility.RestoreAfterBorrow(pack.Island); }
-            if (borrowedOt && ot.IsValid() && ot.isLoaded) yield return SceneManager.UnloadSceneAsync(ot);
+            if (borrowedIsland4 && island4.IsValid() && island4.isLoaded) yield return SceneManager.UnloadSceneAsync(island4);
             JaltanixIslandCompatibility.RestoreAfterBorrow(pack.Island);
 
-            var oldNell = new GameObject("JALTANIX_Roulette_Spawn").transform;
-            oldNell.SetParent(pack.Island, false); oldNell.localPosition = new Vector3(-226f, 8.2f, -182f); oldNell.localRotation = Quaternion.Euler(0, 180f, 0);
+            var nell = new GameObject("JALTANIX_Roulette_Spawn").transform;
+            nell.SetParent(pack.Island, false); nell.localPosition = new Vector3(-226f, 8.2f, -182f); nell.localRotation = Quaternion.Euler(0, 180f, 0);
             var slot = new GameObject("JALTANIX_SlotMachine_Spawn").transform;
             slot.SetParent(pack.Island, false); slot.localPosition = new Vector3(-216f, 8.2f, -182f); slot.localRotation = Quaternion.Euler(0, 180f, 0);
-            var guns = gameObject.AddComponent<RustwaterVanillaFacilities>();
-            guns.CasinoOnly = true; guns.Island = pack.Island;
+            var casino = gameObject.AddComponent<RustwaterVanillaFacilities>();
+            casino.CasinoOnly = true; casino.Island = pack.Island;
             // The roulette spawn also serves as the Plaza anchor.
-            guns.Nell = oldNell;
-            guns.Gun = slot;
-            guns.Plaza = oldNell;
+            casino.Nell = nell;
+            casino.Gun = slot;
+            casino.Plaza = nell;
         }
     }
 }

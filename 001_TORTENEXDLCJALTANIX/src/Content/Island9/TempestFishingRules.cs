@@ -23,7 +23,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
         /// Nearest of eight centres by squared distance; on a tie the lower index wins, and the
         /// index is cast straight to TempestZone.
         /// </summary>
-        internal static TempestZone Zone(float x, float z) { int best = 0; float distance = float.MaxValue; for (int index = 0; index < 8; index++) { float dx = x - ZoneX[index], dz = z - ZoneZ[index], value = dx * dx + dz * dz; if (value < distance) { distance = value; best = index; } } return (TempestZone)best; }
+        internal static TempestZone Zone(float x, float z) { int best = 0; float nearest = float.MaxValue; for (int index = 0; index < 8; index++) { float dx = x - ZoneX[index], dz = z - ZoneZ[index], squared = dx * dx + dz * dz; if (squared < nearest) { nearest = squared; best = index; } } return (TempestZone)best; }
         internal static readonly float[] ZoneX = { -240f, -240f, -35f, 170f, 100f, 200f, 0f, -285f };
         internal static readonly float[] ZoneZ = { -285f, -50f, -120f, -210f, 0f, 132f, 238f, 208f };
         internal static byte Select(TempestZone zone, bool rareBait, int roll10000, int roll100, int fishRoll)
@@ -46,10 +46,10 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             }
             // fishRoll is read on a 0..999999 scale; the long product avoids overflow before
             // dividing. If every weight were zero the fallback below returns 150.
-            int sum = weights.Sum(), spoon = (int)((long)fishRoll * sum / 1000000L);
+            int sum = weights.Sum(), pick = (int)((long)fishRoll * sum / 1000000L);
             // Subtracting weights walks the cumulative ranges; fish ids are 150 plus the weight
             // index.
-            for (int index = 0; index < 10; index++) { spoon -= weights[index]; if (spoon < 0) return (byte)(150 + index); }
+            for (int index = 0; index < 10; index++) { pick -= weights[index]; if (pick < 0) return (byte)(150 + index); }
             return 150;
         }
     }

@@ -207,13 +207,13 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
             Collider pickCollider;
             if (d.Hp > 0) {
                 pickup.transform.SetParent(core.transform, false);
-                var mesh2 = pickup.AddComponent<MeshCollider>(); mesh2.sharedMesh = core.sharedMesh; mesh2.convex = true; pickCollider = mesh2;
+                var pickMesh = pickup.AddComponent<MeshCollider>(); pickMesh.sharedMesh = core.sharedMesh; pickMesh.convex = true; pickCollider = pickMesh;
             }
             else {
                 pickup.transform.SetParent(root.transform, false);
                 // The pickup box is 0.15 larger on each axis than the solid box so it can be hit
                 // before the solid collider blocks the ray.
-                var box2 = pickup.AddComponent<BoxCollider>(); box2.center = mesh.bounds.center; box2.size = mesh.bounds.size + Vector3.one * 0.15f; pickCollider = box2;
+                var pickBox = pickup.AddComponent<BoxCollider>(); pickBox.center = mesh.bounds.center; pickBox.size = mesh.bounds.size + Vector3.one * 0.15f; pickCollider = pickBox;
             }
             pickCollider.isTrigger = true;
             FaunaPack.Write(item, "_worldColliders", hits.ToArray()); FaunaPack.Write(item, "_pickUpCollider", pickCollider);
@@ -319,12 +319,12 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
                 __result = null;
                 // Clients get no catch from the magnet; only the server decides it.
                 if (!pack.Net.IsServerStarted) return false;
-                bool tempest = pack.OnIsland(position); LuminousFishingZone glyphZone = LuminousFishingZone.Coast;
+                bool tempest = pack.OnIsland(position); LuminousFishingZone luminousZone = LuminousFishingZone.Coast;
                 // Island9 zones are mapped onto Island8 zone names: Deep becomes Abyss, Keep
                 // becomes Research, and every other zone becomes Coast.
-                if (tempest) { var magnetPoint = pack.Island.InverseTransformPoint(position); var magnetZone = TempestFishingRules.Zone(magnetPoint.x, magnetPoint.z); glyphZone = magnetZone == TempestZone.Deep ? LuminousFishingZone.Abyss : magnetZone == TempestZone.Keep ? LuminousFishingZone.Research : LuminousFishingZone.Coast; }
-                else if (LuminousPack.Instance.OnIsland(position)) { var glyphLocal=LuminousPack.Instance.Island.InverseTransformPoint(position); glyphZone=LuminousSalvageRules.Zone(glyphLocal.x,glyphLocal.z); }
-                __result = pack.fishables[TempestFishingRules.MagnetCatch(tempest, glyphZone, UnityEngine.Random.Range(0, 100))];
+                if (tempest) { var magnetPoint = pack.Island.InverseTransformPoint(position); var magnetZone = TempestFishingRules.Zone(magnetPoint.x, magnetPoint.z); luminousZone = magnetZone == TempestZone.Deep ? LuminousFishingZone.Abyss : magnetZone == TempestZone.Keep ? LuminousFishingZone.Research : LuminousFishingZone.Coast; }
+                else if (LuminousPack.Instance.OnIsland(position)) { var luminousLocal=LuminousPack.Instance.Island.InverseTransformPoint(position); luminousZone=LuminousSalvageRules.Zone(luminousLocal.x,luminousLocal.z); }
+                __result = pack.fishables[TempestFishingRules.MagnetCatch(tempest, luminousZone, UnityEngine.Random.Range(0, 100))];
                 return false;
             }
             // The summoning bait never yields an ordinary catch; it only calls guardians through
@@ -343,7 +343,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
         }
         private static bool Fishing(CreatureManager __instance, Bait bait) {
             var pack = Instance; if (pack == null || !pack.Ready || !bait) return true;
-            bool isCommon = bait.Info == pack.Bait, magnet=bait.Info==pack.MagnetBait;
+            bool summoning = bait.Info == pack.Bait, magnet=bait.Info==pack.MagnetBait;
             bool special = !magnet && pack.Baits.Contains(bait.Info);
             // Outside the island, only this pack's baits are handled here; everything else is left
             // to the native bait search.
@@ -364,7 +364,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
                 if (mark.Reason != message) { mark.Reason = message; RustwaterServices.Feedback(p, message); }
                 return false;
             }
-            if (isCommon) {
+            if (summoning) {
                 // Once a guardian has been spawned from this cast, later calls do nothing until
                 // the bait is recast.
                 var mark = bait.GetComponent<JaltanixBossBaitAttempt>(); if (!mark) mark = bait.gameObject.AddComponent<JaltanixBossBaitAttempt>(); mark.Surface = WaterManager.WaterHeight - .4f; if (mark.Spawned) return false;

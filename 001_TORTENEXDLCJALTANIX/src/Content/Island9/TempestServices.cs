@@ -40,10 +40,10 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
 
         internal static bool Valid(Player p)
         {
-            var p0 = TempestPack.Instance;
+            var pack = TempestPack.Instance;
             // This requires a running server, this island's scene and access, and a living
             // initialized player standing on the island.
-            return p0 != null && p0.Ready && p0.Net && p0.Net.IsServerStarted && p0.CurrentScene && TempestState.Access && p && p.IsServerInitialized && !p.IsDeinitializing && p.Vitals.Health > 0 && p0.OnIsland(p.Transform.position);
+            return pack != null && pack.Ready && pack.Net && pack.Net.IsServerStarted && pack.CurrentScene && TempestState.Access && p && p.IsServerInitialized && !p.IsDeinitializing && p.Vitals.Health > 0 && pack.OnIsland(p.Transform.position);
         }
         internal static void Install(Harmony h)
         {
@@ -299,7 +299,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             // The seal is checked before spawning, so a refused attempt with a fight already
             // running never consumes it.
             if (BossManager.Boss || TempestActor.Alive(164)) { Content.Island8.LuminousWorkbench.Send(p, T("Бой уже идёт. Печать сохранена.", "An encounter is already active. Seal preserved.")); return; }
-            Item inv = Content.Island7.FrostboundRituals.Owned(p, 169); if (!inv) { Content.Island8.LuminousWorkbench.Send(p, T("Принеси Печать призыва бури. Её можно изготовить на верстаке Ионы.", "Bring a Stormcall Seal. Craft one at Iona's workbench.")); return; }
+            Item seal = Content.Island7.FrostboundRituals.Owned(p, 169); if (!seal) { Content.Island8.LuminousWorkbench.Send(p, T("Принеси Печать призыва бури. Её можно изготовить на верстаке Ионы.", "Bring a Stormcall Seal. Craft one at Iona's workbench.")); return; }
             Item dragon = null; bool consumed = false;
             // The dragon is spawned and verified before the seal is taken. On any failure the
             // spawn is destroyed, the seal is returned only if it was already consumed, and the
@@ -309,7 +309,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
                 dragon = pack.Spawn(164, pack.Position("Dragon"));
                 if (!dragon.IsServerInitialized || dragon.Creature._hp.Value <= 0) throw new InvalidOperationException("Dragon not spawned");
                 dragon.GetComponent<TempestActor>().EngagedBy = p;
-                Content.Island7.FrostboundRituals.Consume(p, inv); consumed = true;
+                Content.Island7.FrostboundRituals.Consume(p, seal); consumed = true;
                 Progression.RustwaterProgression.Commit();
             }
             catch { if (dragon) dragon.DestroyItem(); if (consumed) pack.Grant(p, 169); throw; }
