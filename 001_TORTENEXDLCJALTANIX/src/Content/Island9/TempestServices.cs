@@ -118,7 +118,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             // A non-negative weapon field marks an ammo reply. Speech replies always send -1.
             if (r.Weapon >= 0)
             {
-                var w = ItemManager.Items.Values.FirstOrDefault(i => i && ((NetworkBehaviour)i).ObjectId == r.Weapon) as Weapon;
+                var w = ItemManager.Items.Values.FirstOrDefault(i => i && i.ObjectId == r.Weapon) as Weapon;
                 // Clients accept only the refillable IDs and a count from 0 to the magazine size,
                 // so a stray reply cannot set arbitrary ammo.
                 if (w && w.ID >= 243 && w.ID <= 246 && r.Ammo >= 0 && r.Ammo <= w.Attachments.AmmoPerMag) AccessTools.Property(typeof(Weapon), "Ammo").SetValue(w, r.Ammo, null);
@@ -258,7 +258,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             {
                 // The new ammo count goes to every client, because the property is set by
                 // reflection and not through the weapon's own sync.
-                AccessTools.Property(typeof(Weapon), "Ammo").SetValue(w, w.Attachments.AmmoPerMag, null); net.ServerManager.Broadcast(new TempestReply { Weapon = ((NetworkBehaviour)w).ObjectId, Ammo = w.Ammo }); purchases[p] = Time.time; Progression.RustwaterProgression.Commit();
+                AccessTools.Property(typeof(Weapon), "Ammo").SetValue(w, w.Attachments.AmmoPerMag, null); net.ServerManager.Broadcast(new TempestReply { Weapon = w.ObjectId, Ammo = w.Ammo }); purchases[p] = Time.time; Progression.RustwaterProgression.Commit();
             }
             catch { AccessTools.Property(typeof(Weapon), "Ammo").SetValue(w, old, null); MoneyManager.AddMoney(cost, p); throw; }
         }
