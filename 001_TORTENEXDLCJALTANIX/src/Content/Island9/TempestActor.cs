@@ -139,7 +139,7 @@ internal sealed class TempestActor : MonoBehaviour
         visual = transform.Find("TempestVisual");
         // Hit radius: 2.5 for 164, 1.3 for other encounter bosses, otherwise 10 % of size within
         // 0.22–0.65.
-        bodyRadius = d.ItemId == 164 ? 2.5f : TempestDefinitions.Encounter(d.ItemId) ? 1.3f : Mathf.Clamp(d.Size * .1f, .22f, .65f);
+        bodyRadius = d.ItemId == TempestDefinitions.Dragon ? 2.5f : TempestDefinitions.Encounter(d.ItemId) ? 1.3f : Mathf.Clamp(d.Size * .1f, .22f, .65f);
         var jaw = visual.GetComponentsInChildren<Transform>(true).FirstOrDefault(t => t.name == "LowerJaw"); mouthLocal = jaw ? transform.InverseTransformPoint(jaw.position) : Vector3.forward * d.Size * .4f;
         // Without a jaw the mouth is the front tip of the rostrum mesh, or of the core hull; one
         // of them must exist.
@@ -165,7 +165,7 @@ internal sealed class TempestActor : MonoBehaviour
     internal float Elapsed => Time.time - started;
     internal float Fraction => Mathf.Clamp01(Elapsed / duration);
     private bool Boss => TempestDefinitions.Encounter(d.ItemId);
-    private bool Dragon => d != null && d.ItemId == 164;
+    private bool Dragon => d != null && d.ItemId == TempestDefinitions.Dragon;
     internal Vector3 Mouth => mouthSocket ? mouthSocket.position : jawBone ? jawBone.position : transform.TransformPoint(mouthLocal);
     internal void Enter(TempestBrain state, float seconds)
     {
@@ -490,7 +490,7 @@ internal sealed class TempestActor : MonoBehaviour
     internal bool DeathPresentationPending => State == TempestBrain.Dying && Elapsed < 6;
     internal static bool OwnsDeath(Creature c)
     {
-        var a = c && c.ID == 164 ? c.GetComponent<TempestActor>() : null;
+        var a = c && c.ID == TempestDefinitions.Dragon ? c.GetComponent<TempestActor>() : null;
         return a && a.DeathPresentationPending;
     }
     private void DragonTick()

@@ -20,7 +20,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
                 // Every sixth container (index % 6 == 5) gives item 165, 166 or 167, cycling by
                 // index / 6. For example, index 11 gives 166. All others give the container's
                 // primary item.
-                granted=TempestPack.Instance.Grant(p,index%6==5?(byte)(165+index/6%3):LuminousSalvageRules.ContainerPrimary(index)); RustwaterProgression.Commit();
+                granted=TempestPack.Instance.Grant(p,index%6==5?(byte)(TempestDefinitions.Sensor+index/6%3):LuminousSalvageRules.ContainerPrimary(index)); RustwaterProgression.Commit();
             }catch(Exception ex){
                 if(granted)TORTENEX.DLC.JALTANIX.Content.Island7.FrostboundRituals.Consume(p,granted);
                 // The held item is removed only if it wasn't in the inventory before. The

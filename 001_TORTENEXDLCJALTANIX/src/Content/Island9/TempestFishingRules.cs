@@ -4,21 +4,21 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
 {
     internal static class TempestFishingRules
     {
-        internal static int BaitCost(byte id) => id == 176 ? 2500000 : id == 175 ? 2000000 : id == 174 ? 900000 : id == 168 ? 7000000 : 0;
+        internal static int BaitCost(byte id) => id == TempestDefinitions.MagnetBait ? 2500000 : id == TempestDefinitions.RareBait ? 2000000 : id == TempestDefinitions.CommonBait ? 900000 : id == TempestDefinitions.Bait ? 7000000 : 0;
         internal static bool RequiresReeling(byte id) => false;
         internal static bool CatchAllowed(byte bait, byte item)
-            => bait == 176 ? TempestDefinitions.Salvage(item) : bait == 168 ? item >= 160 && item <= 163 : TempestDefinitions.Ordinary(item) || TempestDefinitions.Salvage(item);
+            => bait == TempestDefinitions.MagnetBait ? TempestDefinitions.Salvage(item) : bait == TempestDefinitions.Bait ? item >= TempestDefinitions.Ray && item <= TempestDefinitions.Crownmaw : TempestDefinitions.Ordinary(item) || TempestDefinitions.Salvage(item);
         internal static byte MagnetCatch(bool fortress, LuminousFishingZone zone, int roll100)
         {
             if (roll100 is < 0 or >= 100) throw new System.ArgumentOutOfRangeException(nameof(roll100));
             // Fortress rolls 76..99 give salvage 165..167, eight rolls each: roll 76 gives 165,
             // roll 99 gives 165 + 23 / 8 = 167.
-            if (fortress && roll100 >= 76) return (byte)(165 + (roll100 - 76) / 8);
+            if (fortress && roll100 >= 76) return (byte)(TempestDefinitions.Sensor + (roll100 - 76) / 8);
             // Below 76 in the fortress the roll is stretched back onto 0..99, so roll 75 becomes
             // 7500 / 76 = 98 and the junk table keeps its full spread.
             return LuminousSalvageRules.Junk(zone, fortress ? roll100 * 100 / 76 : roll100);
         }
-        internal static byte Guardian(TempestZone zone) => zone switch { TempestZone.Channel => 160, TempestZone.Harbor => 161, TempestZone.Courtyard or TempestZone.Keep => 162, TempestZone.Deep => 163, _ => 0 };
+        internal static byte Guardian(TempestZone zone) => zone switch { TempestZone.Channel => TempestDefinitions.Ray, TempestZone.Harbor => TempestDefinitions.Saw, TempestZone.Courtyard or TempestZone.Keep => TempestDefinitions.Eel, TempestZone.Deep => TempestDefinitions.Crownmaw, _ => 0 };
         /// <summary>
         /// Nearest of eight centres by squared distance; on a tie the lower index wins, and the
         /// index is cast straight to TempestZone.
@@ -31,7 +31,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             if (LuminousSalvageRules.IsJunk(rareBait ? (byte)142 : (byte)140, roll10000))
             {
                 // Rolls 94..99 in these three zones give salvage 165..167 in turn.
-                if (roll100 >= 94 && (zone == TempestZone.Channel || zone == TempestZone.Keep || zone == TempestZone.Deep)) return (byte)(165 + (roll100 - 94) % 3);
+                if (roll100 >= 94 && (zone == TempestZone.Channel || zone == TempestZone.Keep || zone == TempestZone.Deep)) return (byte)(TempestDefinitions.Sensor + (roll100 - 94) % 3);
                 // Deep maps to junk zone 2, Keep to 1, every other zone to 0.
                 int zoneIndex = zone == TempestZone.Deep ? 2 : zone == TempestZone.Keep ? 1 : 0;
                 return LuminousSalvageRules.Junk((LuminousFishingZone)zoneIndex, roll100);
@@ -49,8 +49,8 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             int sum = weights.Sum(), pick = (int)((long)fishRoll * sum / 1000000L);
             // Subtracting weights walks the cumulative ranges; fish ids are 150 plus the weight
             // index.
-            for (int index = 0; index < 10; index++) { pick -= weights[index]; if (pick < 0) return (byte)(150 + index); }
-            return 150;
+            for (int index = 0; index < 10; index++) { pick -= weights[index]; if (pick < 0) return (byte)(TempestDefinitions.First + index); }
+            return TempestDefinitions.First;
         }
     }
 }

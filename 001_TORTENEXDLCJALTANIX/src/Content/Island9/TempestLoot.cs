@@ -27,8 +27,8 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
     /// <summary>
     /// Item 164 and fragments of an incomplete batch report that they cannot be picked up.
     /// </summary>
-    static void Pickup(Item __instance, ref bool __result) { if (__instance.ID==164 || (Fragment(__instance.ID) && __instance.GetComponent<TempestFragment>().Pending)) __result=false; }
-    static bool Blocked(Item item)=> item && (item.ID==164 || (Fragment(item.ID) && item.GetComponent<TempestFragment>().Pending));
+    static void Pickup(Item __instance, ref bool __result) { if (__instance.ID==TempestDefinitions.Dragon || (Fragment(__instance.ID) && __instance.GetComponent<TempestFragment>().Pending)) __result=false; }
+    static bool Blocked(Item item)=> item && (item.ID==TempestDefinitions.Dragon || (Fragment(item.ID) && item.GetComponent<TempestFragment>().Pending));
     /// <summary>
     /// Only pickups started locally are vetoed; other calls run unchanged.
     /// </summary>
@@ -62,7 +62,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
     /// </summary>
     internal static bool CanSave(Item item) {
       if(Fragment(item.ID))return !item.GetComponent<TempestFragment>().Pending;
-      TempestLoot loot=item.ID==164?item.GetComponent<TempestLoot>():null;
+      TempestLoot loot=item.ID==TempestDefinitions.Dragon?item.GetComponent<TempestLoot>():null;
       return !loot || !loot.Complete;
     }
     void Start()=> creature=GetComponent<Creature>();

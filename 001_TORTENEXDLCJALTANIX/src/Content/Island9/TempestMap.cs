@@ -17,7 +17,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
         {
             // The radar dot index comes from a private IslandIndex through reflection. It is cast
             // to byte before being widened to an int index.
-            int index = (byte)AccessTools.Method(typeof(RustwaterProgression), "IslandIndex").Invoke(null, new object[] { "JALTANIX_Island_09" });
+            int index = (byte)AccessTools.Method(typeof(RustwaterProgression), "IslandIndex").Invoke(null, new object[] { TempestDefinitions.Scene });
             var dots = FaunaPack.Read<MapDot[]>(__instance, "_islandDots");
             if (dots == null || index >= dots.Length || dots[index] is null) return;
             var dot = FaunaPack.Read<UnityEngine.UI.Image>(dots[index], "_dot"); if (!dot) return;

@@ -130,7 +130,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
                     if (item.Creature) creatures.Add(item.Creature);
                     // Only ordinary species, salvage and the minibosses 160-163 become catchable;
                     // the dragon 164 and the bait items get no Fishable entry.
-                    if (TempestDefinitions.Ordinary(d.ItemId) || TempestDefinitions.Salvage(d.ItemId) || d.ItemId >= 160 && d.ItemId <= 163) AddFishable(d.ItemId, item);
+                    if (TempestDefinitions.Ordinary(d.ItemId) || TempestDefinitions.Salvage(d.ItemId) || d.ItemId >= TempestDefinitions.Ray && d.ItemId <= TempestDefinitions.Crownmaw) AddFishable(d.ItemId, item);
                 }
                 // The shared vanilla salvage IDs 132-139 (eight values from 132) are also wrapped,
                 // so the magnet and zone rules can return them by ID.
@@ -141,9 +141,9 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
                 if (baits.Count > 251) throw new InvalidOperationException("Bait ID space exhausted");
                 // Fishables must all exist before any bait is registered, because each bait builds
                 // its weight list from the current fishables dictionary.
-                Bait = RegisterBait(baits, 168); CommonBait = RegisterBait(baits, 174); RareBait = RegisterBait(baits, 175); MagnetBait = RegisterBait(baits, 176);
+                Bait = RegisterBait(baits, TempestDefinitions.Bait); CommonBait = RegisterBait(baits, TempestDefinitions.CommonBait); RareBait = RegisterBait(baits, TempestDefinitions.RareBait); MagnetBait = RegisterBait(baits, TempestDefinitions.MagnetBait);
                 foreach (var d in TempestDefinitions.All.Where(d => d.Hp > 0))
-                    AccessTools.Property(typeof(Creature), "BaitForCreature").SetValue((Creature)(object)Templates[d.ItemId], d.ItemId >= 160 && d.ItemId <= 163 ? Bait : d.ItemId == 164 ? null : d.ItemId >= 155 ? RareBait : CommonBait, null);
+                    AccessTools.Property(typeof(Creature), "BaitForCreature").SetValue((Creature)(object)Templates[d.ItemId], d.ItemId >= TempestDefinitions.Ray && d.ItemId <= TempestDefinitions.Crownmaw ? Bait : d.ItemId == TempestDefinitions.Dragon ? null : d.ItemId >= 155 ? RareBait : CommonBait, null);
                 TempestActor.Register(Net); TempestServices.Register(Net);
                 Ready = true;
                 log.Info("Tempest Citadel registered: IDs150-176, ten normal species, four minibosses, Storm Dragon; collection61411; shared salvage132-139; stationary fishing and salvage magnet");
@@ -168,7 +168,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
             var weights = new List<ItemInfoWeight>();
             // The rare bait 175 weights IDs 155-159 three times as heavily as every other allowed
             // catch; all other baits use weight 1.
-            foreach (var f in fishables.Where(f => TempestFishingRules.CatchAllowed(id, f.Key))) { var w = new ItemInfoWeight(); FaunaPack.Write(w, "fishable", f.Value); FaunaPack.Write(w, "_weight", id == 175 && f.Key >= 155 && f.Key <= 159 ? 3f : 1f); weights.Add(w); }
+            foreach (var f in fishables.Where(f => TempestFishingRules.CatchAllowed(id, f.Key))) { var w = new ItemInfoWeight(); FaunaPack.Write(w, "fishable", f.Value); FaunaPack.Write(w, "_weight", id == TempestDefinitions.RareBait && f.Key >= 155 && f.Key <= 159 ? 3f : 1f); weights.Add(w); }
             FaunaPack.Write(bait, "_itemWeights", weights); baits.Add(bait); return bait;
         }
         private Item Build(TempestDefinition d) {
@@ -185,8 +185,8 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
             foreach (var r in root.GetComponentsInChildren<Renderer>(true)) r.enabled = false;
             foreach (var a in root.GetComponentsInChildren<Animator>(true)) a.enabled = false;
             foreach (var c in root.GetComponentsInChildren<Collider>(true)) c.enabled = false;
-            var source = d.ItemId == 176 ? JaltanixMagnetVisuals.Prefab() : d.ItemId == 164 ? dragonAssets.LoadAsset<GameObject>("Assets/TORTENEX_DLC_JALTANIX/StormDragonRework/Creature164.prefab") : JaltanixSummoningVisuals.Contains(d.ItemId) ? JaltanixSummoningVisuals.Prefab(d.ItemId) : JaltanixSalvageVisuals.Contains(d.ItemId) ? JaltanixSalvageVisuals.Prefab(d.ItemId) : Visual("Creature" + d.ItemId);
-            var mesh = d.ItemId == 176 ? JaltanixMagnetVisuals.Icon() : d.ItemId == 164 ? dragonAssets.LoadAsset<Mesh>("Assets/TORTENEX_DLC_JALTANIX/StormDragonRework/Icon164.asset") : JaltanixSummoningVisuals.Contains(d.ItemId) ? JaltanixSummoningVisuals.Icon(d.ItemId) : JaltanixSalvageVisuals.Contains(d.ItemId) ? JaltanixSalvageVisuals.Icon(d.ItemId) : assets.LoadAsset<Mesh>("Assets/TORTENEX_DLC_JALTANIX/Island9/Icon" + d.ItemId + ".asset");
+            var source = d.ItemId == TempestDefinitions.MagnetBait ? JaltanixMagnetVisuals.Prefab() : d.ItemId == TempestDefinitions.Dragon ? dragonAssets.LoadAsset<GameObject>("Assets/TORTENEX_DLC_JALTANIX/StormDragonRework/Creature164.prefab") : JaltanixSummoningVisuals.Contains(d.ItemId) ? JaltanixSummoningVisuals.Prefab(d.ItemId) : JaltanixSalvageVisuals.Contains(d.ItemId) ? JaltanixSalvageVisuals.Prefab(d.ItemId) : Visual("Creature" + d.ItemId);
+            var mesh = d.ItemId == TempestDefinitions.MagnetBait ? JaltanixMagnetVisuals.Icon() : d.ItemId == TempestDefinitions.Dragon ? dragonAssets.LoadAsset<Mesh>("Assets/TORTENEX_DLC_JALTANIX/StormDragonRework/Icon164.asset") : JaltanixSummoningVisuals.Contains(d.ItemId) ? JaltanixSummoningVisuals.Icon(d.ItemId) : JaltanixSalvageVisuals.Contains(d.ItemId) ? JaltanixSalvageVisuals.Icon(d.ItemId) : assets.LoadAsset<Mesh>("Assets/TORTENEX_DLC_JALTANIX/Island9/Icon" + d.ItemId + ".asset");
             if (!source || !mesh) throw new InvalidOperationException("Missing authored model " + d.ItemId);
             var visual = UnityEngine.Object.Instantiate(source, root.transform, false); visual.name = "TempestVisual";
             FaunaPack.Write(item, "_renderers", new List<Renderer>(visual.GetComponentsInChildren<Renderer>(true))); FaunaPack.Write(item, "_skinRenderers", new List<Renderer>());
@@ -222,7 +222,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
                 // The boss HP multiplier is zero so the HP from the definition is used unchanged,
                 // and randomized weight is skipped.
                 FaunaPack.Write(creature, "_maxHp", d.Hp); FaunaPack.Write(creature, "_skipRandomizedWeight", true); FaunaPack.Write(creature, "_bossHpMultiplier", 0f); FaunaPack.Write(creature, "_bossTimeInSeconds", 1800f);
-                FaunaPack.Write(creature, "_bossType", d.ItemId == 164 ? BossType.FishingQuest : TempestDefinitions.Encounter(d.ItemId) ? BossType.Encounter : BossType.None); FaunaPack.Write(creature, "_excludeFromJournal", false); FaunaPack.Write(creature, "_ignoreDeathByWater", true);
+                FaunaPack.Write(creature, "_bossType", d.ItemId == TempestDefinitions.Dragon ? BossType.FishingQuest : TempestDefinitions.Encounter(d.ItemId) ? BossType.Encounter : BossType.None); FaunaPack.Write(creature, "_excludeFromJournal", false); FaunaPack.Write(creature, "_ignoreDeathByWater", true);
                 FaunaPack.Write(creature, "_dripMesh", mesh);
                 // The shiny fields receive empty objects so native shiny toggling always has a
                 // target.
@@ -230,11 +230,11 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
                 FaunaBossPhysics.Configure(item);
                 if (creature is AttackingFish) FaunaPack.Write(creature, "_onHitDamage", d.Damage);
                 root.AddComponent<TempestActor>(); root.AddComponent<TempestCorpse>();
-                if (d.ItemId == 164) root.AddComponent<TempestLoot>();
-                if (d.ItemId == 160) root.AddComponent<TempestRayBrain>();
-                else if (d.ItemId == 161) root.AddComponent<TempestSawBrain>();
-                else if (d.ItemId == 162) root.AddComponent<TempestEelBrain>();
-                else if (d.ItemId == 163) root.AddComponent<TempestCrownBrain>();
+                if (d.ItemId == TempestDefinitions.Dragon) root.AddComponent<TempestLoot>();
+                if (d.ItemId == TempestDefinitions.Ray) root.AddComponent<TempestRayBrain>();
+                else if (d.ItemId == TempestDefinitions.Saw) root.AddComponent<TempestSawBrain>();
+                else if (d.ItemId == TempestDefinitions.Eel) root.AddComponent<TempestEelBrain>();
+                else if (d.ItemId == TempestDefinitions.Crownmaw) root.AddComponent<TempestCrownBrain>();
                 // Ordinary species scale the donor's jump force by the definition's reel factor;
                 // for example, 10 with a reel of 1.5 gives 15.
                 if (TempestDefinitions.Ordinary(d.ItemId)) FaunaPack.Write(creature, "_jumpForce", FaunaPack.Read<float>(creature, "_jumpForce") * d.Reel);
@@ -253,7 +253,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
             TryRegister(); if (!Ready || !Net || (!Net.IsClientStarted && !Net.IsServerStarted) || Time.unscaledTime < scan) return; scan = Time.unscaledTime + .5f;
             TempestMap.RefreshAccess();
             if (!Island) {
-                var scene = SceneManager.GetSceneByName("JALTANIX_Island_09");
+                var scene = SceneManager.GetSceneByName(TempestDefinitions.Scene);
                 if (!scene.IsValid() || !scene.isLoaded) return;
                 Island = scene.GetRootGameObjects().FirstOrDefault(g => g.name == "IslandHolder")?.transform;
                 if (!Island) return;

@@ -78,7 +78,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
         /// </summary>
         static bool Ready(Player p,TempestProgress q,int i)
         {
-            switch(i){case 0:return (q.Survey&15)==15;case 1:return q.Kills[1]>0&&(q.Restored&1)!=0;case 2:return q.Kills[0]>0&&(q.Restored&2)!=0;case 3:return q.Kills[2]>0&&(q.Restored&4)!=0;case 4:return q.Kills[3]>0&&(q.Restored&8)!=0;case 5:return TempestState.Personal(p).ArmorIII&&FrostboundRituals.Owned(p,169);case 6:return q.Kills[4]>0;}return false;
+            switch(i){case 0:return (q.Survey&15)==15;case 1:return q.Kills[1]>0&&(q.Restored&1)!=0;case 2:return q.Kills[0]>0&&(q.Restored&2)!=0;case 3:return q.Kills[2]>0&&(q.Restored&4)!=0;case 4:return q.Kills[3]>0&&(q.Restored&8)!=0;case 5:return TempestState.Personal(p).ArmorIII&&FrostboundRituals.Owned(p,TempestDefinitions.Seal);case 6:return q.Kills[4]>0;}return false;
         }
         /// <summary>
         /// Advancing a quest takes two talks. The first only sets the Accepted bit and gives the

@@ -49,14 +49,14 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             }
 
             foreach(var r in new[]{
-                R("strip_sensor","Broken Storm Sensor","Сломанный штормовой датчик",0,0,"electronics:2,sensor:1,wire:2","",165),R("strip_relay","Cracked Fortress Relay","Разбитое крепостное реле",0,0,"storm_coil:1,electronics:1,scrap:1","",166),R("strip_battery","Flooded Marine Battery","Затопленная морская батарея",0,0,"battery:3,wire:1,rubber:1","",167),
+                R("strip_sensor","Broken Storm Sensor","Сломанный штормовой датчик",0,0,"electronics:2,sensor:1,wire:2","",TempestDefinitions.Sensor),R("strip_relay","Cracked Fortress Relay","Разбитое крепостное реле",0,0,"storm_coil:1,electronics:1,scrap:1","",TempestDefinitions.Relay),R("strip_battery","Flooded Marine Battery","Затопленная морская батарея",0,0,"battery:3,wire:1,rubber:1","",TempestDefinitions.Battery),
                 R("coil","Storm Induction Coil","Штормовая индукционная катушка",1,400000,"storm_coil","wire:4,electronics:2,battery:2,sensor:1",0,0,0),
                 R("lance","Abyss Lance .50","Копьё Бездны .50",2,18000000,"lance","receiver:1,barrel:2,housing:1,optical_glass:2,scale:3,storm_coil:1",0,245,1),
                 R("maelstrom","Maelstrom","Мальстрём",2,24000000,"maelstrom","receiver:2,barrel:3,feed:2,motor:2,saw_plate:1,storm_coil:2",0,246,2),
                 R("armor_iii","Body Armor III - 95% / 5000","Бронежилет III — 95% / 5000",2,9000000,"armor_iii","plates:4,fabric:4,chitin:3,storm_membrane:1,resonant_organ:1",0,0,3),
                 R("lance_mag","Abyss Lance - 10-round magazine","Копьё Бездны — магазин на 10 патронов",2,1500000,"lance_mag","spring:3,plates:1,weapon_parts:2",0,0,1),
                 R("holographic","Fortress holographic sight","Крепостной голографический прицел",2,4200000,"holographic","optical_glass:2,sensor:1,electronics:2,storm_coil:1",0,0,2),
-                R("seal","Stormcall Seal","Печать призыва бури",2,2000000,"seal","storm_membrane:1,saw_plate:1,resonant_organ:1,crown_lure:1,storm_coil:2",0,169,4),
+                R("seal","Stormcall Seal","Печать призыва бури",2,2000000,"seal","storm_membrane:1,saw_plate:1,resonant_organ:1,crown_lure:1,storm_coil:2",0,TempestDefinitions.Seal,4),
                 R("dragon_plates","Dragon reinforced plates x6","Драконьи усиленные пластины ×6",1,0,"plates","dragon_core:1,scrap:4",0,0,5,6)})
             {
                 LuminousRecipes.ByKey.Add(r.Key,r);LuminousRecipes.All=LuminousRecipes.All.Concat(new[]{r}).ToArray();

@@ -298,21 +298,21 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             if (s.Restored != 15 || TempestState.MiniCount(s) != 4) { Content.Island8.LuminousWorkbench.Send(p, T("Для алтаря нужно победить четырёх стражей и восстановить все четыре якоря.", "Defeat all four guardians and restore all four anchors before using the altar.")); return; }
             // The seal is checked before spawning, so a refused attempt with a fight already
             // running never consumes it.
-            if (BossManager.Boss || TempestActor.Alive(164)) { Content.Island8.LuminousWorkbench.Send(p, T("Бой уже идёт. Печать сохранена.", "An encounter is already active. Seal preserved.")); return; }
-            Item seal = Content.Island7.FrostboundRituals.Owned(p, 169); if (!seal) { Content.Island8.LuminousWorkbench.Send(p, T("Принеси Печать призыва бури. Её можно изготовить на верстаке Ионы.", "Bring a Stormcall Seal. Craft one at Iona's workbench.")); return; }
+            if (BossManager.Boss || TempestActor.Alive(TempestDefinitions.Dragon)) { Content.Island8.LuminousWorkbench.Send(p, T("Бой уже идёт. Печать сохранена.", "An encounter is already active. Seal preserved.")); return; }
+            Item seal = Content.Island7.FrostboundRituals.Owned(p, TempestDefinitions.Seal); if (!seal) { Content.Island8.LuminousWorkbench.Send(p, T("Принеси Печать призыва бури. Её можно изготовить на верстаке Ионы.", "Bring a Stormcall Seal. Craft one at Iona's workbench.")); return; }
             Item dragon = null; bool consumed = false;
             // The dragon is spawned and verified before the seal is taken. On any failure the
             // spawn is destroyed, the seal is returned only if it was already consumed, and the
             // exception is rethrown.
             try
             {
-                dragon = pack.Spawn(164, pack.Position("Dragon"));
+                dragon = pack.Spawn(TempestDefinitions.Dragon, pack.Position("Dragon"));
                 if (!dragon.IsServerInitialized || dragon.Creature._hp.Value <= 0) throw new InvalidOperationException("Dragon not spawned");
                 dragon.GetComponent<TempestActor>().EngagedBy = p;
                 Content.Island7.FrostboundRituals.Consume(p, seal); consumed = true;
                 Progression.RustwaterProgression.Commit();
             }
-            catch { if (dragon) dragon.DestroyItem(); if (consumed) pack.Grant(p, 169); throw; }
+            catch { if (dragon) dragon.DestroyItem(); if (consumed) pack.Grant(p, TempestDefinitions.Seal); throw; }
         }
 
         internal static void Shutdown()

@@ -75,8 +75,8 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             // goes only at a spot within 90 m of a player whose species is not already alive.
             if (TempestActor.Live.Count(a => a && TempestDefinitions.Ordinary(a.Creature.ID) && TempestActor.Free(a.Creature)) < 8)
             {
-                var nearby = Enumerable.Range(0, 10).Where(i => players.Any(p => Vector3.Distance(p.Transform.position, pack.Position("Fish" + i)) < 90f) && !TempestActor.Alive((byte)(150 + i))).ToArray();
-                if (nearby.Length > 0) { int i = nearby[UnityEngine.Random.Range(0, nearby.Length)]; pack.Spawn((byte)(150 + i), pack.Position("Fish" + i)); }
+                var nearby = Enumerable.Range(0, 10).Where(i => players.Any(p => Vector3.Distance(p.Transform.position, pack.Position("Fish" + i)) < 90f) && !TempestActor.Alive((byte)(TempestDefinitions.First + i))).ToArray();
+                if (nearby.Length > 0) { int i = nearby[UnityEngine.Random.Range(0, nearby.Length)]; pack.Spawn((byte)(TempestDefinitions.First + i), pack.Position("Fish" + i)); }
             }
             // At most one encounter spawns per tick, and only while none is active.
             // encounterSpawned stays false if the spawn did not initialise, so it is retried
@@ -84,14 +84,14 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             if (!HasEncounter()) for (int i = 0; i < 4; i++) if (players.Any(p => Vector3.Distance(p.Transform.position, pack.Position("Encounter" + i)) < 45f) && !encounterSpawned[i]) { var fish = pack.Spawn((byte)(160 + i), pack.Position("Encounter" + i)); encounterSpawned[i] = fish && fish.IsServerInitialized; break; }
         }
         internal static bool HasEncounter() => BossManager.Boss || ItemManager.Items.Values.Any(i => i && i.Creature && TempestDefinitions.Encounter(i.ID) && i.Creature._hp.Value > 0 && !i.IsDestroying && !i.IsDeinitializing);
-        internal void GuardianDied(byte id) { if (id >= 160 && id <= 163) guardianReady[id - 160] = Time.time + 120f; }
+        internal void GuardianDied(byte id) { if (id >= TempestDefinitions.Ray && id <= TempestDefinitions.Crownmaw) guardianReady[id - TempestDefinitions.Ray] = Time.time + 120f; }
         internal bool TryBaitGuardian(Player player, byte id, Vector3 bait, out string reason)
         {
             reason = ""; var quest = TempestState.Get();
             // Bit 0 of Completed gates guardian summoning.
             if (!pack.Net.IsServerStarted || !TempestServices.Valid(player) || !TempestState.Access || quest == null || (quest.Completed & 1) == 0)
             { reason = TempestServices.T("Сначала заверши исследование крепости и восстановление помпы.", "Complete the fortress survey and pump quest first."); return false; }
-            if (id < 160 || id > 163) { reason = TempestServices.T("Здесь нет штормового стража. Ищи канал, гавань, затопленную крепость или внешнюю глубину.", "No guardian here. Fish the channel, harbor, flooded keep or outer deep."); return false; }
+            if (id < TempestDefinitions.Ray || id > TempestDefinitions.Crownmaw) { reason = TempestServices.T("Здесь нет штормового стража. Ищи канал, гавань, затопленную крепость или внешнюю глубину.", "No guardian here. Fish the channel, harbor, flooded keep or outer deep."); return false; }
             if (HasEncounter()) { reason = TempestServices.T("Бой со стражем уже идёт. Наживка сохранена.", "An encounter is already active. Bait preserved."); return false; }
             // Summoning is blocked during the 120 s cooldown, and also while a dead guardian of
             // this id still lies in the world without being picked up.
@@ -100,10 +100,10 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
             Vector3 position = pack.Position("Encounter" + (id - 160));
             // The eel (162) follows the bait when it lands more than 65 m from its spawn, and
             // appears 7 m below it.
-            if (id == 162 && Vector3.Distance(position, bait) > 65f) position = bait + Vector3.down * 7f;
+            if (id == TempestDefinitions.Eel && Vector3.Distance(position, bait) > 65f) position = bait + Vector3.down * 7f;
             // The spawn is kept below the surface by a depth for each guardian: 10 m for 163, 6 m
             // for 162 and 2 m for the rest.
-            position.y = Mathf.Min(position.y, WaterManager.WaterHeight - (id == 163 ? 10f : id == 162 ? 6f : 2f));
+            position.y = Mathf.Min(position.y, WaterManager.WaterHeight - (id == TempestDefinitions.Crownmaw ? 10f : id == TempestDefinitions.Eel ? 6f : 2f));
             if (Physics.CheckSphere(position, 2f, GameInfo.LevelLayer, QueryTriggerInteraction.Ignore))
             { reason = TempestServices.T("Место входа перекрыто. Забрось в открытую воду.", "The entry is obstructed. Cast into open water."); return false; }
             var boss = pack.Spawn(id, position);
