@@ -34,8 +34,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9
                 TORTENEX.DLC.JALTANIX.Progression.JaltanixCookingStation.Assemble(stripped, pack.Island, pack.Position("Grill"), Quaternion.identity); stripped.SetActive(true);
                 foreach (var grill in stripped.GetComponentsInChildren<GrillBox>(true))
                 {
-                    var unlock = AccessTools.Method(typeof(GrillBox), "OnUnlockedGrill");
-                    unlock.Invoke(grill, null);
+                    AccessTools.Method(typeof(GrillBox), "OnUnlockedGrill").Invoke(grill, null);
                 }
             }
             finally { JaltanixIslandCompatibility.RestoreAfterBorrow(pack.Island); }

@@ -86,8 +86,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Island9 {
       if(nativeLoop) {
         // Cancels any LeanTween fade on the loop so it cannot raise volume or restart playback
         // after the stop.
-        var cancel=AccessTools.Method(AccessTools.TypeByName("LeanTween"),"cancel",new[]{typeof(GameObject)});
-        cancel.Invoke(null,new object[]{nativeLoop.gameObject});
+        AccessTools.Method(AccessTools.TypeByName("LeanTween"),"cancel",new[]{typeof(GameObject)}).Invoke(null,new object[]{nativeLoop.gameObject});
         nativeLoop.Stop(); nativeLoop.clip=null; pausedLoop=false;
       }
       if(nativeShot)nativeShot.Stop();
