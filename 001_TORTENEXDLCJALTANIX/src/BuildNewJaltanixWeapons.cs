@@ -216,7 +216,7 @@ public static class BuildNewJaltanixWeapons
     private static void Box(string group, int c, Vector3 p, Vector3 size)
     {
         // The bevel is capped at 0.004 and at 18% of the thinner cross-section side.
-        Shape s = Part(group), g = s; float half = size.z * .5f, bevel = Mathf.Min(.004f, Mathf.Min(size.x, size.y) * .18f);
+        Shape g = Part(group); float half = size.z * .5f, bevel = Mathf.Min(.004f, Mathf.Min(size.x, size.y) * .18f);
         // Centred boxes are lofted along Z. Off-centre ones are extruded along X at offset p.x,
         // with their outline in the ZY plane.
         if (Mathf.Abs(p.x) < .00001f) g.Loft(c, S(p.z - half, p.y, size.x - bevel, size.y - bevel), S(p.z - half + bevel, p.y, size.x, size.y), S(p.z + half - bevel, p.y, size.x, size.y), S(p.z + half, p.y, size.x - bevel, size.y - bevel));
@@ -229,7 +229,7 @@ public static class BuildNewJaltanixWeapons
     private static void Socket(string name, Vector3 p) { var t = new GameObject(name).transform; t.SetParent(root.transform, false); t.localPosition = p; }
     private static void Grip(string group, float z, float y, float width)
     {
-        Shape s = Part(group), g = s;
+        Shape g = Part(group);
         // Grip mass with a wrapped, pinned shell
         g.Profile(8, width, .006f, 0, P(z - .026f, y + .024f), P(z + .026f, y + .018f), P(z + .011f, y - .119f), P(z - .03f, y - .137f), P(z - .054f, y - .125f));
         for (int side = -1; side <= 1; side += 2)
@@ -282,12 +282,12 @@ public static class BuildNewJaltanixWeapons
     {
         Begin("Blackfin");
         // One connected slab chassis with a two-sided separated pistol grip.
-        Shape s = Part("Body"), g = s;
+        Shape g = Part("Body");
         g.Profile(0, .075f, .006f, 0, P(-.18f, -.028f), P(.11f, -.03f), P(.14f, .028f), P(.105f, .075f), P(-.155f, .075f), P(-.187f, .043f));
         g.Loft(1, S(-.16f, .067f, .068f, .045f), S(.12f, .067f, .068f, .045f));
         Grip("Body", -.108f, -.037f, .046f);
         Tube("Body", 1, new Vector3(0, .026f, -.18f), new Vector3(0, .026f, -.4f), .019f, 0, 12);
-        s.Profile(8, .068f, .007f, 0, P(-.45f, -.106f), P(-.41f, -.099f), P(-.348f, -.01f), P(-.225f, .002f), P(-.218f, .06f), P(-.435f, .059f));
+        g.Profile(8, .068f, .007f, 0, P(-.45f, -.106f), P(-.41f, -.099f), P(-.348f, -.01f), P(-.225f, .002f), P(-.218f, .06f), P(-.435f, .059f));
         // Rear-stock spine and butt plate loft into the receiver.
         Box("Body", 9, new Vector3(0, .068f, -.338f), new Vector3(.076f, .021f, .17f)); Box("Body", 6, new Vector3(0, -.023f, -.444f), new Vector3(.081f, .169f, .021f));
         Tube("Body", 2, new Vector3(-.048f, .024f, -.273f), new Vector3(.048f, .024f, -.273f), .005f, 0, 12);
@@ -314,7 +314,7 @@ public static class BuildNewJaltanixWeapons
     private static void Ironstorm()
     {
         Begin("Ironstorm");
-        Shape s = Part("Body"), g = s;
+        Shape g = Part("Body");
         // Low receiver with an integrated upper feed cover.
         g.Profile(0, .109f, .009f, 0, P(-.224f, -.047f), P(.17f, -.047f), P(.196f, .035f), P(.158f, .111f), P(-.208f, .105f));
         Grip("Body", -.149f, -.049f, .057f);
@@ -342,7 +342,7 @@ public static class BuildNewJaltanixWeapons
         for (int side = -1; side <= 1; side += 2)
         {
             Box("Body", 1, new Vector3(side * .057f, -.007f, -.07f), new Vector3(.009f, .033f, .25f));
-            for (int i = 0; i < 5; i++) s.Pin(side * .064f, -.006f, -.172f + i * .05f, .005f);
+            for (int i = 0; i < 5; i++) g.Pin(side * .064f, -.006f, -.172f + i * .05f, .005f);
             g.Path(2, .0016f, new Vector3(side * .061f, .023f, -.186f), new Vector3(side * .061f, .026f, .055f));
         }
         Box("FrontIron", 1, new Vector3(0, .101f, .47f), new Vector3(.032f, .028f, .034f));
@@ -354,7 +354,7 @@ public static class BuildNewJaltanixWeapons
     private static void Maelstrom()
     {
         Begin("Maelstrom");
-        Shape s = Part("Body"), g = s;
+        Shape g = Part("Body");
         // Stationary housing and barrel only. The spinning rotors are separate meshes.
         Tube("Body", 0, new Vector3(0, .012f, -.31f), new Vector3(0, .012f, .08f), .09f, 0, 16);
         Tube("Body", 1, new Vector3(0, .012f, -.313f), new Vector3(0, .012f, -.29f), .103f, 0, 16);
@@ -395,7 +395,7 @@ public static class BuildNewJaltanixWeapons
         }
         Box("FeedCover", 1, new Vector3(-.116f, -.081f, -.083f), new Vector3(.046f, .059f, .153f)); FeedBelt(true);
         // Twelve bolts are spaced 30° apart on a 0.091 radius around the rear face.
-        for (int i = 0; i < 12; i++) { float a = i * Mathf.PI / 6; s.Tube(2, new Vector3(Mathf.Cos(a) * .091f, .012f + Mathf.Sin(a) * .091f, -.319f), new Vector3(Mathf.Cos(a) * .091f, .012f + Mathf.Sin(a) * .091f, -.312f), .004f, 0, 6); }
+        for (int i = 0; i < 12; i++) { float a = i * Mathf.PI / 6; g.Tube(2, new Vector3(Mathf.Cos(a) * .091f, .012f + Mathf.Sin(a) * .091f, -.319f), new Vector3(Mathf.Cos(a) * .091f, .012f + Mathf.Sin(a) * .091f, -.312f), .004f, 0, 6); }
         // Small dot/ring sight kept as a readable secondary sight
         foreach (int side in new[] { -1, 1 }) Box("IntegratedSight", 0, new Vector3(side * .025f, .143f, -.135f), new Vector3(.008f, .053f, .055f));
         Box("IntegratedSight", 1, new Vector3(0, .172f, -.135f), new Vector3(.056f, .008f, .055f)); Box("IntegratedSight", 1, new Vector3(0, .115f, -.135f), new Vector3(.056f, .008f, .065f));
@@ -422,7 +422,7 @@ public static class BuildNewJaltanixWeapons
     }
     private static void AbyssAnzio()
     {
-        Begin("AbyssLance"); Shape s = Part("Body"), g = s;
+        Begin("AbyssLance"); Shape g = Part("Body");
         // Half-scale anti-materiel rifle whose cheek weld is plumb with its axis and barrel
         Tube("Body", 0, new Vector3(0, .042f, -.57f), new Vector3(0, .042f, .13f), .06f, 0, 16); Tube("Body", 1, new Vector3(0, .042f, -.58f), new Vector3(0, .042f, -.46f), .052f, 0, 12);
         Tube("Body", 6, new Vector3(0, .042f, -.615f), new Vector3(0, .042f, -.583f), .078f, 0, 14); Tube("Body", 1, new Vector3(0, .042f, -.586f), new Vector3(0, .042f, -.576f), .071f, 0, 14);
@@ -435,7 +435,7 @@ public static class BuildNewJaltanixWeapons
             // and right sides. Top and bottom sections are skipped.
             float a = i * Mathf.PI / 8f, b = (i + 1) * Mathf.PI / 8f; if (!(Mathf.Abs(Mathf.Sin((a + b) * .5f)) < .45f)) continue;
             Vector3 p0 = new Vector3(Mathf.Cos(a) * .061f, .042f + Mathf.Sin(a) * .061f, .113f), p1 = new Vector3(Mathf.Cos(b) * .061f, .042f + Mathf.Sin(b) * .061f, .113f);
-            s.Face(0, p0, p1, p1 + Vector3.forward * .282f, p0 + Vector3.forward * .282f);
+            g.Face(0, p0, p1, p1 + Vector3.forward * .282f, p0 + Vector3.forward * .282f);
         }
         // Four-slot muzzle brake with an internal core
         Tube("Body", 1, new Vector3(0, .042f, .395f), new Vector3(0, .042f, .428f), .07f, .028f, 16); Tube("Body", 1, new Vector3(0, .042f, .100f), new Vector3(0, .042f, 1.16f), .029f, .013f, 16);

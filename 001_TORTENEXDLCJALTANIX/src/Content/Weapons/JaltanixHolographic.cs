@@ -42,9 +42,9 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
         }
         static bool Ensure()
         {
-            // The bool cast uses Unity's destroyed-object check, so a destroyed clone is rebuilt,
+            // The bool test uses Unity's destroyed-object check, so a destroyed clone is rebuilt,
             // not reused.
-            if ((bool)Info) return true;
+            if (Info) return true;
             AttachmentInfo source = Resources.LoadAll<AttachmentInfo>("Attachments").FirstOrDefault(a => a.name.IndexOf("Red Dot", StringComparison.OrdinalIgnoreCase) >= 0);
             if (!source) return false;
             // The stock red-dot asset is cloned so that renaming and relabelling never alter the

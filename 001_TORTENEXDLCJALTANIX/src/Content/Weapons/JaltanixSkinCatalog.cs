@@ -34,7 +34,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
             {
                 if (string.IsNullOrWhiteSpace(skin.Id) || string.IsNullOrWhiteSpace(skin.English) || string.IsNullOrWhiteSpace(skin.Russian) || !indices.Add(skin.Target * 256 + skin.Index) || !ids.Add(skin.Id) || string.IsNullOrWhiteSpace(skin.Asset) || !assets.Add(skin.Asset) || !(Weapon(skin.Target) || skin.Target == 255) || skin.Island < 6 || skin.Island > 9 || (int)skin.Rarity < 1 || (int)skin.Rarity > 3)
                     throw new InvalidDataException("Invalid JALTANIX cosmetic catalog: " + skin.Id);
-                int floor = skin.Target == 255 ? JaltanixSkinCatalog.FirstBoat : FirstWeapon;
+                int floor = skin.Target == 255 ? FirstBoat : FirstWeapon;
                 int count = skin.Target == 255 ? 16 : 12;
                 if (skin.Index < floor || skin.Index >= floor + count || skin.Target * 256 + skin.Index <= last)
                     throw new InvalidDataException("JALTANIX skin stable index/order mismatch: " + skin.Id);
@@ -46,8 +46,8 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
             foreach (byte target in new byte[] { 240, 241, 242, 243, 244, 245, 246, 255 })
                 if (parsed.Count(s => s.Target == target) != (target == 255 ? 16 : 12)) throw new InvalidDataException("Incomplete JALTANIX skin set: " + target);
             foreach (var skin in parsed)
-                JaltanixSkinCatalog.names.Add(skin.Id, skin);
-            JaltanixSkinCatalog.all = parsed;
+                names.Add(skin.Id, skin);
+            all = parsed;
         }
         internal static JaltanixSkinDefinition Find(byte target, int index) { Ensure(); return all.Find(s => s.Target == target && s.Index == index); }
         internal static byte Normalize(byte target, byte index) => (Weapon(target) && Find(target, index) == null) ? (byte)0 : index;

@@ -34,7 +34,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
             h.Patch(AccessTools.PropertyGetter(typeof(SlotMachine), "AvailableItems"), postfix: new HarmonyMethod(typeof(JaltanixSkinRewards), nameof(Items)));
             h.Patch(AccessTools.Method(typeof(SlotMachine), "UpdatePrizesText"), prefix: new HarmonyMethod(typeof(JaltanixSkinRewards), nameof(PrizeText)));
         }
-        private static Item[] Weapons(int tier) { var r = new List<Item>(); for (byte id = 240; id <= 246; id++) if (Origin(id) <= tier) { var item = GameInfo.GetSpawnable(id); if ((bool)item && (bool)item.SkinPreset) r.Add(item); } return r.ToArray(); }
+        private static Item[] Weapons(int tier) { var r = new List<Item>(); for (byte id = 240; id <= 246; id++) if (Origin(id) <= tier) { var item = GameInfo.GetSpawnable(id); if (item && item.SkinPreset) r.Add(item); } return r.ToArray(); }
         private static void Items(ref Item[] __result) { int tier = Island(Machine); if (tier > 0) __result = Weapons(tier); }
         private static void PrizeText(SlotMachine __instance) { int tier = Island(__instance); if (tier == 0) return; WeaponPack.Write(__instance, "_availableItems", Weapons(tier)); WeaponPack.Write(__instance, "_excludeBoat", false); }
         internal static List<JaltanixSkinDefinition> Pool(int tier) => Eligible(WireCatalog(), tier).Where(s => s.Target == 255 ? BoatManager.Boat != null : GameInfo.GetSpawnable(s.Target) != null).ToList();

@@ -68,7 +68,7 @@ internal static class JaltanixWeaponPolish
         // The placeholder keeps its transform but loses its renderer and filter, so anything that
         // looks up "Barrel" still finds it.
         Transform placeholder = visual.Find("Barrel");
-        if ((bool)placeholder)
+        if (placeholder)
         {
             UnityEngine.Object.DestroyImmediate(placeholder.GetComponent<MeshRenderer>());
             UnityEngine.Object.DestroyImmediate(placeholder.GetComponent<MeshFilter>());
@@ -413,14 +413,14 @@ internal static class JaltanixWeaponPolish
         Shape frame = new();
         frame.Profile(0, 0.046f, 0.006f, 0f, P(-0.202f, -0.039f), P(-0.187f, -0.054f), P(-0.153f, -0.055f), P(-0.123f, -0.033f),
             P(-0.116f, -0.005f), P(-0.122f, 0.026f), P(-0.145f, 0.049f), P(-0.17f, 0.052f), P(-0.193f, 0.033f), P(-0.204f, 0.001f));
-        frame.Loft(0, JaltanixWeaponPolish.S(-0.148f, 0.049f, 0.037f, 0.018f), JaltanixWeaponPolish.S(-0.125f, 0.054f, 0.036f, 0.015f),
-            JaltanixWeaponPolish.S(-0.026f, 0.054f, 0.034f, 0.015f), JaltanixWeaponPolish.S(-0.008f, 0.043f, 0.038f, 0.018f));
+        frame.Loft(0, S(-0.148f, 0.049f, 0.037f, 0.018f), S(-0.125f, 0.054f, 0.036f, 0.015f),
+            S(-0.026f, 0.054f, 0.034f, 0.015f), S(-0.008f, 0.043f, 0.038f, 0.018f));
         frame.Profile(0, 0.028f, 0.003f, 0f, P(-0.133f, -0.036f), P(-0.026f, -0.037f), P(-0.019f, -0.014f), P(0.007f, -0.014f), P(0.004f, -0.048f), P(-0.121f, -0.051f));
         frame.Tube(0, new Vector3(0f, 0.0285555f, -0.026f), new Vector3(0f, 0.0285555f, 0.184f), 0.0205f, 0.009f);
         frame.Tube(1, new Vector3(0f, 0.0285555f, 0.184f), new Vector3(0f, 0.0285555f, 0.19f), 0.021f, 0.009f);
         frame.Tube(6, new Vector3(0f, 0.0285555f, 0.145f), new Vector3(0f, 0.0285555f, 0.189f), 0.0092f, 0.0088f);
         frame.Profile(0, 0.032f, 0.003f, 0f, P(-0.019f, 0.023f), P(0.186f, 0.022f), P(0.184f, 0.006f), P(0.164f, -0.010f), P(0.012f, -0.010f), P(-0.019f, -0.002f));
-        frame.Loft(0, JaltanixWeaponPolish.S(-0.018f, 0.052f, 0.018f, 0.008f), JaltanixWeaponPolish.S(0.166f, 0.052f, 0.018f, 0.008f), JaltanixWeaponPolish.S(0.179f, 0.048f, 0.017f, 0.006f));
+        frame.Loft(0, S(-0.018f, 0.052f, 0.018f, 0.008f), S(0.166f, 0.052f, 0.018f, 0.008f), S(0.179f, 0.048f, 0.017f, 0.006f));
         for (int c = 0; c < 10; c++)
             frame.Path(9, 0.0006f, new Vector3(-0.007f, 0.0565f, 0.008f + c * 0.015f), new Vector3(0.007f, 0.0565f, 0.008f + c * 0.015f));
         frame.Tube(1, new Vector3(0.017f, 0.004f, -0.026f), new Vector3(0.017f, 0.004f, 0.143f), 0.0028f, 0f, 8);
@@ -632,10 +632,9 @@ internal static class JaltanixWeaponPolish
         internal void Tube(int color, Vector3 a, Vector3 b, float radius, float inner = 0f, int count = 12, float tipRadius = -1f)
         {
             Vector3 d = (b - a).normalized;
-            Vector3 basis = d;
             // The reference axis switches to forward when the tube runs almost vertically, so the
             // cross product never comes out near zero.
-            Vector3 u = Vector3.Cross(basis, Mathf.Abs(basis.y) < 0.9f ? Vector3.up : Vector3.forward).normalized;
+            Vector3 u = Vector3.Cross(d, Mathf.Abs(d.y) < 0.9f ? Vector3.up : Vector3.forward).normalized;
             Vector3 w = Vector3.Cross(d, u);
             // A negative tipRadius means the tube has no taper; a value of zero or more gives a
             // cone, as the stepped barrel ends use.
@@ -679,11 +678,11 @@ internal static class JaltanixWeaponPolish
 
         internal void Rail(float from, float to, float y, float width)
         {
-            Loft(0, JaltanixWeaponPolish.S(from, y - 0.005f, width * 0.8f, 0.012f), JaltanixWeaponPolish.S(to, y - 0.005f, width * 0.8f, 0.012f));
+            Loft(0, S(from, y - 0.005f, width * 0.8f, 0.012f), S(to, y - 0.005f, width * 0.8f, 0.012f));
             // Teeth are 0.009 long on an 0.018 pitch, so slots and teeth are the same length; the
             // loop stops before the final 0.006 so the last tooth stays on the base.
             for (float z = from + 0.005f; z < to - 0.006f; z += 0.018f)
-                Loft(1, JaltanixWeaponPolish.S(z, y, width, 0.008f), JaltanixWeaponPolish.S(z + 0.009f, y, width, 0.008f));
+                Loft(1, S(z, y, width, 0.008f), S(z + 0.009f, y, width, 0.008f));
         }
 
         internal void Window(int color)
