@@ -29,9 +29,9 @@ public sealed class JaltanixAKRecoil : MonoBehaviour
         // per-shot native layers scale one base instead of compounding.
         for (int i = 0; i < barrels.Count; i++)
         {
-            WeaponPack.Write(barrels[i], "_screenRecoilAmount", new Vector2(3.4f, 6.6f));
-            WeaponPack.Write(barrels[i], "_modelRecoilRot", new Vector2(2.5f, 7.5f));
-            WeaponPack.Write(barrels[i], "_modelRecoilPos", new Vector3(0.004f, 0.007f, 0.028f));
+            WeaponPack.Write(barrels[i], "_screenRecoilAmount", BaseScreen);
+            WeaponPack.Write(barrels[i], "_modelRecoilRot", BaseModelRot);
+            WeaponPack.Write(barrels[i], "_modelRecoilPos", BaseModelPos);
             WeaponPack.Write(barrels[i], "_recoilSpringRot", 45f);
             WeaponPack.Write(barrels[i], "_recoilDamperRot", 12f);
             WeaponPack.Write(barrels[i], "_recoilSpringPos", 10000f);
@@ -53,7 +53,7 @@ public sealed class JaltanixAKRecoil : MonoBehaviour
         float limit = muzzle == AKMuzzle.Suppressor ? .30f : muzzle == AKMuzzle.Stock ? 1f : .45f;
         float scale = Mathf.Clamp(JaltanixAKAttachments.Scale(muzzle), 0f, limit);
         float lateral = Mathf.Clamp(JaltanixAKAttachments.Horizontal(muzzle), 0f, limit);
-        if (JaltanixVerticalForegrip.Equipped(_weapon)) { scale *= .55f; lateral *= .65f; }
+        if (JaltanixVerticalForegrip.Equipped(_weapon)) { scale *= JaltanixVerticalForegrip.Vertical; lateral *= JaltanixVerticalForegrip.Horizontal; }
         _heat = Mathf.Min(BaseBurstLimit, _heat + BaseBurstStep);
         _lastShot = Time.time;
         // Horizontal direction is random each shot. The small +0.3 and +0.15·sin(heat·3) terms add

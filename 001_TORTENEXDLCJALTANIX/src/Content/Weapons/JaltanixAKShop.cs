@@ -50,7 +50,7 @@ internal sealed class JaltanixAKTuning : MonoBehaviour
     {
         // Runs once per component. It is called from both Awake and Configure, and the second call
         // is ignored.
-        if (_captured || !weapon || weapon.ID != 242) return;
+        if (_captured || !weapon || weapon.ID != JaltanixAKShop.ItemId) return;
         _weapon = weapon;
         WeaponPack.Read<List<BarrelAttachment>>(weapon.Attachments, "_barrelAttachments");
         _screen = new(3.4f, 6.6f);

@@ -86,7 +86,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
         }
         internal void FixAkMagazineOpaque()
         {
-            if(!item||item.ID!=242)return;
+            if(!item||item.ID!=JaltanixAKShop.ItemId)return;
             // For weapon 242 the magazine renderer's property blocks, whole and per material, are
             // cleared after each apply.
             foreach(var part in parts)if(part.Filter.name=="MagazineVisual")
