@@ -406,19 +406,19 @@ public static class BuildNewJaltanixWeapons
     }
     private static void FinishWeapon(float scale)
     {
-        int t = 0;
+        int triangleCount = 0;
         // Parts that move get a pivot offset here, and vertices are then re-expressed relative to
         // it. The vertex world positions stay put while the transform becomes the rotation or
         // hinge point. A key added without an entry here pivots at the root origin.
-        foreach (KeyValuePair<string, Shape> p in shapes) { Transform x = new GameObject(p.Key).transform; x.SetParent(root.transform, false); if (p.Key == "Rotor") x.localPosition = new Vector3(0, .012f, 0); if (p.Key == "BipodLeft" || p.Key == "BipodRight") x.localPosition = new Vector3(p.Key == "BipodLeft" ? -.057f : .057f, .036f, .414f); if (p.Key == "FeedCover" && weaponName == "Ironstorm") x.localPosition = new Vector3(0, .103f, .134f); if (p.Key == "FeedCover" && weaponName == "Maelstrom") x.localPosition = new Vector3(-.091f, -.052f, -.083f); if (p.Key == "Bolt" && weaponName == "AbyssLance") x.localPosition = new Vector3(0, .042f, -.28f); Mesh m = p.Value.Mesh(root.transform, x); t += m.triangles.Length / 3; x.gameObject.AddComponent<MeshFilter>().sharedMesh = m; x.gameObject.AddComponent<MeshRenderer>().sharedMaterial = Finish; }
+        foreach (KeyValuePair<string, Shape> p in shapes) { Transform x = new GameObject(p.Key).transform; x.SetParent(root.transform, false); if (p.Key == "Rotor") x.localPosition = new Vector3(0, .012f, 0); if (p.Key == "BipodLeft" || p.Key == "BipodRight") x.localPosition = new Vector3(p.Key == "BipodLeft" ? -.057f : .057f, .036f, .414f); if (p.Key == "FeedCover" && weaponName == "Ironstorm") x.localPosition = new Vector3(0, .103f, .134f); if (p.Key == "FeedCover" && weaponName == "Maelstrom") x.localPosition = new Vector3(-.091f, -.052f, -.083f); if (p.Key == "Bolt" && weaponName == "AbyssLance") x.localPosition = new Vector3(0, .042f, -.28f); Mesh m = p.Value.Mesh(root.transform, x); triangleCount += m.triangles.Length / 3; x.gameObject.AddComponent<MeshFilter>().sharedMesh = m; x.gameObject.AddComponent<MeshRenderer>().sharedMaterial = Finish; }
         // MotionSockets must run before the renderer count so the sockets exist under the root.
         // The skinned belt's triangles are added here because it never enters the shapes
         // dictionary.
-        MotionSockets(); foreach (SkinnedMeshRenderer r in root.GetComponentsInChildren<SkinnedMeshRenderer>()) t += r.sharedMesh.triangles.Length / 3;
+        MotionSockets(); foreach (SkinnedMeshRenderer r in root.GetComponentsInChildren<SkinnedMeshRenderer>()) triangleCount += r.sharedMesh.triangles.Length / 3;
         // Two budget checks: total triangles across mesh parts and the skinned belt must stay at
         // or under 18000, and renderers at or under 12. Either overrun throws after every part is
         // already built, so the caller gets no root.
-        int parts = root.GetComponentsInChildren<Renderer>().Length; if (t > 18000 || parts > 12) throw new Exception("Weapon performance budget exceeded: " + weaponName); root.transform.localScale = Vector3.one * scale;
+        int parts = root.GetComponentsInChildren<Renderer>().Length; if (triangleCount > 18000 || parts > 12) throw new Exception("Weapon performance budget exceeded: " + weaponName); root.transform.localScale = Vector3.one * scale;
     }
     private static void AbyssAnzio()
     {

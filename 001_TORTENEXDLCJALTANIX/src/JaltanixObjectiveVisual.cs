@@ -80,10 +80,10 @@ public static class JaltanixTempestObjectiveVisual
         var top = marker == "DragonSocket" ? -0.16f : -0.94f;
         if (marker == "DragonSocket")
             model.transform.localPosition += Vector3.up * 0.55f;
-        var scanner = renderers[0].sharedMaterial;
+        var material = renderers[0].sharedMaterial;
         Piece(root.transform, "Visible instrument base",
             new Vector3(0, top, 0), new Vector3(0.68f, 0.1f, 0.5f),
-            scanner, PrimitiveType.Cube);
+            material, PrimitiveType.Cube);
         var support = marker == "DragonSocket" ? 0.3f : -0.3f;
         // Unity's cylinder is two units tall, so the Y scale is half the post length. The usual
         // post runs from -0.94 to -0.3, centred at -0.62 with scale 0.32. DragonSocket's post runs
@@ -91,7 +91,7 @@ public static class JaltanixTempestObjectiveVisual
         Piece(root.transform, "Instrument support",
             new Vector3(0, (top + support) / 2f, 0),
             new Vector3(0.1f, (support - top) / 2f, 0.1f),
-            scanner, PrimitiveType.Cylinder);
+            material, PrimitiveType.Cylinder);
         return root;
     }
 

@@ -26,13 +26,13 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
             // inactive children.
             throw new InvalidOperationException("JALTANIX holo rail seating surface missing");
         }
-        internal static int Price(int collimator)
+        internal static int Price(int sightPrice)
         {
             // The rounding step grows with the magnitude of the price. For example, 1234 uses a
             // step of 100, and 1234 × 1.75 = 2159.5 rounds up to 2200. A value of 0 gives 0, and
             // any value below 100 rounds to whole units.
-            int step = collimator >= 100000 ? 5000 : collimator >= 10000 ? 1000 : collimator >= 1000 ? 100 : collimator >= 100 ? 10 : 1;
-            return (int)(Math.Ceiling(collimator * 1.75 / step) * step);
+            int step = sightPrice >= 100000 ? 5000 : sightPrice >= 10000 ? 1000 : sightPrice >= 1000 ? 100 : sightPrice >= 100 ? 10 : 1;
+            return (int)(Math.Ceiling(sightPrice * 1.75 / step) * step);
         }
         internal static void Install(Harmony harmony)
         {

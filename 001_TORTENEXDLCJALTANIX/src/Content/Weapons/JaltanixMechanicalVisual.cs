@@ -152,9 +152,9 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
             {
                 float raise=InspectWindow(insp,0,.18f,.73f,1);
                 float lower=InspectWindow(insp,.46f,.6f,.76f,.92f);
-                bool ru=_weapon.ID==240;
-                var rot=ru?new Vector3(-9f*raise+5f*lower,-27f*raise+43f*lower,30f*raise-44f*lower):new Vector3(-13f*raise+6f*lower,-32f*raise+18f*lower,38f*raise-17f*lower);
-                var offset=ru?new Vector3(-.018f,.016f,-.028f):new Vector3(-.022f,.022f,-.018f);
+                bool barracuda=_weapon.ID==240;
+                var rot=barracuda?new Vector3(-9f*raise+5f*lower,-27f*raise+43f*lower,30f*raise-44f*lower):new Vector3(-13f*raise+6f*lower,-32f*raise+18f*lower,38f*raise-17f*lower);
+                var offset=barracuda?new Vector3(-.018f,.016f,-.028f):new Vector3(-.022f,.022f,-.018f);
                 _root.localPosition=_rootPos+_rootRot*(offset*raise);_root.localRotation=_rootRot*Quaternion.Euler(rot);
             }
             // Weapon 242 never moves its root; its motion comes only from the bolt and magazine

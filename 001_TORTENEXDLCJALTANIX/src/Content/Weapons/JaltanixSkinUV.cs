@@ -120,7 +120,7 @@ internal static class JaltanixSkinUV
         if(src.Length!=v.Length)throw new InvalidOperationException("Missing authored surface classes: "+part.name);
         // Vertices are unshared, one per triangle corner, so each face can take its own chart
         // without seams bleeding.
-        var a=new int[tri.Length];var regionByTriangle=new int[tri.Length];var planar=new Vector2[tri.Length];
+        var regionByCorner=new int[tri.Length];var keyByCorner=new int[tri.Length];var planar=new Vector2[tri.Length];
         var vert=new Vector3[tri.Length];var nor=new Vector3[tri.Length];var uv=new Vector2[tri.Length];
         var ns=original.normals;var oldUv=original.uv;
         // 96 keys cover region*6+axis*2+side for regions 0 to 15.
@@ -150,20 +150,20 @@ internal static class JaltanixSkinUV
             for(int j=0;j<3;j++)
             {
                 int index=tri[i+j];int wv=i+j;
-                a[wv]=region;vert[wv]=v[index];nor[wv]=ns[index];uv[wv]=oldUv[index];
+                regionByCorner[wv]=region;vert[wv]=v[index];nor[wv]=ns[index];uv[wv]=oldUv[index];
                 if(region<0)continue;
                 float dominant=axis==0?normal.x:axis==1?normal.y:normal.z;
                 var side=dominant>0?0:1;
                 // Each key collects its own bounds so the whole island is fitted into its chart.
-                var key=region*6+axis*2+side;regionByTriangle[wv]=key;atlasChart[key]=Chart(region,axis,side);
+                var key=region*6+axis*2+side;keyByCorner[wv]=key;atlasChart[key]=Chart(region,axis,side);
                 var q=Project(root.InverseTransformPoint(part.TransformPoint(v[index])),normal);
                 planar[wv]=q;
                 if(!has[key]){has[key]=true;min[key]=max[key]=q;}else{min[key]=Vector2.Min(min[key],q);max[key]=Vector2.Max(max[key],q);}
             }
         }
-        for(int i=0;i<uv.Length;i++)if(a[i]>=0)
+        for(int i=0;i<uv.Length;i++)if(regionByCorner[i]>=0)
         {
-            int key=regionByTriangle[i];var size=max[key]-min[key];var q=planar[i]-min[key];
+            int key=keyByCorner[i];var size=max[key]-min[key];var q=planar[i]-min[key];
             // Keeps 8 pixels of padding on each side and uses the smaller scale to preserve
             // aspect; the tiny floor avoids dividing by zero on flat islands.
             var rect=AtlasRect(atlasChart[key]);var scale=Mathf.Min((rect.z-16)/Mathf.Max(.00001f,size.x),(rect.w-16)/Mathf.Max(.00001f,size.y));
@@ -175,7 +175,7 @@ internal static class JaltanixSkinUV
         // Submesh 0 takes painted faces and submesh 1 keeps the rest, so the renderer needs two
         // materials.
         var painted=new List<int>();var vanilla=new List<int>();
-        for(int i=0;i<tri.Length;i+=3){var target=a[i]>=0?painted:vanilla;target.Add(i);target.Add(i+1);target.Add(i+2);}
+        for(int i=0;i<tri.Length;i+=3){var target=regionByCorner[i]>=0?painted:vanilla;target.Add(i);target.Add(i+1);target.Add(i+2);}
         // UInt32 indices because unsharing can push the vertex count past 65535.
         var mesh=new Mesh{name="JALTANIX cosmetic UV "+id+" "+part.name,indexFormat=UnityEngine.Rendering.IndexFormat.UInt32};
         mesh.vertices=vert;mesh.normals=nor;mesh.uv=uv;mesh.subMeshCount=2;

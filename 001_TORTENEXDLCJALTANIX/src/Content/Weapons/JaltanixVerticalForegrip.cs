@@ -161,8 +161,8 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
             LaserSight laser=weapon?WeaponPack.Read<LaserSight>(weapon.Attachments,"_laserSight"):null;
             // The occupy case is an attempt to buy the laser sight while the grip is equipped. It
             // is caught here because grip and laser share the underbarrel rail.
-            bool native=Info && info==Info,holo=JaltanixHolographic.Info && info==JaltanixHolographic.Info,occupy=grip && grip.Equipped && laser && info==laser.Info;
-            if(!native&&!holo&&!occupy)return true; Player player=weapon?weapon.Holder:null;
+            bool foregrip=Info && info==Info,holo=JaltanixHolographic.Info && info==JaltanixHolographic.Info,occupy=grip && grip.Equipped && laser && info==laser.Info;
+            if(!foregrip&&!holo&&!occupy)return true; Player player=weapon?weapon.Holder:null;
             // Begin stores the sending connection while the RPC reader runs, and End clears it. A
             // null caller means the purchase logic was invoked locally without the reader, so the
             // buyer must be the local player. Any mismatch rejects the request without running the
@@ -170,7 +170,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
             if(!player||!player.IsServerInitialized||player.Vitals.Health<=0||player.Holding.HeldItem!=weapon||weapon.SyncedHolder!=player||(caller!=null?player.Owner!=caller:player!=Player.LocalPlayer))return false;
             bool proximity=UnityEngine.Object.FindObjectsByType<AttachmentPurchasable>(FindObjectsInactive.Exclude).Any(p=>p.isActiveAndEnabled && WeaponPack.Read<AttachmentInfo>(p,"_info")==info && Vector3.Distance(p.transform.position,player.Transform.position)<5.5f && (p.gameObject.scene.name=="JALTANIX_Island_07"||(weapon.ID is>=243 and <=244 && p.gameObject.scene.name=="JALTANIX_Island_08")||(p.gameObject.scene.name=="JALTANIX_Island_09" && Island9.TempestServices.Valid(player))));
             if(!proximity || !weapon.Attachments.CanAttach(info))return false;
-            if(occupy||(native && weapon.Attachments.LaserSight)){RustwaterServices.Feedback(player,FrostboundQuests.Text("Нижняя планка занята. Сначала снимите другое оборудование.","Underbarrel rail occupied. Remove the other attachment first."));return false;}
+            if(occupy||(foregrip && weapon.Attachments.LaserSight)){RustwaterServices.Feedback(player,FrostboundQuests.Text("Нижняя планка занята. Сначала снимите другое оборудование.","Underbarrel rail occupied. Remove the other attachment first."));return false;}
             // Limits each connection to one accepted grip or holographic purchase per 0.35 s of
             // unscaled time. The timestamp is recorded only after every earlier check has passed.
             if(requests.TryGetValue(player.Owner,out float previous)&&Time.unscaledTime-previous<.35f)return false;requests[player.Owner]=Time.unscaledTime;

@@ -330,11 +330,11 @@ internal static class JaltanixWeaponPolish
         foreach (int side in new[] { -1, 1 })
             for (int column = 0; column < 3; column++)
             {
-                // The name says y, but this spacing shifts each rib 0.016 along z.
-                float y = column * 0.016f;
+                // Each column of ribs sits 0.016 further along z.
+                float zShift = column * 0.016f;
                 mag.Path(1, 0.0024f,
-                    new Vector3(side * 0.027f, -0.062f, 0.023f + y), new Vector3(side * 0.027f, -0.122f, 0.031f + y),
-                    new Vector3(side * 0.027f, -0.180f, 0.049f + y), new Vector3(side * 0.027f, -0.233f, 0.073f + y));
+                    new Vector3(side * 0.027f, -0.062f, 0.023f + zShift), new Vector3(side * 0.027f, -0.122f, 0.031f + zShift),
+                    new Vector3(side * 0.027f, -0.180f, 0.049f + zShift), new Vector3(side * 0.027f, -0.233f, 0.073f + zShift));
             }
         mag.Profile(1, 0.060f, 0.002f, 0f,
             P(0.069f, -0.253f), P(0.114f, -0.235f), P(0.12f, -0.225f), P(0.12f, -0.237f), P(0.076f, -0.261f));
@@ -584,14 +584,14 @@ internal static class JaltanixWeaponPolish
             Vector2 c = Vector2.zero;
             foreach (Vector2 q in p) c += q;
             c /= p.Length;
-            bool ccw = false;
+            bool clockwise = false;
             // Clockwise profiles are reversed so every profile is wound counter-clockwise.
             float sign = 0f;
             // This is the shoelace sum over (z, y) points; its sign gives the winding, and
             // reversing the array changes the caller's params array in place.
             for (int i = 0; i < p.Length; i++) sign += p[i].x * p[(i + 1) % p.Length].y - p[(i + 1) % p.Length].x * p[i].y;
-            ccw = sign < 0f;
-            if (ccw) Array.Reverse(p);
+            clockwise = sign < 0f;
+            if (clockwise) Array.Reverse(p);
             Vector3[][] rings = new Vector3[4][];
             for (int ring = 0; ring < 4; ring++)
             {
@@ -748,8 +748,8 @@ internal static class JaltanixWeaponPolish
             // builder again does not stack duplicate nodes.
             Transform node = visual.Find(name);
             if (!node) { node = new GameObject(name).transform; node.SetParent(visual, false); node.gameObject.layer = visual.gameObject.layer; }
-            var mesh = node.GetComponent<MeshFilter>(); if (!mesh) mesh = node.gameObject.AddComponent<MeshFilter>();
-            mesh.sharedMesh = Mesh(visual, node, x);
+            var filter = node.GetComponent<MeshFilter>(); if (!filter) filter = node.gameObject.AddComponent<MeshFilter>();
+            filter.sharedMesh = Mesh(visual, node, x);
             var renderer = node.GetComponent<MeshRenderer>(); if (!renderer) renderer = node.gameObject.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = JaltanixWeaponPolish.Finish;
             renderer.enabled = true;

@@ -11,7 +11,7 @@ internal static class NewJaltanixAnimations
     /// </summary>
     internal static void Bind(Weapon weapon, float reload)
     {
-        Animation animator = WeaponPack.Read<Animation>(weapon, "_anim"); GameObject x = new GameObject("JaltanixNewAnimationClock"); x.transform.SetParent(animator.transform,false);
+        Animation animator = WeaponPack.Read<Animation>(weapon, "_anim"); GameObject clock = new GameObject("JaltanixNewAnimationClock"); clock.transform.SetParent(animator.transform,false);
         foreach (string alias in new[]{"Idle","Fire","FireLast","Reload","ReloadLast","Inspect"}) {
             // Inspect length comes from the sequence for this weapon ID, so IDs must lie in
             // 243..246; Fire length varies by weapon ID.

@@ -27,10 +27,10 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
                 b.transform.SetParent(visual, true);
                 if (b.Info != null)
                 {
-                    string suppressor = b.Info == Resources.Load<AttachmentInfo>("attachments/Suppressor") ? "Suppressor" : "Compensator";
-                    string asset = NewJaltanixWeaponPack.Get(w.ID).Name + suppressor;
+                    string device = b.Info == Resources.Load<AttachmentInfo>("attachments/Suppressor") ? "Suppressor" : "Compensator";
+                    string asset = NewJaltanixWeaponPack.Get(w.ID).Name + device;
                     GameObject clone = w.ID == 245
-                        ? BuildNewJaltanixWeapons.CreateAbyssMuzzle(suppressor, body)
+                        ? BuildNewJaltanixWeapons.CreateAbyssMuzzle(device, body)
                         : UnityEngine.Object.Instantiate(assets.LoadAsset<GameObject>(asset));
                     Transform mount = visual.Find("BarrelAttachmentSocket");
                     // The clone is placed at the socket first, or at the muzzle when there is no
@@ -40,7 +40,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
                     clone.transform.SetParent(b.transform, true);
                     Transform exit = clone.transform.Find("Exit");
                     if (w.ID == 244)
-                        exit.localPosition = Vector3.forward * (suppressor == "Suppressor" ? 0.21f : 0.092f);
+                        exit.localPosition = Vector3.forward * (device == "Suppressor" ? 0.21f : 0.092f);
                     // The fire point is moved to the device's exit, so shots leave from the end of
                     // the fitted suppressor or compensator.
                     original.position = exit.position;
@@ -63,13 +63,13 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
         {
             Transform foot = visual.Find("SightSocket");
             List<Sight> sights = WeaponPack.Read<List<Sight>>(w.Attachments, "_sights");
-            for (int pi = 0; pi < sights.Count; pi++)
+            for (int index = 0; index < sights.Count; index++)
             {
-                Sight s = sights[pi];
+                Sight s = sights[index];
                 WeaponPack.Write(s, "_adsSpeedDamping", w.ID == 243 ? 0.17f : w.ID == 245 ? 0.3f : 0.25f);
                 // Index 0 is the built-in sight. It is hidden in Bind and is only given damping
                 // here, not repositioned.
-                if (pi == 0) continue;
+                if (index == 0) continue;
                 Transform aim = JaltanixAKOpticMount.Aim(s); s.transform.SetParent(visual, true);
                 s.transform.rotation = Quaternion.LookRotation(-visual.up, visual.forward);
                 Transform seat = s.transform; if (s.GetComponent<JaltanixHolographicMarker>())

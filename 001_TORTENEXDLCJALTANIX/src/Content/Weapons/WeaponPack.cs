@@ -299,11 +299,11 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
             // outside an Attachment.
             if (definition.ItemId == 242) baseRenderer.enabled = false;
             else
-                foreach (var base_renderer in clone.GetComponentsInChildren<Renderer>(true))
+                foreach (var stockRenderer in clone.GetComponentsInChildren<Renderer>(true))
                     // Keep Barracuda's/Magnum's attached sights visible; hide only the
                     // vanilla body mesh, whose silhouette is behind the separately placed JALTANIX visual.
-                    if (base_renderer.GetComponentInParent<Attachment>(true) == null)
-                        base_renderer.enabled = false;
+                    if (stockRenderer.GetComponentInParent<Attachment>(true) == null)
+                        stockRenderer.enabled = false;
             var visual = UnityEngine.Object.Instantiate(visualPrefab, clone.transform, false);
             visual.name = definition.VisualAsset;
             JaltanixVisualQuality.Weapon(visual.transform, definition.ItemId);
