@@ -17,12 +17,12 @@ sealed class Shot{}
 static readonly ConditionalWeakTable<Projectile,Shot> shots=new ConditionalWeakTable<Projectile,Shot>();
 struct HitState{internal bool Changed;internal int Damage;}
 
-internal static void Install(Harmony patch)
+internal static void Install(Harmony harmony)
 {
 foreach(var name in new[]{"AddProjectile","AddProjectiles"})
-patch.Patch(typeof(ProjectileManager).GetMethods(AccessTools.all).Single(m=>m.Name==name&&m.GetParameters().Length==9),transpiler:new HarmonyMethod(typeof(BarracudaFalloff),nameof(Capture)));
+harmony.Patch(typeof(ProjectileManager).GetMethods(AccessTools.all).Single(m=>m.Name==name&&m.GetParameters().Length==9),transpiler:new HarmonyMethod(typeof(BarracudaFalloff),nameof(Capture)));
 // Prefix/finalizer must share the same method invocation so the private ordinary Hit runs only once.
-patch.Patch(AccessTools.Method(typeof(ProjectileManager),"Hit"),prefix:new HarmonyMethod(typeof(BarracudaFalloff),nameof(Hit)),finalizer:new HarmonyMethod(typeof(BarracudaFalloff),nameof(Restore)));
+harmony.Patch(AccessTools.Method(typeof(ProjectileManager),"Hit"),prefix:new HarmonyMethod(typeof(BarracudaFalloff),nameof(Hit)),finalizer:new HarmonyMethod(typeof(BarracudaFalloff),nameof(Restore)));
 }
 static IEnumerable<CodeInstruction> Capture(IEnumerable<CodeInstruction> instructions)
 {

@@ -27,14 +27,14 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
         {
             // The source weapon's adapter is brought up to date first so its parts and original
             // meshes are available to copy.
-            item=source;preview=skin;var authored=source.GetComponent<JaltanixSkinAdapter>();var tuning=GetComponent<JaltanixWeapon>();authored.EnsureCurrent();
+            item=source;preview=skin;var sourceAdapter=source.GetComponent<JaltanixSkinAdapter>();var marker=GetComponent<JaltanixWeapon>();sourceAdapter.EnsureCurrent();
             var original=source.GetComponent<JaltanixWeapon>().Visual;
-            foreach(var part in authored.parts)
+            foreach(var part in sourceAdapter.parts)
             {
                 // Builds the part's path relative to the source Visual so the matching child can
                 // be found under this weapon's Visual.
                 var path=part.Filter.name;for(var p=part.Filter.transform.parent;p&&p!=original;p=p.parent)path=p.name+"/"+path;
-                var target=tuning.Visual.Find(path);if(!target)continue;
+                var target=marker.Visual.Find(path);if(!target)continue;
                 // Restores the original meshes and materials before Initialize reads them as this
                 // weapon's authored surfaces.
                 target.GetComponent<MeshFilter>().sharedMesh=part.Original;target.GetComponent<Renderer>().sharedMaterials=part.Authored;
@@ -45,9 +45,9 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
         {
             if(initialized)return;
             if(!item)item=GetComponent<Item>();
-            var tuning=GetComponent<JaltanixWeapon>();
-            if(!item||!tuning||!tuning.Visual)return;
-            foreach(var filter in tuning.Visual.GetComponentsInChildren<MeshFilter>(true))
+            var marker=GetComponent<JaltanixWeapon>();
+            if(!item||!marker||!marker.Visual)return;
+            foreach(var filter in marker.Visual.GetComponentsInChildren<MeshFilter>(true))
             {
                 // Surfaces under attachment presentation markers keep their own look and are never
                 // skinned.
@@ -57,7 +57,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
                 // other mesh is left untouched.
                 if(!render||!mesh||!mesh.isReadable||!mesh.name.StartsWith("JALTANIX 20261006 authored "))continue;
                 var part=new Part{Filter=filter,Renderer=render,Original=mesh,Authored=render.sharedMaterials};
-                part.Adapted=JaltanixSkinUV.Weapon(mesh,filter.transform,tuning.Visual,item.ID);
+                part.Adapted=JaltanixSkinUV.Weapon(mesh,filter.transform,marker.Visual,item.ID);
                 parts.Add(part);
             }
             // Throws instead of marking initialized, so a visual without skinnable surfaces fails

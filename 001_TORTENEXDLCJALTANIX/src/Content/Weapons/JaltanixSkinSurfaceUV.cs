@@ -30,14 +30,14 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons { internal static class Jaltanix
  /// Id 246 is laid out mirrored with its own origins and a smaller patch, so every branch below
  /// switches on reverse.
  /// </summary>
- internal static void ApplyRemaining(Mesh mesh,Mesh original,Transform part,Transform root,byte id){ var L=Remaining(id);bool reverse=id==246;var v=mesh.vertices;var uv=mesh.uv;var cc=new Vector3[v.Length];for(int i=0;i<v.Length;i++)cc[i]=root.InverseTransformPoint(part.TransformPoint(v[i]));var tris=original.triangles;var id3=original.uv3;var local=mesh.GetTriangles(0);for(int t=0;t<local.Length;t+=3){Vector3 a=cc[local[t]],b=cc[local[t+1]],c=cc[local[t+2]];Vector3 n=Vector3.Cross(b-a,c-a),n1=n/Math.Max(n.magnitude,1e-20f);float max=Math.Max(Math.Abs(n1.x),Math.Max(Math.Abs(n1.y),Math.Abs(n1.z)));int major=Math.Abs(n1.x)>=max-1e-04f?0:Math.Abs(n1.y)>=max-1e-04f?1:2;int cls=(int)id3[tris[local[t]]].x;bool flat=n.magnitude<1e-14f||major==2||RemainingQuiet(id,part.name,cls,a,b,c);bool top=!flat&&major==1;bool positive=top?n1.y>=0f:n1.x>=(flat?-1e-05f:0f);if(!flat&&!top)positive=!positive;float sign=positive?-1:1;float row=positive?0:1024;for(int j=0;j<3;j++){int idx=local[t+j];Vector3 p=cc[idx];Vector2 q;if(flat){float x=major==2?p.x:p.z,y=major==1?p.x:p.y,cx=major==2?L.QuietCentre.x:L.QuietCentre.z,cy=major==1?L.QuietCentre.x:L.QuietCentre.y,ex=major==2?L.QuietExtent.x:L.QuietExtent.z,ey=major==1?L.QuietExtent.x:L.QuietExtent.y;float tx=reverse?(positive?250:1798):1856,ty=reverse?920:896,ls=reverse?80:112;q=new Vector2(tx+(x-cx)/ex*ls,ty+(y-cy)/ey*ls);}else if(top){if(reverse)q=new Vector2((positive?250:1798)+(p.x-L.Edge0)*L.EdgeScale,432-(p.z-L.Edge1)*L.EdgeScale);else q=new Vector2(820+(p.z-L.Edge0)*sign*L.EdgeScale,876+(p.x-L.Edge1)*L.EdgeScale);}else q=new Vector2((reverse?(positive?1254:794):1024)+(p.z-L.SideZ)*sign*L.SideScale,(reverse?506:392)-(p.y-L.SideY)*L.SideScale);uv[idx]=new Vector2(q.x*PaintScale/Size,1f-(row+q.y*PaintScale)/Size);}}mesh.uv=uv; }
+ internal static void ApplyRemaining(Mesh mesh,Mesh original,Transform part,Transform root,byte id){ var layout=Remaining(id);bool reverse=id==246;var v=mesh.vertices;var uv=mesh.uv;var rootPoints=new Vector3[v.Length];for(int i=0;i<v.Length;i++)rootPoints[i]=root.InverseTransformPoint(part.TransformPoint(v[i]));var tris=original.triangles;var classes=original.uv3;var local=mesh.GetTriangles(0);for(int t=0;t<local.Length;t+=3){Vector3 a=rootPoints[local[t]],b=rootPoints[local[t+1]],c=rootPoints[local[t+2]];Vector3 n=Vector3.Cross(b-a,c-a),n1=n/Math.Max(n.magnitude,1e-20f);float max=Math.Max(Math.Abs(n1.x),Math.Max(Math.Abs(n1.y),Math.Abs(n1.z)));int major=Math.Abs(n1.x)>=max-1e-04f?0:Math.Abs(n1.y)>=max-1e-04f?1:2;int cls=(int)classes[tris[local[t]]].x;bool flat=n.magnitude<1e-14f||major==2||RemainingQuiet(id,part.name,cls,a,b,c);bool top=!flat&&major==1;bool positive=top?n1.y>=0f:n1.x>=(flat?-1e-05f:0f);if(!flat&&!top)positive=!positive;float sign=positive?-1:1;float row=positive?0:1024;for(int j=0;j<3;j++){int idx=local[t+j];Vector3 p=rootPoints[idx];Vector2 q;if(flat){float x=major==2?p.x:p.z,y=major==1?p.x:p.y,cx=major==2?layout.QuietCentre.x:layout.QuietCentre.z,cy=major==1?layout.QuietCentre.x:layout.QuietCentre.y,ex=major==2?layout.QuietExtent.x:layout.QuietExtent.z,ey=major==1?layout.QuietExtent.x:layout.QuietExtent.y;float tx=reverse?(positive?250:1798):1856,ty=reverse?920:896,ls=reverse?80:112;q=new Vector2(tx+(x-cx)/ex*ls,ty+(y-cy)/ey*ls);}else if(top){if(reverse)q=new Vector2((positive?250:1798)+(p.x-layout.Edge0)*layout.EdgeScale,432-(p.z-layout.Edge1)*layout.EdgeScale);else q=new Vector2(820+(p.z-layout.Edge0)*sign*layout.EdgeScale,876+(p.x-layout.Edge1)*layout.EdgeScale);}else q=new Vector2((reverse?(positive?1254:794):1024)+(p.z-layout.SideZ)*sign*layout.SideScale,(reverse?506:392)-(p.y-layout.SideY)*layout.SideScale);uv[idx]=new Vector2(q.x*PaintScale/Size,1f-(row+q.y*PaintScale)/Size);}}mesh.uv=uv; }
  /// <summary>
  /// Kalash has its own fixed constants rather than a RemainingLayout entry.
  /// </summary>
  internal static void ApplyKalash(Mesh mesh,Mesh original,Transform part,Transform root){
  // Degenerate triangles normalise to zero, so all three axes tie and the triangle is treated as an
  // X-facing side.
- var v=mesh.vertices;var uv=mesh.uv;var cc=new Vector3[v.Length];for(int i=0;i<v.Length;i++)cc[i]=root.InverseTransformPoint(part.TransformPoint(v[i]));var tris=original.triangles;var id3=original.uv3;var local=mesh.GetTriangles(0);for(int t=0;t<local.Length;t+=3){Vector3 a=cc[local[t]],b=cc[local[t+1]],c=cc[local[t+2]];Vector3 n=Vector3.Cross(b-a,c-a).normalized;float max=Math.Max(Math.Abs(n.x),Math.Max(Math.Abs(n.y),Math.Abs(n.z)));int major=Math.Abs(n.x)>=max-1e-05f?0:Math.Abs(n.y)>=max-1e-05f?1:2;bool topJoin=part.name=="Body"&&Math.Max(a.z,Math.Max(b.z,c.z))-Math.Min(a.z,Math.Min(b.z,c.z))>.19f&&Math.Max(Math.Abs(a.x),Math.Max(Math.Abs(b.x),Math.Abs(c.x)))<.022f&&Math.Min(a.z,Math.Min(b.z,c.z))>.1f;bool quiet=part.name=="Bolt"||(int)id3[tris[local[t]]].x==2||topJoin||(a.z+b.z+c.z)/3f>.365f||major==2;Vector2 q;float row;for(int j=0;j<3;j++){Vector3 p=cc[local[t+j]];if(quiet){q=new Vector2(Clamp(26f+(p.x+.08f)/.16f*32f,22f,62f),Clamp(968f+(.08f-p.y)/.36f*32f,964f,1004f));}else if(major==0){q=new Vector2(n.x<0f?240f+(.365f-p.z)*2100f:88.1f+(p.z+.454f)*2100f,32f+(.08f-p.y)*2100f+(n.x<0f?0:1024));}else{float centre=n.y>0f?40:1868,top=n.y>0f?72:1096;q=new Vector2(Clamp(centre+(p.x+.06f)/.12f*140f,centre+3f,centre+137f),Clamp(top+(.365f-p.z)/.819f*850f,top+3f,top+847f));}row=q.y>=1024?1024:0;uv[local[t+j]]=new Vector2(q.x*PaintScale/Size,1f-(row+(q.y-row)*PaintScale)/Size);}}mesh.uv=uv;}
+ var v=mesh.vertices;var uv=mesh.uv;var rootPoints=new Vector3[v.Length];for(int i=0;i<v.Length;i++)rootPoints[i]=root.InverseTransformPoint(part.TransformPoint(v[i]));var tris=original.triangles;var classes=original.uv3;var local=mesh.GetTriangles(0);for(int t=0;t<local.Length;t+=3){Vector3 a=rootPoints[local[t]],b=rootPoints[local[t+1]],c=rootPoints[local[t+2]];Vector3 n=Vector3.Cross(b-a,c-a).normalized;float max=Math.Max(Math.Abs(n.x),Math.Max(Math.Abs(n.y),Math.Abs(n.z)));int major=Math.Abs(n.x)>=max-1e-05f?0:Math.Abs(n.y)>=max-1e-05f?1:2;bool topJoin=part.name=="Body"&&Math.Max(a.z,Math.Max(b.z,c.z))-Math.Min(a.z,Math.Min(b.z,c.z))>.19f&&Math.Max(Math.Abs(a.x),Math.Max(Math.Abs(b.x),Math.Abs(c.x)))<.022f&&Math.Min(a.z,Math.Min(b.z,c.z))>.1f;bool quiet=part.name=="Bolt"||(int)classes[tris[local[t]]].x==2||topJoin||(a.z+b.z+c.z)/3f>.365f||major==2;Vector2 q;float row;for(int j=0;j<3;j++){Vector3 p=rootPoints[local[t+j]];if(quiet){q=new Vector2(Clamp(26f+(p.x+.08f)/.16f*32f,22f,62f),Clamp(968f+(.08f-p.y)/.36f*32f,964f,1004f));}else if(major==0){q=new Vector2(n.x<0f?240f+(.365f-p.z)*2100f:88.1f+(p.z+.454f)*2100f,32f+(.08f-p.y)*2100f+(n.x<0f?0:1024));}else{float centre=n.y>0f?40:1868,top=n.y>0f?72:1096;q=new Vector2(Clamp(centre+(p.x+.06f)/.12f*140f,centre+3f,centre+137f),Clamp(top+(.365f-p.z)/.819f*850f,top+3f,top+847f));}row=q.y>=1024?1024:0;uv[local[t+j]]=new Vector2(q.x*PaintScale/Size,1f-(row+(q.y-row)*PaintScale)/Size);}}mesh.uv=uv;}
  /// <summary>
  /// Generic mapper: each triangle is projected onto the atlas by the axis its normal points along
  /// most, with coordinates taken in root space so all parts share one layout.
@@ -45,11 +45,11 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons { internal static class Jaltanix
  internal static void Apply(Mesh mesh,Transform part,Transform root)
  {
   // The part's bounding box supplies the centre and height range for the cylinder unwrap.
-  var v=mesh.vertices; var uv=mesh.uv; var cc=new Vector3[v.Length]; var min=new Vector3(float.MaxValue,float.MaxValue,float.MaxValue); var max=new Vector3(float.MinValue,float.MinValue,float.MinValue);
-  for(int i=0;i<v.Length;i++){cc[i]=root.InverseTransformPoint(part.TransformPoint(v[i]));var p=cc[i];min=new Vector3(Math.Min(min.x,p.x),Math.Min(min.y,p.y),Math.Min(min.z,p.z));max=new Vector3(Math.Max(max.x,p.x),Math.Max(max.y,p.y),Math.Max(max.z,p.z));} var ctr=(min+max)*.5f; var local=mesh.GetTriangles(0);
+  var v=mesh.vertices; var uv=mesh.uv; var rootPoints=new Vector3[v.Length]; var min=new Vector3(float.MaxValue,float.MaxValue,float.MaxValue); var max=new Vector3(float.MinValue,float.MinValue,float.MinValue);
+  for(int i=0;i<v.Length;i++){rootPoints[i]=root.InverseTransformPoint(part.TransformPoint(v[i]));var p=rootPoints[i];min=new Vector3(Math.Min(min.x,p.x),Math.Min(min.y,p.y),Math.Min(min.z,p.z));max=new Vector3(Math.Max(max.x,p.x),Math.Max(max.y,p.y),Math.Max(max.z,p.z));} var ctr=(min+max)*.5f; var local=mesh.GetTriangles(0);
   for(int t=0;t<local.Length;t+=3)
   {
-   Vector3 a=cc[local[t]],b=cc[local[t+1]],c=cc[local[t+2]];
+   Vector3 a=rootPoints[local[t]],b=rootPoints[local[t+1]],c=rootPoints[local[t+2]];
    Vector3 ex=b-a,ey=c-a;
    Vector3 n=Vector3.Cross(ex,ey).normalized;
    float major=Math.Max(Math.Abs(n.x),Math.Max(Math.Abs(n.y),Math.Abs(n.z)));
@@ -63,7 +63,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons { internal static class Jaltanix
    {
     for(int j=0;j<3;j++)
     {
-     Vector3 p=cc[local[t+j]];
+     Vector3 p=rootPoints[local[t+j]];
      // Angles are shifted by a quarter turn and wrapped into 0..2π, so the seam sits at the bottom
      // of the cylinder.
      angles[j]=(Math.Atan2(p.y-ctr.y,p.x-ctr.x)+Math.PI/2+Math.PI*2)%(Math.PI*2);
@@ -78,7 +78,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons { internal static class Jaltanix
    for(int j=0;j<3;j++)
    {
     int idx=local[t+j];
-    Vector3 p=cc[idx];
+    Vector3 p=rootPoints[idx];
     Vector2 q;
     if(arc)
  q=new Vector2(70f+(float)Math.Min(angles[j]/(Math.PI*2),1)*1300f,740f+(max.z-p.z)/(max.z-min.z)*240f);

@@ -17,7 +17,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
             WeaponPack.Write(sights[0], "_adsPos", new Vector3(-sightLine.x, -sightLine.y, sights[0].AdsPos.z));
 
             Transform muzzle = visual.Find("MuzzleSocket");
-            List<Renderer> looks = new List<Renderer>(WeaponPack.Read<List<Renderer>>(w, "_renderers"));
+            List<Renderer> renderers = new List<Renderer>(WeaponPack.Read<List<Renderer>>(w, "_renderers"));
             Material body = visual.Find("Body").GetComponent<Renderer>().sharedMaterial;
             foreach (BarrelAttachment b in WeaponPack.Read<List<BarrelAttachment>>(w.Attachments, "_barrelAttachments"))
             {
@@ -47,14 +47,14 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
                     foreach (Renderer r in clone.GetComponentsInChildren<Renderer>(true))
                     {
                         r.gameObject.layer = visual.GetComponentInChildren<Renderer>(true).gameObject.layer;
-                        looks.Add(r);
+                        renderers.Add(r);
                     }
                 }
-                JaltanixMuzzleEffects.Bind(w, b, looks, null);
+                JaltanixMuzzleEffects.Bind(w, b, renderers, null);
             }
             // Written back after the loop, so the new muzzle renderers are in the list before
             // Optics runs.
-            WeaponPack.Write(w, "_renderers", looks);
+            WeaponPack.Write(w, "_renderers", renderers);
             Optics(w, visual);
         }
 

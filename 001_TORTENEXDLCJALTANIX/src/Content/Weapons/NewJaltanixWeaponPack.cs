@@ -78,8 +78,8 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
         {
             // Postfixes run at Priority.Last so they see the result after other mods' postfixes
             // have run.
-            HarmonyMethod b=after==null?null:new HarmonyMethod(typeof(NewJaltanixWeaponPack),after){priority=Priority.Last};
-            harmony.Patch(AccessTools.Method(type,method),before==null?null:new HarmonyMethod(typeof(NewJaltanixWeaponPack),before),b);
+            HarmonyMethod postfix=after==null?null:new HarmonyMethod(typeof(NewJaltanixWeaponPack),after){priority=Priority.Last};
+            harmony.Patch(AccessTools.Method(type,method),before==null?null:new HarmonyMethod(typeof(NewJaltanixWeaponPack),before),postfix);
         }
         private static Dictionary<byte,Item> Items(string field)
         { return (Dictionary<byte,Item>)AccessTools.Field(typeof(GameInfo),field).GetValue(null); }
@@ -132,10 +132,10 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
             GameObject go=UnityEngine.Object.Instantiate(donor,root.transform,false); go.name="jaltanix."+d.Name.ToLowerInvariant();
             Weapon w=go.GetComponent<Weapon>(); w.SetID(d.ID); JaltanixWeapon marker=go.AddComponent<JaltanixWeapon>();
             marker.DefinitionId=go.name; marker.DisplayName=d.English; marker.Automatic=d.Auto; marker.ReloadSeconds=d.Reload; marker.AudioPrefix=d.Name;
-            WeaponInfo si=WeaponPack.Read<WeaponInfo>(src,"_weaponInfo");
+            WeaponInfo donorInfo=WeaponPack.Read<WeaponInfo>(src,"_weaponInfo");
             // A new WeaponInfo is written so the donor's info object is not shared; the Abyss
             // Lance gets 2.5 times the donor's projectile force.
-            WeaponPack.Write(w,"_weaponInfo",new WeaponInfo{Weapon=w,ProjectileType=si.ProjectileType,ProjectileDamage=d.Damage,ProjectileForce=si.ProjectileForce*(d.ID==245?2.5f:1),ProjectileGravity=si.ProjectileGravity,ShootVFX=si.ShootVFX,BoatForceOverride=si.BoatForceOverride});
+            WeaponPack.Write(w,"_weaponInfo",new WeaponInfo{Weapon=w,ProjectileType=donorInfo.ProjectileType,ProjectileDamage=d.Damage,ProjectileForce=donorInfo.ProjectileForce*(d.ID==245?2.5f:1),ProjectileGravity=donorInfo.ProjectileGravity,ShootVFX=donorInfo.ShootVFX,BoatForceOverride=donorInfo.BoatForceOverride});
             BulletUpgrade[] u={new BulletUpgrade()}; WeaponPack.Write(u[0],"_damage",d.Damage); WeaponPack.Write(w.Attachments,"_bulletUpgrades",u);
             RustwaterWeaponProgression.ConfigureTemplate(w);
             // The extended magazine gives the DMR 20 rounds and the Abyss Lance 10, and the others

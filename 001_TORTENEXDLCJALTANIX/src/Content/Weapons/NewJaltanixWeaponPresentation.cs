@@ -77,12 +77,12 @@ public sealed class NewJaltanixWeaponPresentation : MonoBehaviour
             // FingerRots. A finger with fewer than two nested children would throw in GetChild.
             foreach (Transform root in model)
             {
-                Transform wiggle = root;
+                Transform bone = root;
                 for (int joint = 0; joint < 3; joint++)
                 {
-                    if (wiggle.name == "l_thumb_mid") pose[index] *= Quaternion.Euler(0, 180, 0);
-                    if (wiggle.name == "l_thumb_tip") pose[index] = Quaternion.Euler(0, 180, 0) * pose[index];
-                    if (joint < 2) wiggle = wiggle.GetChild(0);
+                    if (bone.name == "l_thumb_mid") pose[index] *= Quaternion.Euler(0, 180, 0);
+                    if (bone.name == "l_thumb_tip") pose[index] = Quaternion.Euler(0, 180, 0) * pose[index];
+                    if (joint < 2) bone = bone.GetChild(0);
                     index++;
                 }
             }
