@@ -129,7 +129,7 @@ internal static class JaltanixAttachmentVisuals
                 var canvas = WeaponPack.Read<RectTransform>(red, "_redDotCanvas");
                 optic = new GameObject("JaltanixOpticAimPoint").transform;
                 optic.SetParent(canvas, false);
-                optic.localPosition = (Vector3)canvas.rect.center;
+                optic.localPosition = canvas.rect.center;
             }
             if (optic == null) throw new System.InvalidOperationException("JALTANIX sight has no actual aim target: " + sight.name);
             if (weapon.ID == AssaultRifle)

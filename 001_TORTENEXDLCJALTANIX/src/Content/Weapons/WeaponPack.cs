@@ -273,7 +273,7 @@ namespace TORTENEX.DLC.JALTANIX.Content.Weapons
         }
         private AssetBundle LoadWeaponAssets()
         {
-            string root = Path.GetDirectoryName(typeof(TORTENEX.DLC.JALTANIX.Core.Plugin).Assembly.Location);
+            string root = Path.GetDirectoryName(typeof(Plugin).Assembly.Location);
             string path = Path.Combine(root, "tortenex_dlc_jaltanix_weapons.bundle");
             if (!File.Exists(path)) throw new FileNotFoundException("Missing JALTANIX weapon asset bundle.", path);
             var bundle = AssetBundle.LoadFromFile(path);
