@@ -8,7 +8,6 @@ using TORTENEX.DLC.JALTANIX.Content.Island7;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using Object = UnityEngine.Object;
 
 namespace TORTENEX.DLC.JALTANIX.Progression;
 
@@ -34,12 +33,12 @@ internal static class RustwaterNativeShop
 		RustwaterHubAssets.Load();
 		// Searches the whole parent so older physical counters are hidden before the final vendors
 		// are built beside them.
-		Transform[] children = ((Component)holder.parent).GetComponentsInChildren<Transform>(true);
+		Transform[] children = holder.parent.GetComponentsInChildren<Transform>(true);
 		foreach (Transform child in children)
 		{
-			if (((Object)child).name == "JALTANIX Physical Nell Counter" || ((Object)child).name == "JALTANIX Physical GunShop")
+			if (child.name == "JALTANIX Physical Nell Counter" || child.name == "JALTANIX Physical GunShop")
 			{
-				((Component)child).gameObject.SetActive(false);
+				child.gameObject.SetActive(false);
 			}
 		}
 		Transform vendors = new GameObject("JALTANIX final vendors").transform;
@@ -100,7 +99,7 @@ internal static class RustwaterNativeShop
 		// templates with no info are dropped.
 		AttachmentPurchasable[] attachments = (from g in from p in sourceAttachments
 				group p by FaunaPack.Read<AttachmentInfo>(p, "_info")
-			where (bool)(UnityEngine.Object)g.Key
+			where (bool)g.Key
 			select g.First()).ToArray();
 		BulletPurchasable bulletSource = sourceRoots.SelectMany((GameObject r) => r.GetComponentsInChildren<BulletPurchasable>(true)).FirstOrDefault();
 		SharpnessPurchasable sharpnessSource = sourceRoots.SelectMany((GameObject r) => r.GetComponentsInChildren<SharpnessPurchasable>(true)).FirstOrDefault();
@@ -177,7 +176,7 @@ internal static class RustwaterNativeShop
 		}
 		// Baits are grouped by bait info so each appears once; missing or free baits are skipped.
 		List<BaitInfo> baits = (from g in sourceBaits.GroupBy((BaitPurchasable p) => FaunaPack.Read<BaitInfo>(p, "_bait"))
-			where (bool)(UnityEngine.Object)g.Key
+			where (bool)g.Key
 			where g.Key.Cost > 0
 			select g.Key).ToList();
 		byte[] baitIds = new byte[3] { 228, 229, 230 };
@@ -186,7 +185,7 @@ internal static class RustwaterNativeShop
 			byte id = baitIds[k];
 			// Each ID is mapped into FaunaDefinition.All by subtracting 220, so 228 to 230 read
 			// entries 8 to 10.
-			BaitInfo extraBait = GameInfo.AllBaits.FirstOrDefault((BaitInfo b) => (bool)b && ((Object)b).name == FaunaDefinition.All[id - 220].Id);
+			BaitInfo extraBait = GameInfo.AllBaits.FirstOrDefault((BaitInfo b) => (bool)b && b.name == FaunaDefinition.All[id - 220].Id);
 			if ((bool)extraBait && !baits.Contains(extraBait))
 			{
 				baits.Add(extraBait);
@@ -198,16 +197,16 @@ internal static class RustwaterNativeShop
 		RustwaterPlacement.Counter(baitCounter, holder.parent, 3.5f, baitDepth);
 		foreach (BaitInfo bait in baits)
 		{
-			BaitPurchasable purchase = Clone(sourceBaits[0], baitCounter, CounterPosition(baits.IndexOf(bait), baitDepth), "Bait " + ((Object)bait).name);
+			BaitPurchasable purchase = Clone(sourceBaits[0], baitCounter, CounterPosition(baits.IndexOf(bait), baitDepth), "Bait " + bait.name);
 			FaunaPack.Write(purchase, "_bait", bait);
 			FaunaPack.Write(purchase, "_isFree", false);
 			FaunaPack.Write(purchase, "_customCost", bait.Cost);
 			Material material = NativeDisplayMaterial(sourceBaits[0]);
 			// Any bait name other than the first two resolves to 230.
-			Item baitItem = GameInfo.GetSpawnable((byte)((((Object)bait).name == "jaltanix.rust_worm") ? 228 : (((Object)bait).name == "jaltanix.deepwater_paste") ? 229 : 230));
+			Item baitItem = GameInfo.GetSpawnable((byte)((bait.name == "jaltanix.rust_worm") ? 228 : (bait.name == "jaltanix.deepwater_paste") ? 229 : 230));
 			// Only baits with the "jaltanix." prefix and a spawnable item use that item's model; others
 			// use the bait mesh with the template material.
-			if (((Object)bait).name.StartsWith("jaltanix.", StringComparison.Ordinal) && (bool)baitItem)
+			if (bait.name.StartsWith("jaltanix.", StringComparison.Ordinal) && (bool)baitItem)
 			{
 				DisplayItem(purchase, baitItem, 0.26f);
 			}
@@ -263,8 +262,8 @@ internal static class RustwaterNativeShop
 		// The clone is deactivated and its inherited renderers, canvases and colliders are
 		// disabled so only the display meshes and hit target added later show or react; Finish
 		// reactivates it.
-		GameObject obj = UnityEngine.Object.Instantiate<GameObject>(((Component)source).gameObject, parent, false);
-		((Object)obj).name = "JALTANIX purchase " + name;
+		GameObject obj = UnityEngine.Object.Instantiate<GameObject>(source.gameObject, parent, false);
+		obj.name = "JALTANIX purchase " + name;
 		obj.SetActive(false);
 		obj.transform.localPosition = position;
 		obj.transform.localRotation = Quaternion.identity;
@@ -275,7 +274,7 @@ internal static class RustwaterNativeShop
 		}
 		foreach (Canvas canvas in obj.GetComponentsInChildren<Canvas>(true))
 		{
-			((Behaviour)canvas).enabled = false;
+			canvas.enabled = false;
 		}
 		foreach (Collider collider in obj.GetComponentsInChildren<Collider>(true))
 		{
@@ -289,7 +288,7 @@ internal static class RustwaterNativeShop
 		// A negative price from RustwaterEconomy means no override, so the item's own cost is
 		// used.
 		int price = RustwaterEconomy.WeaponPrice(item.ID);
-		ItemPurchasable purchase = Clone(template, parent, position, ((Object)item).name);
+		ItemPurchasable purchase = Clone(template, parent, position, item.name);
 		FaunaPack.Write(purchase, "_itemToPurchase", item);
 		FaunaPack.Write(purchase, "_isFree", false);
 		FaunaPack.Write(purchase, "_customCost", (price < 0) ? item.Cost : price);
@@ -304,16 +303,16 @@ internal static class RustwaterNativeShop
 			float[] sides = new float[2] { -1f, 1f };
 			foreach (float side in sides)
 			{
-				RustwaterFurniture.Piece(parent, "Fitted firearm cradle " + item.ID, ((Component)purchase).transform.localPosition + new Vector3(bounds.center.x + side * bounds.size.x * 0.24f, bounds.min.y - 0.0225f, -0.07f), new Vector3(0.035f, 0.045f, 0.22f), RustwaterHubAssets.Steel);
+				RustwaterFurniture.Piece(parent, "Fitted firearm cradle " + item.ID, purchase.transform.localPosition + new Vector3(bounds.center.x + side * bounds.size.x * 0.24f, bounds.min.y - 0.0225f, -0.07f), new Vector3(0.035f, 0.045f, 0.22f), RustwaterHubAssets.Steel);
 			}
-			Debug.Log("[JALTANIX hub] display preset: id=" + item.ID + " length=" + size + " bounds=" + bounds.size.ToString() + " local=" + ((Component)purchase).transform.localPosition.ToString());
+			Debug.Log("[JALTANIX hub] display preset: id=" + item.ID + " length=" + size + " bounds=" + bounds.size.ToString() + " local=" + purchase.transform.localPosition.ToString());
 		}
 	}
 
 	private static Transform DisplayRoot(Purchasable p)
 	{
 		// Reuses an existing "Final display" child so repeated calls add to one root.
-		return ((Component)p).transform.Find("Final display") ?? Child(((Component)p).transform, "Final display", Vector3.zero);
+		return p.transform.Find("Final display") ?? Child(p.transform, "Final display", Vector3.zero);
 	}
 
 	/// <summary>
@@ -323,7 +322,7 @@ internal static class RustwaterNativeShop
 	{
 		for (Transform current = t; (bool)current && current != root; current = current.parent)
 		{
-			if (!((Component)current).gameObject.activeSelf)
+			if (!current.gameObject.activeSelf)
 			{
 				return false;
 			}
@@ -333,17 +332,17 @@ internal static class RustwaterNativeShop
 
 	private static void DisplayItem(Purchasable p, Item item, float size, bool vertical = false)
 	{
-		JaltanixWeapon weapon = ((Component)item).GetComponent<JaltanixWeapon>();
+		JaltanixWeapon weapon = item.GetComponent<JaltanixWeapon>();
 		// Uses JaltanixWeapon's visual when set; otherwise the item transform and its stored renderer
 		// list.
-		Transform visual = ((!weapon || !weapon.Visual) ? ((Component)item).transform : weapon.Visual);
-		Renderer[] renderers = ((!weapon || !weapon.Visual) ? FaunaPack.Read<List<Renderer>>(item, "_renderers").ToArray() : ((Component)visual).GetComponentsInChildren<Renderer>(true));
+		Transform visual = ((!weapon || !weapon.Visual) ? item.transform : weapon.Visual);
+		Renderer[] renderers = ((!weapon || !weapon.Visual) ? FaunaPack.Read<List<Renderer>>(item, "_renderers").ToArray() : visual.GetComponentsInChildren<Renderer>(true));
 		Transform displayRoot = DisplayRoot(p);
 		foreach (Renderer renderer in renderers)
 		{
 			// Effects renderers, disabled or hidden parts and fitted attachments are left out so
 			// only the bare model is copied.
-			if ((bool)renderer && !(renderer is ParticleSystemRenderer) && !(renderer is LineRenderer) && !(renderer is TrailRenderer) && renderer.enabled && ActiveBelow(((Component)renderer).transform, visual) && !((Component)renderer).GetComponentInParent<Attachment>(true))
+			if ((bool)renderer && !(renderer is ParticleSystemRenderer) && !(renderer is LineRenderer) && !(renderer is TrailRenderer) && renderer.enabled && ActiveBelow(renderer.transform, visual) && !renderer.GetComponentInParent<Attachment>(true))
 			{
 				Mesh mesh = null;
 				if (renderer is SkinnedMeshRenderer skinnedMeshRenderer)
@@ -352,11 +351,11 @@ internal static class RustwaterNativeShop
 					// the purchase.
 					mesh = new Mesh();
 					skinnedMeshRenderer.BakeMesh(mesh);
-					((Component)p).gameObject.AddComponent<RustwaterOwnedMesh>().Value = mesh;
+					p.gameObject.AddComponent<RustwaterOwnedMesh>().Value = mesh;
 				}
 				else
 				{
-					MeshFilter filter = ((Component)renderer).GetComponent<MeshFilter>();
+					MeshFilter filter = renderer.GetComponent<MeshFilter>();
 					if ((bool)filter)
 					{
 						mesh = filter.sharedMesh;
@@ -366,7 +365,7 @@ internal static class RustwaterNativeShop
 				{
 					// The matrix keeps each part's pose relative to the visual root, so the copied
 					// parts assemble as in the original.
-					AddMesh(displayRoot, mesh, renderer.sharedMaterial, visual.worldToLocalMatrix * renderer.localToWorldMatrix, ((Object)renderer).name);
+					AddMesh(displayRoot, mesh, renderer.sharedMaterial, visual.worldToLocalMatrix * renderer.localToWorldMatrix, renderer.name);
 				}
 			}
 		}
@@ -391,7 +390,7 @@ internal static class RustwaterNativeShop
 			}
 		}
 		// Throws rather than show a bait without a material.
-		throw new InvalidOperationException("No native display material: " + ((Object)source).name);
+		throw new InvalidOperationException("No native display material: " + source.name);
 	}
 
 	private static void DisplayPurchase(Purchasable p, Purchasable source, float size)
@@ -402,7 +401,7 @@ internal static class RustwaterNativeShop
 			.ToArray();
 		foreach (MeshRenderer renderer in renderers)
 		{
-			MeshFilter filter = ((Component)renderer).GetComponent<MeshFilter>();
+			MeshFilter filter = renderer.GetComponent<MeshFilter>();
 			if (!filter)
 			{
 				continue;
@@ -410,18 +409,18 @@ internal static class RustwaterNativeShop
 			Mesh mesh = filter.sharedMesh;
 			// Statically batched renderers no longer keep their own mesh in the filter, so the
 			// mesh collider's mesh or the asset copy is used.
-			if (((Renderer)renderer).isPartOfStaticBatch)
+			if (renderer.isPartOfStaticBatch)
 			{
-				MeshCollider meshCollider = ((Component)renderer).GetComponent<MeshCollider>();
+				MeshCollider meshCollider = renderer.GetComponent<MeshCollider>();
 				mesh = (meshCollider ? meshCollider.sharedMesh : null);
 				if (!mesh)
 				{
-					mesh = RustwaterHubAssets.OriginalMesh(((Object)renderer).name);
+					mesh = RustwaterHubAssets.OriginalMesh(renderer.name);
 				}
 			}
 			if ((bool)mesh)
 			{
-				AddMesh(displayRoot, mesh, ((Renderer)renderer).sharedMaterial, ((Component)source).transform.worldToLocalMatrix * ((Renderer)renderer).localToWorldMatrix, ((Object)renderer).name);
+				AddMesh(displayRoot, mesh, renderer.sharedMaterial, source.transform.worldToLocalMatrix * renderer.localToWorldMatrix, renderer.name);
 			}
 		}
 		Normalize(p, size);
@@ -435,8 +434,8 @@ internal static class RustwaterNativeShop
 			child.localPosition = matrix.GetColumn(3);
 			child.localRotation = matrix.rotation;
 			child.localScale = matrix.lossyScale;
-			((Component)child).gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
-			((Component)child).gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
+			child.gameObject.AddComponent<MeshFilter>().sharedMesh = mesh;
+			child.gameObject.AddComponent<MeshRenderer>().sharedMaterial = material;
 		}
 	}
 
@@ -444,18 +443,18 @@ internal static class RustwaterNativeShop
 	{
 		Bounds result = default(Bounds);
 		bool found = false;
-		MeshFilter[] filters = ((Component)root).GetComponentsInChildren<MeshFilter>(true);
+		MeshFilter[] filters = root.GetComponentsInChildren<MeshFilter>(true);
 		foreach (MeshFilter filter in filters)
 		{
 			// Text meshes are left out so labels do not affect sizing.
-			if (!filter.sharedMesh || (bool)((Component)filter).GetComponent<TMP_Text>())
+			if (!filter.sharedMesh || (bool)filter.GetComponent<TMP_Text>())
 			{
 				continue;
 			}
 			Bounds bounds = filter.sharedMesh.bounds;
 			// Transforms all eight corners of each mesh's local box into root space; this gives a
 			// box that contains the model, sometimes larger than it.
-			Matrix4x4 matrix = root.worldToLocalMatrix * ((Component)filter).transform.localToWorldMatrix;
+			Matrix4x4 matrix = root.worldToLocalMatrix * filter.transform.localToWorldMatrix;
 			for (int j = 0; j < 8; j++)
 			{
 				Vector3 point = matrix.MultiplyPoint3x4(bounds.center + Vector3.Scale(bounds.extents, new Vector3(((j & 1) == 0) ? (-1f) : 1f, ((j & 2) == 0) ? (-1f) : 1f, ((j & 4) == 0) ? (-1f) : 1f)));
@@ -479,7 +478,7 @@ internal static class RustwaterNativeShop
 		Transform displayRoot = DisplayRoot(p);
 		if (displayRoot.childCount == 0)
 		{
-			throw new InvalidOperationException("No real mesh for " + ((Object)p).name);
+			throw new InvalidOperationException("No real mesh for " + p.name);
 		}
 		Bounds bounds = BoundsOf(displayRoot);
 		// The longest horizontal axis, or up if height is greatest, is turned onto X, or onto Y
@@ -502,7 +501,7 @@ internal static class RustwaterNativeShop
 	private static void Finish(Purchasable p, bool onSurface)
 	{
 		Transform displayRoot = DisplayRoot(p);
-		Bounds bounds = BoundsOf(((Component)p).transform.Find("Final display"));
+		Bounds bounds = BoundsOf(p.transform.Find("Final display"));
 		bounds = PurchaseBounds(p);
 		if (onSurface)
 		{
@@ -511,22 +510,22 @@ internal static class RustwaterNativeShop
 			displayRoot.localPosition += Vector3.up * (0f - bounds.min.y);
 			bounds = PurchaseBounds(p);
 		}
-		Component hitTarget = Child(((Component)p).transform, "Purchase hit target", bounds.center);
+		Component hitTarget = Child(p.transform, "Purchase hit target", bounds.center);
 		hitTarget.gameObject.layer = LayerMask.NameToLayer("Interactable");
 		hitTarget.tag = "Interactable";
 		BoxCollider collider = hitTarget.gameObject.AddComponent<BoxCollider>();
 		// The trigger is the bounds plus 0.065, but never under 0.18 by 0.18 by 0.16, so small
 		// goods stay easy to aim at.
 		collider.size = Vector3.Max(bounds.size + Vector3.one * 0.065f, new Vector3(0.18f, 0.18f, 0.16f));
-		((Collider)collider).isTrigger = true;
-		Transform prompt = Child(((Component)p).transform, "Purchase prompt", new Vector3(bounds.center.x, bounds.max.y + 0.07f, bounds.max.z + 0.08f));
+		collider.isTrigger = true;
+		Transform prompt = Child(p.transform, "Purchase prompt", new Vector3(bounds.center.x, bounds.max.y + 0.07f, bounds.max.z + 0.08f));
 		// The purchase's collider, prompt anchor and outline models are replaced with the new
 		// display parts before activation.
 		FaunaPack.Write(p, "_interactCol", collider);
 		FaunaPack.Write(p, "_textTarget", prompt);
-		FaunaPack.Write(p, "_modelsToOutline", ((IEnumerable<Renderer>)displayRoot.GetComponentsInChildren<Renderer>(true)).Where((Renderer r) => !((Component)r).GetComponent<TMP_Text>()).Select((Renderer r) => ((Component)r).gameObject)
+		FaunaPack.Write(p, "_modelsToOutline", displayRoot.GetComponentsInChildren<Renderer>(true).Where((Renderer r) => !r.GetComponent<TMP_Text>()).Select((Renderer r) => r.gameObject)
 			.ToArray());
-		((Component)p).gameObject.SetActive(true);
+		p.gameObject.SetActive(true);
 	}
 
 	private static Bounds PurchaseBounds(Purchasable p)
@@ -538,7 +537,7 @@ internal static class RustwaterNativeShop
 		for (int i = 0; i < 8; i++)
 		{
 			Vector3 point = displayRoot.localToWorldMatrix.MultiplyPoint3x4(bounds.center + Vector3.Scale(bounds.extents, new Vector3(((i & 1) == 0) ? (-1f) : 1f, ((i & 2) == 0) ? (-1f) : 1f, ((i & 4) == 0) ? (-1f) : 1f)));
-			point = ((Component)p).transform.InverseTransformPoint(point);
+			point = p.transform.InverseTransformPoint(point);
 			if (first)
 			{
 				result = new Bounds(point, Vector3.zero);
@@ -566,15 +565,15 @@ internal static class RustwaterNativeShop
 		// Action 30 takes the left case, 20 the middle, any other the right; cases are 0.9 apart.
 		int slot = ((action == 30) ? 0 : ((action != 20) ? 2 : 1));
 		Transform serviceRoot = Child(root, "JALTANIX service " + action, new Vector3((float)(slot - 1) * 0.9f, 0.955f, 1.2f + depth * 0.5f - 0.18f));
-		((Component)serviceRoot).gameObject.SetActive(false);
+		serviceRoot.gameObject.SetActive(false);
 		RustwaterFurniture.ServiceCase(serviceRoot, RustwaterHubAssets.Steel, RustwaterHubAssets.Trim, RustwaterHubAssets.Accent);
 		Component hitTarget = Child(serviceRoot, "Service hit target", new Vector3(0f, 0.14f, 0f));
 		hitTarget.gameObject.layer = LayerMask.NameToLayer("Interactable");
 		hitTarget.tag = "Interactable";
 		BoxCollider collider = hitTarget.gameObject.AddComponent<BoxCollider>();
 		collider.size = new Vector3(0.5f, 0.3f, 0.32f);
-		((Collider)collider).isTrigger = true;
-		RustwaterServicePurchasable service = ((Component)serviceRoot).gameObject.AddComponent<RustwaterServicePurchasable>();
+		collider.isTrigger = true;
+		RustwaterServicePurchasable service = serviceRoot.gameObject.AddComponent<RustwaterServicePurchasable>();
 		service.Action = action;
 		// Action 30 costs 135,000, 20 costs 265,000, others 575,000.
 		service.Price = ((action == 30) ? 135000 : ((action == 20) ? 265000 : 575000));
@@ -585,25 +584,25 @@ internal static class RustwaterNativeShop
 		title.localPosition = new Vector3(0f, 0.12f, 0.15f);
 		// Turned 180 degrees so the text faces the customer side.
 		title.localRotation = Quaternion.Euler(0f, 180f, 0f);
-		TextMeshPro text = ((Component)title).gameObject.AddComponent<TextMeshPro>();
-		((TMP_Text)text).font = TMP_Settings.defaultFontAsset;
-		((TMP_Text)text).fontSize = 0.7f;
-		((TMP_Text)text).enableAutoSizing = true;
-		((TMP_Text)text).fontSizeMin = 0.45f;
-		((TMP_Text)text).fontSizeMax = 0.8f;
-		((TMP_Text)text).alignment = TextAlignmentOptions.Center;
-		((TMP_Text)text).textWrappingMode = TextWrappingModes.NoWrap;
-		((TMP_Text)text).rectTransform.sizeDelta = new Vector2(0.38f, 0.14f);
-		((Graphic)text).color = new Color(0.91f, 0.91f, 0.84f);
-		RustwaterServiceLabel label = ((Component)title).gameObject.AddComponent<RustwaterServiceLabel>();
+		TextMeshPro text = title.gameObject.AddComponent<TextMeshPro>();
+		text.font = TMP_Settings.defaultFontAsset;
+		text.fontSize = 0.7f;
+		text.enableAutoSizing = true;
+		text.fontSizeMin = 0.45f;
+		text.fontSizeMax = 0.8f;
+		text.alignment = TextAlignmentOptions.Center;
+		text.textWrappingMode = TextWrappingModes.NoWrap;
+		text.rectTransform.sizeDelta = new Vector2(0.38f, 0.14f);
+		text.color = new Color(0.91f, 0.91f, 0.84f);
+		RustwaterServiceLabel label = title.gameObject.AddComponent<RustwaterServiceLabel>();
 		label.Action = action;
 		label.Price = service.PriceText;
 		FaunaPack.Write(service, "_interactCol", collider);
 		FaunaPack.Write(service, "_textTarget", title);
-		FaunaPack.Write(service, "_modelsToOutline", ((IEnumerable<MeshRenderer>)serviceRoot.GetComponentsInChildren<MeshRenderer>(true)).Where((MeshRenderer r) => !((Component)r).GetComponent<TMP_Text>()).Select((MeshRenderer r) => ((Component)r).gameObject)
+		FaunaPack.Write(service, "_modelsToOutline", serviceRoot.GetComponentsInChildren<MeshRenderer>(true).Where((MeshRenderer r) => !r.GetComponent<TMP_Text>()).Select((MeshRenderer r) => r.gameObject)
 			.ToArray());
 		RustwaterServices.RegisterCounter(action, serviceRoot);
-		((Component)serviceRoot).gameObject.SetActive(true);
+		serviceRoot.gameObject.SetActive(true);
 	}
 
 	private static void AddAttachmentTag(Purchasable p, AttachmentInfo info)
@@ -611,7 +610,7 @@ internal static class RustwaterNativeShop
 		// DisplayRoot returns the same "Final display" each time until it is renamed, so the
 		// second call creates a fresh root and the renamed box is moved under it.
 		Transform box = DisplayRoot(p);
-		((Object)box).name = "Native attachment box";
+		box.name = "Native attachment box";
 		Transform displayRoot = DisplayRoot(p);
 		box.SetParent(displayRoot, false);
 		Bounds bounds = PurchaseBounds(p);
@@ -620,7 +619,7 @@ internal static class RustwaterNativeShop
 		RustwaterFurniture.Piece(tag, "Metal tag", new Vector3(0f, 0.12f, 0.01f), new Vector3(0.42f, 0.22f, 0.018f), RustwaterHubAssets.Trim);
 		RustwaterFurniture.Piece(tag, "Tag clip", new Vector3(0f, 0.23f, 0.024f), new Vector3(0.045f, 0.025f, 0.02f), RustwaterHubAssets.Steel);
 		// The tag pieces lose their colliders so they do not block the purchase trigger.
-		foreach (Collider collider in ((Component)tag).GetComponentsInChildren<Collider>(true))
+		foreach (Collider collider in tag.GetComponentsInChildren<Collider>(true))
 		{
 			collider.enabled = false;
 		}
@@ -629,14 +628,14 @@ internal static class RustwaterNativeShop
 		label.transform.localPosition = new Vector3(0f, 0.12f, 0.021f);
 		label.transform.localRotation = Quaternion.Euler(0f, 180f, 0f);
 		TextMeshPro text = label.AddComponent<TextMeshPro>();
-		((TMP_Text)text).font = TMP_Settings.defaultFontAsset;
-		((TMP_Text)text).fontSize = 0.55f;
-		((TMP_Text)text).enableAutoSizing = false;
-		((TMP_Text)text).textWrappingMode = TextWrappingModes.Normal;
-		((TMP_Text)text).overflowMode = TextOverflowModes.Ellipsis;
-		((TMP_Text)text).alignment = TextAlignmentOptions.Center;
-		((TMP_Text)text).rectTransform.sizeDelta = new Vector2(0.4f, 0.2f);
-		((Graphic)text).color = new Color(0.95f, 0.93f, 0.82f);
+		text.font = TMP_Settings.defaultFontAsset;
+		text.fontSize = 0.55f;
+		text.enableAutoSizing = false;
+		text.textWrappingMode = TextWrappingModes.Normal;
+		text.overflowMode = TextOverflowModes.Ellipsis;
+		text.alignment = TextAlignmentOptions.Center;
+		text.rectTransform.sizeDelta = new Vector2(0.4f, 0.2f);
+		text.color = new Color(0.95f, 0.93f, 0.82f);
 		label.AddComponent<RustwaterAttachmentLabel>().Info = info;
 	}
 
@@ -649,11 +648,11 @@ internal static class RustwaterNativeShop
 			// Every purchase needs a collider and outline models, or the build fails.
 			if (!FaunaPack.Read<Collider>(p, "_interactCol") || FaunaPack.Read<GameObject[]>(p, "_modelsToOutline").Length == 0)
 			{
-				throw new InvalidOperationException("Incomplete shop purchase " + ((Object)p).name);
+				throw new InvalidOperationException("Incomplete shop purchase " + p.name);
 			}
 		}
 		// Counts enabled colliders on the "Level" layer for the log.
-		int structural = root.GetComponentsInChildren<Collider>(true).Count((Collider c) => c.enabled && ((Component)c).gameObject.layer == LayerMask.NameToLayer("Level"));
+		int structural = root.GetComponentsInChildren<Collider>(true).Count((Collider c) => c.enabled && c.gameObject.layer == LayerMask.NameToLayer("Level"));
 		Debug.Log("[JALTANIX hub] final vendors: gunCounters=1 baitCounters=1 rods=" + rods + " firearms=" + weapons + " baits=" + baits + " purchases=" + purchases + " structuralColliders=" + structural);
 	}
 }
