@@ -26,7 +26,7 @@ sealed class JaltanixBossHud:MonoBehaviour{
   h.Patch(AccessTools.Method(typeof(BossUI),"ToggleBossUI"),prefix:new HarmonyMethod(typeof(JaltanixBossHud),nameof(Native)));
  }
  // Suppresses the native boss bar for encounters this HUD displays.
- static void Native(ref bool to){if(BossManager.Boss && ((((Item)BossManager.Boss).ID>=209&&((Item)BossManager.Boss).ID<=213)||((Item)BossManager.Boss).ID==232||((Item)BossManager.Boss).ID==234||((((Item)BossManager.Boss).ID>=128&&((Item)BossManager.Boss).ID<=131)||TempestDefinitions.Encounter(((Item)BossManager.Boss).ID)))) to=false;}
+ static void Native(ref bool to){if(BossManager.Boss && ((BossManager.Boss.ID>=209&&BossManager.Boss.ID<=213)||BossManager.Boss.ID==232||BossManager.Boss.ID==234||((BossManager.Boss.ID>=128&&BossManager.Boss.ID<=131)||TempestDefinitions.Encounter(BossManager.Boss.ID)))) to=false;}
  static RectTransform Rect(string name,Transform parent,Vector2 anchor,Vector2 pos,Vector2 size){
   RectTransform r=new GameObject(name,typeof(RectTransform)).GetComponent<RectTransform>();r.SetParent(parent,false);
   r.anchorMin=r.anchorMax=anchor;r.pivot=new Vector2(.5f,.5f);r.anchoredPosition=pos;r.sizeDelta=size;return r;
@@ -69,32 +69,32 @@ sealed class JaltanixBossHud:MonoBehaviour{
   if(Theme==JaltanixBossHudTheme.Tempest){
    TempestPack pack=TempestPack.Instance;
    if(pack==null||!pack.CurrentScene)return null;
-   return TempestActor.Live.Where(a=>a&&a.LocalEncounter(player)).OrderByDescending(a=>((Item)a.Creature).ID).FirstOrDefault()?.Creature;
+   return TempestActor.Live.Where(a=>a&&a.LocalEncounter(player)).OrderByDescending(a=>a.Creature.ID).FirstOrDefault()?.Creature;
   }
   if(Theme==JaltanixBossHudTheme.Luminous){
    LuminousPack pack=LuminousPack.Instance;
    if(pack==null||!pack.CurrentScene)return null;
-   return LuminousActor.Live.Where(a=>a&&a.LocalEncounter(player)).OrderByDescending(a=>((Item)a.Creature).ID).FirstOrDefault()?.Creature;
+   return LuminousActor.Live.Where(a=>a&&a.LocalEncounter(player)).OrderByDescending(a=>a.Creature.ID).FirstOrDefault()?.Creature;
   }
   if(Theme==JaltanixBossHudTheme.Frostbound){
    FrostboundPack pack=FrostboundPack.Instance;
    // Frostbound also needs a started network client before any actor is queried.
    if(pack==null||!pack.Net||!pack.Net.IsClientStarted||!pack.CurrentScene)return null;
-   return FrostboundActor.Live.Where(a=>a&&a.LocalEncounter(player)).OrderByDescending(a=>((Item)a.Creature).ID).FirstOrDefault()?.Creature;
+   return FrostboundActor.Live.Where(a=>a&&a.LocalEncounter(player)).OrderByDescending(a=>a.Creature.ID).FirstOrDefault()?.Creature;
   }
   FaunaPack faunaPack=FaunaPack.Instance;
   if(faunaPack==null||!faunaPack.CurrentScene)return null;
   Creature c=BossManager.Boss;
   // Any other theme shows only creatures 232 and 234 as the native boss, and only while alive and
   // not being destroyed.
-  return c&&(((Item)c).ID==232||((Item)c).ID==234)&&c._hp.Value>0&&!((Item)c).IsDestroying?c:null;
+  return c&&(c.ID==232||c.ID==234)&&c._hp.Value>0&&!c.IsDestroying?c:null;
  }
  // Seconds left on the native boss timer; negative when that timer does not apply to the creature.
  static float NativeEncounterSeconds(Creature creature){
   var tm=InstanceFinder.TimeManager;
   // The native timer only applies while this creature is the current boss and a spawn tick has
   // been recorded.
-  if(tm==null||(UnityEngine.Object)BossManager.Boss!=(UnityEngine.Object)creature||BossManager.BossSpawnTick==0)return -1;
+  if(tm==null||BossManager.Boss!=creature||BossManager.BossSpawnTick==0)return -1;
   // The subtraction stays unsigned until the int cast, so a passed leave tick gives a negative
   // count that Max turns into 0.
   uint now=tm.Tick;return Mathf.Max(0,(int)(BossManager.BossLeavesTick-now)/(float)tm.TickRate);
@@ -109,7 +109,7 @@ sealed class JaltanixBossHud:MonoBehaviour{
   // Health is read from the synced value on the server and from Hp elsewhere; the ratio is clamped
   // so overkill or overheal keeps the fill within 0 to 1.
   int hp=boss.IsServerInitialized?boss._hp.Value:boss.Hp;float ratio=Mathf.Clamp01(hp/(float)boss.MaxHp);
-  type.text=((Item)boss).ID==213||((Item)boss).ID==234||((Item)boss).ID==131||((Item)boss).ID==164?FrostboundQuests.Text("БОСС","BOSS"):FrostboundQuests.Text("МИНИ-БОСС","MINI-BOSS");nameLabel.text=((Item)boss).GetName().ToUpperInvariant();
+  type.text=boss.ID==213||boss.ID==234||boss.ID==131||boss.ID==164?FrostboundQuests.Text("БОСС","BOSS"):FrostboundQuests.Text("МИНИ-БОСС","MINI-BOSS");nameLabel.text=boss.GetName().ToUpperInvariant();
   // Group separators are turned into spaces, so 12,500 is shown as "12 500" whatever the locale.
   health.text=hp.ToString("N0").Replace(",", " ")+" / "+boss.MaxHp.ToString("N0").Replace(",", " ");
   // Actor timers override the native tick countdown, with Tempest winning over Luminous when both
@@ -123,7 +123,7 @@ sealed class JaltanixBossHud:MonoBehaviour{
   fill.rectTransform.sizeDelta=new Vector2(446*ratio,9);
   // Three-phase labels switch at 65% and 30% health, so a ratio of 0.65 already shows phase II;
   // creature 212 shows a single phase 2 label at or below 60%.
-  phase.text=((Item)boss).ID==213||((Item)boss).ID==234||((Item)boss).ID==131||((Item)boss).ID==164?FrostboundQuests.Text("ФАЗА ","PHASE ")+(ratio>.65f?"I":ratio>.3f?"II":"III"):((Item)boss).ID==212&&ratio<=.6f?FrostboundQuests.Text("ФАЗА 2","PHASE 2"):"";
+  phase.text=boss.ID==213||boss.ID==234||boss.ID==131||boss.ID==164?FrostboundQuests.Text("ФАЗА ","PHASE ")+(ratio>.65f?"I":ratio>.3f?"II":"III"):boss.ID==212&&ratio<=.6f?FrostboundQuests.Text("ФАЗА 2","PHASE 2"):"";
  }
  /// <summary>
  /// Hiding on disable keeps a stale bar off screen; the bar itself is only destroyed together with
