@@ -108,7 +108,7 @@ internal static class RustwaterNativeShop
 		int counterCount = counterItems.Length + attachments.Length + (bulletSource ? 1 : 0) + (sharpnessSource ? 1 : 0);
 		// Counter depth grows by 0.4 per row of six goods plus 0.12, at least 1.32, then 0.42 more
 		// for the service cases. Example: 14 goods need 3 rows, 1.32 vs 1.32, so depth 1.74.
-		float gunDepth = Mathf.Max(1.32f, (float)Mathf.CeilToInt((float)counterCount / 6f) * 0.4f + 0.12f) + 0.42f;
+		float gunDepth = Mathf.Max(1.32f, Mathf.CeilToInt(counterCount / 6f) * 0.4f + 0.12f) + 0.42f;
 		RustwaterFurniture.Counter(gunShop, 3.8f, gunDepth, RustwaterHubAssets.Wood, RustwaterHubAssets.Steel, RustwaterHubAssets.Trim, RustwaterHubAssets.Plank);
 		RustwaterPlacement.Counter(gunShop, holder.parent, 3.8f, gunDepth);
 		// The 4-unit shift is applied after placement, so it offsets whatever position
@@ -123,7 +123,7 @@ internal static class RustwaterNativeShop
 		RustwaterFurniture.Rack(weaponRack, items.Length - (pairedSidearms ? 1 : 0), false, RustwaterHubAssets.Wood, RustwaterHubAssets.Steel, RustwaterHubAssets.Plank);
 		// The rod rack moves further left by 0.18 per rod so a wider rack does not overlap the
 		// counter.
-		Transform rodRack = Child(gunShop, "Rod rack", new Vector3(-2.45f - (float)rods.Length * 0.18f, 0f, 0.1f));
+		Transform rodRack = Child(gunShop, "Rod rack", new Vector3(-2.45f - rods.Length * 0.18f, 0f, 0.1f));
 		RustwaterFurniture.Rack(rodRack, rods.Length, true, RustwaterHubAssets.Wood, RustwaterHubAssets.Steel, RustwaterHubAssets.Plank);
 		for (int index = 0; index < items.Length; index++)
 		{
@@ -192,7 +192,7 @@ internal static class RustwaterNativeShop
 			}
 		}
 		// Same row sizing as the gun counter without the service margin, at least 0.92.
-		float baitDepth = Mathf.Max(0.92f, (float)Mathf.CeilToInt((float)baits.Count / 6f) * 0.4f + 0.12f);
+		float baitDepth = Mathf.Max(0.92f, Mathf.CeilToInt(baits.Count / 6f) * 0.4f + 0.12f);
 		RustwaterFurniture.Counter(baitCounter, 3.5f, baitDepth, RustwaterHubAssets.Wood, RustwaterHubAssets.Steel, RustwaterHubAssets.Trim, RustwaterHubAssets.Plank);
 		RustwaterPlacement.Counter(baitCounter, holder.parent, 3.5f, baitDepth);
 		foreach (BaitInfo bait in baits)
@@ -239,7 +239,7 @@ internal static class RustwaterNativeShop
 		// Six slots per row, 0.56 apart and centred: index 0 gives x = -1.4, index 5 gives x =
 		// 1.4. Each further row steps 0.4 toward the back; services shifts the grid 0.42 further
 		// back.
-		return new Vector3(((float)(index % 6) - 2.5f) * 0.56f, 0.955f, 1.2f + depth * 0.5f - 0.2f - (services ? 0.42f : 0f) - (float)(index / 6) * 0.4f);
+		return new Vector3((index % 6 - 2.5f) * 0.56f, 0.955f, 1.2f + depth * 0.5f - 0.2f - (services ? 0.42f : 0f) - (index / 6) * 0.4f);
 	}
 
 	private static float DisplayLength(Item item)
@@ -564,7 +564,7 @@ internal static class RustwaterNativeShop
 	{
 		// Action 30 takes the left case, 20 the middle, any other the right; cases are 0.9 apart.
 		int slot = ((action == 30) ? 0 : ((action != 20) ? 2 : 1));
-		Transform serviceRoot = Child(root, "JALTANIX service " + action, new Vector3((float)(slot - 1) * 0.9f, 0.955f, 1.2f + depth * 0.5f - 0.18f));
+		Transform serviceRoot = Child(root, "JALTANIX service " + action, new Vector3((slot - 1) * 0.9f, 0.955f, 1.2f + depth * 0.5f - 0.18f));
 		serviceRoot.gameObject.SetActive(false);
 		RustwaterFurniture.ServiceCase(serviceRoot, RustwaterHubAssets.Steel, RustwaterHubAssets.Trim, RustwaterHubAssets.Accent);
 		Component hitTarget = Child(serviceRoot, "Service hit target", new Vector3(0f, 0.14f, 0f));
