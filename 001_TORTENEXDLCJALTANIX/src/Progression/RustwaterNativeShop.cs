@@ -576,7 +576,7 @@ internal static class RustwaterNativeShop
 		RustwaterServicePurchasable service = serviceRoot.gameObject.AddComponent<RustwaterServicePurchasable>();
 		service.Action = action;
 		// Action 30 costs 135,000, 20 costs 265,000, others 575,000.
-		service.Price = ((action == 30) ? 135000 : ((action == 20) ? 265000 : 575000));
+		service.Price = ((action == 30) ? RustwaterServices.AmmoHudPrice : ((action == 20) ? RustwaterEconomy.Pocket8 : RustwaterEconomy.Pocket9));
 		service.PriceText = "$" + service.Price.ToString("N0");
 		service.Title = ServiceTitle(action);
 		Transform title = new GameObject("Localized service title", new Type[1] { typeof(RectTransform) }).transform;

@@ -88,7 +88,7 @@ internal static class RustwaterServices
             int capacity=Capacity(p); if(capacity>=pocket){if(pocket==8) state.Slot8Unlocked=true; else state.Slot9Unlocked=true;return Text("Этот слот уже открыт.","That slot is already unlocked.");}
             // Slots must be bought in order: slot 9 needs a capacity of exactly 8.
             if(capacity!=pocket-1) return Text("Сначала купи предыдущий слот.","Buy the previous slot first.");
-            int expected=pocket==8?265_000:575_000;
+            int expected=pocket==8?RustwaterEconomy.Pocket8:RustwaterEconomy.Pocket9;
             if(!MoneyManager.Instance||MoneyManager.Instance._money.Value<expected) return Text("Недостаточно денег — нужно $"+expected.ToString("N0")+".","Not enough money — $"+expected.ToString("N0")+" required.");
             try
             {

@@ -189,7 +189,7 @@ namespace TORTENEX.DLC.JALTANIX.Progression
                 FaunaPack.Write(
                     tier,
                     "_damage",
-                    (int)Math.Ceiling(500 * Math.Pow(1.2, index + 1)));
+                    (int)Math.Ceiling(AKMaximumDamage * Math.Pow(1.2, index + 1)));
                 FaunaPack.Write(
                     tier,
                     "_cost",
