@@ -42,7 +42,7 @@ namespace JALTANIX.Compatibility
             foreach (var name in new[] { "_mainPlayerSpawnPoint", "_mainBoatSpawnPoint" }) Require(spawn.Fields.Any(f => f.Name == name && f.IsStatic && f.FieldType.FullName == "UnityEngine.Transform"), "SpawnManager." + name);
             // The types of the legacy spawn fields are taken from these getters, so the new fields
             // match the game's own types.
-            var playerPos = Method(spawn, "get_MainSpawnPos", true, "UnityEngine.Vector3").ReturnType; var boatRot = Method(spawn, "get__boatSpawnRot", true, "UnityEngine.Quaternion").ReturnType;
+            var positionType = Method(spawn, "get_MainSpawnPos", true, "UnityEngine.Vector3").ReturnType; var rotationType = Method(spawn, "get__boatSpawnRot", true, "UnityEngine.Quaternion").ReturnType;
             var teleportWrapper = Method(online, "ToggleTeleportPlayers", true, "System.Void", "System.Boolean", "System.Boolean"); var spawnWrapper = Method(online, "SpawnIsland", false, "System.Void", "System.Byte", "System.Boolean", "Player", "System.Nullable`1<UnityEngine.Vector2>");
             // The getter must read exactly one static field; SingleOrDefault returns null when
             // there are none and throws when there are several, so both cases fail before anything
@@ -51,8 +51,8 @@ namespace JALTANIX.Compatibility
             Require(totalStorage != null && totalStorage.IsStatic && totalStorage.FieldType.FullName == "System.Int32", "TotalIslands storage");
             // Every check runs before the first change, so a mismatch throws while the module is
             // still untouched.
-            foreach (var name in new[] { "PlayerSpawnPos", "BoatSpawnPos" }) ValidateField(spawn, name, playerPos);
-            ValidateField(spawn, "PlayerSpawnRot", m.TypeSystem.Single); ValidateField(spawn, "BoatSpawnRot", boatRot); ValidateField(island, "TotalIslands", m.TypeSystem.Int32); ValidateWrapper(online, teleportWrapper); ValidateWrapper(online, spawnWrapper);
+            foreach (var name in new[] { "PlayerSpawnPos", "BoatSpawnPos" }) ValidateField(spawn, name, positionType);
+            ValidateField(spawn, "PlayerSpawnRot", m.TypeSystem.Single); ValidateField(spawn, "BoatSpawnRot", rotationType); ValidateField(island, "TotalIslands", m.TypeSystem.Int32); ValidateWrapper(online, teleportWrapper); ValidateWrapper(online, spawnWrapper);
 
             var projectile = Type(m, "ProjectileManager");
             var addPlayerWeapon = Method(projectile, "AddProjectile", false, "System.Void", "Player", "WeaponInfo", "System.Boolean", "UnityEngine.Vector3", "UnityEngine.Vector3", "System.UInt32", "System.UInt32", "System.Boolean", "System.Boolean");
@@ -75,8 +75,8 @@ namespace JALTANIX.Compatibility
                 totalStorage.Name = "TotalIslands";
                 totalStorage.Attributes = (totalStorage.Attributes & ~FieldAttributes.FieldAccessMask) | FieldAttributes.Public;
             }
-            foreach (var name in new[] { "PlayerSpawnPos", "BoatSpawnPos" }) EnsureField(spawn, name, playerPos);
-            EnsureField(spawn, "PlayerSpawnRot", m.TypeSystem.Single); EnsureField(spawn, "BoatSpawnRot", boatRot);
+            foreach (var name in new[] { "PlayerSpawnPos", "BoatSpawnPos" }) EnsureField(spawn, name, positionType);
+            EnsureField(spawn, "PlayerSpawnRot", m.TypeSystem.Single); EnsureField(spawn, "BoatSpawnRot", rotationType);
             Wrapper(online, teleportWrapper); Wrapper(online, spawnWrapper);
             ProjectileWrapper(projectile, addPlayerWeapon); ProjectileWrapper(projectile, addPlayerMultiWeapon);
             var runtime = new TypeDefinition("JaltanixCompatibility", "Runtime", TypeAttributes.Abstract | TypeAttributes.Sealed | TypeAttributes.Public, m.TypeSystem.Object);

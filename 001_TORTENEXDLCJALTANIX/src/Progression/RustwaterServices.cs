@@ -202,7 +202,7 @@ internal static class RustwaterServices
     {
         _island=island; Counters.Clear(); var all=island.GetComponentsInChildren<Transform>(true);
         var gun=all.FirstOrDefault(t=>t.name=="JALTANIX_GunShop_Spawn") ?? marlowe;
-        if(RustwaterPlacement.Floor(island,nell.position+nell.right*2.5f+nell.forward*2f,out var outcast)) JaltanixPlayerEquipment.BindRustwater(root,outcast.point);
+        if(RustwaterPlacement.Floor(island,nell.position+nell.right*2.5f+nell.forward*2f,out var floorHit)) JaltanixPlayerEquipment.BindRustwater(root,floorHit.point);
         RustwaterNativeShop.PrepareServices(root,gun);
         var facilities=root.gameObject.AddComponent<RustwaterVanillaFacilities>();facilities.Island=island;facilities.Nell=nell;facilities.Gun=gun;facilities.Plaza=all.FirstOrDefault(t=>t.name=="ServicePlaza_KeepClear");
         var shrimp=all.FirstOrDefault(t=>t.name=="JALTANIX_ColossalShrimp_SummonPoint");

@@ -261,13 +261,13 @@ namespace TORTENEX.DLC.JALTANIX.Progression
         {
             var original = FaunaPack.Read<BulletUpgrade[]>(
                 attachments, "_bulletUpgrades");
-            int length255 = Math.Min(255, maximumIndex + 1);
-            if (original == null || original.Length >= length255 || length < 2)
+            int targetLength = Math.Min(255, maximumIndex + 1);
+            if (original == null || original.Length >= targetLength || length < 2)
             {
                 return;
             }
 
-            var next = new BulletUpgrade[length255];
+            var next = new BulletUpgrade[targetLength];
             Array.Copy(original, next, original.Length);
             // Extra tiers are based on the last native tier, not the last tier in the array, so
             // repeated growth gives the same values.
@@ -276,7 +276,7 @@ namespace TORTENEX.DLC.JALTANIX.Progression
             int increment = Math.Max(
                 1000,
                 baseCost - original[length - 2].Cost);
-            for (int index = original.Length; index < length255; index++)
+            for (int index = original.Length; index < targetLength; index++)
             {
                 var upgrade = new BulletUpgrade();
                 int tier = index - length + 1;
