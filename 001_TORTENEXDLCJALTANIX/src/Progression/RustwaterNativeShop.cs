@@ -25,7 +25,7 @@ internal static class RustwaterNativeShop
 		Gun = gun;
 		// An existing "JALTANIX final vendors" child means the shop was already built under this
 		// holder, so a second call does nothing.
-		if ((bool)holder.Find("JALTANIX final vendors"))
+		if (holder.Find("JALTANIX final vendors"))
 		{
 			return;
 		}
@@ -62,7 +62,7 @@ internal static class RustwaterNativeShop
 		{
 			Item templateItem = FaunaPack.Read<Item>(template, "_itemToPurchase");
 			// Zero-cost template items are not stocked.
-			if ((bool)templateItem && templateItem.Cost > 0)
+			if (templateItem && templateItem.Cost > 0)
 			{
 				stock[templateItem.ID] = templateItem;
 			}
@@ -82,7 +82,7 @@ internal static class RustwaterNativeShop
 		foreach (byte extraId in extraIds)
 		{
 			Item extraItem = GameInfo.GetSpawnable(extraId);
-			if ((bool)extraItem)
+			if (extraItem)
 			{
 				stock[extraId] = extraItem;
 			}
@@ -159,7 +159,7 @@ internal static class RustwaterNativeShop
 			AddAttachmentTag(attachment, FaunaPack.Read<AttachmentInfo>(source, "_info"));
 			Finish(attachment, true);
 		}
-		if ((bool)bulletSource)
+		if (bulletSource)
 		{
 			BulletPurchasable bullet = Clone(bulletSource, gunShop, CounterPosition(slot++, y, true), "Bullet upgrade");
 			// Writes the byte maximum into the cloned upgrade's cap field.
@@ -167,7 +167,7 @@ internal static class RustwaterNativeShop
 			DisplayPurchase(bullet, bulletSource, 0.28f);
 			Finish(bullet, true);
 		}
-		if ((bool)sharpnessSource)
+		if (sharpnessSource)
 		{
 			SharpnessPurchasable sharpness = Clone(sharpnessSource, gunShop, CounterPosition(slot++, y, true), "Sharpness upgrade");
 			FaunaPack.Write(sharpness, "_maxSharpnessUpgrade", (byte)255);
@@ -185,8 +185,8 @@ internal static class RustwaterNativeShop
 			byte id = baitIds[k];
 			// Each ID is mapped into FaunaDefinition.All by subtracting 220, so 228 to 230 read
 			// entries 8 to 10.
-			BaitInfo extraBait = GameInfo.AllBaits.FirstOrDefault((BaitInfo b) => (bool)b && b.name == FaunaDefinition.All[id - 220].Id);
-			if ((bool)extraBait && !baits.Contains(extraBait))
+			BaitInfo extraBait = GameInfo.AllBaits.FirstOrDefault((BaitInfo b) => b && b.name == FaunaDefinition.All[id - 220].Id);
+			if (extraBait && !baits.Contains(extraBait))
 			{
 				baits.Add(extraBait);
 			}
@@ -206,7 +206,7 @@ internal static class RustwaterNativeShop
 			Item baitItem = GameInfo.GetSpawnable((byte)((bait.name == "jaltanix.rust_worm") ? 228 : (bait.name == "jaltanix.deepwater_paste") ? 229 : 230));
 			// Only baits with the "jaltanix." prefix and a spawnable item use that item's model; others
 			// use the bait mesh with the template material.
-			if (bait.name.StartsWith("jaltanix.", StringComparison.Ordinal) && (bool)baitItem)
+			if (bait.name.StartsWith("jaltanix.", StringComparison.Ordinal) && baitItem)
 			{
 				DisplayItem(purchase, baitItem, 0.26f);
 			}
@@ -320,7 +320,7 @@ internal static class RustwaterNativeShop
 	/// </summary>
 	private static bool ActiveBelow(Transform t, Transform root)
 	{
-		for (Transform current = t; (bool)current && current != root; current = current.parent)
+		for (Transform current = t; current && current != root; current = current.parent)
 		{
 			if (!current.gameObject.activeSelf)
 			{
@@ -342,7 +342,7 @@ internal static class RustwaterNativeShop
 		{
 			// Effects renderers, disabled or hidden parts and fitted attachments are left out so
 			// only the bare model is copied.
-			if ((bool)renderer && !(renderer is ParticleSystemRenderer) && !(renderer is LineRenderer) && !(renderer is TrailRenderer) && renderer.enabled && ActiveBelow(renderer.transform, visual) && !renderer.GetComponentInParent<Attachment>(true))
+			if (renderer && !(renderer is ParticleSystemRenderer) && !(renderer is LineRenderer) && !(renderer is TrailRenderer) && renderer.enabled && ActiveBelow(renderer.transform, visual) && !renderer.GetComponentInParent<Attachment>(true))
 			{
 				Mesh mesh = null;
 				if (renderer is SkinnedMeshRenderer skinnedMeshRenderer)
@@ -356,12 +356,12 @@ internal static class RustwaterNativeShop
 				else
 				{
 					MeshFilter filter = renderer.GetComponent<MeshFilter>();
-					if ((bool)filter)
+					if (filter)
 					{
 						mesh = filter.sharedMesh;
 					}
 				}
-				if ((bool)mesh)
+				if (mesh)
 				{
 					// The matrix keeps each part's pose relative to the visual root, so the copied
 					// parts assemble as in the original.
@@ -383,7 +383,7 @@ internal static class RustwaterNativeShop
 			}
 			foreach (Renderer renderer in model.GetComponentsInChildren<Renderer>(true))
 			{
-				if ((bool)renderer.sharedMaterial)
+				if (renderer.sharedMaterial)
 				{
 					return renderer.sharedMaterial;
 				}
@@ -418,7 +418,7 @@ internal static class RustwaterNativeShop
 					mesh = RustwaterHubAssets.OriginalMesh(renderer.name);
 				}
 			}
-			if ((bool)mesh)
+			if (mesh)
 			{
 				AddMesh(displayRoot, mesh, renderer.sharedMaterial, source.transform.worldToLocalMatrix * renderer.localToWorldMatrix, renderer.name);
 			}
@@ -428,7 +428,7 @@ internal static class RustwaterNativeShop
 
 	private static void AddMesh(Transform parent, Mesh mesh, Material material, Matrix4x4 matrix, string name)
 	{
-		if ((bool)mesh && (bool)material)
+		if (mesh && material)
 		{
 			Transform child = Child(parent, name, Vector3.zero);
 			child.localPosition = matrix.GetColumn(3);
@@ -447,7 +447,7 @@ internal static class RustwaterNativeShop
 		foreach (MeshFilter filter in filters)
 		{
 			// Text meshes are left out so labels do not affect sizing.
-			if (!filter.sharedMesh || (bool)filter.GetComponent<TMP_Text>())
+			if (!filter.sharedMesh || filter.GetComponent<TMP_Text>())
 			{
 				continue;
 			}
