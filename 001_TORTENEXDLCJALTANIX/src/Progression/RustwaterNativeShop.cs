@@ -33,8 +33,7 @@ internal static class RustwaterNativeShop
 		RustwaterHubAssets.Load();
 		// Searches the whole parent so older physical counters are hidden before the final vendors
 		// are built beside them.
-		Transform[] children = holder.parent.GetComponentsInChildren<Transform>(true);
-		foreach (Transform child in children)
+		foreach (Transform child in holder.parent.GetComponentsInChildren<Transform>(true))
 		{
 			if (child.name == "JALTANIX Physical Nell Counter" || child.name == "JALTANIX Physical GunShop")
 			{
@@ -78,8 +77,7 @@ internal static class RustwaterNativeShop
 			}
 		}
 		// These IDs are stocked whenever the spawnable exists, with no cost check.
-		byte[] extraIds = new byte[2] { 240, 241 };
-		foreach (byte extraId in extraIds)
+		foreach (byte extraId in new byte[2] { 240, 241 })
 		{
 			Item extraItem = GameInfo.GetSpawnable(extraId);
 			if (extraItem)
@@ -218,8 +216,7 @@ internal static class RustwaterNativeShop
 			Finish(purchase, true);
 		}
 		// Order does not matter here: AddService derives each case's slot from its action value.
-		byte[] serviceActions = new byte[3] { 30, 20, 21 };
-		foreach (byte action in serviceActions)
+		foreach (byte action in new byte[3] { 30, 20, 21 })
 		{
 			AddService(gunShop, action, gunDepth);
 		}
@@ -300,8 +297,7 @@ internal static class RustwaterNativeShop
 		if (!surface && !vertical)
 		{
 			Bounds bounds = PurchaseBounds(purchase);
-			float[] sides = new float[2] { -1f, 1f };
-			foreach (float side in sides)
+			foreach (float side in new float[2] { -1f, 1f })
 			{
 				RustwaterFurniture.Piece(parent, "Fitted firearm cradle " + item.ID, purchase.transform.localPosition + new Vector3(bounds.center.x + side * bounds.size.x * 0.24f, bounds.min.y - 0.0225f, -0.07f), new Vector3(0.035f, 0.045f, 0.22f), RustwaterHubAssets.Steel);
 			}
@@ -374,8 +370,7 @@ internal static class RustwaterNativeShop
 
 	private static Material NativeDisplayMaterial(Purchasable source)
 	{
-		GameObject[] models = FaunaPack.Read<GameObject[]>(source, "_modelsToOutline");
-		foreach (GameObject model in models)
+		foreach (GameObject model in FaunaPack.Read<GameObject[]>(source, "_modelsToOutline"))
 		{
 			if (!model)
 			{
@@ -443,8 +438,7 @@ internal static class RustwaterNativeShop
 	{
 		Bounds result = default(Bounds);
 		bool found = false;
-		MeshFilter[] filters = root.GetComponentsInChildren<MeshFilter>(true);
-		foreach (MeshFilter filter in filters)
+		foreach (MeshFilter filter in root.GetComponentsInChildren<MeshFilter>(true))
 		{
 			// Text meshes are left out so labels do not affect sizing.
 			if (!filter.sharedMesh || filter.GetComponent<TMP_Text>())
@@ -642,8 +636,7 @@ internal static class RustwaterNativeShop
 	private static void Audit(Transform root, int rods, int weapons, int baits)
 	{
 		int purchases = root.GetComponentsInChildren<Purchasable>(true).Length;
-		Purchasable[] purchasables = root.GetComponentsInChildren<Purchasable>(true);
-		foreach (Purchasable p in purchasables)
+		foreach (Purchasable p in root.GetComponentsInChildren<Purchasable>(true))
 		{
 			// Every purchase needs a collider and outline models, or the build fails.
 			if (!FaunaPack.Read<Collider>(p, "_interactCol") || FaunaPack.Read<GameObject[]>(p, "_modelsToOutline").Length == 0)
