@@ -67,11 +67,11 @@ internal sealed class RustwaterAttachmentLabel : MonoBehaviour
 			byte[] vendors = { 54, 66, 68, 69, 70, 240, 241 };
 			foreach (byte code in vendors)
 			{
-				if (GameInfo.GetSpawnable(code) is not Weapon support || !support
-					|| !support.Attachments)
+				if (GameInfo.GetSpawnable(code) is not Weapon vendorWeapon || !vendorWeapon
+					|| !vendorWeapon.Attachments)
 					continue;
 				Dictionary<AttachmentInfo, int> costs = FaunaPack.Read<Dictionary<
-					AttachmentInfo, int>>(support.Attachments, "_attachmentCosts");
+					AttachmentInfo, int>>(vendorWeapon.Attachments, "_attachmentCosts");
 				if (costs != null && costs.TryGetValue(Info, out int cost) && cost > 0)
 				{
 					min = Math.Min(min, cost);
