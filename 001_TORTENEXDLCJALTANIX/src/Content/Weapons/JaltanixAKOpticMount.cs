@@ -212,13 +212,14 @@ internal static class JaltanixAKOpticMount
                 split.gameObject.AddComponent<JaltanixAttachmentPresentationMarker>();
             split.SetParent(sight.transform, true);
         }
+        // Both the built bed and an authored one that is rebuilt take this material.
+        if (!bedMaterial) bedMaterial = JaltanixHolographic.Matte("JALTANIX AK optic mounting steel",
+            new Color(.12f, .15f, .17f, 1f));
         // Holographic units always reach here with a bed. Other sights build one only on first
         // fit.
         Transform bed = sight.transform.Find(BedName);
         if (!bed)
         {
-            if (!bedMaterial) bedMaterial = JaltanixHolographic.Matte("JALTANIX AK optic mounting steel",
-                new Color(.12f, .15f, .17f, 1f));
             float localLength = sight is RedDotSight ? .10f : .26f;
             if (nativeDot)
             {
@@ -252,8 +253,6 @@ internal static class JaltanixAKOpticMount
             shape.Loft(0, JaltanixWeaponPolish.S(-.05f, 0, .06f, BedThickness),
                 JaltanixWeaponPolish.S(.05f, 0, .06f, BedThickness));
             shape.Apply(visual, BedName, 0f);
-            if (!bedMaterial) bedMaterial = JaltanixHolographic.Matte("JALTANIX AK optic mounting steel",
-                new Color(.12f, .15f, .17f, 1f));
             bed.GetComponent<Renderer>().sharedMaterial = bedMaterial;
         }
         // Places the bed in visual space and then reparents it with world pose kept, so it follows
